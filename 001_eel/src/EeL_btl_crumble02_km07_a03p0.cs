@@ -1,0 +1,448 @@
+using UnityEngine;
+using rhyme;
+namespace eel
+{
+    /// <summary>
+    /// Smoke-puff layer: up to 45 puffs in three blocks of 16, three per batch every 2 frames,
+    /// spread in a tall thin ellipse, drifting out while slowing, first shrinking and then growing,
+    /// fading in and out.
+    /// </summary>
+    class EeL_btl_crumble02_km07_a03p0 : rymFXParticle2Base
+    {
+        //メンバ変数//
+        Block[] m_blocks = new Block[3];
+
+        /**
+        　コンストラクタ
+        */
+        public EeL_btl_crumble02_km07_a03p0()
+            : base(0)
+        {
+        }
+
+        /**
+        　より具体的な初期化処理を行う
+        　必ずオーバーロードすること
+        */
+        public override void Init()
+        {
+            // The cap of 45 sits below the 48 slots the three blocks hold.
+            m_max_ptcl_num = 45;
+            //エミッションプラグから必要な情報を取得
+            Vector2[] uvs = {
+                new Vector2(),
+                new Vector2(),
+                new Vector2(),
+                new Vector2()
+            };
+            // 48 quads for 3 x 16 slots; blue is scaled slightly less than red and green.
+            InitMesh(48, new Color(0.502935f, 0.502935f, 0.491194f, 1.0f) * m_plug.real_color, uvs);
+            for (int i = 0; i < 3; i++)
+            {
+                m_blocks[i] = new Block(i * 64);
+            }
+        }
+
+        /**
+        　実際の更新処理を行う
+        　必ずオーバーロードすること
+          @param camera カメラ情報
+          @param elapsed_frame 前回からの経過フレーム
+          @note _Update()を、スクリプト側から呼させるとZ値が妙なことになるのでちょっと工夫してみました
+        */
+        public override void Update(Camera camera, float elapsed_frame)
+        {
+            _Update(elapsed_frame, m_fx.GetCurFrame(), true);
+            m_mesh.vertices = m_verts;
+            m_mesh.uv = m_uvs;
+        }
+
+
+        private void _Update(float elapsed_frame, float cur_frame, bool enable_skip)
+        {
+            // disp_frame and rhythm are computed but nothing later reads them.
+            float disp_frame = cur_frame - m_plug.start;
+
+            //発生チェック
+            bool is_enable = m_plug.IsEnable(cur_frame);
+            if (is_enable)
+            {
+                if (CanEmit())
+                {
+                    m_emit_frame -= elapsed_frame;
+                    if (m_emit_frame <= 0)
+                    {
+                        Vector3 init_pos = m_plug.transform.position;
+                        while (m_emit_frame <= 0.0f)
+                        {
+                            float rhythm_frame = disp_frame;
+                            float rhythm = rhythm_frame / m_plug.frame_num;
+                            int num = 3;
+                            // Lateness of this batch in frames; puffs whose life is shorter are
+                            // skipped.
+                            float elapsed = -m_emit_frame;
+                            for (; num > 0; num--)
+                            {
+                                float life = 45.0f + m_rand.GetFloatSymmetry(15);
+                                if (elapsed <= life) {
+                                    //パーティクル構造体を取得する
+                                    Ptcl ptcl = null;
+                                    int find_x = m_find_x;
+                                    int find_y = m_find_y;
+                                    // The search covers all 48 slots once, wrapping after block 2.
+                                    int find_num = 48;
+                                    while (find_num > 0)
+                                    {
+                                        Block tmp_block = m_blocks[find_y];
+                                        while (find_x < 16)
+                                        {
+                                            if (tmp_block.ptcls[find_x].frame == float.MaxValue)
+                                            {
+                                                ptcl = tmp_block.ptcls[find_x];
+                                                tmp_block.use_count++;
+                                                m_active_num++;
+                                                m_find_x = find_x + 1;
+                                                m_find_y = find_y;
+                                                find_num = 0;
+                                                break;
+                                            }
+                                            find_x++;
+                                            find_num--;
+                                        }
+                                        find_x = 0;
+                                        find_y++;
+                                        if (find_y >= 3) find_y = 0;
+                                    }	//while(find_num > 0)
+                                    // The stored cursor ends up on the block after the one that
+                                    // gave the slot.
+                                    m_find_x = find_x;
+                                    m_find_y = find_y;
+                                    if (ptcl == null) continue;
+
+                                    //寿命と発生フレームを設定
+                                    ptcl.life = life;
+                                    ptcl.frame = -elapsed;
+                                    ptcl.init_pos = init_pos;
+
+                                    //座標設定
+                                    {
+                                        float tmp1;
+                                        float tmp2;
+                                        // A random angle in [0, π) and a square-root radius spread
+                                        // points evenly over half an ellipse 0.1 wide and 2.5
+                                        // tall; with the sign from the random angle range, X is
+                                        // never negative.
+                                        rymSinCos.Get(m_rand.GetFloat(rymUtil.PI), out tmp1, out tmp2);
+                                        float num1 = rymUtil.FastSqrt(m_rand.GetFloat());
+                                        ptcl.pos.x = 0.1f * (float)num1 * tmp1;
+                                        ptcl.pos.y = 2.5f * (float)num1 * tmp2;
+                                        // The radius is mapped to an angle up to π/2; the root of
+                                        // its cosine thins Z towards the edge.
+                                        num1 *= rymUtil.PI2 / 4.0f;
+
+                                        float tmp3;
+                                        float tmp4;
+                                        rymSinCos.Get((float)num1, out tmp3, out tmp4);
+                                        num1 = m_rand.GetFloatSymmetry();
+                                        // 1 - r² with the sign kept pushes depth values away from
+                                        // zero; Z reaches ±0.25 at the centre and 0 at the rim.
+                                        if (num1 >= 0) num1 = 1.0f - num1 * num1;
+                                        else num1 = -(1.0f - num1 * num1);
+                                        ptcl.pos.z = 0.25f * (float)num1 * rymUtil.FastSqrt(tmp4);
+                                    }
+
+                                    //向きの設定
+                                    float init_rz = rymUtil.PI2 / 4 + m_rand.GetFloatSymmetry(rymUtil.PI2 * 3 / 4);
+                                    rymUtil.QuaternionZXY(out ptcl.rot, init_rz, 0, 0);
+
+                                    //速度の設定
+                                    ptcl.speed = ptcl.pos;
+                                    ptcl.speed.Normalize();
+                                    rymUtil.RotateZXY(ref ptcl.speed, m_rand.GetFloatSymmetry(30 * rymUtil.DEG2RAD), m_rand.GetFloatSymmetry(30 * rymUtil.DEG2RAD), m_rand.GetFloatSymmetry(30 * rymUtil.DEG2RAD));
+
+                                    //拡縮の設定
+                                    float init_scale_rand = m_rand.GetFloatSymmetry(0.25f);
+                                    float init_scale_x = 1.0f + init_scale_rand;
+                                    float init_scale_y = 1.0f + init_scale_rand;
+                                    ptcl.scale_x = init_scale_x;
+                                    ptcl.scale_y = init_scale_y;
+
+                                    ptcl.unique = m_rand.GetUIntMax();
+                                }
+                            }
+                            m_emit_frame += 2;
+                        }
+                    }
+                }
+            }
+
+
+            //更新/破棄
+            Update_Inner(elapsed_frame);
+
+        }
+
+        /**
+        　実際に各パーティクルの更新処理を行う
+          @param elapsed_frame 前回からの経過フレーム
+        */
+        void Update_Inner(float elapsed_frame)
+        {
+            Vector3 pos;
+            Vector3 scale;
+            Quaternion rot;
+            rymMatrix3x3 rotmat;
+            Vector3 tmp_pos;
+            Vector3 axis_x;
+            Vector3 axis_y;
+            bool is_pos_local = GetTRS(out pos, out rot, out scale, out rotmat, out tmp_pos, out axis_x, out axis_y);
+
+            bool is_moved = elapsed_frame > 0;
+            //UVの設定
+            Vector2 uv_internal_l = new Vector2(0, 0);
+            Vector2 uv_internal_r = new Vector2(1, 1);
+            Vector2 uv_l = new Vector2();
+            Vector2 uv_r = new Vector2();
+
+            //カラーの設定
+            Color color_o = m_plug.real_color;
+            Color color = new Color();
+            // The flag is forced on every frame, so the full colour is always rewritten and the
+            // alpha-only branch below never runs.
+            m_update_color = true;
+            color.r = color_o.r * 0.502935f;
+            color.g = color_o.g * 0.502935f;
+            // The alpha of color is set per particle below.
+            color.b = color_o.b * 0.491194f;
+            bool is_update_color = m_plug.update_color || m_update_color;
+
+            Quaternion init_rot = new Quaternion();
+            Vector3 init_scale = new Vector3(1, 1, 1);
+
+            //おまじない
+            Vector2[] uvs = m_uvs;
+            Color[] colors = m_colors;
+            foreach (Block b in m_blocks)
+            {
+                if (b == null) break;
+                if (b.use_count > 0)
+                {
+                    int tmp_use_count = b.use_count;
+                    for (int i = 15; i >= 0; i--)
+                    {
+                        Ptcl p = b.ptcls[i];
+                        if (p.frame != float.MaxValue)
+                        {
+                            int tmp_idx_vtx = b.idx_top + (i << 2);
+                            float rate;
+
+                            //フレームを進める
+                            if (is_moved)
+                            {
+                                float frame;
+                                if (p.frame >= 0)
+                                {
+                                    frame = elapsed_frame;
+                                    p.frame += frame;
+                                }
+                                else
+                                {
+                                    frame = -p.frame;
+                                    p.frame = frame;
+                                }
+                                if (p.frame > p.life)
+                                {
+                                    //寿命が尽きた
+                                    ClearVtx(tmp_idx_vtx);
+                                    p.frame = float.MaxValue;
+                                    b.use_count--;
+                                    m_active_num--;
+                                    tmp_use_count--;
+                                    if (tmp_use_count == 0) break;
+                                    continue;
+                                }
+                                float cur_frame = p.frame;
+                                rate = cur_frame / p.life;
+
+                                //飛行
+                                {
+                                    float tmp_rate = rate;
+                                    // Ease-out: rate(2 - rate) climbs from 0 to 1, so speed drops
+                                    // from 0.04 per frame at birth to 0 at death.
+                                    tmp_rate = -tmp_rate * (tmp_rate - 2.0f);
+                                    float speed = 0.04f + (-0.04f) * tmp_rate;
+                                    frame = speed * frame;
+                                }
+                                p.pos.x += p.speed.x * frame;
+                                p.pos.y += p.speed.y * frame;
+                                p.pos.z += p.speed.z * frame;
+                            }
+                            else
+                            {
+                                //動きが止まっているので更新はしない
+                                float cur_frame = p.frame;
+                                rate = cur_frame / p.life;
+                            }
+
+                            init_rot = p.rot;
+
+                            float cur_scale_x;
+                            float cur_scale_y;
+                            {
+                                float ratio = rate;
+                                // Size falls from 100% to 50% over the first 10% of life and then
+                                // climbs back to 100% at death; 1.111111 is 1/0.9.
+                                if (ratio < 0.1f)
+                                {
+                                    ratio *= 10;
+
+                                    cur_scale_x = 1 + (-0.5f) * ratio;
+                                    cur_scale_y = 1 + (-0.5f) * ratio;
+                                }
+                                else
+                                {
+                                    ratio = (ratio - 0.1f) * 1.111111f;
+
+                                    cur_scale_x = 0.5f + (0.5f) * ratio;
+                                    cur_scale_y = 0.5f + (0.5f) * ratio;
+                                }
+                            }
+                            init_scale.x = p.scale_x * cur_scale_x;
+                            init_scale.y = p.scale_y * cur_scale_y;
+
+                            {
+                                float alpha;
+                                float ratio = rate;
+                                // Fade in over the first 20% of life, then fade out linearly to
+                                // zero at death; 1.25 is 1/0.8.
+                                if (ratio < 0.2f)
+                                {
+                                    ratio *= 5;
+                                    alpha = ratio;
+                                }
+                                else
+                                {
+                                    ratio = (ratio - 0.2f) * 1.25f;
+                                    alpha = 1.0f - ratio;
+                                }
+                                // The plug alpha scales the fade, so at rate 0.6 alpha is half the
+                                // plug alpha.
+                                color.a = color_o.a * alpha;
+                            }
+                            if ((p.unique & 0x10000) == 0)
+                            {
+                                uv_l.x = uv_internal_r.x;
+                                uv_r.x = uv_internal_l.x;
+                            }
+                            else
+                            {
+                                uv_l.x = uv_internal_l.x;
+                                uv_r.x = uv_internal_r.x;
+                            }
+                            if ((p.unique & 0x20000) == 0)
+                            {
+                                uv_l.y = uv_internal_r.y;
+                                uv_r.y = uv_internal_l.y;
+                            }
+                            else
+                            {
+                                uv_l.y = uv_internal_l.y;
+                                uv_r.y = uv_internal_r.y;
+                            }
+
+
+                            /***** 以下BB計算 *****/
+
+                            //TRSの中のTR(拡縮はしない)をインスタンシング
+                            //座標変換
+                            if (is_pos_local)
+                            {
+                                tmp_pos.x = p.pos.x * scale.x;
+                                tmp_pos.y = p.pos.y * scale.y;
+                                tmp_pos.z = p.pos.z * scale.z;
+                            }
+                            else tmp_pos = p.pos;
+                            // This layer adds no lift or gravity; puffs move only by their own
+                            // speed.
+                            rotmat.GetRotate(out tmp_pos, ref tmp_pos);
+                            tmp_pos.x += pos.x;
+                            tmp_pos.y += pos.y;
+                            tmp_pos.z += pos.z;
+
+                            //回転行列から各ベクトル成分を取り出す
+                            Rot2VecBB(out axis_x, out axis_y, ref init_rot);
+
+                            //回転中心補正
+                            tmp_pos.x -= pos.x;
+                            tmp_pos.y -= pos.y;
+                            tmp_pos.z -= pos.z;
+
+                            //それぞれのベクト成分に拡縮値の影響を反映させる
+                            float num1, num2;
+                            num1 = init_scale.x * scale.x;
+                            num2 = init_scale.y * scale.y;
+                            axis_x.x *= num1; axis_x.y *= num1; axis_x.z *= num1;
+                            axis_y.x *= num2; axis_y.y *= num2; axis_y.z *= num2;
+
+                            //ベクトルを適用する
+                            SetVtxPos(tmp_idx_vtx, ref tmp_pos, ref axis_x, ref axis_y);
+
+                            //座標計算はここまで
+                            //UV,カラーが変更されている時だけ再転送すれば良い
+                            SetVtxUV(uvs, tmp_idx_vtx, ref uv_l, ref uv_r);
+
+                            if (is_update_color)
+                            {
+                                SetVtxColor(colors, tmp_idx_vtx, ref color);
+                            }
+                            else
+                            {
+                                SetVtxAlpha(colors, tmp_idx_vtx, ref color);
+                            }
+
+
+                            tmp_use_count--;
+                            if (tmp_use_count == 0) break;
+                        }
+                    }
+                }
+            }
+        }
+
+        /**
+          @class 個々のパーティクル情報管理構造体
+        */
+        class Ptcl
+        {
+            public Vector3 pos;
+            public Vector3 init_pos;
+            public float life;
+            public Vector3 speed;
+            public Quaternion rot;
+            public float scale_x;
+            public float scale_y;
+            public uint unique;
+            public float frame = float.MaxValue;
+
+            public Ptcl()
+            {
+            }
+        }
+
+        class Block
+        {
+            public int use_count;
+            public int idx_top;                      //頂点配列におけるブロック開始位置インデックス
+            public Ptcl[] ptcls = new Ptcl[16];
+
+            public Block(int idx)
+            {
+                this.idx_top = idx;
+                for (int i = 0; i < 16; i++)
+                {
+                    ptcls[i] = new Ptcl();
+                }
+            }
+        }
+    }
+}

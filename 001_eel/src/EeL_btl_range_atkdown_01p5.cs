@@ -1,0 +1,236 @@
+namespace eel
+{
+	using System;
+	using UnityEngine;
+	using rhyme;
+	using Object = System.Object;
+
+	/// @cond
+	class EeL_btl_range_atkdown_01p5 : rymFXParticle2Base {
+		Block[] m_blocks = new Block[1];
+		public EeL_btl_range_atkdown_01p5() : base( 5 ) {
+		}
+		public override void Init() {
+			// One particle every 4 frames living 15 frames gives at most four live, although the
+			// value set here is 3.
+			m_max_ptcl_num = 3;
+			Vector2[] uvs = {
+				new Vector2(), new Vector2(),
+				new Vector2(), new Vector2() };
+			InitMesh( 16, new Color( 1, 1, 1, 1 ) * m_plug.real_color, uvs );
+			for( int i = 0; i < 1; ++i ) {
+				m_blocks[i] = new Block( i * 64 );
+			}
+		}
+		public override void Update( Camera camera, float elapsed_frame ) {
+			ParticleProc( elapsed_frame, m_fx.GetCurFrame(), true );
+			m_mesh.vertices = m_verts;
+			m_mesh.uv = m_uvs;
+		}
+		void ParticleProc( float elapsed_frame, float cur_frame, bool enable_skip ) {
+			float frame = cur_frame - m_plug.start;
+			bool enable = m_plug.IsEnable( cur_frame );
+			if( enable && CanEmit() ) {
+				m_emit_frame -= elapsed_frame;
+				if( m_emit_frame <= 0 ) {
+					Vector3 pos0 = m_plug.transform.position;
+					for( ; m_emit_frame <= 0; m_emit_frame += 4.0f ) {
+						float time = frame;
+						float t = time / m_plug.frame_num;
+						float f = -m_emit_frame;
+						// Particles born more than 15 frames late are past their lifetime, so they
+						// are not spawned.
+						if( f <= 15 ) {
+							Ptcl ptcl = null;
+							int idx_x = m_find_x;
+							int idx_y = m_find_y;
+							int n = 16;
+							while( n > 0 ) {
+								Block blk = m_blocks[idx_y];
+								for( int i = idx_x; i < ( 16 ); ++i ) {
+									if( blk.ptcls[i].frame == float.MaxValue ) {
+										ptcl = blk.ptcls[i];
+										blk.use_count++;
+										m_active_num++;
+										m_find_x = i + 1;
+										m_find_y = idx_y;
+										n = 0;
+										break;
+									}
+									--n;
+								}
+								idx_x = 0;
+								if( ++idx_y >= 1 ) {
+									idx_y = 0;
+								}
+							}
+							m_find_x = idx_x;
+							m_find_y = idx_y;
+							if( ptcl == null ) {
+								continue;
+							}
+							ptcl.frame = -f;
+							ptcl.init_pos = pos0;
+							ptcl.pos.x = ptcl.pos.y = ptcl.pos.z = 0;
+							ptcl.unique = m_rand.GetUIntMax();
+						}
+					}
+				}
+			}
+			ParticleUpdate( elapsed_frame );
+		}
+		void ParticleUpdate( float elapsed_frame ) {
+			Vector3 pos0, mtx_pos, mtx_scale, forward, up;
+			Quaternion mtx_quat;
+			rymMatrix3x3 mat;
+			bool trs = GetTRS( out mtx_pos, out mtx_quat, out mtx_scale, out mat, out pos0, out forward, out up );
+			bool time_skip = elapsed_frame > 0;
+			Vector2 uv0 = new Vector2( 0.0f, 0.0f );
+			Vector2 uv1 = new Vector2( 1.0f, 1.0f );
+			Vector2 uv0_new = new Vector2();
+			Vector2 uv1_new = new Vector2();
+			Color color0 = m_plug.real_color;
+			Color c = new Color();
+			m_update_color = true;
+			c.a = color0.a;
+			Vector3 forward0 = new Vector3( 1, 0, 0 );
+			Vector3 up0 = new Vector3( 0, 0, 1 );
+			Vector3 scale = new Vector3( 1.0f, 1.0f, 1.0f );
+			Vector2[] uvs = m_uvs;
+			Color[] vcs = m_colors;
+			foreach( Block block in m_blocks ) {
+				if( block == null ) {
+					break;
+				}
+				if( block.use_count <= 0 ) {
+					continue;
+				}
+				int work2 = block.use_count;
+				for( int i = 15; i >= 0; --i ) {
+					Ptcl ptcl = block.ptcls[i];
+					if( ptcl.frame == float.MaxValue ) {
+						continue;
+					}
+					int j = block.idx_top + ( i << 2 );
+					float t;
+					float f;
+					float step;
+					if( time_skip ) {
+						if( ptcl.frame >= 0 ) {
+							step = elapsed_frame;
+							ptcl.frame += step;
+						} else {
+							step = -ptcl.frame;
+							ptcl.frame = step;
+						}
+						// Lifetime is 15 frames; 0.066667 (about 1/15) normalises the age to 0..1.
+						if( ptcl.frame > 15 ) {
+							ClearVtx( j );
+							ptcl.frame = float.MaxValue;
+							block.use_count--;
+							m_active_num--;
+							if( --work2 == 0 ) {
+								break;
+							}
+							continue;
+						}
+						f = ptcl.frame;
+						t = f * 0.066667f;
+					} else {
+						f = ptcl.frame;
+						t = f * 0.066667f;
+					}
+					forward = forward0;
+					up = up0;
+					float mul;
+					f = t;
+					// Shrinks linearly from scale 5 to 1 over the lifetime.
+					mul = 1f + -0.8f * f;
+					scale.x = 5.0f * mul;
+					scale.y = 5.0f * mul;
+					f = t;
+					// Fades in over the first half, holds full colour until t=0.8, then fades to
+					// black over the last fifth.
+					if( f < 0.5f ) {
+						f *= 2;
+						c.r = color0.r * ( 0.252446f * f );
+						c.g = color0.g * ( 0.753425f * f );
+						c.b = color0.b * ( f );
+					} else if( f < 0.8f ) {
+						f = ( f - 0.5f ) * 3.333333f;
+						c.r = color0.r * ( 0.252446f );
+						c.g = color0.g * ( 0.753425f );
+						c.b = color0.b * ( 1 );
+					} else {
+						f = ( f - 0.8f ) * 5;
+						c.r = color0.r * ( 0.252446f + -0.252446f * f );
+						c.g = color0.g * ( 0.753425f + -0.753425f * f );
+						c.b = color0.b * ( 1 - f );
+					}
+					// Bits 16 and 17 of the random value mirror the quad so that successive rings
+					// differ.
+					if( ( ptcl.unique & 65536u ) == 0 ) {
+						uv0_new.x = uv1.x;
+						uv1_new.x = uv0.x;
+					} else {
+						uv0_new.x = uv0.x;
+						uv1_new.x = uv1.x;
+					}
+					if( ( ptcl.unique & 131072u ) == 0 ) {
+						uv0_new.y = uv1.y;
+						uv1_new.y = uv0.y;
+					} else {
+						uv0_new.y = uv0.y;
+						uv1_new.y = uv1.y;
+					}
+					if( trs ) {
+						pos0.x = ptcl.pos.x * mtx_scale.x;
+						pos0.y = ptcl.pos.y * mtx_scale.y;
+						pos0.z = ptcl.pos.z * mtx_scale.z;
+					} else {
+						pos0 = ptcl.pos;
+					}
+					mat.GetRotate( out pos0, ref pos0 );
+					Rot2Vec( ref forward, ref up, ref mat );
+					pos0.x += mtx_pos.x;
+					pos0.y += mtx_pos.y;
+					pos0.z += mtx_pos.z;
+					pos0.x -= mtx_pos.x;
+					pos0.y -= mtx_pos.y;
+					pos0.z -= mtx_pos.z;
+					float w = scale.x * mtx_scale.x;
+					float h = scale.y * mtx_scale.y;
+					forward.x *= w;
+					forward.y *= w;
+					forward.z *= w;
+					up.x *= h;
+					up.y *= h;
+					up.z *= h;
+					SetVtxPos( j, ref pos0, ref forward, ref up );
+					SetVtxUV( uvs, j, ref uv0_new, ref uv1_new );
+					SetVtxColor( vcs, j, ref c );
+					if( --work2 == 0 ) {
+						break;
+					}
+				}
+			}
+		}
+		class Ptcl {
+			public Vector3 pos;
+			public Vector3 init_pos;
+			public uint unique;
+			public float frame = float.MaxValue;
+		}
+		class Block {
+			public int use_count, idx_top;
+			public Ptcl[] ptcls = new Ptcl[16];
+			public Block( int idx ) {
+				idx_top = idx;
+				for( int i = 0; i < ( 16 ); ++i ) {
+					ptcls[i] = new Ptcl();
+				}
+			}
+		}
+	}
+	/// @endcond
+}

@@ -1,0 +1,305 @@
+//
+// EeL_btl_range_atkup_01p4.cs
+//
+using UnityEngine;
+
+namespace eel
+{
+	//--------------------------------------------------------------------
+	// EeL_btl_range_atkup_01p4
+	//--------------------------------------------------------------------
+	class EeL_btl_range_atkup_01p4 : rhyme.rymFXParticle2Base
+	{
+		/// <summary>
+		/// This pool has 16 slots, but one spawn every 10 frames with a 30-frame life keeps at most
+		/// about 4 in use.
+		/// </summary>
+		Block[] m_blocks = new Block[1];
+
+		//==============================================================================
+		class Ptcl
+		{
+			public Vector3					pos;
+			public Vector3					init_pos;
+			/// <summary>
+			/// float.MaxValue marks a free slot; a negative value marks a late spawn that is still
+			/// to be aged.
+			/// </summary>
+			public float					frame = float.MaxValue;
+			public uint						unique;
+		}
+
+		//==============================================================================
+		class Block
+		{
+			public int						use_count;
+			public Ptcl[]					ptcls;
+			public int						idx_top;
+
+			public Block(int idx)
+			{
+				idx_top = idx;
+				ptcls = new Ptcl[16];
+				for(int i=0; i<16; i++) {
+					ptcls[i] = new Ptcl();
+				}
+			}
+		}
+
+		//==============================================================================
+		public EeL_btl_range_atkup_01p4()
+				: base(4)
+		{
+		}
+
+		//------------------------------------------------------------------------------
+		public override void		Init()
+		{
+			// This is set to 3 here, while the pool itself holds 16.
+			m_max_ptcl_num = 3u;
+
+			{
+				Vector2[] uvs = new Vector2[4] {new Vector2(), new Vector2(), new Vector2(), new Vector2()};
+				InitMesh(16, Color.white * m_plug.real_color, uvs);
+			}
+
+			for(int i=0; i<1; i++) {
+				m_blocks[i] = new Block(i * 64);
+			}
+		}
+
+		//------------------------------------------------------------------------------
+		public override void		Update(Camera camera, float elapsed_frame)
+		{
+			float		cur_frame = m_fx.GetCurFrame();
+
+			Emit(elapsed_frame, cur_frame, true);
+
+			m_mesh.vertices = m_verts;
+			m_mesh.uv = m_uvs;
+		}
+		
+		//------------------------------------------------------------------------------
+		void		Emit(float elapsed_frame, float cur_frame, bool enable_skip)
+		{
+			float		emit_frame = cur_frame - m_plug.start;
+			bool		enable = m_plug.IsEnable(cur_frame);
+
+			if(enable && CanEmit()) {
+				m_emit_frame -= elapsed_frame;
+				if(m_emit_frame <= 0.0f) {
+					Vector3			eff_pos = m_plug.transform.position;
+
+					// This emits one ring every 10 frames; a long step can spawn more than one.
+					for(; m_emit_frame <= 0.0f; m_emit_frame += 10.0f) {
+						float	z_pos = emit_frame;
+						float	z_speed = z_pos / m_plug.frame_num;
+
+						float	frame = -m_emit_frame;
+						// A spawn already more than 30 frames old would never be seen, so it is
+						// skipped.
+						if(frame <= 30.0f) {
+							Ptcl	ptcl = null;
+							int	i = m_find_x;
+							int	j = m_find_y;
+							int	k = 16;
+							// A circular first-free search over 16 slots; when the pool is full
+							// the spawn is dropped.
+							while(k > 0) {
+								Block	block = m_blocks[j];
+								while(i < 16) {
+									if(block.ptcls[i].frame == float.MaxValue) {
+										ptcl = block.ptcls[i];
+										block.use_count++;
+										m_active_num++;
+										m_find_x = i + 1;	m_find_y = j;
+										k = 0;
+										break;
+									}
+									i++;
+									k--;
+								}
+								i = 0;
+								if(++j >= 1) { j = 0; }
+							}
+							m_find_x = i;	m_find_y = j;
+
+							if(ptcl == null) { continue; }
+							ptcl.frame = -frame;
+							ptcl.init_pos = eff_pos;
+
+							// Rings sit on the emitter origin and never move; only their size and
+							// colour change.
+							ptcl.pos.x = ptcl.pos.y = ptcl.pos.z = 0.0f;
+
+							ptcl.unique = m_rand.GetUIntMax();
+						}
+					}
+				}
+			}
+
+			Calc(elapsed_frame);
+		}
+		
+		//------------------------------------------------------------------------------
+		void		Calc(float elapsed_frame)
+		{
+			Vector3 emit_pos;
+			Quaternion emit_quat;
+			Vector3 eff_scl, scl, pos, wk0, wk1;
+			rhyme.rymMatrix3x3 rot;
+			bool valid_trs = GetTRS(out emit_pos, out emit_quat, out eff_scl, out rot, out pos, out wk0, out wk1);
+
+			bool enable_simulation = (elapsed_frame > 0.0f);
+
+			Vector2	uv_lt = new Vector2(0.0f, 0.0f);
+			Vector2	uv_rb = new Vector2(1.0f, 1.0f);
+			Vector2	uv_min = new Vector2(), uv_max = new Vector2();
+
+			Color	color = m_plug.real_color;
+			Color	color2 = new Color();
+			m_update_color = true;
+			color2.a = color.a;
+
+			Vector3		vec0 = new Vector3(1.0f, 0.0f, 0.0f);
+			// The quad spans local X and Z, so the ring lies flat and is not turned to face the
+			// camera.
+			Vector3		vec1 = new Vector3(0.0f, 0.0f, 1.0f);
+			Vector3		scale = new Vector3(1.0f, 1.0f, 1.0f);
+
+			Vector2[]	uvs = m_uvs;
+			Color[]		colors = m_colors;
+
+			foreach(Block block in m_blocks) {
+				if(block == null) { break; }
+				if(block.use_count <= 0) { continue; }
+
+				int					loop_num = block.use_count;
+				for(int i=16-1; i>=0; i--) {
+					Ptcl		ptcl = block.ptcls[i];
+					if(ptcl.frame == float.MaxValue) { continue; }
+
+					int			ptcl_vtx_num = block.idx_top + (i << 2);
+
+					float	ratio;
+					float	frame;
+
+					if(enable_simulation) {
+						float	add_frame;
+						if(ptcl.frame >= 0.0f) {
+							add_frame = elapsed_frame;
+							ptcl.frame += add_frame;
+						} else {
+							// The first pass ages a late spawn by its lateness only.
+							add_frame = -ptcl.frame;
+							ptcl.frame = add_frame;
+						}
+
+						if(ptcl.frame > 30.0f) {
+							ClearVtx(ptcl_vtx_num);
+							ptcl.frame = float.MaxValue;
+							block.use_count--;
+							m_active_num--;
+							if(--loop_num == 0) { break; }
+							continue;
+						} else {
+							frame = ptcl.frame;
+							ratio = frame * (1.0f / 30.0f);
+						}
+
+					} else {
+						frame = ptcl.frame;
+						ratio = frame * (1.0f / 30.0f);
+					}
+
+					// calc
+					{
+						wk0 = vec0;	wk1 = vec1;
+
+						{
+							float	scl_x, scl_y;
+							// An ease-out curve 2r - r² gives a quad size of 3 at birth, 4.875 at
+							// half life and 6 at the end.
+							float	sprd = ratio;	{ float _wk = sprd;	sprd = -_wk * (_wk - 2.0f); }
+							scl_x = 0.5f + 0.5f * sprd;
+							scl_y = 0.5f + 0.5f * sprd;
+
+							scale.x = 6.0f * scl_x;
+							scale.y = 6.0f * scl_y;
+						}
+
+						float	col_r, col_g, col_b;
+						// The colour goes white, then yellow-orange at 20%, dark red at 50%, then
+						// black.
+						if(ratio < 0.2f) {
+							float	col_ratio = ratio * 5.0f;
+							col_r = 1.0f;
+							col_g = 1.0f + (-0.246575f * col_ratio);
+							col_b = 1.0f - (col_ratio);
+						} else if(ratio < 0.5f) {
+							float	col_ratio = (ratio - 0.2f) * 3.333333f;
+							col_r = 1.0f + (-0.497065f * col_ratio);
+							col_g = 0.753425f + (-0.753425f * col_ratio);
+							col_b = 0.0f;
+						} else {
+							float	col_ratio = (ratio - 0.5f) * 2.0f;
+							col_r = 0.502935f + (-0.502935f * col_ratio);
+							col_g = 0.0f;
+							col_b = 0.0f;
+						}
+
+						{
+							color2.r = color.r * col_r;
+							color2.g = color.g * col_g;
+							color2.b = color.b * col_b;
+						}
+
+						// Random bits from unique flip the texture per ring for variety.
+						if((ptcl.unique & 0x00010000) == 0) {
+							uv_min.x = uv_rb.x;	uv_max.x = uv_lt.x;
+						} else {
+							uv_min.x = uv_lt.x;	uv_max.x = uv_rb.x;
+						}
+						if((ptcl.unique & 0x00020000) == 0) {
+							uv_min.y = uv_rb.y;	uv_max.y = uv_lt.y;
+						} else {
+							uv_min.y = uv_lt.y;	uv_max.y = uv_rb.y;
+						}
+
+						if(valid_trs) {
+							scl.x = ptcl.pos.x * eff_scl.x;
+							scl.y = ptcl.pos.y * eff_scl.y;
+							scl.z = ptcl.pos.z * eff_scl.z;
+						} else {
+							scl = ptcl.pos;
+						}
+						rot.GetRotate(out scl, ref scl);
+
+						Rot2Vec(ref wk0, ref wk1, ref rot);
+						scl.x = scl.x + emit_pos.x;
+						scl.y = scl.y + emit_pos.y;
+						scl.z = scl.z + emit_pos.z;
+						// This adds and takes away emit_pos, leaving the ring at local zero.
+						scl.x = scl.x - emit_pos.x;
+						scl.y = scl.y - emit_pos.y;
+						scl.z = scl.z - emit_pos.z;
+
+						{
+							float	scx = scale.x * eff_scl.x;
+							float	scy = scale.y * eff_scl.y;
+							wk0.x *= scx;	wk0.y *= scx;	wk0.z *= scx;
+							wk1.x *= scy;	wk1.y *= scy;	wk1.z *= scy;
+						}
+
+						SetVtxPos(ptcl_vtx_num, ref scl, ref wk0, ref wk1);
+						SetVtxUV(uvs, ptcl_vtx_num, ref uv_min, ref uv_max);
+						SetVtxColor(colors, ptcl_vtx_num, ref color2);
+					}
+
+					if(--loop_num == 0) { break; }
+				}
+			}
+		}
+
+	}
+}
