@@ -11,6 +11,11 @@ namespace eel {
 		public EeL_btl_bakuso_start_01p10 () : base(15) {
 		}
 
+		static class Constants {
+			public const float INFINITY = float.MaxValue;	// free-slot mark
+			public const float PI2 = Mathf.PI * 2;
+		}
+
 		const uint PTCL_NUM = 10;
 		const uint PTCL_BLOCK_SIZE = 1;
 

@@ -10,6 +10,13 @@ namespace eel {
 		public EeL_btl_bakuso_start_01p11 () : base(16) {
 		}
 
+		static class Constants {
+			public const float INFINITY = float.MaxValue;	// free-slot mark
+			public const float PI2 = Mathf.PI * 2;
+			public const float PI2_4 = Mathf.PI * 2 / 4;
+			public const float PI4 = Mathf.PI / 4;
+		}
+
 		const uint PTCL_NUM = 1;
 		const uint PTCL_BLOCK_SIZE = 1;
 

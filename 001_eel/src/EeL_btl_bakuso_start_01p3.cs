@@ -7,6 +7,7 @@ namespace eel
 	class EeL_btl_bakuso_start_01p3 : rhyme.rymFXParticle2Base
 	{
 		Block[] m_blocks = new Block[1];
+		static class ID { public const uint btl_bakuso_start_01p3 = 6; }	// object index
 
 		public EeL_btl_bakuso_start_01p3() : base(ID.btl_bakuso_start_01p3) {}
 

@@ -10,6 +10,7 @@ namespace eel {
     private const int BLOCK_NUM = 1;
     private const int BLOCK_PTCL_NUM = 16;
     private const int PTCL_HEADS = 16;
+    enum m_plug_type { EEL_BTL_BAKUSO_START_01_P8 = 12 } // object index
     private const int PTCL_FRAME = 30;
     /// <summary>
     /// Converts a particle's frame count to a 0..1 life fraction, e.g. frame 15 gives 0.5.

@@ -7,6 +7,7 @@ namespace eel {
   /// 0.2, 0) each frame and stepping through a 4x4 sprite sheet.
   /// </summary>
   class EeL_btl_bakuso_start_01p9 : rymFXParticle2Base {
+    enum m_plug_type { EEL_BTL_BAKUSO_START_01_P9 = 13 } // object index
     private const int BLOCK_NUM = 2;
     private const int BLOCK_POINT = 16;
     private const int BLOCK_PTCL_NUM = BLOCK_POINT;

@@ -136,9 +136,8 @@ class EeL_btl_blueturn_01p3 : rymFXParticle2Base
 							ptcl.init_pos = ptcl_pos;
 							ptcl.init_rot = ptcl_rot;
 							ptcl.init_rot.GetRotate(out ptcl.fv0, -0.3f, 0.2f, 0);
-							// Compares against the float.MaxValue flag set above; 3.402823e+38f is
-							// that value.
-							if ( extraScale.x != 3.402823e+38f )
+							// Compares against the float.MaxValue flag set above.
+							if ( extraScale.x != float.MaxValue )
 							{
 								ptcl.fv0.x *= extraScale.x;
 								ptcl.fv0.y *= extraScale.y;

@@ -12,6 +12,8 @@ namespace eel
   /// </summary>
   class EeL_btl_bokosuka_01p2 : rymFXParticle2Base
   {
+    const float FRAME_NONE = float.MaxValue; // free-slot mark
+
     /// <summary>
     /// One particle slot; frame holds FRAME_NONE while free, a negative lead-in while just spawned,
     /// then counts up from 0 to the lifetime.

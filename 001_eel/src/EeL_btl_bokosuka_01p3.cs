@@ -12,6 +12,8 @@ namespace eel
   /// </summary>
   class EeL_btl_bokosuka_01p3 : rymFXParticle2Base
   {
+    const float FRAME_NONE = float.MaxValue; // free-slot mark
+
     /// <summary>
     /// One particle slot; speed is the outward velocity per frame.
     /// </summary>

@@ -1,7 +1,4 @@
 using rhyme;
-#if NETFX_CORE
-using uint = System.UInt32;
-#endif
 
 namespace eel
 {

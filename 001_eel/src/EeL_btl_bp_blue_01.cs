@@ -1,8 +1,5 @@
 using UnityEngine;
 using rhyme;
-#if NETFX_CORE
-using uint = System.UInt32;
-#endif
 
 namespace eel
 {

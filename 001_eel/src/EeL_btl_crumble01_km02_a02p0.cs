@@ -434,6 +434,7 @@ namespace eel
 			/// max_ptcl_num_in_a_block must stay 16, which the 16-slot loops and the i*64 vertex
 			/// offsets assume.
 			/// </summary>
+			const int max_ptcl_num_in_a_block = 16;
 			public Ptcl[] ptcls = new Ptcl[max_ptcl_num_in_a_block];
 			
 			public Block(int idx)

@@ -428,6 +428,7 @@ namespace eel
 		{
 			public int use_count;
 			public int idx_top;
+			const int max_ptcl_num_in_a_block = 16;
 			public Ptcl[] ptcls = new Ptcl[max_ptcl_num_in_a_block];
 			
 			public Block(int idx)

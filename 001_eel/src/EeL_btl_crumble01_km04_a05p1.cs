@@ -11,6 +11,9 @@ namespace eel
 	/// </summary>
 	internal class EeL_btl_crumble01_km04_a05p1 : rymFXParticle2Base
 	{
+		const float c_360_deg_rad = 6.2831855f;
+		const float c_30_deg_rad = 0.5235988f;
+
 		public EeL_btl_crumble01_km04_a05p1()
 		: base( 1 )
 		{

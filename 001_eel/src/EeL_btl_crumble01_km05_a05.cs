@@ -27,18 +27,18 @@ public EeL_btl_crumble01_km05_a05()
 
 
 
-//## method_body void _init();
-override protected void _init()
+//## method_body void IS();
+override protected void IS()
 {
-	// The packed settings in s_data describe the effect objects that _new_obj builds.
+	// The packed settings in s_data describe the effect objects that O builds.
 	_init(s_data);
 }
 //## end
 
 
 
-//## method_body rymFXObject _new_obj(int i, object[] o)
-override protected rymFXObject _new_obj(int i, object[] o)
+//## method_body rymFXObject O(int i, object[] o)
+override protected rymFXObject O(int i, object[] o)
 {
 	// Indices 0 and 1 map to the two emitters. Any other index yields null.
 	switch (i) {

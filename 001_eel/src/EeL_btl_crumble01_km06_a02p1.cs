@@ -11,6 +11,8 @@ namespace eel {
 		/// four vertices at idx_top + j*4.
 		/// </summary>
 		private Block[] m_blocks = new Block[2];
+		// A free slot holds this frame.
+		private const float BIG_FLOAT = float.MaxValue;
 
 		public EeL_btl_crumble01_km06_a02p1() : base(1) {
 		}

@@ -7,6 +7,8 @@ namespace eel {
 	/// </summary>
 	internal class EeL_btl_crumble01_km06_a03p0 : rhyme.rymFXParticle2Base {
 		private Block[] m_blocks = new Block[2];
+		// A free slot holds this frame.
+		private const float BIG_FLOAT = float.MaxValue;
 
 		public EeL_btl_crumble01_km06_a03p0() : base(0) {
 		}

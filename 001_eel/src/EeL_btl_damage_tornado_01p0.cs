@@ -87,7 +87,7 @@ namespace eel
 						m_emit_frame += 8;
 						float raw_time = plug_frame;
 						float emit_per = raw_time / m_plug.frame_num;
-						float emit_pos = -m_emit_frame;
+						float emit_pos = 8f - m_emit_frame;
 
 						{
 							// A spawn older than the 15-frame life would already be dead, so it is

@@ -80,7 +80,7 @@ namespace eel
 						m_emit_frame += 4;
 						float raw_time = plug_frame;
 						float emit_per = raw_time / m_plug.frame_num;
-						float emit_pos = -m_emit_frame;
+						float emit_pos = 4f - m_emit_frame;
 
 						{
 							if (emit_pos <= 12)

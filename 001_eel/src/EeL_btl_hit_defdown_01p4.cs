@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;  // List<>,Dictionary<>
 using rhyme;
-using P31;
 
 namespace eel {
 /// <summary>

@@ -10,6 +10,7 @@ namespace eel {
 		//------------------------
 		//	Valuable
 		private Block[] m_blocks = new Block[1];
+		const float FRAME_FLAG_DISABLE = float.MaxValue; // free-slot mark
 
 		/////////////////////////////////////////////////
 		///    External Functions

@@ -7,6 +7,8 @@ namespace eel {
   /// </summary>
   class EeL_btl_hit_defdown_03p3 : rhyme.rymFXParticle2Base
   {
+    static class cFrame { public const float cF32_MAX = float.MaxValue; } // free-slot mark
+
     class Ptcl
     {
       public float frame = cFrame.cF32_MAX;

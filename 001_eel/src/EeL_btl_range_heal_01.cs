@@ -10,7 +10,7 @@ namespace eel
         public class EeL_btl_range_heal_01 : rymFXScript {
     /// <summary>
     /// Packed effect description read by _init. The part indices it holds must stay in step with
-    /// the cases in CreateInstance.
+    /// the cases in O.
     /// </summary>
     static private string data_str = "BwMzAAMAAzEAAzIAAwADMQADMgACMwACNAACMwACMwACMwACMwACMwAHZWZfZmxhcmVfYwAHZWZfcmluZ19iAIGBB2VmX3dhdGVyZHJvcF9hAISEeAAAAAAAAAB4AAAAAgAAAAAAAAAAAAAAAAAAAAAAgEAPAAAA/////wAAAAAAAAEAECcDAAAAAAAAAIA/AAAAAAAAAAAQJwAAn6qqPgAAYD8AAAAAAAAAAPgqAQBcKwAAAAAAAM3MzD0AAAAA4C4EAKgvAAAAAAAAqC8BAAAAAACoLwIAAAAAAKgvAwAAAAAAFk4AABAnAAAAAAAAAACAPwAAAAAAAAAA+CoBAFwrAAAAAAAAAACAQAAAAADgLgEAqC8EAAIAAACyLwAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAIA/AAAAAKgvBQAAAAAAsi8AAAAAAADYD8k/AAAAAAAAAAAAAIA/AAAAAAAAIEGoLwYAAAAAABZOAAAQJwAAAAAAAAAAgD8AAAAAAAAAAMgyAQAsMwAAAAAAAAEAAAAWTgAAFk4AALBPAQAAAAAAAQAAAAAAAAAAAIA/AAAAAAAAAAAMAAYAc2VfODQwAAAwdQAA";
 
@@ -18,13 +18,13 @@ namespace eel
     // @要 カスタム
     /*************************************************/
         // データをロードして諸々初期化
-        protected override void OnInit(){
+        protected override void IS(){
             // The data has to be loaded here, before any part is created.
             _init(data_str);
         }
 
         // インスタンス生成
-        protected override rymFXObject CreateInstance(int i,object[] o){
+        protected override rymFXObject O(int i,object[] o){
             // The index picks which part class to build for each entry in the description.
             switch(i){
                 case 0: return new EeL_btl_range_heal_01p0();

@@ -6,6 +6,7 @@ namespace eel
 // パーティクル 通常フレア
 internal class EeL_btl_skill_atkup_01p2 : rymFXParticle2Base
 {
+	const float	FRAME_NULL = float.MaxValue;	// frame of a free slot
 	/// <summary>
 	/// Layer 2 of the effect: one camera-facing flare that grows from 0.2 to full size over 15
 	/// frames and fades white, then red, then black.

@@ -6,6 +6,7 @@ namespace eel
 // パーティクル 四角いフラッシュ
 internal class EeL_btl_skill_atkup_01p3 : rymFXParticle2Base
 {
+	const float	FRAME_NULL = float.MaxValue;	// frame of a free slot
 	/// <summary>
 	/// Layer 3 of the effect: a square flash emitted every 8 frames, living 12 frames, with a
 	/// random size fixed when it is born.

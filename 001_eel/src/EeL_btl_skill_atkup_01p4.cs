@@ -6,6 +6,8 @@ namespace eel
 // パーティクル
 internal class EeL_btl_skill_atkup_01p4 : rymFXParticle2Base
 {
+	const float	FRAME_NULL = float.MaxValue;	// frame of a free slot
+	const float	MAXFLOAT = float.MaxValue;	// "unit scale" / "not set yet" mark
 	/// <summary>
 	/// Layer 4 of the effect: sparks that fly outward, slow down, drift, and play a 16-cell
 	/// animation stretched along their path.

@@ -8,6 +8,7 @@ namespace eel
     /// </summary>
     class EeL_btl_skill_defup_01p17 : rhyme.rymFXParticle2Base
     {
+        static readonly float ms_common_inactive_frame = float.MaxValue; // frame of a free slot
         private Block[] m_blocks = new Block[1];
 
         public EeL_btl_skill_defup_01p17()

@@ -11,7 +11,7 @@ namespace eel
     {
         private const string XmlBase64 = "AwMAAzQAAzUAAjMAAjMAAjMAB2VmX1BpZWNlQW5tQQAHZWZfc29uaWNfYQAHZWZfYmFsbF9hAB4AAAAeAAAAHgAAAAIAAAAAAACAAACAPwAAAIAAAKBADgAAAP////8AAAAAAAABABAnAgAAAAAAAACAPwAAAAAAAAAA+CoBAFwrAAAAAAAAAACAPwAAAAAQJwAAAAAAAAAAAD8AAAAAAAAAAOAuAgCoLwAAAAAAAKgvAQAAAAAAFk4AABAnAQAAAAAAAACAPwAAAAACAAAAECcAAAAAAAAAAAA/AAAAAAAAAAD4KgEAXCsAAAAAAAAAAAAAAACAv+AuAQCoLwIAAAAAABZOAAAWTgAAFk4AALBPAAAwdQAA";
 
-        protected override void DefaultInit()
+        protected override void IS()
         {
             base._init(XmlBase64);
         }
@@ -19,7 +19,7 @@ namespace eel
         /// <summary>
         /// Indices outside 0 to 2 get no plug.
         /// </summary>
-        protected override rhyme.rymFXObject CreateFXPlug(int i, object[] o)
+        protected override rhyme.rymFXObject O(int i, object[] o)
         {
             switch (i) {
 				case 0: return new EeL_btl_skill_defup_02p0();

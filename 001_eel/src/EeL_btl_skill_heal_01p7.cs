@@ -11,6 +11,7 @@ namespace eel {
     /// </summary>
     internal class EeL_btl_skill_heal_01p7 : rymFXParticle2Base
     {
+        static class Consts { public const float FLOAT_MAX = float.MaxValue, FLOAT_EPSILON = 0.000001f; }
         /// <summary>
         /// Per-particle state. frame equal to Consts.FLOAT_MAX marks the slot as free; a negative
         /// frame marks a particle emitted this tick, holding the time already elapsed since its

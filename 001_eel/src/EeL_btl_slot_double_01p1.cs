@@ -10,6 +10,7 @@ namespace eel {
     /// </summary>
     class EeL_btl_slot_double_01p1 : rymFXParticle2Base
     {
+        static class Consts { public const float FLOAT_MAX = float.MaxValue; }
         class Ptcl
         {
             public Vector3 pos = new Vector3();

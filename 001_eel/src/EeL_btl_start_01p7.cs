@@ -7,6 +7,8 @@ namespace eel {
   /// per frame, grows and shifts colour for 40 frames, then frees its quad.
   /// </summary>
   class EeL_btl_start_01p7 : rymFXParticle2Base {
+    const int MAX_PART = 16;   // slots per block
+    const int K_BLOCK_NUM = 1; // blocks
     class Ptcl {
       public float frame = rymFXBase3.INF;
       public Vector3 pos;

@@ -7,6 +7,8 @@ namespace eel {
   /// that shifts colour and fades out over 60 frames.
   /// </summary>
   class EeL_btl_start_01p8 : rymFXParticle2Base {
+    const int MAX_PART = 16;   // slots per block
+    const int K_BLOCK_NUM = 1; // blocks
     class Ptcl {
       public float frame = rymFXBase3.INF;
       public Vector3 pos;

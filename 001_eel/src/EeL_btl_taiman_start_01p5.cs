@@ -106,7 +106,7 @@ namespace eel
                                 float total = local_frame;
 
                                 float num = total / m_plug.frame_num;
-                                float remain = -m_emit_frame;
+                                float remain = 1f - m_emit_frame;
                                 // Skips spawns older than the 10-frame lifetime, because they
                                 // would already be dead.
                                 if (remain <= 10f)

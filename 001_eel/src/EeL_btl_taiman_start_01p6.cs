@@ -84,7 +84,7 @@ namespace eel
                                 float total = local_frame;
 
                                 float num = total / m_plug.frame_num;
-                                float remain = -m_emit_frame;
+                                float remain = 200f - m_emit_frame;
                                 // Skips a spawn already past its 150-frame lifetime, which can
                                 // happen after a large frame step.
                                 if (remain <= 150f)

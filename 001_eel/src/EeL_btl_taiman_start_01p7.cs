@@ -84,7 +84,7 @@ namespace eel
                                 float total = local_frame;
 
                                 float num = total / m_plug.frame_num;
-                                float remain = -m_emit_frame;
+                                float remain = 200f - m_emit_frame;
                                 // A spawn already older than its lifetime is skipped instead of
                                 // drawn.
                                 if (remain <= 150f)

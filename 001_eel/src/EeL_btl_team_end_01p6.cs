@@ -91,7 +91,7 @@ class EeL_btl_team_end_01p6 : rymFXParticle2Base
 		float plugin_per_frame = plugin_cur_frame / m_plug.frame_num;
 		// How far this emission lags behind the current frame, so a late spawn starts already
 		// aged.
-		float frame = -m_emit_frame;
+		float frame = 200f - m_emit_frame;
 		// A spawn already older than the 150-frame lifetime is skipped instead of created.
 		if( frame <= 150f ){
 			Ptcl ptcl = null;

@@ -80,7 +80,7 @@ class EeL_btl_team_end_01p7 : rymFXParticle2Base
 
 		float plugin_per_frame = plugin_cur_frame / m_plug.frame_num;
 		// The lag past the emission time becomes the starting age of the new particle.
-		float frame = -m_emit_frame;
+		float frame = 200f - m_emit_frame;
 		// Skips a spawn whose lag already exceeds the 150-frame lifetime.
 		if( frame <= 150f ){
 			Ptcl ptcl = null;

@@ -86,7 +86,7 @@ class EeL_btl_team_levelup_01p0 : rymFXParticle2Base
 		m_emit_frame += 4;
 
 		float plugin_per_frame = plugin_cur_frame / m_plug.frame_num;
-		float frame = -m_emit_frame;
+		float frame = 4f - m_emit_frame;
 		// A spawn whose lag exceeds the 10-frame life is skipped.
 		if( frame <= 10 ){
 			Ptcl ptcl = null;

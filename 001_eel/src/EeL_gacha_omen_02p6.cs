@@ -4,6 +4,7 @@ using rhyme;
 namespace eel {
 	class EeL_gacha_omen_02p6 : rhyme.rymFXParticle2Base
 	{
+		const float FLT_MAX=float.MaxValue, RYM_DEG2RAD45=0.7853982F, RYM_DEG2RAD360=6.283185F;
 
 		private Block[] m_blocks=new Block[8];
 

@@ -4,6 +4,7 @@ using rhyme;
 namespace eel {
 	class EeL_gacha_omen_02p7 : rhyme.rymFXParticle2Base
 	{
+		const float FLT_MAX=float.MaxValue, RYM_DEG2RAD90=1.570796F;
 
 		private Block[] m_blocks=new Block[1];
 

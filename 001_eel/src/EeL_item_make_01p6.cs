@@ -9,6 +9,8 @@ namespace eel
 /// </summary>
 internal class EeL_item_make_01p6 : rymFXParticle2Base
 {
+	const int COUNT_X = 16, COUNT_Y = 1;	// slots per block, blocks
+	const float ParticleNoUse = float.MaxValue;	// free slot
 	class Ptcl
 	{
 		public Vector3	pos;

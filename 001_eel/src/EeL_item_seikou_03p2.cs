@@ -9,6 +9,7 @@ namespace eel
 	/// </summary>
 	class EeL_item_seikou_03p2 : rymFXParticle2Base
 	{
+		static class ParticleDef { public const float NOT_EMIT = float.MaxValue; } // free-slot mark
 		public EeL_item_seikou_03p2() : base(3) { }
 
 		public override void Init()

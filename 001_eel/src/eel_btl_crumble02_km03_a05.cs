@@ -11,12 +11,12 @@ namespace eel
 		/// </summary>
 		private static string	thiz_str = "AgMxAAMAAjEAAjEAB2VmX3Ntb2tlX2EAB2VmX3BpZWNlX2EAWAIAAB4AAAAeAAAAAgAAAAAAgMAAAIA/zcwsQAAAAEAOAAAA/////wAAAAAAAAEAECcBAAAAAAAAAIA/AAAAAAAAAAD4KgIAXCsAAAAAAEEAAIA/AABIQWYrAAAAAAAAAAAAAAAAAAAQJwIAzcxMPc3MzD0AAAAAAAAAAPgqAQBcKwAAAAAAwAAAAAAAAAAAECcAAAAAAAAAAIA/AAAAAAAAAAD4KgIAXCsAAAAAAAAAAAAAAACAv2YrAAAAAAAAAAAAANsPyT/gLgEAqC8AAAAAAAAWTgAAECcAAAAAAAAAAAA/AAAAAAAAAADgLgEAqC8BAAAAAAAWTgAAFk4AABZOAACwTwAAMHUAAA==";
 
-		protected override void _Init()
+		protected override void IS()
 		{
 			base._init( thiz_str );
 		}
 
-		protected override rhyme.rymFXObject _CreateFXObj( int i , params object[] o )
+		protected override rhyme.rymFXObject O( int i , object[] o )
 		{
 			// Index 0 builds the smoke, 1 the rock chunks; any other index gives no object.
 			switch( i ){

@@ -7,6 +7,7 @@ namespace eel {
     /// colour over a 60-frame life.
     /// </summary>
     class EeL_btl_restart_03p3 : rymFXParticle2Base {
+        static class MathU { public const float PI = 3.14159265f; }
         public EeL_btl_restart_03p3() : base(3) {
         }
 

@@ -7,6 +7,7 @@ namespace eel {
     /// a fixed red.
     /// </summary>
     class EeL_btl_restart_03p4 : rymFXParticle2Base {
+        static class MathU { public const float PI = 3.14159265f; }
         public EeL_btl_restart_03p4() : base(4) {
         }
 

@@ -7,6 +7,7 @@ namespace eel {
     /// its own random red and green.
     /// </summary>
     class EeL_btl_restart_03p5 : rymFXParticle2Base {
+        static class MathU { public const float PI = 3.14159265f; }
         public EeL_btl_restart_03p5() : base(5) {
         }
 

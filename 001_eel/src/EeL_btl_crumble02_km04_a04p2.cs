@@ -1,0 +1,12 @@
+using rhyme;
+
+namespace eel
+{
+	/// <summary>
+	/// Layer 2 of EeL_btl_crumble02_km04_a04: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_btl_crumble02_km04_a04p2 : rymFXParticle2Base
+	{
+		public EeL_btl_crumble02_km04_a04p2 () : base (2) {}
+	}
+}

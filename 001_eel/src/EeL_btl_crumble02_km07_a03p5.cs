@@ -1,0 +1,12 @@
+using rhyme;
+
+namespace eel
+{
+	/// <summary>
+	/// Layer 5 of EeL_btl_crumble02_km07_a03: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_btl_crumble02_km07_a03p5 : rymFXParticle2Base
+	{
+		public EeL_btl_crumble02_km07_a03p5 () : base (5) {}
+	}
+}

@@ -1,0 +1,11 @@
+using rhyme;
+namespace eel
+{
+	/// <summary>
+	/// Layer 7 of EeL_btl_hit_kiai_01: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_btl_hit_kiai_01p7 : rymFXParticle2Base
+	{
+		public EeL_btl_hit_kiai_01p7 () : base (7) {}
+	}
+}

@@ -1,0 +1,11 @@
+using rhyme;
+namespace eel
+{
+	/// <summary>
+	/// Layer 6 of EeL_btl_range_defup_01: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_btl_range_defup_01p6 : rymFXParticle2Base
+	{
+		public EeL_btl_range_defup_01p6 () : base (6) {}
+	}
+}

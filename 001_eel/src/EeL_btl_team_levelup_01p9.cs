@@ -1,0 +1,11 @@
+using rhyme;
+namespace eel
+{
+	/// <summary>
+	/// Layer 10 of EeL_btl_team_levelup_01: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_btl_team_levelup_01p9 : rymFXParticle2Base
+	{
+		public EeL_btl_team_levelup_01p9 () : base (10) {}
+	}
+}

@@ -1,0 +1,12 @@
+using rhyme;
+
+namespace eel
+{
+	/// <summary>
+	/// Layer 1 of EeL_gacha_superrare_01: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_gacha_superrare_01p1 : rymFXParticle2Base
+	{
+		public EeL_gacha_superrare_01p1() : base(1) {}
+	}
+}

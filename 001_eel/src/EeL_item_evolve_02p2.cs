@@ -1,0 +1,12 @@
+using rhyme;
+
+namespace eel
+{
+	/// <summary>
+	/// Layer 2 of EeL_item_evolve_02: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_item_evolve_02p2 : rymFXParticle2Base
+	{
+		public EeL_item_evolve_02p2() : base(2) {}
+	}
+}

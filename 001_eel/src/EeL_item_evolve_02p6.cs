@@ -1,0 +1,12 @@
+using rhyme;
+
+namespace eel
+{
+	/// <summary>
+	/// Layer 6 of EeL_item_evolve_02: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_item_evolve_02p6 : rymFXParticle2Base
+	{
+		public EeL_item_evolve_02p6() : base(6) {}
+	}
+}

@@ -1,0 +1,12 @@
+using rhyme;
+
+namespace eel
+{
+	/// <summary>
+	/// Layer 8 of EeL_item_seikou_02: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_item_seikou_02p4 : rymFXParticle2Base
+	{
+		public EeL_item_seikou_02p4() : base(8) {}
+	}
+}

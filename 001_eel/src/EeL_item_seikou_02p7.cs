@@ -1,0 +1,12 @@
+using rhyme;
+
+namespace eel
+{
+	/// <summary>
+	/// Layer 11 of EeL_item_seikou_02: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_item_seikou_02p7 : rymFXParticle2Base
+	{
+		public EeL_item_seikou_02p7() : base(11) {}
+	}
+}

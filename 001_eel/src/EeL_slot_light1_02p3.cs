@@ -1,0 +1,12 @@
+using rhyme;
+
+namespace eel
+{
+	/// <summary>
+	/// Layer 3 of EeL_slot_light1_02: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_slot_light1_02p3 : rymFXParticle2Base
+	{
+		public EeL_slot_light1_02p3() : base(3) {}
+	}
+}

@@ -1,0 +1,12 @@
+using rhyme;
+
+namespace eel
+{
+	/// <summary>
+	/// Layer 7 of EeL_slot_light1_02: the runtime's plain one-quad layer on its node.
+	/// </summary>
+	public class EeL_slot_light1_02p7 : rymFXParticle2Base
+	{
+		public EeL_slot_light1_02p7() : base(7) {}
+	}
+}

@@ -1,0 +1,6 @@
+namespace rhyme {
+	public static class rymFXBase3 {
+		// Free-slot sentinel.
+		public const float INF = float.MaxValue;
+	}
+}

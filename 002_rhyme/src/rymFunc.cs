@@ -1,0 +1,6 @@
+namespace rhyme {
+	public static class rymFunc {
+		// Free-slot sentinel.
+		public const float DISABLE_FRAME = float.MaxValue;
+	}
+}

@@ -1,0 +1,108 @@
+using rhyme;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// Part C: battle effects EeL_btl_a* to EeL_btl_m* (crumble aside).
+	/// </summary>
+	[Collection("Host")]
+	public class PartCTests
+	{
+		[Theory]
+		[InlineData("EeL_btl_attack_able_01")]
+		[InlineData("EeL_btl_aura_01")]
+		[InlineData("EeL_btl_bakuso_end_01")]
+		[InlineData("EeL_btl_bakuso_start_01")]
+		[InlineData("EeL_btl_bike_smoke_01")]
+		[InlineData("EeL_btl_bike_spark_01")]
+		[InlineData("EeL_btl_blueturn_01")]
+		[InlineData("EeL_btl_bokosuka_01")]
+		[InlineData("EeL_btl_boss_10101054")]
+		[InlineData("EeL_btl_boss_10102054")]
+		[InlineData("EeL_btl_boss_10103032")]
+		[InlineData("EeL_btl_boss_10103054")]
+		[InlineData("EeL_btl_boss_10104042")]
+		[InlineData("EeL_btl_boss_10105042")]
+		[InlineData("EeL_btl_boss_10106042")]
+		[InlineData("EeL_btl_boss_10107062")]
+		[InlineData("EeL_btl_boss_10108052")]
+		[InlineData("EeL_btl_bp_blue_01")]
+		[InlineData("EeL_btl_bp_red_01")]
+		[InlineData("EeL_btl_clear_01")]
+		[InlineData("EeL_btl_damage_gokon_01")]
+		[InlineData("EeL_btl_damage_hana_01")]
+		[InlineData("EeL_btl_hit_atkdown_01")]
+		[InlineData("EeL_btl_hit_atkup_01")]
+		[InlineData("EeL_btl_hit_defdown_03")]
+		[InlineData("EeL_btl_hit_defup_01")]
+		[InlineData("EeL_btl_hit_heal_01")]
+		[InlineData("EeL_btl_hit_kiai_01")]
+		[InlineData("EeL_btl_hpbox_03")]
+		[InlineData("EeL_btl_hpbox_04")]
+		[InlineData("EeL_btl_item_get_01")]
+		[InlineData("EeL_btl_item_get_02")]
+		[InlineData("EeL_btl_meteor_gokon_01")]
+		public void PlaysToItsEnd(string name)
+		{
+			Plays.ToItsEnd(name);
+		}
+
+		// Layers that take their object index from a holder (ID, m_plug_type) draw with the texture of
+		// the record that created them (description object list: O(3)->6, O(4)->7, O(8)->12, O(9)->13).
+		[Theory]
+		[InlineData("EeL_btl_bakuso_start_01p3", "ef_flare_a")]
+		[InlineData("EeL_btl_bakuso_start_01p4", "ef_fire_a")]
+		[InlineData("EeL_btl_bakuso_start_01p8", "ef_flare_a")]
+		[InlineData("EeL_btl_bakuso_start_01p9", "ef_fire_a")]
+		public void LayerDrawsWithItsOwnRecordsTexture(string layer, string texture)
+		{
+			int calls = 0;
+			Run("EeL_btl_bakuso_start_01", fx => {
+				foreach (var plug in Player.EffectPlayer.Plugs(fx)) {
+					foreach (var o in plug.objects) {
+						if (o.GetType().Name != layer) {
+							continue;
+						}
+						foreach (var call in Graphics.drawn) {
+							if (call.mesh == o.m_mesh) {
+								Assert.Equal(texture, call.material.mainTexture.name);
+								calls++;
+							}
+						}
+					}
+				}
+			});
+			Assert.True(calls > 0, layer + " drew nothing");
+		}
+
+		// blueturn_01p3 marks a plug scale of one with float.MaxValue and must then leave its drift
+		// unscaled: every vertex it draws stays finite.
+		[Fact]
+		public void UnitScaleMarkIsNotAppliedAsAScale()
+		{
+			int vertices = 0;
+			Run("EeL_btl_blueturn_01", fx => {
+				foreach (var call in Graphics.drawn) {
+					foreach (var v in call.vertices) {
+						Assert.True(float.IsFinite(v.x) && float.IsFinite(v.y) && float.IsFinite(v.z), "vertex " + v);
+						vertices++;
+					}
+				}
+			});
+			Assert.True(vertices > 0);
+		}
+
+		// Plays the effect as the Player does, calling check after each step.
+		static void Run(string name, System.Action<rymFXScript> check)
+		{
+			var fx = (rymFXScript)Player.EffectPlayer.Create(Player.Effects.Find(name));
+			for (int ii = 0; ii < 3600 && !fx.IsEnd(); ii++) {
+				Host.Step(Player.EffectPlayer.FrameTime);
+				check(fx);
+			}
+			Host.Reset();
+		}
+	}
+}
