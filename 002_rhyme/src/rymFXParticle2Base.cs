@@ -592,23 +592,11 @@ namespace rhyme {
 		#region P2 child objects
 		/// <summary>
 		/// A parent layer's constructor calls this with its child samples (one per child
-		/// definition, index k for Ptcl.child_objects[k]) and then with itself, which makes it the
-		/// samples' root.
+		/// definition, index k for Ptcl.child_objects[k]) and then with itself, as their root:
+		/// InitSamples makes it their root.
 		/// </summary>
 		protected void P2ChildObject_Script_InitChildSamples(params object[] child_objects) {
-			if (child_objects == null) {
-				return;
-			}
-			if (child_objects.Length == 1 && child_objects[0] == this) {
-				if (m_child_samples != null) {
-					foreach (var sample in m_child_samples) {
-						var p2 = sample as rymFXParticle2Base;
-						if (p2 != null) {
-							p2.m_p2child_work.root = this;
-							p2.m_p2child_work.sample = p2;
-						}
-					}
-				}
+			if (child_objects == null || (child_objects.Length == 1 && child_objects[0] == this)) {
 				return;
 			}
 			m_child_samples = new rymFXObject[child_objects.Length];

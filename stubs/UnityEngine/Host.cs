@@ -101,9 +101,7 @@ namespace UnityEngine {
 			}
 			var go = obj as GameObject;
 			if (go == null) {
-				if (obj is Transform) {
-					Debug.LogError("Destroying the transform component is not allowed.");
-				} else if (obj is Component) {
+				if (obj is Component) {
 					DestroyComponents(new List<Component> { (Component)obj });
 				} else {
 					obj.m_destroyed = true;
