@@ -1,4 +1,7 @@
 using rhyme;
+#if NETFX_CORE
+using uint = System.UInt32;
+#endif
 
 namespace eel
 {

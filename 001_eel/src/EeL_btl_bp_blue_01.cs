@@ -1,5 +1,8 @@
 using UnityEngine;
 using rhyme;
+#if NETFX_CORE
+using uint = System.UInt32;
+#endif
 
 namespace eel
 {

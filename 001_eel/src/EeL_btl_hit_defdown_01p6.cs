@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;  // List<>,Dictionary<>
 using rhyme;
+using P31;
 
 namespace eel {
 /// <summary>

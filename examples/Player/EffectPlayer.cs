@@ -63,6 +63,9 @@ namespace Player
 			var type = Effects.Find(name);
 			if (type == null) {
 				result.error = new ArgumentException("no effect component named " + name);
+				if (log != null) {
+					log.WriteLine(result.error.Message);
+				}
 				return result;
 			}
 			try {
