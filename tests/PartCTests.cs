@@ -77,6 +77,35 @@ namespace Tests
 			Assert.True(calls > 0, layer + " drew nothing");
 		}
 
+		// Speed of p15's sparks eases from w0 (2 to 6 units a frame) to 0 over a life of at most 50
+		// frames, so a spark ends within 40 + 6*50*2/3 = 240 plug-scaled units of the emitter.
+		[Fact]
+		public void SparksTravelByElapsedTime()
+		{
+			int quads = 0;
+			Run("EeL_btl_bakuso_start_01", fx => {
+				foreach (var plug in Player.EffectPlayer.Plugs(fx)) {
+					foreach (var o in plug.objects) {
+						if (o.GetType().Name != "EeL_btl_bakuso_start_01p15") {
+							continue;
+						}
+						foreach (var call in Graphics.drawn) {
+							if (call.mesh != o.m_mesh) {
+								continue;
+							}
+							for (int q = 0; q < call.vertices.Length; q += 4) {
+								var v = call.vertices;
+								var c = (v[q] + v[q + 1] + v[q + 2] + v[q + 3]) * 0.25f;
+								Assert.True(c.magnitude <= 240.0f * plug.transform.lossyScale.x, "spark at " + c);
+								quads++;
+							}
+						}
+					}
+				}
+			});
+			Assert.True(quads > 0);
+		}
+
 		// blueturn_01p3 marks a plug scale of one with float.MaxValue and must then leave its drift
 		// unscaled: every vertex it draws stays finite.
 		[Fact]

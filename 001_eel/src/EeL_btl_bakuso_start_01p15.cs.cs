@@ -216,8 +216,7 @@ namespace eel {
                             if(--n == 0) { break; }
                             continue;
                         }
-                        frame = ptcl.frame;
-                        t = frame / ptcl.life;
+                        t = ptcl.frame / ptcl.life;
 
                         float ss = t;
                         ss *= ss;
