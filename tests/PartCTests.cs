@@ -77,6 +77,52 @@ namespace Tests
 			Assert.True(calls > 0, layer + " drew nothing");
 		}
 
+		// The flares of bakuso_start_01 (p3, p8, p13, p18) store their emit position and rotation, as
+		// the fires beside them (p4, p9, p14, p19) do: once the effect is moved, flares already out
+		// stay where they were emitted.
+		[Theory]
+		[InlineData("EeL_btl_bakuso_start_01p3")]
+		[InlineData("EeL_btl_bakuso_start_01p8")]
+		[InlineData("EeL_btl_bakuso_start_01p13")]
+		[InlineData("EeL_btl_bakuso_start_01p18")]
+		public void FlaresStayWhereTheyWereEmitted(string layer)
+		{
+			int quads = 0;
+			Vector3 at = Vector3.zero;
+			bool moved = false;
+			Run("EeL_btl_bakuso_start_01", fx => {
+				foreach (var plug in Player.EffectPlayer.Plugs(fx)) {
+					foreach (var o in plug.objects) {
+						if (o.GetType().Name != layer || ((rymFXParticle2Base)o).m_active_num == 0) {
+							continue;
+						}
+						if (plug.IsEnable(fx.GetCurFrame())) {
+							at = plug.transform.position;
+						} else if (!moved) {
+							fx.transform.position += new Vector3(1.0f, 0.0f, 0.0f);
+							moved = true;
+						} else {
+							foreach (var call in Graphics.drawn) {
+								if (call.mesh != o.m_mesh) {
+									continue;
+								}
+								for (int q = 0; q < call.vertices.Length; q += 4) {
+									var v = call.vertices;
+									if (v[q] == v[q + 3]) {
+										continue;
+									}
+									var c = call.matrix.MultiplyPoint3x4((v[q] + v[q + 1] + v[q + 2] + v[q + 3]) * 0.25f);
+									Assert.True((c - at).magnitude < 0.01f, "flare at " + c + ", emitted at " + at);
+									quads++;
+								}
+							}
+						}
+					}
+				}
+			});
+			Assert.True(quads > 0, layer + " drew nothing after the move");
+		}
+
 		// Speed of p15's sparks eases from w0 (2 to 6 units a frame) to 0 over a life of at most 50
 		// frames, so a spark ends within 40 + 6*50*2/3 = 240 plug-scaled units of the emitter.
 		[Fact]

@@ -287,9 +287,9 @@ namespace eel
 						pos = ptcl.pos;
 					}
 					ptcl.init_rot.GetRotate(out pos, ref pos);
-					pos.x += curr_pos.x;
-					pos.y += curr_pos.y;
-					pos.z += curr_pos.z;
+					pos.x += ptcl.init_pos.x;
+					pos.y += ptcl.init_pos.y;
+					pos.z += ptcl.init_pos.z;
 
 					//* get shifting 現時点での影響を受けないようにするためのオフセット
 					pos.x -= curr_pos.x;

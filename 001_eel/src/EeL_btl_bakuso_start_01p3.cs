@@ -298,11 +298,11 @@ namespace eel
 					}
 
 					ptcl.init_rot.GetRotate(out pos, ref pos);
-					pos.x = pos.x + offset.x;
-					pos.y = pos.y + offset.y;
-					pos.z = pos.z + offset.z;
-					// Adds offset and then subtracts it again, so the result is only the rotated
-					// local position.
+					pos.x = pos.x + ptcl.init_pos.x;
+					pos.y = pos.y + ptcl.init_pos.y;
+					pos.z = pos.z + ptcl.init_pos.z;
+					// Adds the spawn position and then subtracts the current offset, so the
+					// particle stays where it was spawned.
 					pos.x = pos.x - offset.x;
 					pos.y = pos.y - offset.y;
 					pos.z = pos.z - offset.z;

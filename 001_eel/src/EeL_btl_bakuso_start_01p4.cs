@@ -417,8 +417,8 @@ namespace eel
 
 					base.Rot2Vec(out tmp_tan, out tmp_bin, ref cur_quat);
 
-					// Positions are written relative to the object offset, unlike p3, because
-					// init_pos is in world space.
+					// Positions are written relative to the object offset because init_pos is in
+					// world space.
 					pos.x = pos.x - offset.x;
 					pos.y = pos.y - offset.y;
 					pos.z = pos.z - offset.z;

@@ -238,9 +238,9 @@ namespace eel
 						pos = ptcl.pos;
 					}
 					ptcl.init_rot.GetRotate(out pos, ref pos);
-					pos.x = pos.x + trs_pos.x;
-					pos.y = pos.y + trs_pos.y;
-					pos.z = pos.z + trs_pos.z;
+					pos.x = pos.x + ptcl.init_pos.x;
+					pos.y = pos.y + ptcl.init_pos.y;
+					pos.z = pos.z + ptcl.init_pos.z;
 					pos.x = pos.x - trs_pos.x;
 					pos.y = pos.y - trs_pos.y;
 					pos.z = pos.z - trs_pos.z;
