@@ -267,9 +267,9 @@ namespace eel {
           } else
             pos = ptcl.pos;
           ptcl.init_rot.GetRotate(out pos, ref pos);
-          pos.x += wk_base_scl.x;
-          pos.y += wk_base_scl.y;
-          pos.z += wk_base_scl.z;
+          pos.x += ptcl.init_pos.x;
+          pos.y += ptcl.init_pos.y;
+          pos.z += ptcl.init_pos.z;
           pos.x -= wk_base_scl.x;
           pos.y -= wk_base_scl.y;
           pos.z -= wk_base_scl.z;
