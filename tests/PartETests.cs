@@ -78,5 +78,35 @@ namespace Tests
 			Host.Reset();
 			Assert.All(checkedAt, Assert.True);
 		}
+
+		// raid_bustling_01p4 picks one of the 2x2 texture's half-size cells per particle: every drawn
+		// quad samples whole cells, with its UV corners on the 0.5 grid.
+		[Fact]
+		public void BustlingQuadsSampleWholeTextureCells()
+		{
+			int quads = 0;
+			var fx = (rymFXScript)Player.EffectPlayer.Create(Player.Effects.Find("EeL_raid_bustling_01"));
+			Host.Step(Player.EffectPlayer.FrameTime);
+			var layer = Player.EffectPlayer.Plugs(fx).SelectMany(p => p.objects).First(o => o.GetType().Name == "EeL_raid_bustling_01p4");
+			for (int frame = 0; frame < 3600 && !fx.IsEnd(); frame++) {
+				foreach (var call in Graphics.drawn.Where(c => c.mesh == layer.m_mesh)) {
+					var v = call.vertices;
+					var uv = call.mesh.uv;
+					for (int ii = 0; ii + 3 < v.Length; ii += 4) {
+						if (Vector3.Cross(v[ii + 1] - v[ii], v[ii + 2] - v[ii]).sqrMagnitude <= 0) {
+							continue;
+						}
+						for (int jj = ii; jj < ii + 4; jj++) {
+							Assert.Equal(0, uv[jj].x * 2 % 1, 3);
+							Assert.Equal(0, uv[jj].y * 2 % 1, 3);
+						}
+						quads++;
+					}
+				}
+				Host.Step(Player.EffectPlayer.FrameTime);
+			}
+			Host.Reset();
+			Assert.True(quads > 0);
+		}
 	}
 }

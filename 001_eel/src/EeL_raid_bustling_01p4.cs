@@ -518,7 +518,7 @@ namespace eel
 		//----------------
 		static Vector2[] ms_uvs = new Vector2[]{
 			new Vector2((1.0f / 2.0f)*0.0f, (1.0f / 2.0f)*1.0f),
-			new Vector2((1.0f / 2.0f)*0.5f, (1.0f / 2.0f)*1.0f),
+			new Vector2((1.0f / 2.0f)*1.0f, (1.0f / 2.0f)*1.0f),
 			new Vector2((1.0f / 2.0f)*0.0f, (1.0f / 2.0f)*0.0f),
 		};
 	}
