@@ -292,7 +292,7 @@ class EeL_slot_bg_light_01p1 : rymFXParticle2Base {
 				float swing_t=ptcl.frame;
 				// Sideways sway of 1.5 degrees per frame. Over a 40-frame life it reaches 60
 				// degrees of the sine, so it only swings outward.
-				float swing=rymSinCos.Sin(swing_t*0.17453292519943295f*1.5f);
+				float swing=rymSinCos.Sin(swing_t*0.017453292519943295f*1.5f);
 				w.x+=swing*ptcl.fv0.x;
 				w.y+=swing*ptcl.fv0.y;
 				w.z+=swing*ptcl.fv0.z;
