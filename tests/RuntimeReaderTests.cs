@@ -31,6 +31,13 @@ namespace Tests {
 				m_loop_last_frame = 100.0f;
 			}
 		}
+		// The boss effect with its scale not following the parent.
+		class OwnScaleFx : eel.EeL_btl_boss_10103032 {
+			protected override void IS() {
+				base.IS();
+				m_extend_scale = false;
+			}
+		}
 
 		public RuntimeReaderTests() {
 			Clean();
@@ -348,6 +355,20 @@ namespace Tests {
 			Step(1);
 			Assert.Equal(1.0f, fx.GetCurFrame(), 3);
 			Assert.Equal(1, Quads());
+		}
+
+		[Fact]
+		public void AnEffectWhoseScaleDoesNotFollowItsParentKeepsItsOwnScale() {
+			var parent = new GameObject("parent");
+			var fx = Play<OwnScaleFx>(typeof(OwnScaleFx));
+			fx.transform.parent = parent.transform;
+			parent.transform.localScale = new Vector3(2, 2, 2);
+			Step(2);
+			Assert.Equal(new Vector3(0.5f, 0.5f, 0.5f), fx.transform.localScale);
+			// Back to scale 1, the compensation is undone.
+			parent.transform.localScale = Vector3.one;
+			Step(1);
+			Assert.Equal(Vector3.one, fx.transform.localScale);
 		}
 
 		#endregion

@@ -440,7 +440,7 @@ namespace rhyme {
 				if (!m_extend_scale) {
 					var parent_scale = transform.parent.transform.lossyScale;
 					// A zero parent axis falls back to local scale 1 to avoid dividing by zero.
-					if (parent_scale.x != 1.0f || parent_scale.y != 1.0f || parent_scale.z != 1.0f) {
+					if (parent_scale.x != 1.0f || parent_scale.y != 1.0f || parent_scale.z != 1.0f || !transform.localScale.Equals(m_init_scale)) {
 						// 親の拡大率で割って、相殺して初期状態を保つ。
 						parent_scale.x = (parent_scale.x != 0.0f? m_init_scale.x/parent_scale.x : 1.0f);
 						parent_scale.y = (parent_scale.y != 0.0f? m_init_scale.y/parent_scale.y : 1.0f);
