@@ -114,10 +114,11 @@ namespace rhyme {
 				t = 0.5f / t;
 				q.z = (m10 - m01) * t;
 			} else {
-				float m22 = 2.0f;
-				q.z = m22 * 0.5f;
-				m22 = 0.5f / m22;
-				q.w = (m10 - m01) * m22;
+				float m22 = 1.0f;
+				t = (float)Mathf.Sqrt(m22 - m00 - m11 + 1.0f);
+				q.z = t * 0.5f;
+				t = 0.5f / t;
+				q.w = (m10 - m01) * t;
 			}
 			q.x = 0.0f;
 			q.y = 0.0f;
