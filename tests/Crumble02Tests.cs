@@ -6,10 +6,10 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Part B: crumble02 effects (EeL_btl_crumble02_*).
+	/// The crumble02 effects (EeL_btl_crumble02_*).
 	/// </summary>
 	[Collection("Host")]
-	public class PartBTests
+	public class Crumble02Tests
 	{
 		[Theory]
 		[InlineData("EeL_btl_crumble02_km01_a02")]

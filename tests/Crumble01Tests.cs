@@ -3,10 +3,10 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Part A: crumble01 effects (EeL_btl_crumble01_*).
+	/// The crumble01 effects (EeL_btl_crumble01_*).
 	/// </summary>
 	[Collection("Host")]
-	public class PartATests
+	public class Crumble01Tests
 	{
 		[Theory]
 		[InlineData("EeL_btl_crumble01_km01_a02")]

@@ -6,10 +6,10 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Part D: battle effects EeL_btl_n* to EeL_btl_z*.
+	/// The battle effects EeL_btl_n* to EeL_btl_z*.
 	/// </summary>
 	[Collection("Host")]
-	public class PartDTests
+	public class BattleNToZTests
 	{
 		[Theory]
 		[InlineData("EeL_btl_range_atkup_01")]

@@ -5,10 +5,10 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Part C: battle effects EeL_btl_a* to EeL_btl_m* (crumble aside).
+	/// The battle effects EeL_btl_a* to EeL_btl_m* (crumble aside).
 	/// </summary>
 	[Collection("Host")]
-	public class PartCTests
+	public class BattleAToMTests
 	{
 		[Theory]
 		[InlineData("EeL_btl_attack_able_01")]

@@ -6,10 +6,10 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Part E: gacha, garage, item, raid and slot effects.
+	/// The gacha, garage, item, raid and slot effects.
 	/// </summary>
 	[Collection("Host")]
-	public class PartETests
+	public class GachaItemRaidSlotTests
 	{
 		[Theory]
 		[InlineData("EeL_gacha_omen_02")]
