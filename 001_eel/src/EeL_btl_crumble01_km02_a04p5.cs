@@ -70,17 +70,17 @@ namespace eel
 
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag && base.CanEmit())
+			float frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable && base.CanEmit())
 			{
 				this.m_emit_frame -= elapsed_frame;
 				if (this.m_emit_frame <= 0f)
 				{
 					Vector3 position = this.m_plug.transform.position;
 					Quaternion rotation = this.m_plug.transform.rotation;
-					rymMatrix3x3 rymMatrix3x = default(rymMatrix3x3);
-					rymMatrix3x.FromQuaternion(ref rotation);
+					rymMatrix3x3 rot_mat = default(rymMatrix3x3);
+					rot_mat.FromQuaternion(ref rotation);
 					Vector3 lossyScale = this.m_plug.transform.lossyScale;
 					// A scale within 1e-6 of one is flagged by setting x to float.MaxValue, so the
 					// per-axis multiply on fv0 and fv1 is skipped for every particle of this
@@ -93,70 +93,69 @@ namespace eel
 					// several bursts with staggered start ages.
 					while (this.m_emit_frame <= 0f)
 					{
-						float num2 = num;
-						float num3 = num2 / (float)this.m_plug.frame_num;
-						int num4 = 4;
+						float t = frame / this.m_plug.frame_num;
+						int count = 4;
 						// How far this burst lies in the past; a burst older than a particle's
 						// life is not spawned.
-						float num5 = -this.m_emit_frame;
-						for (; num4 > 0; num4--)
+						float overshoot = -this.m_emit_frame;
+						for (; count > 0; count--)
 						{
-							float num6 = 45f + this.m_rand.GetFloatSymmetry(15f);
-							if (num5 <= num6)
+							float life = 45f + this.m_rand.GetFloatSymmetry(15f);
+							if (overshoot <= life)
 							{
 								EeL_btl_crumble01_km02_a04p5.Ptcl newPtcl = null;
-								int num7 = this.m_find_x;
-								int num8 = this.m_find_y;
-								int num9 = 64;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
+								int rest = 64;
 								// Scans at most 64 slots, starting after the last hit and wrapping
 								// across blocks, so a full pool ends the search with no particle
 								// instead of looping.
-								while (num9 > 0)
+								while (rest > 0)
 								{
-									EeL_btl_crumble01_km02_a04p5.Block block = this.m_blocks[num8];
-									while (num7 < 16)
+									EeL_btl_crumble01_km02_a04p5.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
 										// float.MaxValue in frame marks a free slot.
-										if (block.ptcls[num7].frame == 3.40282347E+38f)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											newPtcl = block.ptcls[num7];
+											newPtcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = num7 + 1;
-											this.m_find_y = num8;
-											num9 = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											rest = 0;
 											break;
 										}
-										num7++;
-										num9--;
+										find_x++;
+										rest--;
 									}
-									num7 = 0;
-									num8++;
-									if (num8 >= 4)
+									find_x = 0;
+									find_y++;
+									if (find_y >= 4)
 									{
-										num8 = 0;
+										find_y = 0;
 									}
 								}
-								this.m_find_x = num7;
-								this.m_find_y = num8;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (newPtcl != null)
 								{
-									newPtcl.life = num6;
+									newPtcl.life = life;
 									// A negative frame records the burst's age; the first update
 									// turns it positive so late bursts start partly aged.
-									newPtcl.frame = -num5;
+									newPtcl.frame = -overshoot;
 									newPtcl.init_pos = position;
 									// fv0 is a per-frame drift and fv1 a per-frame acceleration,
 									// both rotated into the emitter's orientation at spawn.
-									rymMatrix3x.GetRotate(out newPtcl.fv0, 0f, 0.04f, -0.04f);
-									if (lossyScale.x != 3.40282347E+38f)
+									rot_mat.GetRotate(out newPtcl.fv0, 0f, 0.04f, -0.04f);
+									if (lossyScale.x != float.MaxValue)
 									{
 										newPtcl.fv0.x = newPtcl.fv0.x * lossyScale.x;
 										newPtcl.fv0.y = newPtcl.fv0.y * lossyScale.y;
 										newPtcl.fv0.z = newPtcl.fv0.z * lossyScale.z;
 									}
-									rymMatrix3x.GetRotate(out newPtcl.fv1, 0f, -0.002f, 0f);
-									if (lossyScale.x != 3.40282347E+38f)
+									rot_mat.GetRotate(out newPtcl.fv1, 0f, -0.002f, 0f);
+									if (lossyScale.x != float.MaxValue)
 									{
 										newPtcl.fv1.x = newPtcl.fv1.x * lossyScale.x;
 										newPtcl.fv1.y = newPtcl.fv1.y * lossyScale.y;
@@ -165,18 +164,18 @@ namespace eel
 									newPtcl.pos.x = this.m_rand.GetFloatSymmetry(0.6f);
 									newPtcl.pos.y = this.m_rand.GetFloatSymmetry(0.6f);
 									newPtcl.pos.z = 0f;
-									float floatSymmetry = this.m_rand.GetFloatSymmetry(6.28318548f);
-									rymUtil.QuaternionZXY(out newPtcl.rot, floatSymmetry, 0f, 0f);
+									float rz = this.m_rand.GetFloatSymmetry(rymUtil.PI2);
+									rymUtil.QuaternionZXY(out newPtcl.rot, rz, 0f, 0f);
 									// Launch direction points outward from the random start
 									// offset, then is jittered by up to 30 degrees on each axis. A
 									// zero offset would leave nothing to normalise.
 									newPtcl.speed = newPtcl.pos;
 									newPtcl.speed.Normalize();
-									rymUtil.RotateZXY(ref newPtcl.speed, this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f));
-									float num10 = 0.2f + this.m_rand.GetFloatSymmetry(0.125f);
-									float num11 = 0.2f + this.m_rand.GetFloatSymmetry(0.125f);
-									newPtcl.scale_x = num10;
-									newPtcl.scale_y = num11;
+									rymUtil.RotateZXY(ref newPtcl.speed, this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S));
+									float scale_x = 0.2f + this.m_rand.GetFloatSymmetry(0.125f);
+									float scale_y = 0.2f + this.m_rand.GetFloatSymmetry(0.125f);
+									newPtcl.scale_x = scale_x;
+									newPtcl.scale_y = scale_y;
 									// Bits 16 and 17 of this random value decide the horizontal
 									// and vertical texture flip.
 									newPtcl.unique = this.m_rand.GetUIntMax();
@@ -192,23 +191,23 @@ namespace eel
 
 		private void P(float elapsed_frame)
 		{
-			Vector3 vector;
-			Vector3 vector2;
-			Vector3 vector3;
-			Vector3 vector6;
-			Vector3 vector7;
-			Quaternion identity;
-			rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out vector, out identity, out vector2, out rymMatrix3x, out vector3, out vector6, out vector7);
-			bool flag = elapsed_frame > 0f;
-			Vector2 value = new Vector2(0f, 0f);
-			Vector2 value2 = new Vector2(1f, 1f);
-			Vector2 vector4 = new Vector2();
-			Vector2 vector5 = new Vector2();
-			Color value3 = new Color(this.m_plug.real_color.r, this.m_plug.real_color.g, this.m_plug.real_color.b, this.m_plug.real_color.a);
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
-			Quaternion identity2 = Quaternion.identity;
-			Vector3 one = Vector3.one;
+			Vector3 emit_pos;
+			Vector3 emit_scale;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			Quaternion emit_rot;
+			rymMatrix3x3 rot_mat;
+			bool scaled = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out rot_mat, out pos, out right, out up);
+			bool update = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv_a = new Vector2();
+			Vector2 uv_b = new Vector2();
+			Color color = new Color(this.m_plug.real_color.r, this.m_plug.real_color.g, this.m_plug.real_color.b, this.m_plug.real_color.a);
+			bool update_color = this.m_plug.update_color || this.m_update_color;
+			Quaternion ptcl_rot = Quaternion.identity;
+			Vector3 ptcl_scale = Vector3.one;
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
 			EeL_btl_crumble01_km02_a04p5.Block[] blocks = this.m_blocks;
@@ -221,164 +220,163 @@ namespace eel
 				}
 				if (block.use_count > 0)
 				{
-					int i2 = block.use_count;
+					int remain = block.use_count;
 					// Walks slots from high to low and stops once use_count live particles are
 					// handled, so a sparse block skips its tail.
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_crumble01_km02_a04p5.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num = block.idx_top + (j << 2);
-							float num2;
-							float num3;
+							int idx = block.idx_top + (j << 2);
+							float step;
+							float rate;
 							// With no elapsed time, nothing moves or ages; the quad is rebuilt
 							// from the stored state.
-							if (!flag)
+							if (!update)
 							{
-								float frame = ptcl.frame;
-								num3 = frame / ptcl.life;
+								rate = ptcl.frame / ptcl.life;
 							}
 							else
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num2 = elapsed_frame;
-									ptcl.frame += num2;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
-									num2 = -ptcl.frame;
-									ptcl.frame = num2;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								// An expired particle clears its quad and frees its slot.
 								if (ptcl.frame > ptcl.life)
 								{
-									base.ClearVtx(num);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(idx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									i2--;
-									if (i2 == 0)
+									remain--;
+									if (remain == 0)
 									{
 										break;
 									}
 									continue;
 								}
-								num3 = ptcl.frame;
-								num3 /= ptcl.life;
-								num2 *= 0.04f;
-								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * num2;
-								ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * num2;
-								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * num2;
+								rate = ptcl.frame;
+								rate /= ptcl.life;
+								step *= 0.04f;
+								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * step;
+								ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * step;
+								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * step;
 							}
-							identity2 = ptcl.rot;
-							float num5 = num3;
+							ptcl_rot = ptcl.rot;
+							float rate_sq = rate;
 							// Squared age gives a shrink that speeds up near the end, from full
 							// size to 20% at life end.
-							num5 *= num5;
-							float num6 = 1f - 0.8f * num5;
-							float num7 = 1f - 0.8f * num5;
-							one.x = ptcl.scale_x * num6;
-							one.y = ptcl.scale_y * num7;
+							rate_sq *= rate_sq;
+							float scl_x = 1f - 0.8f * rate_sq;
+							float scl_y = 1f - 0.8f * rate_sq;
+							ptcl_scale.x = ptcl.scale_x * scl_x;
+							ptcl_scale.y = ptcl.scale_y * scl_y;
 							if ((ptcl.unique & 65536u) == 0u)
 							{
-								vector4.x = value2.x;
-								vector5.x = value.x;
+								uv_a.x = uv_max.x;
+								uv_b.x = uv_min.x;
 							}
 							else
 							{
-								vector4.x = value.x;
-								vector5.x = value2.x;
+								uv_a.x = uv_min.x;
+								uv_b.x = uv_max.x;
 							}
 							if ((ptcl.unique & 131072u) == 0u)
 							{
-								vector4.y = value2.y;
-								vector5.y = value.y;
+								uv_a.y = uv_max.y;
+								uv_b.y = uv_min.y;
 							}
 							else
 							{
-								vector4.y = value.y;
-								vector5.y = value2.y;
+								uv_a.y = uv_min.y;
+								uv_b.y = uv_max.y;
 							}
 							// The flip-book advances one cell every 16 frames and wraps each 256
 							// frames; 15.999 keeps the index at or below 15. For example, frame 40
 							// gives 0.625, cell 9.
-							float num10 = ptcl.frame * 0.0625f;
-							if (num10 > 1f)
+							float anim = ptcl.frame * 0.0625f;
+							if (anim > 1f)
 							{
-								num10 %= 1f;
+								anim %= 1f;
 							}
-							uint num11 = (uint)(15.999f * num10);
+							uint cell = (uint)(15.999f * anim);
 							if ((ptcl.unique & 65536u) == 0u)
 							{
 								// On a flipped axis the UVs run high to low, so the cell's bounds
 								// are mirrored from the 0..1 base.
-								vector4.x = vector4.x - (1f - EeL_btl_crumble01_km02_a04p5.ms_uvs[num11].x) + 0.25f;
-								vector5.x = vector4.x - 0.25f;
+								uv_a.x = uv_a.x - (1f - EeL_btl_crumble01_km02_a04p5.ms_uvs[cell].x) + 0.25f;
+								uv_b.x = uv_a.x - 0.25f;
 							}
 							else
 							{
-								vector4.x = vector4.x + EeL_btl_crumble01_km02_a04p5.ms_uvs[num11].x;
-								vector5.x = vector4.x + 0.25f;
+								uv_a.x = uv_a.x + EeL_btl_crumble01_km02_a04p5.ms_uvs[cell].x;
+								uv_b.x = uv_a.x + 0.25f;
 							}
 							if ((ptcl.unique & 131072u) == 0u)
 							{
-								vector4.y = vector4.y - (1f - EeL_btl_crumble01_km02_a04p5.ms_uvs[num11].y) + 0.25f;
-								vector5.y = vector4.y - 0.25f;
+								uv_a.y = uv_a.y - (1f - EeL_btl_crumble01_km02_a04p5.ms_uvs[cell].y) + 0.25f;
+								uv_b.y = uv_a.y - 0.25f;
 							}
 							else
 							{
-								vector4.y = vector4.y + EeL_btl_crumble01_km02_a04p5.ms_uvs[num11].y;
-								vector5.y = vector4.y + 0.25f;
+								uv_a.y = uv_a.y + EeL_btl_crumble01_km02_a04p5.ms_uvs[cell].y;
+								uv_b.y = uv_a.y + 0.25f;
 							}
-							if (trs)
+							if (scaled)
 							{
-								vector3.x = ptcl.pos.x * vector2.x;
-								vector3.y = ptcl.pos.y * vector2.y;
-								vector3.z = ptcl.pos.z * vector2.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
-								vector3 = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out vector3, ref vector3);
-							vector3.x = vector3.x + vector.x;
-							vector3.y = vector3.y + vector.y;
-							vector3.z = vector3.z + vector.z;
-							float frame2 = ptcl.frame;
-							vector3.x = vector3.x + frame2 * ptcl.fv0.x;
-							vector3.y = vector3.y + frame2 * ptcl.fv0.y;
-							vector3.z = vector3.z + frame2 * ptcl.fv0.z;
-							frame2 = ptcl.frame;
+							rot_mat.GetRotate(out pos, ref pos);
+							pos.x = pos.x + emit_pos.x;
+							pos.y = pos.y + emit_pos.y;
+							pos.z = pos.z + emit_pos.z;
+							float t = ptcl.frame;
+							pos.x = pos.x + t * ptcl.fv0.x;
+							pos.y = pos.y + t * ptcl.fv0.y;
+							pos.z = pos.z + t * ptcl.fv0.z;
+							t = ptcl.frame;
 							// Accumulated acceleration as t(t+1)/2 matches summing fv1 once per
 							// whole frame; at t=10 this is 55 times fv1.
-							float num12 = frame2 * 0.5f * (frame2 + 1f);
-							vector3.x = vector3.x + num12 * ptcl.fv1.x;
-							vector3.y = vector3.y + num12 * ptcl.fv1.y;
-							vector3.z = vector3.z + num12 * ptcl.fv1.z;
-							base.Rot2VecBB(out vector6, out vector7, ref identity2);
+							float accel = t * 0.5f * (t + 1f);
+							pos.x = pos.x + accel * ptcl.fv1.x;
+							pos.y = pos.y + accel * ptcl.fv1.y;
+							pos.z = pos.z + accel * ptcl.fv1.z;
+							base.Rot2VecBB(out right, out up, ref ptcl_rot);
 							// The origin is added before the drift and then taken off, so the
 							// vertex position stays relative to the emitter.
-							vector3.x = vector3.x - vector.x;
-							vector3.y = vector3.y - vector.y;
-							vector3.z = vector3.z - vector.z;
-							float num13 = one.x * vector2.x;
-							float num14 = one.y * vector2.y;
-							vector6.x = vector6.x * num13;
-							vector6.y = vector6.y * num13;
-							vector6.z = vector6.z * num13;
-							vector7.x = vector7.x * num14;
-							vector7.y = vector7.y * num14;
-							vector7.z = vector7.z * num14;
-							base.SetVtxPos(num, ref vector3, ref vector6, ref vector7);
-							rymFXParticle2Base.SetVtxUV(uvs, num, ref vector4, ref vector5);
-							if (flag2)
+							pos.x = pos.x - emit_pos.x;
+							pos.y = pos.y - emit_pos.y;
+							pos.z = pos.z - emit_pos.z;
+							float size_x = ptcl_scale.x * emit_scale.x;
+							float size_y = ptcl_scale.y * emit_scale.y;
+							right.x = right.x * size_x;
+							right.y = right.y * size_x;
+							right.z = right.z * size_x;
+							up.x = up.x * size_y;
+							up.y = up.y * size_y;
+							up.z = up.z * size_y;
+							base.SetVtxPos(idx, ref pos, ref right, ref up);
+							rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv_a, ref uv_b);
+							if (update_color)
 							{
-								rymFXParticle2Base.SetVtxColor(colors, num, ref value3);
+								rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 							}
-							i2--;
-							if (i2 == 0)
+							remain--;
+							if (remain == 0)
 							{
 								break;
 							}
@@ -410,7 +408,7 @@ namespace eel
 
 			public Vector3 fv1;
 
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 		}
 
 		private class Block

@@ -45,9 +45,9 @@ namespace eel
 
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag && base.CanEmit())
+			float frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable && base.CanEmit())
 			{
 				this.m_emit_frame -= elapsed_frame;
 				if (this.m_emit_frame <= 0f)
@@ -55,90 +55,89 @@ namespace eel
 					Vector3 position = this.m_plug.transform.position;
 					while (this.m_emit_frame <= 0f)
 					{
-						float num2 = num;
-						float num3 = num2 / (float)this.m_plug.frame_num;
-						int num4 = 2;
-						float num5 = -this.m_emit_frame;
-						for (; num4 > 0; num4--)
+						float t = frame / this.m_plug.frame_num;
+						int count = 2;
+						float overshoot = -this.m_emit_frame;
+						for (; count > 0; count--)
 						{
-							float num6 = 45f + this.m_rand.GetFloatSymmetry(15f);
-							if (num5 <= num6)
+							float life = 45f + this.m_rand.GetFloatSymmetry(15f);
+							if (overshoot <= life)
 							{
 								EeL_btl_crumble01_km02_a05p0.Ptcl newPtcl = null;
-								int num7 = this.m_find_x;
-								int num8 = this.m_find_y;
-								int num9 = 32;
-								while (num9 > 0)
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
+								int rest = 32;
+								while (rest > 0)
 								{
-									EeL_btl_crumble01_km02_a05p0.Block block = this.m_blocks[num8];
-									while (num7 < 16)
+									EeL_btl_crumble01_km02_a05p0.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
-										if (block.ptcls[num7].frame == 3.40282347E+38f)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											newPtcl = block.ptcls[num7];
+											newPtcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = num7 + 1;
-											this.m_find_y = num8;
-											num9 = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											rest = 0;
 											break;
 										}
-										num7++;
-										num9--;
+										find_x++;
+										rest--;
 									}
-									num7 = 0;
-									num8++;
-									if (num8 >= 2)
+									find_x = 0;
+									find_y++;
+									if (find_y >= 2)
 									{
-										num8 = 0;
+										find_y = 0;
 									}
 								}
-								this.m_find_x = num7;
-								this.m_find_y = num8;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (newPtcl != null)
 								{
-									newPtcl.life = num6;
-									newPtcl.frame = -num5;
+									newPtcl.life = life;
+									newPtcl.frame = -overshoot;
 									newPtcl.init_pos = position;
-									float num10;
-									float num11;
+									float sin;
+									float cos;
 									// Start offsets fill an ellipse, 0.1 wide and 0.75 tall. The
 									// square root spreads them evenly over its area.
-									rymSinCos.Get(this.m_rand.GetFloat(3.14159274f), out num10, out num11);
-									float floatSymmetry = rymUtil.FastSqrt(this.m_rand.GetFloat());
-									newPtcl.pos.x = 0.1f * floatSymmetry * num10;
-									newPtcl.pos.y = 0.75f * floatSymmetry * num11;
-									floatSymmetry *= 1.57079637f;
-									float num12;
-									float num13;
-									rymSinCos.Get(floatSymmetry, out num12, out num13);
+									rymSinCos.Get(this.m_rand.GetFloat(rymUtil.PI), out sin, out cos);
+									float r = rymUtil.FastSqrt(this.m_rand.GetFloat());
+									newPtcl.pos.x = 0.1f * r * sin;
+									newPtcl.pos.y = 0.75f * r * cos;
+									r *= rymUtil.PI_2;
+									float sin_r;
+									float cos_r;
+									rymSinCos.Get(r, out sin_r, out cos_r);
 									// Depth is pushed towards plus or minus 1 and scaled by the
 									// radial term, so puffs form a thin shell up to 3 units deep.
-									floatSymmetry = this.m_rand.GetFloatSymmetry();
-									if (floatSymmetry >= 0f)
+									r = this.m_rand.GetFloatSymmetry();
+									if (r >= 0f)
 									{
-										floatSymmetry = 1f - floatSymmetry * floatSymmetry;
+										r = 1f - r * r;
 									}
 									else
 									{
-										floatSymmetry = -1f + floatSymmetry * floatSymmetry;
+										r = -1f + r * r;
 									}
-									newPtcl.pos.z = 3f * floatSymmetry * rymUtil.FastSqrt(num13);
+									newPtcl.pos.z = 3f * r * rymUtil.FastSqrt(cos_r);
 									// The spin angle covers a 3-pi range centred on pi/2.
-									float floatSymmetry2 = 1.57079637f + this.m_rand.GetFloatSymmetry(4.71238899f);
-									rymUtil.QuaternionZXY(out newPtcl.rot, floatSymmetry2, 0f, 0f);
+									float rz = rymUtil.PI_2 + this.m_rand.GetFloatSymmetry(4.71238899f);
+									rymUtil.QuaternionZXY(out newPtcl.rot, rz, 0f, 0f);
 									newPtcl.speed = newPtcl.pos;
 									newPtcl.speed.Normalize();
-									rymUtil.RotateZXY(ref newPtcl.speed, this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f));
-									float num14;
-									float num15;
+									rymUtil.RotateZXY(ref newPtcl.speed, this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S));
+									float scale_x;
+									float scale_y;
 									// One random value is added to both axes, so each puff stays
 									// square, sized 1.0 to 1.5.
-									float floatSymmetry3 = this.m_rand.GetFloatSymmetry(0.25f);
-									num14 = 1.25f + floatSymmetry3;
-									num15 = 1.25f + floatSymmetry3;
-									newPtcl.scale_x = num14;
-									newPtcl.scale_y = num15;
+									float size = this.m_rand.GetFloatSymmetry(0.25f);
+									scale_x = 1.25f + size;
+									scale_y = 1.25f + size;
+									newPtcl.scale_x = scale_x;
+									newPtcl.scale_y = scale_y;
 									newPtcl.unique = this.m_rand.GetUIntMax();
 								}
 							}
@@ -152,19 +151,19 @@ namespace eel
 
 		private void P(float elapsed_frame)
 		{
-			Vector3 vector;
-			Vector3 vector2;
-			Vector3 vector3;
-			Vector3 vector6;
-			Vector3 vector7;
-			Quaternion identity;
-			rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out vector, out identity, out vector2, out rymMatrix3x, out vector3, out vector6, out vector7);
-			bool flag = elapsed_frame > 0f;
-			Vector2 value = new Vector2(0f, 0f);
-			Vector2 value2 = new Vector2(1f, 1f);
-			Vector2 vector4 = new Vector2();
-			Vector2 vector5 = new Vector2();
+			Vector3 emit_pos;
+			Vector3 emit_scale;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			Quaternion emit_rot;
+			rymMatrix3x3 rot_mat;
+			bool scaled = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out rot_mat, out pos, out right, out up);
+			bool update = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv_a = new Vector2();
+			Vector2 uv_b = new Vector2();
 			Color real_color = this.m_plug.real_color;
 			Color color = new Color();
 			// This forces a full colour write every frame, so the else branch with SetVtxAlpha
@@ -173,9 +172,9 @@ namespace eel
 			color.r = real_color.r * 0.502935f;
 			color.g = real_color.g * 0.502935f;
 			color.b = real_color.b * 0.491194f;
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
-			Quaternion identity2 = Quaternion.identity;
-			Vector3 one = Vector3.one;
+			bool update_color = this.m_plug.update_color || this.m_update_color;
+			Quaternion ptcl_rot = Quaternion.identity;
+			Vector3 ptcl_scale = Vector3.one;
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
 			EeL_btl_crumble01_km02_a05p0.Block[] blocks = this.m_blocks;
@@ -188,153 +187,149 @@ namespace eel
 				}
 				if (block.use_count > 0)
 				{
-					int i2 = block.use_count;
+					int remain = block.use_count;
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_crumble01_km02_a05p0.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num = block.idx_top + (j << 2);
-							float num2;
-							float num3;
-							float num4;
-							if (!flag)
+							int idx = block.idx_top + (j << 2);
+							float step;
+							float rate;
+							if (!update)
 							{
-								float frame = ptcl.frame;
-								num4 = frame;
-								num3 = num4 / ptcl.life;
+								rate = ptcl.frame / ptcl.life;
 							}
 							else
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num2 = elapsed_frame;
-									ptcl.frame += num2;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
-									num2 = -ptcl.frame;
-									ptcl.frame = num2;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								if (ptcl.frame > ptcl.life)
 								{
-									base.ClearVtx(num);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(idx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									i2--;
-									if (i2 == 0)
+									remain--;
+									if (remain == 0)
 									{
 										break;
 									}
 									continue;
 								}
-								num4 = ptcl.frame;
-								num3 = num4 / ptcl.life;
-								float num5 = num3;
+								rate = ptcl.frame / ptcl.life;
+								float ease = rate;
 								// An ease-out curve on the 0..1 age; multiplying speed by 0.04
 								// times (1 - curve) brings the puff to a stop at the end of its
 								// life.
-								num5 = -num5 * (num5 - 2f);
-								num2 *= 0.04f + -0.04f * num5;
-								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * num2;
-								ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * num2;
-								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * num2;
+								ease = -ease * (ease - 2f);
+								step *= 0.04f + -0.04f * ease;
+								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * step;
+								ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * step;
+								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * step;
 							}
-							identity2 = ptcl.rot;
-							float num6;
-							float num7;
-							float num9;
+							ptcl_rot = ptcl.rot;
+							float k;
+							float k2;
+							float scale_t;
 							// Size falls from full to half over the first 10% of life, then grows
 							// back to full; for example, age 0.55 gives 0.5 + 0.5*0.5 = 0.75.
-							if ((num9 = num3) < 0.1f)
+							if ((scale_t = rate) < 0.1f)
 							{
-								num9 *= 10f;
-								num6 = 1f + -0.5f * num9;
-								num7 = 1f + -0.5f * num9;
+								scale_t *= 10f;
+								k = 1f + -0.5f * scale_t;
+								k2 = 1f + -0.5f * scale_t;
 							}
 							else
 							{
-								num9 = (num9 - 0.1f) * 1.11111116f;
-								num6 = 0.5f + 0.5f * num9;
-								num7 = 0.5f + 0.5f * num9;
+								scale_t = (scale_t - 0.1f) * 1.11111116f;
+								k = 0.5f + 0.5f * scale_t;
+								k2 = 0.5f + 0.5f * scale_t;
 							}
-							one.x = ptcl.scale_x * num6;
-							one.y = ptcl.scale_y * num7;
-							float num8;
+							ptcl_scale.x = ptcl.scale_x * k;
+							ptcl_scale.y = ptcl.scale_y * k2;
+							float alpha_t;
 							// Alpha rises from 0 to 1 over the first 20% of life, then falls
 							// linearly to 0 at its end.
-							if ((num8 = num3) < 0.2f)
+							if ((alpha_t = rate) < 0.2f)
 							{
-								num8 *= 5f;
-								num6 = num8;
+								alpha_t *= 5f;
+								k = alpha_t;
 							}
 							else
 							{
-								num8 = (num8 - 0.2f) * 1.25f;
-								num6 = 1f - num8;
+								alpha_t = (alpha_t - 0.2f) * 1.25f;
+								k = 1f - alpha_t;
 							}
-							color.a = real_color.a * num6;
+							color.a = real_color.a * k;
 							if ((ptcl.unique & 65536u) == 0u)
 							{
-								vector4.x = value2.x;
-								vector5.x = value.x;
+								uv_a.x = uv_max.x;
+								uv_b.x = uv_min.x;
 							}
 							else
 							{
-								vector4.x = value.x;
-								vector5.x = value2.x;
+								uv_a.x = uv_min.x;
+								uv_b.x = uv_max.x;
 							}
 							if ((ptcl.unique & 131072u) == 0u)
 							{
-								vector4.y = value2.y;
-								vector5.y = value.y;
+								uv_a.y = uv_max.y;
+								uv_b.y = uv_min.y;
 							}
 							else
 							{
-								vector4.y = value.y;
-								vector5.y = value2.y;
+								uv_a.y = uv_min.y;
+								uv_b.y = uv_max.y;
 							}
-							if (trs)
+							if (scaled)
 							{
-								vector3.x = ptcl.pos.x * vector2.x;
-								vector3.y = ptcl.pos.y * vector2.y;
-								vector3.z = ptcl.pos.z * vector2.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
-								vector3 = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out vector3, ref vector3);
-							vector3.x = vector3.x + vector.x;
-							vector3.y = vector3.y + vector.y;
-							vector3.z = vector3.z + vector.z;
+							rot_mat.GetRotate(out pos, ref pos);
+							pos.x = pos.x + emit_pos.x;
+							pos.y = pos.y + emit_pos.y;
+							pos.z = pos.z + emit_pos.z;
 							// Puffs have no drift terms, so adding the origin and then taking it
 							// off leaves the position unchanged.
-							base.Rot2VecBB(out vector6, out vector7, ref identity2);
-							vector3.x = vector3.x - vector.x;
-							vector3.y = vector3.y - vector.y;
-							vector3.z = vector3.z - vector.z;
-							float num12 = one.x * vector2.x;
-							float num13 = one.y * vector2.y;
-							vector6.x = vector6.x * num12;
-							vector6.y = vector6.y * num12;
-							vector6.z = vector6.z * num12;
-							vector7.x = vector7.x * num13;
-							vector7.y = vector7.y * num13;
-							vector7.z = vector7.z * num13;
-							base.SetVtxPos(num, ref vector3, ref vector6, ref vector7);
-							rymFXParticle2Base.SetVtxUV(uvs, num, ref vector4, ref vector5);
-							if (flag2)
+							base.Rot2VecBB(out right, out up, ref ptcl_rot);
+							pos.x = pos.x - emit_pos.x;
+							pos.y = pos.y - emit_pos.y;
+							pos.z = pos.z - emit_pos.z;
+							float size_x = ptcl_scale.x * emit_scale.x;
+							float size_y = ptcl_scale.y * emit_scale.y;
+							right.x = right.x * size_x;
+							right.y = right.y * size_x;
+							right.z = right.z * size_x;
+							up.x = up.x * size_y;
+							up.y = up.y * size_y;
+							up.z = up.z * size_y;
+							base.SetVtxPos(idx, ref pos, ref right, ref up);
+							rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv_a, ref uv_b);
+							if (update_color)
 							{
-								rymFXParticle2Base.SetVtxColor(colors, num, ref color);
+								rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 							}
 							else
 							{
-								rymFXParticle2Base.SetVtxAlpha(colors, num, ref color);
+								rymFXParticle2Base.SetVtxAlpha(colors, idx, ref color);
 							}
-							i2--;
-							if (i2 == 0)
+							remain--;
+							if (remain == 0)
 							{
 								break;
 							}
@@ -362,7 +357,7 @@ namespace eel
 
 			public uint unique;
 
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 		}
 
 		private class Block

@@ -472,8 +472,8 @@ namespace eel
 		private void Proc01(float elapsed_frame, float cur_frame)
 		{
 			float lframe = cur_frame - m_plug.start;
-			bool flag = m_plug.IsEnable(cur_frame);
-			if (flag && CanEmit())
+			bool enable = m_plug.IsEnable(cur_frame);
+			if (enable && CanEmit())
 			{
 				m_emit_frame -= elapsed_frame;
 				if (m_emit_frame <= 0f)
@@ -481,79 +481,78 @@ namespace eel
 					Vector3 position = m_plug.transform.position;
 					while (m_emit_frame <= 0f)
 					{
-						float num = lframe;
 						// The normalised time is computed and discarded; the ratio has no effect
 						// on emission.
-						_ = num / m_plug.frame_num;
-						int num2 = 2;
-						float num3 = 0f - m_emit_frame;
-						for (; num2 > 0; num2--)
+						_ = lframe / m_plug.frame_num;
+						int count = 2;
+						float overshoot = 0f - m_emit_frame;
+						for (; count > 0; count--)
 						{
-							float num4 = 45f + m_rand.GetFloatSymmetry(15f);
-							if (num3 <= num4)
+							float life = 45f + m_rand.GetFloatSymmetry(15f);
+							if (overshoot <= life)
 							{
 								Ptcl ptcl = null;
-								int num5 = m_find_x;
-								int num6 = m_find_y;
-								int num7 = 32;
-								while (num7 > 0)
+								int find_x = m_find_x;
+								int find_y = m_find_y;
+								int rest = 32;
+								while (rest > 0)
 								{
-									Block block = m_blocks[num6];
-									for (; num5 < 16; num5++)
+									Block block = m_blocks[find_y];
+									for (; find_x < 16; find_x++)
 									{
-										if (block.ptcls[num5].frame == float.MaxValue)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											ptcl = block.ptcls[num5];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											m_active_num++;
-											m_find_x = num5 + 1;
-											m_find_y = num6;
-											num7 = 0;
+											m_find_x = find_x + 1;
+											m_find_y = find_y;
+											rest = 0;
 											break;
 										}
-										num7--;
+										rest--;
 									}
-									num5 = 0;
+									find_x = 0;
 									// The second layer has only two blocks, so the cursor wraps at
 									// 2 and the scan limit is 32.
-									if (++num6 >= 2)
+									if (++find_y >= 2)
 									{
-										num6 = 0;
+										find_y = 0;
 									}
 								}
-								m_find_x = num5;
-								m_find_y = num6;
+								m_find_x = find_x;
+								m_find_y = find_y;
 								if (ptcl != null)
 								{
-									ptcl.life = num4;
-									ptcl.frame = 0f - num3;
+									ptcl.life = life;
+									ptcl.frame = 0f - overshoot;
 									ptcl.init_pos = position;
 									rhyme.rymSinCos.Get(m_rand.GetFloat((float)Math.PI), out var sv, out var cv);
 									// The square root of a uniform value spreads spawn points
 									// evenly over the ellipse area instead of bunching at the
 									// centre, with radii 0.1 in x and 0.75 in y.
-									float num8 = rhyme.rymUtil.FastSqrt(m_rand.GetFloat());
-									ptcl.pos.x = 0.1f * num8 * sv;
-									ptcl.pos.y = 0.75f * num8 * cv;
-									num8 *= (float)Math.PI / 2f;
-									rhyme.rymSinCos.Get(num8, out var sv2, out var cv2);
-									num8 = m_rand.GetFloatSymmetry();
+									float r = rhyme.rymUtil.FastSqrt(m_rand.GetFloat());
+									ptcl.pos.x = 0.1f * r * sv;
+									ptcl.pos.y = 0.75f * r * cv;
+									r *= (float)Math.PI / 2f;
+									rhyme.rymSinCos.Get(r, out var sv2, out var cv2);
+									r = m_rand.GetFloatSymmetry();
 									// Maps the symmetric random value to plus or minus (1 - r
 									// squared), pushing z depth towards the extremes, then scales
 									// it by the root of the cosine so it narrows near the ellipse
 									// rim.
-									num8 = ((!(num8 >= 0f)) ? (-1f + num8 * num8) : (1f - num8 * num8));
-									ptcl.pos.z = 2f * num8 * rhyme.rymUtil.FastSqrt(cv2);
+									r = ((!(r >= 0f)) ? (-1f + r * r) : (1f - r * r));
+									ptcl.pos.z = 2f * r * rhyme.rymUtil.FastSqrt(cv2);
 									float ang = (float)Math.PI / 2f + m_rand.GetFloatSymmetry((float)Math.PI * 3f / 2f);
 									rhyme.rymUtil.QuaternionZXY(out ptcl.rot, ang, 0f, 0f);
 									ptcl.speed = ptcl.pos;
 									ptcl.speed.Normalize();
 									rhyme.rymUtil.RotateZXY(ref ptcl.speed, m_rand.GetFloatSymmetry((float)Math.PI / 6f), m_rand.GetFloatSymmetry((float)Math.PI / 6f), m_rand.GetFloatSymmetry((float)Math.PI / 6f));
-									float num9 = m_rand.GetFloatSymmetry(0.25f);
-									float num10 = 1f + num9;
-									float num11 = 1f + num9;
-									ptcl.scale_x = num10;
-									ptcl.scale_y = num11;
+									float size = m_rand.GetFloatSymmetry(0.25f);
+									float scale_x = 1f + size;
+									float scale_y = 1f + size;
+									ptcl.scale_x = scale_x;
+									ptcl.scale_y = scale_y;
 									ptcl.unique = m_rand.GetUIntMax();
 								}
 							}
@@ -568,21 +567,21 @@ namespace eel
 		private void UpdateParticles(float elapsed_frame)
 		{
 			bool scaled = GetTRS(out var axis_pos, out var rot, out var axis_scl, out var mt, out var v, out var bb_right, out var bb_up);
-			bool flag = elapsed_frame > 0f;
-			Vector2 p = new Vector2(0f, 0f);
-			Vector2 p2 = new Vector2(1f, 1f);
-			Vector2 v2 = default(Vector2);
-			Vector2 v3 = default(Vector2);
-			Color val = m_plug.real_color;
+			bool advance = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv_a = default(Vector2);
+			Vector2 uv_b = default(Vector2);
+			Color real_color = m_plug.real_color;
 			Color color = default(Color);
 			// Tint matches the mesh colour given in Init, so rewritten colours keep the same grey.
-			color.r = val.r * 0.502935f;
-			color.g = val.g * 0.502935f;
-			color.b = val.b * 0.491194f;
+			color.r = real_color.r * 0.502935f;
+			color.g = real_color.g * 0.502935f;
+			color.b = real_color.b * 0.491194f;
 			// Forced on every frame so the per-particle alpha fade is always written with the full
 			// colour.
 			m_update_color = true;
-			bool flag2 = m_plug.update_color || m_update_color;
+			bool update_color = m_plug.update_color || m_update_color;
 			Quaternion q = default(Quaternion);
 			Vector3 s = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = m_uvs;
@@ -598,26 +597,26 @@ namespace eel
 				{
 					continue;
 				}
-				int num = block.use_count;
-				for (int num2 = 15; num2 >= 0; num2--)
+				int remain = block.use_count;
+				for (int i = 15; i >= 0; i--)
 				{
-					Ptcl ptcl = block.ptcls[num2];
+					Ptcl ptcl = block.ptcls[i];
 					if (!(ptcl.frame == float.MaxValue))
 					{
-						int idx = block.idx_top + (num2 << 2);
-						float num3;
-						if (flag)
+						int idx = block.idx_top + (i << 2);
+						float rate;
+						if (advance)
 						{
-							float num4;
+							float step;
 							if (ptcl.frame >= 0f)
 							{
-								num4 = elapsed_frame;
-								ptcl.frame += num4;
+								step = elapsed_frame;
+								ptcl.frame += step;
 							}
 							else
 							{
-								num4 = 0f - ptcl.frame;
-								ptcl.frame = num4;
+								step = 0f - ptcl.frame;
+								ptcl.frame = step;
 							}
 							if (ptcl.frame > ptcl.life)
 							{
@@ -625,95 +624,93 @@ namespace eel
 								ptcl.frame = float.MaxValue;
 								block.use_count--;
 								m_active_num--;
-								if (--num == 0)
+								if (--remain == 0)
 								{
 									break;
 								}
 								continue;
 							}
-							float num5 = ptcl.frame;
-							num3 = num5 / ptcl.life;
+							rate = ptcl.frame / ptcl.life;
 							// Ease-out curve rate(2 - rate): speed factor 0.04 at birth falls to 0
 							// at end of life, e.g. rate 0.5 gives 0.75 and 0.01.
-							float num6 = (0f - num3) * (num3 - 2f);
-							float num7 = 0.04f + -0.04f * num6;
-							num4 *= num7;
-							ptcl.pos.x += ptcl.speed.x * num4;
-							ptcl.pos.y += ptcl.speed.y * num4;
-							ptcl.pos.z += ptcl.speed.z * num4;
+							float ease = (0f - rate) * (rate - 2f);
+							float move_rate = 0.04f + -0.04f * ease;
+							step *= move_rate;
+							ptcl.pos.x += ptcl.speed.x * step;
+							ptcl.pos.y += ptcl.speed.y * step;
+							ptcl.pos.z += ptcl.speed.z * step;
 						}
 						else
 						{
-							float num5 = ptcl.frame;
-							num3 = num5 / ptcl.life;
+							rate = ptcl.frame / ptcl.life;
 						}
 						q = ptcl.rot;
-						float num10;
-						float num12;
+						float scl_x;
+						float scl_y;
 						// Size drops from 1 to 0.5 in the first 10% of life, then grows back to 1
 						// by the end; 1.111111 is 1 / 0.9.
-						if (num3 < 0.1f)
+						if (rate < 0.1f)
 						{
-							float num8 = num3 * 10f;
-							float num9 = 1f + -0.5f * num8;
-							num10 = num9;
-							num12 = num9;
+							float t = rate * 10f;
+							float scl = 1f + -0.5f * t;
+							scl_x = scl;
+							scl_y = scl;
 						}
 						else
 						{
-							float num8 = (num3 - 0.1f) * 1.111111f;
-							float num11 = 0.5f + 0.5f * num8;
-							num10 = num11;
-							num12 = num11;
+							float t = (rate - 0.1f) * 1.111111f;
+							float scl = 0.5f + 0.5f * t;
+							scl_x = scl;
+							scl_y = scl;
 						}
-						s.x = ptcl.scale_x * num10;
-						s.y = ptcl.scale_y * num12;
-						float num13;
+						s.x = ptcl.scale_x * scl_x;
+						s.y = ptcl.scale_y * scl_y;
+						float alpha;
 						// Alpha rises linearly to full by 20% of life, then fades to zero at the
 						// end; 1.25 is 1 / 0.8.
-						if (num3 < 0.2f)
+						if (rate < 0.2f)
 						{
-							float num8 = num3 * 5f;
-							num13 = num8;
+							float t = rate * 5f;
+							alpha = t;
 						}
 						else
 						{
-							float num8 = (num3 - 0.2f) * 1.25f;
-							num13 = 1f - num8;
+							float t = (rate - 0.2f) * 1.25f;
+							alpha = 1f - t;
 						}
-						color.a = val.a * num13;
+						color.a = real_color.a * alpha;
 						if ((ptcl.unique & 0x10000) == 0)
 						{
-							v2.x = p2.x;
-							v3.x = p.x;
+							uv_a.x = uv_max.x;
+							uv_b.x = uv_min.x;
 						}
 						else
 						{
-							v2.x = p.x;
-							v3.x = p2.x;
+							uv_a.x = uv_min.x;
+							uv_b.x = uv_max.x;
 						}
 						if ((ptcl.unique & 0x20000) == 0)
 						{
-							v2.y = p2.y;
-							v3.y = p.y;
+							uv_a.y = uv_max.y;
+							uv_b.y = uv_min.y;
 						}
 						else
 						{
-							v2.y = p.y;
-							v3.y = p2.y;
+							uv_a.y = uv_min.y;
+							uv_b.y = uv_max.y;
 						}
-						Vector3 v5;
+						Vector3 local;
 						if (scaled)
 						{
-							v5.x = ptcl.pos.x * axis_scl.x;
-							v5.y = ptcl.pos.y * axis_scl.y;
-							v5.z = ptcl.pos.z * axis_scl.z;
+							local.x = ptcl.pos.x * axis_scl.x;
+							local.y = ptcl.pos.y * axis_scl.y;
+							local.z = ptcl.pos.z * axis_scl.z;
 						}
 						else
 						{
-							v5 = ptcl.pos;
+							local = ptcl.pos;
 						}
-						mt.GetRotate(out var result, ref v5);
+						mt.GetRotate(out var result, ref local);
 						result.x += axis_pos.x;
 						result.y += axis_pos.y;
 						result.z += axis_pos.z;
@@ -721,17 +718,17 @@ namespace eel
 						result.x -= axis_pos.x;
 						result.y -= axis_pos.y;
 						result.z -= axis_pos.z;
-						float num14 = s.x * axis_scl.x;
-						float num15 = s.y * axis_scl.y;
-						right.x *= num14;
-						right.y *= num14;
-						right.z *= num14;
-						up.x *= num15;
-						up.y *= num15;
-						up.z *= num15;
+						float size_x = s.x * axis_scl.x;
+						float size_y = s.y * axis_scl.y;
+						right.x *= size_x;
+						right.y *= size_x;
+						right.z *= size_x;
+						up.x *= size_y;
+						up.y *= size_y;
+						up.z *= size_y;
 						SetVtxPos(idx, ref result, ref right, ref up);
-						rhyme.rymFXParticle2Base.SetVtxUV(uvs, idx, ref v2, ref v3);
-						if (flag2)
+						rhyme.rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv_a, ref uv_b);
+						if (update_color)
 						{
 							rhyme.rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 						}
@@ -739,7 +736,7 @@ namespace eel
 						{
 							rhyme.rymFXParticle2Base.SetVtxAlpha(colors, idx, ref color);
 						}
-						if (--num == 0)
+						if (--remain == 0)
 						{
 							break;
 						}

@@ -43,9 +43,9 @@ namespace eel {
 
         private void Emit(float elapsed_frame, float cur_frame, bool enable_skip)
         {
-            float num = cur_frame - base.m_plug.start;
-            bool flag = base.m_plug.IsEnable(cur_frame);
-            if (flag && base.CanEmit())
+            float frame = cur_frame - base.m_plug.start;
+            bool enable = base.m_plug.IsEnable(cur_frame);
+            if (enable && base.CanEmit())
             {
                 base.m_emit_frame -= elapsed_frame;
                 if (base.m_emit_frame <= 0f)
@@ -53,39 +53,38 @@ namespace eel {
                     Vector3 position = base.m_plug.transform.position;
                     while (base.m_emit_frame <= 0f)
                     {
-                        float num2 = num;
-                        float b = num2 / base.m_plug.frame_num;
+                        float t = frame / base.m_plug.frame_num;
                         // Each burst tries to spawn 3 particles, and a burst fires every 2 frames.
-                        int num5 = 3;
-                        float num6 = -base.m_emit_frame;
-                        for (; num5 > 0; num5--)
+                        int count = 3;
+                        float overshoot = -base.m_emit_frame;
+                        for (; count > 0; count--)
                         {
-                            float num4 = 45f + base.m_rand.GetFloatSymmetry(15f);
-                            if (num6 <= num4)
+                            float life = 45f + base.m_rand.GetFloatSymmetry(15f);
+                            if (overshoot <= life)
                             {
-                                Ptcl e = null;
+                                Ptcl ptcl = null;
                                 int find_x = base.m_find_x;
                                 int find_y = base.m_find_y;
                                 // Bounded circular search over all 48 slots. When the pool is
                                 // full, the particle is dropped.
-                                int num8 = 0x30;
-                                while (num8 > 0)
+                                int rest = 0x30;
+                                while (rest > 0)
                                 {
                                     Block block = this.m_blocks[find_y];
                                     while (find_x < 0x10)
                                     {
                                         if (block.ptcls[find_x].frame == 3.402823E+38f)
                                         {
-                                            e = block.ptcls[find_x];
+                                            ptcl = block.ptcls[find_x];
                                             block.use_count += 1;
                                             base.m_active_num += 1;
                                             base.m_find_x = find_x + 1;
                                             base.m_find_y = find_y;
-                                            num8 = 0;
+                                            rest = 0;
                                             break;
                                         }
                                         find_x += 1;
-                                        num8 -= 1;
+                                        rest -= 1;
                                     }
                                     find_x = 0;
                                     if ((find_y += 1) >= 3)
@@ -97,52 +96,52 @@ namespace eel {
                                 // the resume point set on a hit.
                                 base.m_find_x = find_x;
                                 base.m_find_y = find_y;
-                                if (e != null)
+                                if (ptcl != null)
                                 {
-                                    e.life = num4;
+                                    ptcl.life = life;
                                     // A negative frame back-dates a particle from a catch-up burst
                                     // by how overdue that burst was.
-                                    e.frame = -num6;
-                                    e.init_pos = position;
+                                    ptcl.frame = -overshoot;
+                                    ptcl.init_pos = position;
+                                    float sin;
                                     float cos;
-                                    float f;
                                     // The spawn disc is flattened: a sqrt-distributed radius fills
                                     // it evenly, with X spread 0.1 and Y spread 0.75, over a
                                     // half-circle angle.
-                                    rymSinCos.Get(base.m_rand.GetFloat(3.141593f), out cos, out f);
-                                    float d = rymUtil.FastSqrt(base.m_rand.GetFloat());
-                                    e.pos.x = (0.1f * d) * cos;
-                                    e.pos.y = (0.75f * d) * f;
-                                    d *= 1.570796f;
-                                    float num13;
-                                    float num14;
-                                    rymSinCos.Get(d, out num13, out num14);
-                                    d = base.m_rand.GetFloatSymmetry();
-                                    if (d >= 0f)
+                                    rymSinCos.Get(base.m_rand.GetFloat(3.141593f), out sin, out cos);
+                                    float r = rymUtil.FastSqrt(base.m_rand.GetFloat());
+                                    ptcl.pos.x = (0.1f * r) * sin;
+                                    ptcl.pos.y = (0.75f * r) * cos;
+                                    r *= 1.570796f;
+                                    float sin_r;
+                                    float cos_r;
+                                    rymSinCos.Get(r, out sin_r, out cos_r);
+                                    r = base.m_rand.GetFloatSymmetry();
+                                    if (r >= 0f)
                                     {
-                                        d = 1f - (d * d);
+                                        r = 1f - (r * r);
                                     }
                                     else
                                     {
-                                        d = -1f + (d * d);
+                                        r = -1f + (r * r);
                                     }
                                     // Depth range narrows with radius: the sqrt of the cosine of
-                                    // radius * pi/2 tapers to zero at the rim, and the 1 - d^2
+                                    // radius * pi/2 tapers to zero at the rim, and the 1 - r^2
                                     // shaping pushes samples toward ±2.5.
-                                    e.pos.z = (2.5f * d) * rymUtil.FastSqrt(num14);
-                                    float c = 1.570796f + base.m_rand.GetFloatSymmetry(4.712389f);
-                                    rymUtil.QuaternionZXY(out e.rot, c, 0f, 0f);
-                                    e.speed = e.pos;
-                                    e.speed.Normalize();
-                                    rymUtil.RotateZXY(ref e.speed, base.m_rand.GetFloatSymmetry(0.523599f), base.m_rand.GetFloatSymmetry(0.523599f), base.m_rand.GetFloatSymmetry(0.523599f));
+                                    ptcl.pos.z = (2.5f * r) * rymUtil.FastSqrt(cos_r);
+                                    float rz = 1.570796f + base.m_rand.GetFloatSymmetry(4.712389f);
+                                    rymUtil.QuaternionZXY(out ptcl.rot, rz, 0f, 0f);
+                                    ptcl.speed = ptcl.pos;
+                                    ptcl.speed.Normalize();
+                                    rymUtil.RotateZXY(ref ptcl.speed, base.m_rand.GetFloatSymmetry(0.523599f), base.m_rand.GetFloatSymmetry(0.523599f), base.m_rand.GetFloatSymmetry(0.523599f));
                                     // One random value feeds both axes, so puffs stay square,
                                     // sized from 0.75 to 1.25.
-                                    float num10 = base.m_rand.GetFloatSymmetry(0.25f);
-                                    float num11 = 1f + num10;
-                                    float num12 = 1f + num10;
-                                    e.scale_x = num11;
-                                    e.scale_y = num12;
-                                    e.unique = base.m_rand.GetUIntMax();
+                                    float size = base.m_rand.GetFloatSymmetry(0.25f);
+                                    float scale_x = 1f + size;
+                                    float scale_y = 1f + size;
+                                    ptcl.scale_x = scale_x;
+                                    ptcl.scale_y = scale_y;
+                                    ptcl.unique = base.m_rand.GetUIntMax();
                                 }
                             }
                         }
@@ -155,29 +154,29 @@ namespace eel {
 
         private void UpdateVertex(float elapsed_frame)
         {
-            Vector3 c;
+            Vector3 emit_scale;
             Quaternion rotation;
-            Vector3 vector3;
-            Vector3 result;
-            Vector3 vin;
-            Vector3 vout;
-            rymMatrix3x3 m_matrix;
-            bool is_m = base.GetTRS(out vector3, out rotation, out c, out m_matrix, out vin, out result, out vout);
+            Vector3 emit_pos;
+            Vector3 right;
+            Vector3 pos;
+            Vector3 up;
+            rymMatrix3x3 rot_mat;
+            bool scaled = base.GetTRS(out emit_pos, out rotation, out emit_scale, out rot_mat, out pos, out right, out up);
             bool is_update = elapsed_frame > 0f;
-            Vector2 vector = new Vector2(0f, 0f);
-            Vector2 vector2 = new Vector2(1f, 1f);
-            Vector2 vector4 = new Vector2();
-            Vector2 vector5 = new Vector2();
-            Color wt_cullcolor = base.m_plug.real_color;
-            Color c2 = new Color();
+            Vector2 uv_min = new Vector2(0f, 0f);
+            Vector2 uv_max = new Vector2(1f, 1f);
+            Vector2 uv_a = new Vector2();
+            Vector2 uv_b = new Vector2();
+            Color real_color = base.m_plug.real_color;
+            Color color = new Color();
             // Setting the flag on every call forces the full colour path; the alpha-only branch
             // below is never reached while it is set.
             base.m_update_color = true;
             // The grey tint matches the one given to InitMesh, so the vertex colour keeps the same
             // hue while alpha animates.
-            c2.r = wt_cullcolor.r * 0.502935f;
-            c2.g = wt_cullcolor.g * 0.502935f;
-            c2.b = wt_cullcolor.b * 0.491194f;
+            color.r = real_color.r * 0.502935f;
+            color.g = real_color.g * 0.502935f;
+            color.b = real_color.b * 0.491194f;
             bool update_color = base.m_plug.update_color || base.m_update_color;
             Quaternion q = new Quaternion();
             Vector3 scale = new Vector3(1f, 1f, 1f);
@@ -191,36 +190,34 @@ namespace eel {
                 }
                 if (block.use_count > 0)
                 {
-                    int num2 = block.use_count;
-                    for (int num = 15; num >= 0; num--)
+                    int remain = block.use_count;
+                    for (int i = 15; i >= 0; i--)
                     {
-                        float num1;
-                        Ptcl ptcl = block.ptcls[num];
+                        float step;
+                        Ptcl ptcl = block.ptcls[i];
                         // float.MaxValue in frame marks a free slot. Live particles are visited
-                        // from high index to low until num2 reaches zero.
+                        // from high index to low until remain reaches zero.
                         if (ptcl.frame != 3.402823E+38f)
                         {
-                            int idx = block.idx_top + (num << 2);
-                            float y;
-                            float num13;
+                            int idx = block.idx_top + (i << 2);
+                            float rate;
                             if (!is_update)
                             {
-                                num13 = ptcl.frame;
-                                y = num13 / ptcl.life;
+                                rate = ptcl.frame / ptcl.life;
                             }
                             else
                             {
                                 if (ptcl.frame >= 0f)
                                 {
-                                    num1 = elapsed_frame;
-                                    ptcl.frame += num1;
+                                    step = elapsed_frame;
+                                    ptcl.frame += step;
                                 }
                                 else
                                 {
                                     // A back-dated particle catches up by its overdue time on its
                                     // first update.
-                                    num1 = -ptcl.frame;
-                                    ptcl.frame = num1;
+                                    step = -ptcl.frame;
+                                    ptcl.frame = step;
                                 }
                                 if (ptcl.frame > ptcl.life)
                                 {
@@ -228,122 +225,121 @@ namespace eel {
                                     ptcl.frame = 3.402823E+38f;
                                     block.use_count -= 1;
                                     base.m_active_num -= 1;
-                                    num2 -= 1;
-                                    if (num2 == 0)
+                                    remain -= 1;
+                                    if (remain == 0)
                                     {
                                         break;
                                     }
                                     continue;
                                 }
-                                num13 = ptcl.frame;
-                                y = num13 / ptcl.life;
-                                float num16;
-                                float num15 = y;
+                                rate = ptcl.frame / ptcl.life;
+                                float move_rate;
+                                float ease = rate;
                                 // Ease-out: speed falls from 0.04 per frame at birth to zero at
                                 // the end of life. Example: at half life the factor is 0.75, so
                                 // speed is 0.01.
-                                num15 = -num15 * (num15 - 2f);
-                                num16 = 0.04f + (-0.04f * num15);
-                                num1 *= num16;
-                                ptcl.pos.x += ptcl.speed.x * num1;
-                                ptcl.pos.y += ptcl.speed.y * num1;
-                                ptcl.pos.z += ptcl.speed.z * num1;
+                                ease = -ease * (ease - 2f);
+                                move_rate = 0.04f + (-0.04f * ease);
+                                step *= move_rate;
+                                ptcl.pos.x += ptcl.speed.x * step;
+                                ptcl.pos.y += ptcl.speed.y * step;
+                                ptcl.pos.z += ptcl.speed.z * step;
                             }
                             q = ptcl.rot;
-                            float num17;
-                            float num18;
-                            float num6 = y;
+                            float scl_x;
+                            float scl_y;
+                            float scale_t = rate;
                             // Size drops from 100% to 50% over the first 10% of life, then grows
-                            // back to 100% by the end. Example: at y 0.55 the factor is 0.75.
-                            if (num6 < 0.1f)
+                            // back to 100% by the end. Example: at rate 0.55 the factor is 0.75.
+                            if (scale_t < 0.1f)
                             {
-                                num6 *= 10f;
-                                num17 = 1f + (-0.5f * num6);
-                                num18 = 1f + (-0.5f * num6);
+                                scale_t *= 10f;
+                                scl_x = 1f + (-0.5f * scale_t);
+                                scl_y = 1f + (-0.5f * scale_t);
                             }
                             else
                             {
-                                num6 = (num6 - 0.1f) * 1.111111f;
-                                num17 = 0.5f + (0.5f * num6);
-                                num18 = 0.5f + (0.5f * num6);
+                                scale_t = (scale_t - 0.1f) * 1.111111f;
+                                scl_x = 0.5f + (0.5f * scale_t);
+                                scl_y = 0.5f + (0.5f * scale_t);
                             }
-                            scale.x = ptcl.scale_x * num17;
-                            scale.y = ptcl.scale_y * num18;
-                            float a;
-                            float num7 = y;
+                            scale.x = ptcl.scale_x * scl_x;
+                            scale.y = ptcl.scale_y * scl_y;
+                            float alpha;
+                            float alpha_t = rate;
                             // Alpha fades in linearly over the first 20% of life, then fades out
-                            // linearly to zero at the end. Example: at y 0.6 alpha is 0.5.
-                            if (num7 < 0.2f)
+                            // linearly to zero at the end. Example: at rate 0.6 alpha is 0.5.
+                            if (alpha_t < 0.2f)
                             {
-                                num7 *= 5f;
-                                a = num7;
+                                alpha_t *= 5f;
+                                alpha = alpha_t;
                             }
                             else
                             {
-                                num7 = (num7 - 0.2f) * 1.25f;
-                                a = 1f - num7;
+                                alpha_t = (alpha_t - 0.2f) * 1.25f;
+                                alpha = 1f - alpha_t;
                             }
-                            c2.a = wt_cullcolor.a * a;
+                            color.a = real_color.a * alpha;
                             // Bits 16 and 17 of the random unique value mirror the whole texture
                             // in U and V, so puffs vary without extra atlas cells.
                             if ((ptcl.unique & 0x10000) == 0)
                             {
-                                vector4.x = vector2.x;
-                                vector5.x = vector.x;
+                                uv_a.x = uv_max.x;
+                                uv_b.x = uv_min.x;
                             }
                             else
                             {
-                                vector4.x = vector.x;
-                                vector5.x = vector2.x;
+                                uv_a.x = uv_min.x;
+                                uv_b.x = uv_max.x;
                             }
                             if ((ptcl.unique & 0x20000) == 0)
                             {
-                                vector4.y = vector2.y;
-                                vector5.y = vector.y;
+                                uv_a.y = uv_max.y;
+                                uv_b.y = uv_min.y;
                             }
                             else
                             {
-                                vector4.y = vector.y;
-                                vector5.y = vector2.y;
+                                uv_a.y = uv_min.y;
+                                uv_b.y = uv_max.y;
                             }
-                            if (is_m)
+                            if (scaled)
                             {
-                                vin.x = ptcl.pos.x * c.x;
-                                vin.y = ptcl.pos.y * c.y;
-                                vin.z = ptcl.pos.z * c.z;
+                                pos.x = ptcl.pos.x * emit_scale.x;
+                                pos.y = ptcl.pos.y * emit_scale.y;
+                                pos.z = ptcl.pos.z * emit_scale.z;
                             }
                             else
                             {
-                                vin = ptcl.pos;
+                                pos = ptcl.pos;
                             }
-                            m_matrix.GetRotate(out vin, ref vin);
-                            vin.x += vector3.x;
-                            vin.y += vector3.y;
-                            vin.z += vector3.z;
-                            base.Rot2VecBB(out result, out vout, ref q);
-                            vin.x -= vector3.x;
-                            vin.y -= vector3.y;
-                            vin.z -= vector3.z;
-                            float num10 = scale.x * c.x;
-                            float num11 = scale.y * c.y;
-                            result.x *= num10;
-                            result.y *= num10;
-                            result.z *= num10;
-                            vout.x *= num11;
-                            vout.y *= num11;
-                            vout.z *= num11;
-                            base.SetVtxPos(idx, ref vin, ref result, ref vout);
-                            SetVtxUV(uvs, idx, ref vector4, ref vector5);
+                            rot_mat.GetRotate(out pos, ref pos);
+                            pos.x += emit_pos.x;
+                            pos.y += emit_pos.y;
+                            pos.z += emit_pos.z;
+                            base.Rot2VecBB(out right, out up, ref q);
+                            pos.x -= emit_pos.x;
+                            pos.y -= emit_pos.y;
+                            pos.z -= emit_pos.z;
+                            float size_x = scale.x * emit_scale.x;
+                            float size_y = scale.y * emit_scale.y;
+                            right.x *= size_x;
+                            right.y *= size_x;
+                            right.z *= size_x;
+                            up.x *= size_y;
+                            up.y *= size_y;
+                            up.z *= size_y;
+                            base.SetVtxPos(idx, ref pos, ref right, ref up);
+                            SetVtxUV(uvs, idx, ref uv_a, ref uv_b);
                             if (update_color)
                             {
-                                SetVtxColor(colors, idx, ref c2);
+                                SetVtxColor(colors, idx, ref color);
                             }
                             else
                             {
-                                SetVtxAlpha(colors, idx, ref c2);
+                                SetVtxAlpha(colors, idx, ref color);
                             }
-                            num2 -= 1;
-                            if (num2 == 0)
+                            remain -= 1;
+                            if (remain == 0)
                             {
                                 break;
                             }

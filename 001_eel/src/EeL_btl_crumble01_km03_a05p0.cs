@@ -48,9 +48,9 @@ namespace eel
 
 		private void Update_Local(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag && base.CanEmit())
+			float frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable && base.CanEmit())
 			{
 				// Several emissions can fall due in one long frame; the loop below catches up
 				// every two frames, and the overshoot becomes a negative start frame for each
@@ -61,103 +61,102 @@ namespace eel
 					Vector3 position = this.m_plug.transform.position;
 					while (this.m_emit_frame <= 0f)
 					{
-						float num2 = num;
-						float num3 = num2 / this.m_plug.frame_num;
+						float t = frame / this.m_plug.frame_num;
 						// Up to four particles per emission tick.
-						int num4 = 4;
-						float num5 = -this.m_emit_frame;
-						for (; num4 > 0; num4--)
+						int count = 4;
+						float overshoot = -this.m_emit_frame;
+						for (; count > 0; count--)
 						{
-							float num6 = 45f + this.m_rand.GetFloatSymmetry(15f);
+							float life = 45f + this.m_rand.GetFloatSymmetry(15f);
 							// A particle whose lifetime already passed during the catch-up is
 							// skipped instead of spawned dead.
-							if (num5 <= num6)
+							if (overshoot <= life)
 							{
 								EeL_btl_crumble01_km03_a05p0.Ptcl ptcl = null;
-								int num7 = this.m_find_x;
-								int num8 = this.m_find_y;
-								int num9 = 64;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
+								int rest = 64;
 								// Scans at most all 64 slots once, wrapping from the last block to
 								// block 0 and resuming where the last search stopped.
-								while (num9 > 0)
+								while (rest > 0)
 								{
-									EeL_btl_crumble01_km03_a05p0.Block block = this.m_blocks[num8];
-									while (num7 < 16)
+									EeL_btl_crumble01_km03_a05p0.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
 										// float.MaxValue in frame marks a free slot; every Ptcl
 										// starts in that state.
-										if (block.ptcls[num7].frame == 3.402823E+38f)
+										if (block.ptcls[find_x].frame == 3.402823E+38f)
 										{
-											ptcl = block.ptcls[num7];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = num7 + 1;
-											this.m_find_y = num8;
-											num9 = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											rest = 0;
 											break;
 										}
-										num7++;
-										num9--;
+										find_x++;
+										rest--;
 									}
-									num7 = 0;
-									num8++;
-									if (num8 >= 4)
+									find_x = 0;
+									find_y++;
+									if (find_y >= 4)
 									{
-										num8 = 0;
+										find_y = 0;
 									}
 								}
 								// Stores where the scan stopped, so a full pool makes the next
 								// search start past the checked slots.
-								this.m_find_x = num7;
-								this.m_find_y = num8;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (ptcl == null)
 								{
 									// No free slot: the particle is dropped.
 									continue;
 								}
-								ptcl.life = num6;
+								ptcl.life = life;
 								// A negative frame carries the catch-up offset; Update_Ptcl flips
 								// it positive on its first update.
-								ptcl.frame = -num5;
+								ptcl.frame = -overshoot;
 								ptcl.init_pos = position;
-								float y;
-								float z;
-								rymSinCos.Get(this.m_rand.GetFloat(3.14159274f), out y, out z);
+								float sin;
+								float cos;
+								rymSinCos.Get(this.m_rand.GetFloat(rymUtil.PI), out sin, out cos);
 								// The square root of a uniform value spreads points evenly over a
 								// disc rather than crowding the centre.
-								float num10 = rymUtil.FastSqrt(this.m_rand.GetFloat());
-								ptcl.pos.x = 0.1f * num10 * y;
-								ptcl.pos.y = num10 * z;
-								num10 *= 1.57079637f;
-								float num11;
-								float num12;
-								rymSinCos.Get(num10, out num11, out num12);
+								float r = rymUtil.FastSqrt(this.m_rand.GetFloat());
+								ptcl.pos.x = 0.1f * r * sin;
+								ptcl.pos.y = r * cos;
+								r *= rymUtil.PI_2;
+								float sin_r;
+								float cos_r;
+								rymSinCos.Get(r, out sin_r, out cos_r);
 								// 1 - r² with the sign of r pushes z toward ±1, so fragments start
 								// near the front or back.
-								num10 = this.m_rand.GetFloatSymmetry();
-								if (num10 >= 0f)
+								r = this.m_rand.GetFloatSymmetry();
+								if (r >= 0f)
 								{
-									num10 = 1f - num10 * num10;
+									r = 1f - r * r;
 								}
 								else
 								{
-									num10 = -1f + num10 * num10;
+									r = -1f + r * r;
 								}
-								ptcl.pos.z = 4f * num10 * rymUtil.FastSqrt(num12);
-								float z2 = 1.57079637f + this.m_rand.GetFloatSymmetry(4.712389f);
-								rymUtil.QuaternionZXY(out ptcl.rot, z2, 0f, 0f);
+								ptcl.pos.z = 4f * r * rymUtil.FastSqrt(cos_r);
+								float rz = rymUtil.PI_2 + this.m_rand.GetFloatSymmetry(4.712389f);
+								rymUtil.QuaternionZXY(out ptcl.rot, rz, 0f, 0f);
 								// Initial direction is outward from the spawn point, then jittered
 								// by up to ±30° on each axis.
 								ptcl.speed = ptcl.pos;
 								ptcl.speed.Normalize();
-								rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f));
-								float num13;
-								float num14;
-								float floatSymmetry = this.m_rand.GetFloatSymmetry(0.5f);
-								num13 = 2f + floatSymmetry;
-								num14 = 2f + floatSymmetry;
-								ptcl.scale_x = num13;
-								ptcl.scale_y = num14;
+								rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S));
+								float scale_x;
+								float scale_y;
+								float size = this.m_rand.GetFloatSymmetry(0.5f);
+								scale_x = 2f + size;
+								scale_y = 2f + size;
+								ptcl.scale_x = scale_x;
+								ptcl.scale_y = scale_y;
 								ptcl.unique = this.m_rand.GetUIntMax();
 							}
 						}
@@ -171,28 +170,28 @@ namespace eel
 
 		private void Update_Ptcl(float elapsed_frame)
 		{
-			Vector3 vector;
-			Vector3 vector2;
-			Vector3 vector3;
-			Vector3 vector4;
-			Vector3 vector5;
-			Quaternion quaternion;
-			rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out vector, out quaternion, out vector2, out rymMatrix3x, out vector3, out vector4, out vector5);
+			Vector3 emit_pos;
+			Vector3 emit_scale;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			Quaternion emit_rot;
+			rymMatrix3x3 rot_mat;
+			bool scaled = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out rot_mat, out pos, out right, out up);
 			// With zero elapsed time particles neither age nor move; only vertices are rebuilt.
-			bool flag = elapsed_frame > 0f;
-			Vector2 vector6 = new Vector2(0f, 0f);
-			Vector2 vector7 = new Vector2(1f, 1f);
-			Vector2 v = new Vector2();
-			Vector2 v2 = new Vector2();
-			Color color = this.m_plug.real_color;
-			Color color2 = new Color();
+			bool update = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv_a = new Vector2();
+			Vector2 uv_b = new Vector2();
+			Color real_color = this.m_plug.real_color;
+			Color color = new Color();
 			// Forced on so the tinted colour is written every frame, not just the alpha.
 			this.m_update_color = true;
-			color2.r = color.r * 0.502935f;
-			color2.g = color.g * 0.502935f;
-			color2.b = color.b * 0.491194f;
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
+			color.r = real_color.r * 0.502935f;
+			color.g = real_color.g * 0.502935f;
+			color.b = real_color.b * 0.491194f;
+			bool update_color = this.m_plug.update_color || this.m_update_color;
 			Quaternion q = new Quaternion();
 			Vector3 scale = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = this.m_uvs;
@@ -208,7 +207,7 @@ namespace eel
 				}
 				if (block.use_count > 0)
 				{
-					int num = block.use_count;
+					int remain = block.use_count;
 					// Walks slots from last to first and stops once all use_count live particles
 					// are seen.
 					for (int j = 15; j >= 0; j--)
@@ -217,22 +216,21 @@ namespace eel
 						if (ptcl.frame != 3.402823E+38f)
 						{
 							int idx_vert = block.idx_top + (j << 2);
-							float num2;
-							float num3;
-							float num4;
-							if (flag)
+							float rate;
+							float step;
+							if (update)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num3 = elapsed_frame;
-									ptcl.frame += num3;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
 									// First update after spawn: the negative catch-up offset
 									// becomes the elapsed age.
-									num3 = -ptcl.frame;
-									ptcl.frame = num3;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								if (ptcl.frame > ptcl.life)
 								{
@@ -241,131 +239,129 @@ namespace eel
 									ptcl.frame = 3.402823E+38f;
 									block.use_count--;
 									this.m_active_num--;
-									num--;
-									if (num == 0)
+									remain--;
+									if (remain == 0)
 									{
 										break;
 									}
 									continue;
 								}
-								num4 = ptcl.frame;
-								num2 = num4 / ptcl.life;
-								float num5 = num2;
+								rate = ptcl.frame / ptcl.life;
+								float ease = rate;
 								// Ease-out t(2 - t) runs 0 to 1, so speed goes from 0.04 to 0 over
 								// the lifetime.
-								num5 = -num5 * (num5 - 2f);
-								num5 = 0.04f + -0.04f * num5;
-								num3 = num5 * num3;
-								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * num3;
-								ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * num3;
-								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * num3;
+								ease = -ease * (ease - 2f);
+								ease = 0.04f + -0.04f * ease;
+								step = ease * step;
+								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * step;
+								ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * step;
+								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * step;
 							}
 							else
 							{
-								num4 = ptcl.frame;
-								num2 = num4 / ptcl.life;
+								rate = ptcl.frame / ptcl.life;
 							}
 							q = ptcl.rot;
-							float num9;
-							float num10;
-							float num6 = num2;
+							float scl_x;
+							float scl_y;
+							float scale_t = rate;
 							// Scale drops from 1 to 0.5 in the first 10% of life, then grows back
 							// to 1 by the end; for example t = 0.55 gives 0.75.
-							if (num6 < 0.1f)
+							if (scale_t < 0.1f)
 							{
-								num6 *= 10f;
-								float num7 = 1f + -0.5f * num6;
-								float num8 = 1f + -0.5f * num6;
-								num9 = num7;
-								num10 = num8;
+								scale_t *= 10f;
+								float kx = 1f + -0.5f * scale_t;
+								float ky = 1f + -0.5f * scale_t;
+								scl_x = kx;
+								scl_y = ky;
 							}
 							else
 							{
-								num6 = (num6 - 0.1f) * 1.11111116f;
-								float num7 = 0.5f + 0.5f * num6;
-								float num8 = 0.5f + 0.5f * num6;
-								num9 = num7;
-								num10 = num8;
+								scale_t = (scale_t - 0.1f) * 1.11111116f;
+								float kx = 0.5f + 0.5f * scale_t;
+								float ky = 0.5f + 0.5f * scale_t;
+								scl_x = kx;
+								scl_y = ky;
 							}
-							scale.x = ptcl.scale_x * num9;
-							scale.y = ptcl.scale_y * num10;
-							float num11;
-							float num12 = num2;
+							scale.x = ptcl.scale_x * scl_x;
+							scale.y = ptcl.scale_y * scl_y;
+							float alpha;
+							float alpha_t = rate;
 							// Alpha fades in over the first 20% of life and out over the rest; t =
 							// 0.6 gives 0.5.
-							if (num12 < 0.2f)
+							if (alpha_t < 0.2f)
 							{
-								num12 *= 5f;
-								num11 = num12;
+								alpha_t *= 5f;
+								alpha = alpha_t;
 							}
 							else
 							{
-								num12 = (num12 - 0.2f) * 1.25f;
-								num11 = 1f - num12;
+								alpha_t = (alpha_t - 0.2f) * 1.25f;
+								alpha = 1f - alpha_t;
 							}
-							color2.a = color.a * num11;
+							color.a = real_color.a * alpha;
 							// Two random bits flip the texture horizontally and vertically so
 							// fragments look less alike.
 							if ((ptcl.unique & 65536U) == 0U)
 							{
-								v.x = vector7.x;
-								v2.x = vector6.x;
+								uv_a.x = uv_max.x;
+								uv_b.x = uv_min.x;
 							}
 							else
 							{
-								v.x = vector6.x;
-								v2.x = vector7.x;
+								uv_a.x = uv_min.x;
+								uv_b.x = uv_max.x;
 							}
 							if ((ptcl.unique & 131072U) == 0U)
 							{
-								v.y = vector7.y;
-								v2.y = vector6.y;
+								uv_a.y = uv_max.y;
+								uv_b.y = uv_min.y;
 							}
 							else
 							{
-								v.y = vector6.y;
-								v2.y = vector7.y;
+								uv_a.y = uv_min.y;
+								uv_b.y = uv_max.y;
 							}
-							if (trs)
+							if (scaled)
 							{
-								vector3.x = ptcl.pos.x * vector2.x;
-								vector3.y = ptcl.pos.y * vector2.y;
-								vector3.z = ptcl.pos.z * vector2.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
-								vector3 = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out vector3, ref vector3);
-							vector3.x = vector3.x + vector.x;
-							vector3.y = vector3.y + vector.y;
-							vector3.z = vector3.z + vector.z;
+							rot_mat.GetRotate(out pos, ref pos);
+							pos.x = pos.x + emit_pos.x;
+							pos.y = pos.y + emit_pos.y;
+							pos.z = pos.z + emit_pos.z;
 							// Quad axes come from the particle's rotation before the offset is
 							// removed again.
-							base.Rot2VecBB(out vector4, out vector5, ref q);
-							vector3.x = vector3.x - vector.x;
-							vector3.y = vector3.y - vector.y;
-							vector3.z = vector3.z - vector.z;
-							float num13 = scale.x * vector2.x;
-							float num14 = scale.y * vector2.y;
-							vector4.x = vector4.x * num13;
-							vector4.y = vector4.y * num13;
-							vector4.z = vector4.z * num13;
-							vector5.x = vector5.x * num14;
-							vector5.y = vector5.y * num14;
-							vector5.z = vector5.z * num14;
-							base.SetVtxPos(idx_vert, ref vector3, ref vector4, ref vector5);
-							rymFXParticle2Base.SetVtxUV(uvs, idx_vert, ref v, ref v2);
-							if (flag2)
+							base.Rot2VecBB(out right, out up, ref q);
+							pos.x = pos.x - emit_pos.x;
+							pos.y = pos.y - emit_pos.y;
+							pos.z = pos.z - emit_pos.z;
+							float size_x = scale.x * emit_scale.x;
+							float size_y = scale.y * emit_scale.y;
+							right.x = right.x * size_x;
+							right.y = right.y * size_x;
+							right.z = right.z * size_x;
+							up.x = up.x * size_y;
+							up.y = up.y * size_y;
+							up.z = up.z * size_y;
+							base.SetVtxPos(idx_vert, ref pos, ref right, ref up);
+							rymFXParticle2Base.SetVtxUV(uvs, idx_vert, ref uv_a, ref uv_b);
+							if (update_color)
 							{
-								rymFXParticle2Base.SetVtxColor(colors, idx_vert, ref color2);
+								rymFXParticle2Base.SetVtxColor(colors, idx_vert, ref color);
 							}
 							else
 							{
-								rymFXParticle2Base.SetVtxAlpha(colors, idx_vert, ref color2);
+								rymFXParticle2Base.SetVtxAlpha(colors, idx_vert, ref color);
 							}
-							num--;
-							if (num == 0)
+							remain--;
+							if (remain == 0)
 							{
 								break;
 							}

@@ -48,9 +48,9 @@ namespace eel
 
 		private void Update_Local(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag && base.CanEmit())
+			float frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable && base.CanEmit())
 			{
 				// Several emissions can fall due in one long frame; the loop catches up, and the
 				// overshoot becomes each particle's negative start frame.
@@ -59,8 +59,8 @@ namespace eel
 				{
 					Vector3 position = this.m_plug.transform.position;
 					Quaternion rotation = this.m_plug.transform.rotation;
-					rymMatrix3x3 rymMatrix3x = new rymMatrix3x3();
-					rymMatrix3x.FromQuaternion(ref rotation);
+					rymMatrix3x3 rot_mat = new rymMatrix3x3();
+					rot_mat.FromQuaternion(ref rotation);
 					Vector3 lossyScale = this.m_plug.transform.lossyScale;
 					// Unit scale is marked with float.MaxValue in x so the per-axis scaling of fv0
 					// and fv1 below is skipped.
@@ -70,69 +70,68 @@ namespace eel
 					}
 					while (this.m_emit_frame <= 0f)
 					{
-						float num2 = num;
-						float num3 = num2 / this.m_plug.frame_num;
-						int num4 = 6;
-						float num5 = -this.m_emit_frame;
-						for (; num4 > 0; num4--)
+						float t = frame / this.m_plug.frame_num;
+						int count = 6;
+						float overshoot = -this.m_emit_frame;
+						for (; count > 0; count--)
 						{
-							float num6 = 45f + this.m_rand.GetFloatSymmetry(15f);
+							float life = 45f + this.m_rand.GetFloatSymmetry(15f);
 							// A particle whose lifetime already passed during the catch-up is
 							// skipped.
-							if (num5 <= num6)
+							if (overshoot <= life)
 							{
 								EeL_btl_crumble01_km03_a05p1.Ptcl ptcl = null;
-								int num7 = this.m_find_x;
-								int num8 = this.m_find_y;
-								int num9 = 96;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
+								int rest = 96;
 								// Scans at most all 96 slots once, wrapping after block 5 and
 								// resuming where the last search stopped.
-								while (num9 > 0)
+								while (rest > 0)
 								{
-									EeL_btl_crumble01_km03_a05p1.Block block = this.m_blocks[num8];
-									while (num7 < 16)
+									EeL_btl_crumble01_km03_a05p1.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
 										// float.MaxValue in frame marks a free slot.
-										if (block.ptcls[num7].frame == 3.402823E+38f)
+										if (block.ptcls[find_x].frame == 3.402823E+38f)
 										{
-											ptcl = block.ptcls[num7];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = num7 + 1;
-											this.m_find_y = num8;
-											num9 = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											rest = 0;
 											break;
 										}
-										num7++;
-										num9--;
+										find_x++;
+										rest--;
 									}
-									num7 = 0;
-									num8++;
-									if (num8 >= 6)
+									find_x = 0;
+									find_y++;
+									if (find_y >= 6)
 									{
-										num8 = 0;
+										find_y = 0;
 									}
 								}
-								this.m_find_x = num7;
-								this.m_find_y = num8;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (ptcl == null)
 								{
 									// No free slot: the particle is dropped.
 									continue;
 								}
-								ptcl.life = num6;
-								ptcl.frame = -num5;
+								ptcl.life = life;
+								ptcl.frame = -overshoot;
 								ptcl.init_pos = position;
 								// fv0 is a constant drift and fv1 a per-frame acceleration, both
 								// in the emitter's world orientation at spawn.
-								rymMatrix3x.GetRotate(out ptcl.fv0, 0f, 0.04f, -0.04f);
+								rot_mat.GetRotate(out ptcl.fv0, 0f, 0.04f, -0.04f);
 								if (lossyScale.x != 3.402823E+38f)
 								{
 									ptcl.fv0.x = ptcl.fv0.x * lossyScale.x;
 									ptcl.fv0.y = ptcl.fv0.y * lossyScale.y;
 									ptcl.fv0.z = ptcl.fv0.z * lossyScale.z;
 								}
-								rymMatrix3x.GetRotate(out ptcl.fv1, 0f, -0.002f, 0f);
+								rot_mat.GetRotate(out ptcl.fv1, 0f, -0.002f, 0f);
 								if (lossyScale.x != 3.402823E+38f)
 								{
 									ptcl.fv1.x = ptcl.fv1.x * lossyScale.x;
@@ -143,15 +142,15 @@ namespace eel
 								ptcl.pos.x = this.m_rand.GetFloatSymmetry(3.75f);
 								ptcl.pos.y = this.m_rand.GetFloatSymmetry(1f);
 								ptcl.pos.z = 0f;
-								float z = this.m_rand.GetFloatSymmetry(6.28318548f);
-								rymUtil.QuaternionZXY(out ptcl.rot, z, 0f, 0f);
+								float rz = this.m_rand.GetFloatSymmetry(rymUtil.PI2);
+								rymUtil.QuaternionZXY(out ptcl.rot, rz, 0f, 0f);
 								ptcl.speed = ptcl.pos;
 								ptcl.speed.Normalize();
-								rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f));
-								float num10 = 0.25f + this.m_rand.GetFloatSymmetry(0.125f);
-								float num11 = 0.25f + this.m_rand.GetFloatSymmetry(0.125f);
-								ptcl.scale_x = num10;
-								ptcl.scale_y = num11;
+								rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S));
+								float scale_x = 0.25f + this.m_rand.GetFloatSymmetry(0.125f);
+								float scale_y = 0.25f + this.m_rand.GetFloatSymmetry(0.125f);
+								ptcl.scale_x = scale_x;
+								ptcl.scale_y = scale_y;
 								ptcl.unique = this.m_rand.GetUIntMax();
 							}
 						}
@@ -165,21 +164,21 @@ namespace eel
 
 		private void Update_Ptcl(float elapsed_frame)
 		{
-			Vector3 vector;
-			Vector3 vector2;
-			Vector3 vector3;
-			Vector3 vector4;
-			Vector3 vector5;
-			Quaternion quaternion;
-			rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out vector, out quaternion, out vector2, out rymMatrix3x, out vector3, out vector4, out vector5);
-			bool flag = elapsed_frame > 0f;
-			Vector2 vector6 = new Vector2(0f, 0f);
-			Vector2 vector7 = new Vector2(1f, 1f);
-			Vector2 v = new Vector2();
-			Vector2 v2 = new Vector2();
+			Vector3 emit_pos;
+			Vector3 emit_scale;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			Quaternion emit_rot;
+			rymMatrix3x3 rot_mat;
+			bool scaled = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out rot_mat, out pos, out right, out up);
+			bool update = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv_a = new Vector2();
+			Vector2 uv_b = new Vector2();
 			Color color = new Color(this.m_plug.real_color.r * 0.502935f, this.m_plug.real_color.g * 0.502935f, this.m_plug.real_color.b * 0.502935f, this.m_plug.real_color.a);
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
+			bool update_color = this.m_plug.update_color || this.m_update_color;
 			Quaternion q = new Quaternion();
 			Vector3 scale = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = this.m_uvs;
@@ -195,29 +194,28 @@ namespace eel
 				}
 				if (block.use_count > 0)
 				{
-					int num = block.use_count;
+					int remain = block.use_count;
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_crumble01_km03_a05p1.Ptcl ptcl = block.ptcls[j];
 						if (ptcl.frame != 3.402823E+38f)
 						{
 							int idx_vert = block.idx_top + (j << 2);
-							float num2;
-							float num3;
-							float num4;
-							if (flag)
+							float rate;
+							float step;
+							if (update)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num3 = elapsed_frame;
-									ptcl.frame += num3;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
 									// First update after spawn turns the negative catch-up offset
 									// into the age.
-									num3 = -ptcl.frame;
-									ptcl.frame = num3;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								if (ptcl.frame > ptcl.life)
 								{
@@ -226,101 +224,99 @@ namespace eel
 									ptcl.frame = 3.402823E+38f;
 									block.use_count--;
 									this.m_active_num--;
-									num--;
-									if (num == 0)
+									remain--;
+									if (remain == 0)
 									{
 										break;
 									}
 									continue;
 								}
-								num4 = ptcl.frame;
-								num2 = num4 / ptcl.life;
+								rate = ptcl.frame / ptcl.life;
 								// Constant outward speed of 0.04 per frame, unlike the easing in
 								// the fragment effect.
-								float num5 = 0.04f * num3;
-								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * num5;
-								ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * num5;
-								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * num5;
+								float dist = 0.04f * step;
+								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * dist;
+								ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * dist;
+								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * dist;
 							}
 							else
 							{
-								num4 = ptcl.frame;
-								num2 = num4 / ptcl.life;
+								rate = ptcl.frame / ptcl.life;
 							}
 							q = ptcl.rot;
-							float num6 = num2;
+							float rate_sq = rate;
 							// Scale falls with t² from 1 to 0.2; at t = 0.5 it is 0.8.
-							num6 *= num6;
-							float num7 = 1f + -0.8f * num6;
-							float num8 = 1f + -0.8f * num6;
-							scale.x = ptcl.scale_x * num7;
-							scale.y = ptcl.scale_y * num8;
+							rate_sq *= rate_sq;
+							float scl_x = 1f + -0.8f * rate_sq;
+							float scl_y = 1f + -0.8f * rate_sq;
+							scale.x = ptcl.scale_x * scl_x;
+							scale.y = ptcl.scale_y * scl_y;
 							if ((ptcl.unique & 65536U) == 0U)
 							{
-								v.x = vector7.x;
-								v2.x = vector6.x;
+								uv_a.x = uv_max.x;
+								uv_b.x = uv_min.x;
 							}
 							else
 							{
-								v.x = vector6.x;
-								v2.x = vector7.x;
+								uv_a.x = uv_min.x;
+								uv_b.x = uv_max.x;
 							}
 							if ((ptcl.unique & 131072U) == 0U)
 							{
-								v.y = vector7.y;
-								v2.y = vector6.y;
+								uv_a.y = uv_max.y;
+								uv_b.y = uv_min.y;
 							}
 							else
 							{
-								v.y = vector6.y;
-								v2.y = vector7.y;
+								uv_a.y = uv_min.y;
+								uv_b.y = uv_max.y;
 							}
-							if (trs)
+							if (scaled)
 							{
-								vector3.x = ptcl.pos.x * vector2.x;
-								vector3.y = ptcl.pos.y * vector2.y;
-								vector3.z = ptcl.pos.z * vector2.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
-								vector3 = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out vector3, ref vector3);
-							vector3.x = vector3.x + vector.x;
-							vector3.y = vector3.y + vector.y;
-							vector3.z = vector3.z + vector.z;
+							rot_mat.GetRotate(out pos, ref pos);
+							pos.x = pos.x + emit_pos.x;
+							pos.y = pos.y + emit_pos.y;
+							pos.z = pos.z + emit_pos.z;
 							// Drift adds frame * fv0.
-							vector3.x = vector3.x + ptcl.frame * ptcl.fv0.x;
-							vector3.y = vector3.y + ptcl.frame * ptcl.fv0.y;
-							vector3.z = vector3.z + ptcl.frame * ptcl.fv0.z;
+							pos.x = pos.x + ptcl.frame * ptcl.fv0.x;
+							pos.y = pos.y + ptcl.frame * ptcl.fv0.y;
+							pos.z = pos.z + ptcl.frame * ptcl.fv0.z;
 							// Summing the acceleration frame by frame gives f(f+1)/2 * fv1; at
 							// frame 10 that is 55 * fv1.
-							float num9 = ptcl.frame * 0.5f * (ptcl.frame + 1f);
-							vector3.x = vector3.x + num9 * ptcl.fv1.x;
-							vector3.y = vector3.y + num9 * ptcl.fv1.y;
-							vector3.z = vector3.z + num9 * ptcl.fv1.z;
-							base.Rot2VecBB(out vector4, out vector5, ref q);
-							vector3.x = vector3.x - vector.x;
-							vector3.y = vector3.y - vector.y;
-							vector3.z = vector3.z - vector.z;
-							float num10 = scale.x * vector2.x;
-							float num11 = scale.y * vector2.y;
-							vector4.x = vector4.x * num10;
-							vector4.y = vector4.y * num10;
-							vector4.z = vector4.z * num10;
-							vector5.x = vector5.x * num11;
-							vector5.y = vector5.y * num11;
-							vector5.z = vector5.z * num11;
-							base.SetVtxPos(idx_vert, ref vector3, ref vector4, ref vector5);
-							rymFXParticle2Base.SetVtxUV(uvs, idx_vert, ref v, ref v2);
+							float accel = ptcl.frame * 0.5f * (ptcl.frame + 1f);
+							pos.x = pos.x + accel * ptcl.fv1.x;
+							pos.y = pos.y + accel * ptcl.fv1.y;
+							pos.z = pos.z + accel * ptcl.fv1.z;
+							base.Rot2VecBB(out right, out up, ref q);
+							pos.x = pos.x - emit_pos.x;
+							pos.y = pos.y - emit_pos.y;
+							pos.z = pos.z - emit_pos.z;
+							float size_x = scale.x * emit_scale.x;
+							float size_y = scale.y * emit_scale.y;
+							right.x = right.x * size_x;
+							right.y = right.y * size_x;
+							right.z = right.z * size_x;
+							up.x = up.x * size_y;
+							up.y = up.y * size_y;
+							up.z = up.z * size_y;
+							base.SetVtxPos(idx_vert, ref pos, ref right, ref up);
+							rymFXParticle2Base.SetVtxUV(uvs, idx_vert, ref uv_a, ref uv_b);
 							// Only the colour is written when it changes; the alpha stays as
 							// InitMesh set it.
-							if (flag2)
+							if (update_color)
 							{
 								rymFXParticle2Base.SetVtxColor(colors, idx_vert, ref color);
 							}
-							num--;
-							if (num == 0)
+							remain--;
+							if (remain == 0)
 							{
 								break;
 							}

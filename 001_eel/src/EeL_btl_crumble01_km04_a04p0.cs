@@ -97,19 +97,18 @@ namespace eel {
 					Vector3		p0pos = m_plug.transform.position;
 					
 					while( m_emit_frame <= 0 ) {
-						float		frame	= prog_frame_num;
-						float		frame01	= frame / m_plug.frame_num;
+						float		frame01	= prog_frame_num / m_plug.frame_num;
 
-						int			num		= 10;
-						float		frame2	= -m_emit_frame;
+						int			count		= 10;
+						float		overshoot	= -m_emit_frame;
 
-						while( num > 0 ) {
+						while( count > 0 ) {
 							// Life is 30 ± 15 frames, so between 15 and 45.
 							float	life	= 30.0f + m_rand.GetFloatSymmetry( 15.0f );
 
 							// A particle whose whole life already lies inside the skipped interval
-							// is never spawned. It still counts toward num.
-							if( frame2 <= life ) {
+							// is never spawned. It still counts toward count.
+							if( overshoot <= life ) {
 								Ptcl	m	= null;
 								int idx_x	= m_find_x;
 								int idx_y	= m_find_y;
@@ -145,14 +144,14 @@ namespace eel {
 									// A negative frame records how far past the emit time this
 									// particle was spawned. The first update turns it into a
 									// positive age, so bursts emitted mid-step stay in phase.
-									m.frame		= -frame2;
+									m.frame		= -overshoot;
 									m.init_pos	= p0pos;
 									//--------
 									m.pos.x		= m_rand.GetFloatSymmetry( 1.75f );
 									m.pos.y		= m_rand.GetFloatSymmetry( 0.10f );
 									m.pos.z		= 0.0f;
-									float c0	= m_rand.GetFloatSymmetry( 6.283185f );
-									rymUtil.QuaternionZXY( out m.rot, c0, 0.0f, 0.0f );
+									float rz	= m_rand.GetFloatSymmetry( 6.283185f );
+									rymUtil.QuaternionZXY( out m.rot, rz, 0.0f, 0.0f );
 									m.speed.x	= 0.0f;
 									m.speed.y	= 1.0f;
 									m.speed.z	= 0.0f;
@@ -174,7 +173,7 @@ namespace eel {
 									m.w5		= 1.0f + c1;
 								}
 							}
-							--num;
+							--count;
 						}
 						// One burst of 10 every 30 frames. The loop repeats when a long step
 						// passes several emit times.
@@ -196,8 +195,8 @@ namespace eel {
 			//--------
 			Vector3		base_pos, base_scale, tpos, vec_u, vec_v;
 			Quaternion	base_rot;
-			rymMatrix3x3 irotmat;
-			bool		is_scaling	= GetTRS( out base_pos, out base_rot, out base_scale, out irotmat, out tpos, out vec_u, out vec_v );
+			rymMatrix3x3 rotmat;
+			bool		is_scaling	= GetTRS( out base_pos, out base_rot, out base_scale, out rotmat, out tpos, out vec_u, out vec_v );
 			//--------
 			bool		enable_frame_progress	= (elapsed_frame > 0);
 			//--------
@@ -231,20 +230,20 @@ namespace eel {
 							//--------
 							int vidx = block.idx_top + (i << 2);
 							//--------
-							float	frame01, frame02;
+							float	frame01;
 
 							if ( enable_frame_progress ) {
-								float	elap01;
+								float	elap;
 								// A non-negative frame advances by the step. A negative spawn
 								// offset instead becomes the age and the movement step for this
 								// first update.
 								if ( m.frame >=0 ) {
-									elap01 = elapsed_frame;
-									m.frame += elap01;
+									elap = elapsed_frame;
+									m.frame += elap;
 								}
 								else {
-									elap01 = -m.frame;
-									m.frame = elap01;
+									elap = -m.frame;
+									m.frame = elap;
 								}
 
 								// On expiry the quad is cleared and the slot is freed for reuse.
@@ -260,18 +259,16 @@ namespace eel {
 									continue;
 								}
 
-								frame02 = m.frame;
-								frame01 = frame02 / m.life;
+								frame01 = m.frame / m.life;
 
 								// Position moves 0.01 units per frame along speed.
-								elap01 *= 0.01f;
-								m.pos.x += m.speed.x * elap01;
-								m.pos.y += m.speed.y * elap01;
-								m.pos.z += m.speed.z * elap01;
+								elap *= 0.01f;
+								m.pos.x += m.speed.x * elap;
+								m.pos.y += m.speed.y * elap;
+								m.pos.z += m.speed.z * elap;
 							}
 							else {
-								frame02 = m.frame;
-								frame01 = frame02 / m.life;
+								frame01 = m.frame / m.life;
 							}
 							//--------
 							rot = m.rot;
@@ -357,7 +354,7 @@ namespace eel {
 							// Local offset is rotated by the effect rotation and added to
 							// base_pos. It is taken back off after the billboard axes, so
 							// SetVtxPos gets a position relative to base_pos.
-							irotmat.GetRotate( out tpos, ref tpos );
+							rotmat.GetRotate( out tpos, ref tpos );
 							tpos.x += base_pos.x;
 							tpos.y += base_pos.y;
 							tpos.z += base_pos.z;
@@ -500,10 +497,10 @@ namespace eel {
 				m_emit_frame -= elapsed_frame;
 				if( m_emit_frame <= 0 ) {
 					Vector3		p0pos = m_plug.transform.position;
-					Quaternion	p0inv = m_plug.transform.rotation;
+					Quaternion	p0rot = m_plug.transform.rotation;
 					rymMatrix3x3 p0mat = new rymMatrix3x3();
 
-					p0mat.FromQuaternion( ref p0inv );
+					p0mat.FromQuaternion( ref p0rot );
 
 					Vector3		p0sca = m_plug.transform.lossyScale;
 					// When the world scale is 1 within 1e-6, the per-particle scale multiply below
@@ -515,16 +512,15 @@ namespace eel {
 					}
 
 					while( m_emit_frame <= 0 ) {
-						float		frame	= prog_frame_num;
-						float		frame01	= frame / m_plug.frame_num;
+						float		frame01	= prog_frame_num / m_plug.frame_num;
 
-						int			num		= 4;
-						float		frame2	= -m_emit_frame;
+						int			count		= 4;
+						float		overshoot	= -m_emit_frame;
 
-						while( num > 0 ) {
+						while( count > 0 ) {
 							float	life	= 45.0f + m_rand.GetFloatSymmetry( 15.0f );
 
-							if( frame2 <= life ) {
+							if( overshoot <= life ) {
 								Ptcl	m	= null;
 								int idx_x	= m_find_x;
 								int idx_y	= m_find_y;
@@ -554,7 +550,7 @@ namespace eel {
 								if( m != null ) {
 									//--------
 									m.life		= life;
-									m.frame		= -frame2;
+									m.frame		= -overshoot;
 									m.init_pos	= p0pos;
 									//--------
 									m.pos.x		= m_rand.GetFloatSymmetry( 1.75f );
@@ -577,8 +573,8 @@ namespace eel {
 										m.fv1.y *= p0sca.y;
 										m.fv1.z *= p0sca.z;
 									}
-									float c0	= m_rand.GetFloatSymmetry( 6.283185f );
-									rymUtil.QuaternionZXY( out m.rot, c0, 0.0f, 0.0f );
+									float rz	= m_rand.GetFloatSymmetry( 6.283185f );
+									rymUtil.QuaternionZXY( out m.rot, rz, 0.0f, 0.0f );
 									// Speed points outward from the emitter centre along the spawn
 									// offset, then is tilted by up to ±30°.
 									m.speed		= m.pos;
@@ -593,7 +589,7 @@ namespace eel {
 									//--------
 								}
 							}
-							--num;
+							--count;
 						}
 						// Four particles every 2 frames.
 						m_emit_frame += 2;
@@ -612,8 +608,8 @@ namespace eel {
 			//--------
 			Vector3		base_pos, base_scale, tpos, vec_u, vec_v;
 			Quaternion	base_rot;
-			rymMatrix3x3 irotmat;
-			bool		is_scaling	= GetTRS( out base_pos, out base_rot, out base_scale, out irotmat, out tpos, out vec_u, out vec_v );
+			rymMatrix3x3 rotmat;
+			bool		is_scaling	= GetTRS( out base_pos, out base_rot, out base_scale, out rotmat, out tpos, out vec_u, out vec_v );
 			//--------
 			bool		enable_frame_progress	= (elapsed_frame > 0);
 			//--------
@@ -643,17 +639,17 @@ namespace eel {
 							//--------
 							int vidx = block.idx_top + (i << 2);
 							//--------
-							float	frame01, frame02;
+							float	frame01;
 
 							if ( enable_frame_progress ) {
-								float	elap01;
+								float	elap;
 								if ( m.frame >=0 ) {
-									elap01 = elapsed_frame;
-									m.frame += elap01;
+									elap = elapsed_frame;
+									m.frame += elap;
 								}
 								else {
-									elap01 = -m.frame;
-									m.frame = elap01;
+									elap = -m.frame;
+									m.frame = elap;
 								}
 
 								if ( m.frame > m.life ) {
@@ -667,18 +663,16 @@ namespace eel {
 									continue;
 								}
 
-								frame02 = m.frame;
-								frame01 = frame02 / m.life;
+								frame01 = m.frame / m.life;
 
 								// Outward motion is 0.04 units per frame.
-								elap01 *= 0.04f;
-								m.pos.x += m.speed.x * elap01;
-								m.pos.y += m.speed.y * elap01;
-								m.pos.z += m.speed.z * elap01;
+								elap *= 0.04f;
+								m.pos.x += m.speed.x * elap;
+								m.pos.y += m.speed.y * elap;
+								m.pos.z += m.speed.z * elap;
 							}
 							else {
-								frame02 = m.frame;
-								frame01 = frame02 / m.life;
+								frame01 = m.frame / m.life;
 							}
 							//--------
 							rot = m.rot;
@@ -740,7 +734,7 @@ namespace eel {
 							else {
 								tpos = m.pos;
 							}
-							irotmat.GetRotate( out tpos, ref tpos );
+							rotmat.GetRotate( out tpos, ref tpos );
 							tpos.x += base_pos.x;
 							tpos.y += base_pos.y;
 							tpos.z += base_pos.z;

@@ -22,14 +22,14 @@ namespace eel
 		public override void Init()
 		{
 			this.m_max_ptcl_num = 60U;
-			Vector2[] uv_scales = new Vector2[]
+			Vector2[] uvs = new Vector2[]
 			{
 				default(Vector2),
 				default(Vector2),
 				default(Vector2),
 				default(Vector2)
 			};
-			base.InitMesh(64, new Color(0.502935f, 0.502935f, 0.502935f, 1f) * this.m_plug.real_color, uv_scales);
+			base.InitMesh(64, new Color(0.502935f, 0.502935f, 0.502935f, 1f) * this.m_plug.real_color, uvs);
 			for (int i = 0; i < 4; i++)
 			{
 				// Each block's vertex base is 64 apart, so block i starts at vertex i*64 and slot
@@ -49,17 +49,17 @@ namespace eel
 		// Token: 0x0600023A RID: 570 RVA: 0x000075C0 File Offset: 0x000057C0
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag && base.CanEmit())
+			float frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable && base.CanEmit())
 			{
 				this.m_emit_frame -= elapsed_frame;
 				if (this.m_emit_frame <= 0f)
 				{
 					Vector3 position = this.m_plug.transform.position;
 					Quaternion rotation = this.m_plug.transform.rotation;
-					var rym_m = new rymMatrix3x3();
-					rym_m.FromQuaternion(ref rotation);
+					var rot_mat = new rymMatrix3x3();
+					rot_mat.FromQuaternion(ref rotation);
 					Vector3 lossyScale = this.m_plug.transform.lossyScale;
 					// A world scale of one within 1e-6 on every axis is marked by setting x to
 					// float.MaxValue, so spawning can skip scaling the drift vectors.
@@ -71,97 +71,96 @@ namespace eel
 					// elapsed 5 frames from zero runs three passes and leaves the timer at 1.
 					while (this.m_emit_frame <= 0f)
 					{
-						float num2 = num;
-						float num3 = num2 / this.m_plug.frame_num;
-						int num4 = 4;
+						float t = frame / this.m_plug.frame_num;
+						int count = 4;
 						// How far this spawn lags the current frame; a lag longer than the rolled
 						// lifetime means the particle would already be dead, so it is not spawned.
-						float num5 = -this.m_emit_frame;
+						float overshoot = -this.m_emit_frame;
 						// Four particles per emission interval.
-						for (; num4 > 0; num4--)
+						for (; count > 0; count--)
 						{
 							// Lifetime is 45 plus or minus 15 frames.
-							float num6 = 45f + this.m_rand.GetFloatSymmetry(15f);
-							if (num5 <= num6)
+							float life = 45f + this.m_rand.GetFloatSymmetry(15f);
+							if (overshoot <= life)
 							{
 								EeL_btl_crumble01_km05_a02p0.Ptcl ptcl = null;
-								int num7 = this.m_find_x;
-								int num8 = this.m_find_y;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
 								// The free-slot search visits at most 64 slots, one per particle
 								// slot, then gives up with ptcl left null.
-								int i = 64;
-								while (i > 0)
+								int rest = 64;
+								while (rest > 0)
 								{
-									EeL_btl_crumble01_km05_a02p0.Block block = this.m_blocks[num8];
-									while (num7 < 16)
+									EeL_btl_crumble01_km05_a02p0.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
 										// float.MaxValue in frame marks a free slot; any other
 										// value means the slot is live.
-										if (block.ptcls[num7].frame == float.MaxValue)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											ptcl = block.ptcls[num7];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = num7 + 1;
-											this.m_find_y = num8;
-											i = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											rest = 0;
 											break;
 										}
-										num7++;
-										i--;
+										find_x++;
+										rest--;
 									}
-									num7 = 0;
-									if (++num8 >= 4)
+									find_x = 0;
+									if (++find_y >= 4)
 									{
-										num8 = 0;
+										find_y = 0;
 									}
 								}
 								// The cursor is left where the search stopped, so the next search
 								// resumes from the next slot.
-								this.m_find_x = num7;
-								this.m_find_y = num8;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (ptcl != null)
 								{
-									ptcl.life = num6;
+									ptcl.life = life;
 									// A negative frame stores the spawn lag; the first update
 									// turns it into the positive age.
-									ptcl.frame = -num5;
+									ptcl.frame = -overshoot;
 									ptcl.init_pos = position;
 									// fv0 is a per-frame linear drift and fv1 a per-frame
 									// acceleration, both taken into the emitter's rotation at
 									// spawn.
-									rym_m.GetRotate(out ptcl.fv0, 0f, 0.04f, -0.04f);
+									rot_mat.GetRotate(out ptcl.fv0, 0f, 0.04f, -0.04f);
 									if (lossyScale.x != float.MaxValue)
 									{
-										var x = ptcl.fv0;
-										x.x *= lossyScale.x;
-										x.y *= lossyScale.y;
-										x.z *= lossyScale.z;
-										ptcl.fv0 = x;
+										var fv = ptcl.fv0;
+										fv.x *= lossyScale.x;
+										fv.y *= lossyScale.y;
+										fv.z *= lossyScale.z;
+										ptcl.fv0 = fv;
 									}
-									rym_m.GetRotate(out ptcl.fv1, 0f, -0.002f, 0f);
+									rot_mat.GetRotate(out ptcl.fv1, 0f, -0.002f, 0f);
 									if (lossyScale.x != float.MaxValue)
 									{
-										var x = ptcl.fv1;
-										x.x *= lossyScale.x;
-										x.y *= lossyScale.y;
-										x.z *= lossyScale.z;
-										ptcl.fv1 = x;
+										var fv = ptcl.fv1;
+										fv.x *= lossyScale.x;
+										fv.y *= lossyScale.y;
+										fv.z *= lossyScale.z;
+										ptcl.fv1 = fv;
 									}
 									ptcl.pos.x = this.m_rand.GetFloatSymmetry(2f);
 									ptcl.pos.y = this.m_rand.GetFloatSymmetry(0.8f);
 									ptcl.pos.z = 0f;
-									float floatSymmetry = this.m_rand.GetFloatSymmetry(6.28318548f);
-									rymUtil.QuaternionZXY(out ptcl.rot, floatSymmetry, 0f, 0f);
+									float rz = this.m_rand.GetFloatSymmetry(rymUtil.PI2);
+									rymUtil.QuaternionZXY(out ptcl.rot, rz, 0f, 0f);
 									// Speed points outward from the centre along the spawn offset,
 									// tilted by up to 30 degrees on each axis.
 									ptcl.speed = ptcl.pos;
 									ptcl.speed.Normalize();
-									rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f));
-									float num9 = 0.2f + this.m_rand.GetFloatSymmetry(0.125f);
-									float num10 = 0.2f + this.m_rand.GetFloatSymmetry(0.125f);
-									ptcl.scale_x = num9;
-									ptcl.scale_y = num10;
+									rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S));
+									float scale_x = 0.2f + this.m_rand.GetFloatSymmetry(0.125f);
+									float scale_y = 0.2f + this.m_rand.GetFloatSymmetry(0.125f);
+									ptcl.scale_x = scale_x;
+									ptcl.scale_y = scale_y;
 									// Bits 16 and 17 of this random value pick horizontal and
 									// vertical texture flips during the update.
 									ptcl.unique = this.m_rand.GetUIntMax();
@@ -179,37 +178,37 @@ namespace eel
 		// Token: 0x0600023B RID: 571 RVA: 0x0000797C File Offset: 0x00005B7C
 		private void P(float elapsed_frame)
 		{
-			Vector3 init_pos;
+			Vector3 emit_pos;
 			Vector3 local_scale;
 			Quaternion self_rot;
-			rymMatrix3x3 rym_m;
-			Vector3 v;
-			Vector3 vector;
-			Vector3 vector2;
-			bool trs = base.GetTRS(out init_pos, out self_rot, out local_scale, out rym_m, out v, out vector, out vector2);
+			rymMatrix3x3 rot_mat;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			bool scaled = base.GetTRS(out emit_pos, out self_rot, out local_scale, out rot_mat, out pos, out right, out up);
 			// With zero or negative elapsed time particles are redrawn but not aged or moved.
-			bool flag = elapsed_frame > 0f;
+			bool update = elapsed_frame > 0f;
 			var zero = new Vector2(0f, 0f);
 			var one = new Vector2(1f, 1f);
-			var uv_pos = new Vector2();
-			var uv_scale = new Vector2();
+			var uv_b = new Vector2();
+			var uv_a = new Vector2();
 			var color = new Color(this.m_plug.real_color.r * 0.502935f, this.m_plug.real_color.g * 0.502935f, this.m_plug.real_color.b * 0.502935f, this.m_plug.real_color.a);
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
+			bool update_color = this.m_plug.update_color || this.m_update_color;
 			Quaternion particle_quaternion;
-			Vector3 vector3 = new Vector3(1f, 1f, 1f);
-			var m_uvs = this.m_uvs;
-			var m_colors = this.m_colors;
-			EeL_btl_crumble01_km05_a02p0.Block[] m_blocks = this.m_blocks;
-			for (int i = 0; i < m_blocks.Length; i++)
+			Vector3 ptcl_scale = new Vector3(1f, 1f, 1f);
+			var uvs = this.m_uvs;
+			var colors = this.m_colors;
+			EeL_btl_crumble01_km05_a02p0.Block[] blocks = this.m_blocks;
+			for (int i = 0; i < blocks.Length; i++)
 			{
-				EeL_btl_crumble01_km05_a02p0.Block block = m_blocks[i];
+				EeL_btl_crumble01_km05_a02p0.Block block = blocks[i];
 				if (block == null)
 				{
 					break;
 				}
 				if (block.use_count > 0)
 				{
-					var num = block.use_count;
+					var remain = block.use_count;
 					// Slots are scanned from the top and the scan stops once use_count live ones
 					// are handled.
 					for (int j = 15; j >= 0; j--)
@@ -219,32 +218,32 @@ namespace eel
 						{
 							// Each slot owns four vertices, so the vertex index is the block base
 							// plus j*4.
-							int num2 = block.idx_top + (j << 2);
-							float num3;
-							float num4;
-							if (flag)
+							int idx = block.idx_top + (j << 2);
+							float rate;
+							float step;
+							if (update)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num4 = elapsed_frame;
-									ptcl.frame += num4;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
 									// First update after spawn: the age becomes the stored lag and
 									// the particle moves by that amount.
-									num4 = -ptcl.frame;
-									ptcl.frame = num4;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								// Expired particles have their quad cleared and their slot freed.
 								if (ptcl.frame > ptcl.life)
 								{
-									base.ClearVtx(num2);
+									base.ClearVtx(idx);
 									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									num -= 1;
-									if (num == 0)
+									remain -= 1;
+									if (remain == 0)
 									{
 										break;
 									}
@@ -252,110 +251,110 @@ namespace eel
 								}
 								else
 								{
-									num3 = ptcl.frame;
-									num3 = num3 / ptcl.life;
-									num4 = 0.04f * num4;
-									var x = ptcl.pos;
-									x.x += ptcl.speed.x * num4;
-									x.y += ptcl.speed.y * num4;
-									x.z += ptcl.speed.z * num4;
-									ptcl.pos = x;
+									rate = ptcl.frame;
+									rate = rate / ptcl.life;
+									step = 0.04f * step;
+									var ptcl_pos = ptcl.pos;
+									ptcl_pos.x += ptcl.speed.x * step;
+									ptcl_pos.y += ptcl.speed.y * step;
+									ptcl_pos.z += ptcl.speed.z * step;
+									ptcl.pos = ptcl_pos;
 								}
 							}
 							else
 							{
-								num3 = ptcl.frame;
-								num3 /= ptcl.life;
+								rate = ptcl.frame;
+								rate /= ptcl.life;
 							}
 							particle_quaternion = ptcl.rot;
-							float num5;
-							float num6;
+							float scl_x;
+							float scl_y;
 							{
-								var x = num3;
-								x *= x;
+								var rate_sq = rate;
+								rate_sq *= rate_sq;
 								// Size shrinks with the square of life progress: full at birth,
 								// 0.2 at the end, and 0.84 at halfway.
-								num5 = 1f + -0.8f * x;
-								num6 = 1f + -0.8f * x;
+								scl_x = 1f + -0.8f * rate_sq;
+								scl_y = 1f + -0.8f * rate_sq;
 							}
-							vector3.x = ptcl.scale_x * num5;
-							vector3.y = ptcl.scale_y * num6;
-							// With the bit clear the UV is unflipped; with it set, scale 0 and
-							// offset 1 flip that axis.
+							ptcl_scale.x = ptcl.scale_x * scl_x;
+							ptcl_scale.y = ptcl.scale_y * scl_y;
+							// With the bit clear the UV is unflipped; with it set, uv_a 0 and
+							// uv_b 1 flip that axis.
 							if ((ptcl.unique & 65536U) == 0U)
 							{
-								uv_scale.x = one.x;
-								uv_pos.x = zero.x;
+								uv_a.x = one.x;
+								uv_b.x = zero.x;
 							}
 							else
 							{
-								uv_scale.x = zero.x;
-								uv_pos.x = one.x;
+								uv_a.x = zero.x;
+								uv_b.x = one.x;
 							}
 							if ((ptcl.unique & 131072U) == 0U)
 							{
-								uv_scale.y = one.y;
-								uv_pos.y = zero.y;
+								uv_a.y = one.y;
+								uv_b.y = zero.y;
 							}
 							else
 							{
-								uv_scale.y = zero.y;
-								uv_pos.y = one.y;
+								uv_a.y = zero.y;
+								uv_b.y = one.y;
 							}
-							if (trs)
+							if (scaled)
 							{
-								v.x = ptcl.pos.x * local_scale.x;
-								v.y = ptcl.pos.y * local_scale.y;
-								v.z = ptcl.pos.z * local_scale.z;
+								pos.x = ptcl.pos.x * local_scale.x;
+								pos.y = ptcl.pos.y * local_scale.y;
+								pos.z = ptcl.pos.z * local_scale.z;
 							}
 							else
 							{
-								v = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rym_m.GetRotate(out v, ref v);
+							rot_mat.GetRotate(out pos, ref pos);
 							{
-								var x = v;
-								x.x += init_pos.x;
-								x.y += init_pos.y;
-								x.z += init_pos.z;
+								var vtx_pos = pos;
+								vtx_pos.x += emit_pos.x;
+								vtx_pos.y += emit_pos.y;
+								vtx_pos.z += emit_pos.z;
 								{
 									var ptcl_frame = ptcl.frame;
-									x.x += ptcl_frame * ptcl.fv0.x;
-									x.y += ptcl_frame * ptcl.fv0.y;
-									x.z += ptcl_frame * ptcl.fv0.z;
+									vtx_pos.x += ptcl_frame * ptcl.fv0.x;
+									vtx_pos.y += ptcl_frame * ptcl.fv0.y;
+									vtx_pos.z += ptcl_frame * ptcl.fv0.z;
 								}
 								{
 									var ptcl_frame = ptcl.frame;
 									// Accumulated acceleration: at age f the offset is f*(f+1)/2
 									// times fv1, so at age 4 it is 10 times fv1.
-									var x2 = ptcl_frame * 0.5f * (ptcl_frame + 1f);
-									x.x += x2 * ptcl.fv1.x;
-									x.y += x2 * ptcl.fv1.y;
-									x.z += x2 * ptcl.fv1.z;
+									var accel = ptcl_frame * 0.5f * (ptcl_frame + 1f);
+									vtx_pos.x += accel * ptcl.fv1.x;
+									vtx_pos.y += accel * ptcl.fv1.y;
+									vtx_pos.z += accel * ptcl.fv1.z;
 								}
-								base.Rot2VecBB(out vector, out vector2, ref particle_quaternion);
+								base.Rot2VecBB(out right, out up, ref particle_quaternion);
 								// The billboard corners are built relative to the origin, so the
 								// emitter position is removed again.
-								x.x -= init_pos.x;
-								x.y -= init_pos.y;
-								x.z -= init_pos.z;
-								float num8 = vector3.x * local_scale.x;
-								float num9 = vector3.y * local_scale.y;
-								vector.x *= num8;
-								vector.y *= num8;
-								vector.z *= num8;
-								vector2.x *= num9;
-								vector2.y *= num9;
-								vector2.z *= num9;
-								base.SetVtxPos(num2, ref x, ref vector, ref vector2);
+								vtx_pos.x -= emit_pos.x;
+								vtx_pos.y -= emit_pos.y;
+								vtx_pos.z -= emit_pos.z;
+								float size_x = ptcl_scale.x * local_scale.x;
+								float size_y = ptcl_scale.y * local_scale.y;
+								right.x *= size_x;
+								right.y *= size_x;
+								right.z *= size_x;
+								up.x *= size_y;
+								up.y *= size_y;
+								up.z *= size_y;
+								base.SetVtxPos(idx, ref vtx_pos, ref right, ref up);
 							}
-							rymFXParticle2Base.SetVtxUV(m_uvs, num2, ref uv_scale, ref uv_pos);
-							if (flag2)
+							rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv_a, ref uv_b);
+							if (update_color)
 							{
-								rymFXParticle2Base.SetVtxColor(m_colors, num2, ref color);
+								rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 							}
-							num -= 1;
-							if (num == 0)
+							remain -= 1;
+							if (remain == 0)
 							{
 								break;
 							}

@@ -21,14 +21,14 @@ namespace eel
 		public override void Init()
 		{
 			this.m_max_ptcl_num = 30U;
-			Vector2[] uv_scales = new Vector2[]
+			Vector2[] uvs = new Vector2[]
 			{
 				default(Vector2),
 				default(Vector2),
 				default(Vector2),
 				default(Vector2)
 			};
-			base.InitMesh(32, new Color(0.502935f, 0.502935f, 0.491194f, 1f) * this.m_plug.real_color, uv_scales);
+			base.InitMesh(32, new Color(0.502935f, 0.502935f, 0.491194f, 1f) * this.m_plug.real_color, uvs);
 			for (int i = 0; i < 2; i++)
 			{
 				// The vertex base steps by 64 per block as in the other effect, while the mesh was
@@ -48,9 +48,9 @@ namespace eel
 		// Token: 0x06000242 RID: 578 RVA: 0x00007F00 File Offset: 0x00006100
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag && base.CanEmit())
+			float frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable && base.CanEmit())
 			{
 				this.m_emit_frame -= elapsed_frame;
 				if (this.m_emit_frame <= 0f)
@@ -58,89 +58,88 @@ namespace eel
 					Vector3 position = this.m_plug.transform.position;
 					while (this.m_emit_frame <= 0f)
 					{
-						float num2 = num;
-						float num3 = num2 / this.m_plug.frame_num;
+						float t = frame / this.m_plug.frame_num;
 						// Two particles per emission interval.
-						int num4 = 2;
-						float num5 = -this.m_emit_frame;
-						for (; num4 > 0; num4--)
+						int count = 2;
+						float overshoot = -this.m_emit_frame;
+						for (; count > 0; count--)
 						{
-							float num6 = 45f + this.m_rand.GetFloatSymmetry(15f);
-							if (num5 <= num6)
+							float life = 45f + this.m_rand.GetFloatSymmetry(15f);
+							if (overshoot <= life)
 							{
 								EeL_btl_crumble01_km05_a02p1.Ptcl ptcl = null;
-								int num7 = this.m_find_x;
-								int num8 = this.m_find_y;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
 								// The free-slot search visits at most 32 slots.
-								int i = 32;
-								while (i > 0)
+								int rest = 32;
+								while (rest > 0)
 								{
-									EeL_btl_crumble01_km05_a02p1.Block block = this.m_blocks[num8];
-									while (num7 < 16)
+									EeL_btl_crumble01_km05_a02p1.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
-										if (block.ptcls[num7].frame == float.MaxValue)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											ptcl = block.ptcls[num7];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = num7 + 1;
-											this.m_find_y = num8;
-											i = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											rest = 0;
 											break;
 										}
-										num7++;
-										i--;
+										find_x++;
+										rest--;
 									}
-									num7 = 0;
-									if (++num8 >= 2)
+									find_x = 0;
+									if (++find_y >= 2)
 									{
-										num8 = 0;
+										find_y = 0;
 									}
 								}
-								this.m_find_x = num7;
-								this.m_find_y = num8;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (ptcl != null)
 								{
-									ptcl.life = num6;
-									ptcl.frame = -num5;
+									ptcl.life = life;
+									ptcl.frame = -overshoot;
 									ptcl.init_pos = position;
-									float num9;
-									float num10;
-									rymSinCos.Get(this.m_rand.GetFloat(3.14159274f), out num9, out num10);
+									float sin;
+									float cos;
+									rymSinCos.Get(this.m_rand.GetFloat(rymUtil.PI), out sin, out cos);
 									// The square root of a uniform value spreads points evenly
 									// over an area rather than bunching them at the centre.
-									float a = rymUtil.FastSqrt(this.m_rand.GetFloat());
+									float r = rymUtil.FastSqrt(this.m_rand.GetFloat());
 									// The spawn spot lies in an ellipse 0.1 wide and 0.75 tall.
-									ptcl.pos.x = 0.1f * a * num9;
-									ptcl.pos.y = 0.75f * a * num10;
-									a = 1.57079637f * a;
-									float num11;
-									float num12;
-									rymSinCos.Get(a, out num11, out num12);
+									ptcl.pos.x = 0.1f * r * sin;
+									ptcl.pos.y = 0.75f * r * cos;
+									r = rymUtil.PI_2 * r;
+									float sin_r;
+									float cos_r;
+									rymSinCos.Get(r, out sin_r, out cos_r);
 									// Depth is pushed toward the front or back by mapping a
 									// symmetric random value through 1 minus its square.
-									a = this.m_rand.GetFloatSymmetry();
-									if (a >= 0f)
+									r = this.m_rand.GetFloatSymmetry();
+									if (r >= 0f)
 									{
-										a = 1f - a * a;
+										r = 1f - r * r;
 									}
 									else
 									{
-										a = -1f + a * a;
+										r = -1f + r * r;
 									}
-									// Depth shrinks toward the ellipse rim because num12 falls as
-									// a approaches one.
-									ptcl.pos.z = 2f * a * rymUtil.FastSqrt(num12);
-									float floatSymmetry = 1.57079637f + this.m_rand.GetFloatSymmetry(4.71238899f);
-									rymUtil.QuaternionZXY(out ptcl.rot, floatSymmetry, 0f, 0f);
+									// Depth shrinks toward the ellipse rim because cos_r falls as
+									// r approaches one.
+									ptcl.pos.z = 2f * r * rymUtil.FastSqrt(cos_r);
+									float rz = rymUtil.PI_2 + this.m_rand.GetFloatSymmetry(4.71238899f);
+									rymUtil.QuaternionZXY(out ptcl.rot, rz, 0f, 0f);
 									ptcl.speed = ptcl.pos;
 									ptcl.speed.Normalize();
-									rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f));
-									float floatSymmetry2 = this.m_rand.GetFloatSymmetry(0.25f);
-									float num13 = 1f + floatSymmetry2;
-									float num14 = 1f + floatSymmetry2;
-									ptcl.scale_x = num13;
-									ptcl.scale_y = num14;
+									rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S), this.m_rand.GetFloatSymmetry(rymUtil.PI_OF_6S));
+									float size = this.m_rand.GetFloatSymmetry(0.25f);
+									float scale_x = 1f + size;
+									float scale_y = 1f + size;
+									ptcl.scale_x = scale_x;
+									ptcl.scale_y = scale_y;
 									ptcl.unique = this.m_rand.GetUIntMax();
 								}
 							}
@@ -155,19 +154,19 @@ namespace eel
 		// Token: 0x06000243 RID: 579 RVA: 0x000082E4 File Offset: 0x000064E4
 		private void P(float elapsed_frame)
 		{
-			Vector3 init_pos;
+			Vector3 emit_pos;
 			Vector3 local_scale;
 			Quaternion self_rot;
-			rymMatrix3x3 rym_m;
-			Vector3 v;
-			Vector3 vector;
-			Vector3 vector2;
-			bool trs = base.GetTRS(out init_pos, out self_rot, out local_scale, out rym_m, out v, out vector, out vector2);
-			bool flag = elapsed_frame > 0f;
+			rymMatrix3x3 rot_mat;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			bool scaled = base.GetTRS(out emit_pos, out self_rot, out local_scale, out rot_mat, out pos, out right, out up);
+			bool update = elapsed_frame > 0f;
 			var zero = new Vector2(0f, 0f);
 			var one = new Vector2(1f, 1f);
-			var uv_pos = new Vector2();
-			var uv_scale = new Vector2();
+			var uv_b = new Vector2();
+			var uv_a = new Vector2();
 			var real_color = this.m_plug.real_color;
 			var color = new Color();
 			// Setting this forces full colour writes on every update.
@@ -175,50 +174,50 @@ namespace eel
 			color.r = real_color.r * 0.502935f;
 			color.g = real_color.g * 0.502935f;
 			color.b = real_color.b * 0.491194f;
-			bool flag2 = this.m_plug.update_color || base.m_update_color;
+			bool update_color = this.m_plug.update_color || base.m_update_color;
 			Quaternion particle_quaternion;
-			Vector3 vector3 = new Vector3(1f, 1f, 1f);
-			var m_uvs = this.m_uvs;
-			var m_colors = this.m_colors;
-			EeL_btl_crumble01_km05_a02p1.Block[] m_blocks = this.m_blocks;
-			for (int i = 0; i < m_blocks.Length; i++)
+			Vector3 ptcl_scale = new Vector3(1f, 1f, 1f);
+			var uvs = this.m_uvs;
+			var colors = this.m_colors;
+			EeL_btl_crumble01_km05_a02p1.Block[] blocks = this.m_blocks;
+			for (int i = 0; i < blocks.Length; i++)
 			{
-				EeL_btl_crumble01_km05_a02p1.Block block = m_blocks[i];
+				EeL_btl_crumble01_km05_a02p1.Block block = blocks[i];
 				if (block == null)
 				{
 					break;
 				}
 				if (block.use_count > 0)
 				{
-					var num = block.use_count;
+					var remain = block.use_count;
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_crumble01_km05_a02p1.Ptcl ptcl = block.ptcls[j];
 						if (ptcl.frame != float.MaxValue)
 						{
-							int num2 = block.idx_top + (j << 2);
-							float num3;
-							float num4;
-							if (flag)
+							int idx = block.idx_top + (j << 2);
+							float rate;
+							float step;
+							if (update)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num4 = elapsed_frame;
-									ptcl.frame += num4;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
-									num4 = -ptcl.frame;
-									ptcl.frame = num4;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								if (ptcl.frame > ptcl.life)
 								{
-									base.ClearVtx(num2);
+									base.ClearVtx(idx);
 									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									num -= 1;
-									if (num == 0)
+									remain -= 1;
+									if (remain == 0)
 									{
 										break;
 									}
@@ -226,134 +225,134 @@ namespace eel
 								}
 								else
 								{
-									num3 = ptcl.frame;
-									num3 = num3 / ptcl.life;
-									float num7;
+									rate = ptcl.frame;
+									rate = rate / ptcl.life;
+									float move_rate;
 									{
-										var x = num3;
+										var ease = rate;
 										// Ease-out: speed starts at 0.04 per frame and slows to
 										// zero at the end of life, being 0.01 at the halfway
 										// point.
-										x = -x * (x - 2f);
-										num7 = 0.04f + -0.04f * x;
+										ease = -ease * (ease - 2f);
+										move_rate = 0.04f + -0.04f * ease;
 									}
-									num4 = num7 * num4;
-									var x2 = ptcl.pos;
-									x2.x += ptcl.speed.x * num4;
-									x2.y += ptcl.speed.y * num4;
-									x2.z += ptcl.speed.z * num4;
-									ptcl.pos = x2;
+									step = move_rate * step;
+									var ptcl_pos = ptcl.pos;
+									ptcl_pos.x += ptcl.speed.x * step;
+									ptcl_pos.y += ptcl.speed.y * step;
+									ptcl_pos.z += ptcl.speed.z * step;
+									ptcl.pos = ptcl_pos;
 								}
 							}
 							else
 							{
-								num3 = ptcl.frame;
-								num3 /= ptcl.life;
+								rate = ptcl.frame;
+								rate /= ptcl.life;
 							}
 							particle_quaternion = ptcl.rot;
-							float num8;
-							float num9;
+							float scl_x;
+							float scl_y;
 							{
-								var x2 = num3;
+								var scale_t = rate;
 								// Size falls from full to half over the first tenth of life, then
 								// grows back to full by the end.
-								if (x2 < 0.1f)
+								if (scale_t < 0.1f)
 								{
-									x2 *= 10f;
-									num8 = 1f + -0.5f * x2;
-									num9 = 1f + -0.5f * x2;
+									scale_t *= 10f;
+									scl_x = 1f + -0.5f * scale_t;
+									scl_y = 1f + -0.5f * scale_t;
 								}
 								else
 								{
 									// 1.11111116 is 1/0.9, so the remaining 90 percent of life
 									// maps onto 0 to 1.
-									x2 = (x2 - 0.1f) * 1.11111116f;
-									num8 = 0.5f + 0.5f * x2;
-									num9 = 0.5f + 0.5f * x2;
+									scale_t = (scale_t - 0.1f) * 1.11111116f;
+									scl_x = 0.5f + 0.5f * scale_t;
+									scl_y = 0.5f + 0.5f * scale_t;
 								}
 							}
-							vector3.x = ptcl.scale_x * num8;
-							vector3.y = ptcl.scale_y * num9;
-							float a;
+							ptcl_scale.x = ptcl.scale_x * scl_x;
+							ptcl_scale.y = ptcl.scale_y * scl_y;
+							float alpha;
 							{
-								var x2 = num3;
+								var alpha_t = rate;
 								// Alpha rises to full over the first fifth of life and fades to
 								// zero by the end; 1.25 is 1/0.8.
-								if (x2 < 0.2f)
+								if (alpha_t < 0.2f)
 								{
-									x2 *= 5f;
-									a = x2;
+									alpha_t *= 5f;
+									alpha = alpha_t;
 								}
 								else
 								{
-									x2 = (x2 - 0.2f) * 1.25f;
-									a = 1f - x2;
+									alpha_t = (alpha_t - 0.2f) * 1.25f;
+									alpha = 1f - alpha_t;
 								}
 							}
-							color.a = real_color.a * a;
+							color.a = real_color.a * alpha;
 							if ((ptcl.unique & 65536U) == 0U)
 							{
-								uv_scale.x = one.x;
-								uv_pos.x = zero.x;
+								uv_a.x = one.x;
+								uv_b.x = zero.x;
 							}
 							else
 							{
-								uv_scale.x = zero.x;
-								uv_pos.x = one.x;
+								uv_a.x = zero.x;
+								uv_b.x = one.x;
 							}
 							if ((ptcl.unique & 131072U) == 0U)
 							{
-								uv_scale.y = one.y;
-								uv_pos.y = zero.y;
+								uv_a.y = one.y;
+								uv_b.y = zero.y;
 							}
 							else
 							{
-								uv_scale.y = zero.y;
-								uv_pos.y = one.y;
+								uv_a.y = zero.y;
+								uv_b.y = one.y;
 							}
-							if (trs)
+							if (scaled)
 							{
-								v.x = ptcl.pos.x * local_scale.x;
-								v.y = ptcl.pos.y * local_scale.y;
-								v.z = ptcl.pos.z * local_scale.z;
+								pos.x = ptcl.pos.x * local_scale.x;
+								pos.y = ptcl.pos.y * local_scale.y;
+								pos.z = ptcl.pos.z * local_scale.z;
 							}
 							else
 							{
-								v = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rym_m.GetRotate(out v, ref v);
+							rot_mat.GetRotate(out pos, ref pos);
 							{
-								var x2 = v;
-								x2.x += init_pos.x;
-								x2.y += init_pos.y;
-								x2.z += init_pos.z;
-								base.Rot2VecBB(out vector, out vector2, ref particle_quaternion);
-								x2.x -= init_pos.x;
-								x2.y -= init_pos.y;
-								x2.z -= init_pos.z;
-								float num10 = vector3.x * local_scale.x;
-								float num11 = vector3.y * local_scale.y;
-								vector.x *= num10;
-								vector.y *= num10;
-								vector.z *= num10;
-								vector2.x *= num11;
-								vector2.y *= num11;
-								vector2.z *= num11;
-								base.SetVtxPos(num2, ref x2, ref vector, ref vector2);
+								var vtx_pos = pos;
+								vtx_pos.x += emit_pos.x;
+								vtx_pos.y += emit_pos.y;
+								vtx_pos.z += emit_pos.z;
+								base.Rot2VecBB(out right, out up, ref particle_quaternion);
+								vtx_pos.x -= emit_pos.x;
+								vtx_pos.y -= emit_pos.y;
+								vtx_pos.z -= emit_pos.z;
+								float size_x = ptcl_scale.x * local_scale.x;
+								float size_y = ptcl_scale.y * local_scale.y;
+								right.x *= size_x;
+								right.y *= size_x;
+								right.z *= size_x;
+								up.x *= size_y;
+								up.y *= size_y;
+								up.z *= size_y;
+								base.SetVtxPos(idx, ref vtx_pos, ref right, ref up);
 							}
-							rymFXParticle2Base.SetVtxUV(m_uvs, num2, ref uv_scale, ref uv_pos);
-							if (flag2)
+							rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv_a, ref uv_b);
+							if (update_color)
 							{
-								rymFXParticle2Base.SetVtxColor(m_colors, num2, ref color);
+								rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 							}
 							else
 							{
 								// Without a full colour refresh only alpha is written, which
 								// carries the fade.
-								rymFXParticle2Base.SetVtxAlpha(m_colors, num2, ref color);
+								rymFXParticle2Base.SetVtxAlpha(colors, idx, ref color);
 							}
-							num -= 1;
-							if (num == 0)
+							remain -= 1;
+							if (remain == 0)
 							{
 								break;
 							}
