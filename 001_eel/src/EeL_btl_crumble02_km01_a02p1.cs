@@ -41,9 +41,9 @@ namespace eel
 		}
 		private void Emit(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag)
+			float local_frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable)
 			{
 				if (base.CanEmit())
 				{
@@ -55,89 +55,88 @@ namespace eel
 						Vector3 position = this.m_plug.transform.position;
 						while (this.m_emit_frame <= 0f)
 						{
-							float frame_num = num;
-							float num2 = frame_num / this.m_plug.frame_num;
+							float rate = local_frame / this.m_plug.frame_num;
 							// Two particles per batch, each with its own lifetime of 30 to 60
 							// frames.
 							for (int i = 2; i > 0; i--)
 							{
 								// How far this batch lags behind the current frame; a particle
 								// that would already be dead (lag beyond its life) is skipped.
-								float num3 = -this.m_emit_frame;
-								float num4 = 45f + this.m_rand.GetFloatSymmetry(15f);
-								if (num3 <= num4)
+								float over = -this.m_emit_frame;
+								float life = 45f + this.m_rand.GetFloatSymmetry(15f);
+								if (over <= life)
 								{
 									EeL_btl_crumble02_km01_a02p1.Ptcl ptcl = null;
-									int num5 = this.m_find_x;
-									int num6 = this.m_find_y;
+									int find_x = this.m_find_x;
+									int find_y = this.m_find_y;
 									// Round-robin search for a free slot (frame equal to
 									// float.MaxValue), starting where the last search stopped;
 									// gives up after 32 checks, so a full pool drops the particle.
 									for (int j = 32; j > 0; )
 									{
-										EeL_btl_crumble02_km01_a02p1.Block block = this.m_blocks[num6];
-										while (num5 < 16)
+										EeL_btl_crumble02_km01_a02p1.Block block = this.m_blocks[find_y];
+										while (find_x < 16)
 										{
-											if (block.ptcls[num5].frame == 3.40282347E+38f)
+											if (block.ptcls[find_x].frame == float.MaxValue)
 											{
-												ptcl = block.ptcls[num5];
+												ptcl = block.ptcls[find_x];
 												block.use_count++;
 												this.m_active_num++;
-												this.m_find_x = num5 + 1;
-												this.m_find_y = num6;
+												this.m_find_x = find_x + 1;
+												this.m_find_y = find_y;
 												j = 0;
 												break;
 											}
 											else
 											{
-												num5++;
+												find_x++;
 												j--;
 											}
 										}
-										num5 = 0;
-										if (++num6 >= 2)
+										find_x = 0;
+										if (++find_y >= 2)
 										{
-											num6 = 0;
+											find_y = 0;
 										}
 									}
-									this.m_find_x = num5;
-									this.m_find_y = num6;
+									this.m_find_x = find_x;
+									this.m_find_y = find_y;
 									if (ptcl != null)
 									{
-										ptcl.life = num4;
+										ptcl.life = life;
 										// A negative frame marks a newborn; UpdatePtcl turns it
 										// into the lag, so late-spawned particles start already
 										// aged.
-										ptcl.frame = -num3;
+										ptcl.frame = -over;
 										ptcl.init_pos = position;
-										float num7 = this.m_rand.GetFloat(3.14159274f);
-										float num8;
-										float num9;
-										rymSinCos.Get(num7, out num8, out num9);
+										float angle = this.m_rand.GetFloat(Mathf.PI);
+										float sin;
+										float cos;
+										rymSinCos.Get(angle, out sin, out cos);
 										// The square root of a uniform value spreads points evenly
 										// over the flattened disc (0.1 wide, 0.75 tall) instead of
 										// bunching them at the centre.
-										float num10 = rymUtil.FastSqrt(this.m_rand.GetFloat());
-										ptcl.pos.x = 0.1f * num10 * num8;
-										ptcl.pos.y = 0.75f * num10 * num9;
-										num10 *= 1.57079637f;
-										float num11;
-										float num12;
-										rymSinCos.Get(num10, out num11, out num12);
-										num10 = this.m_rand.GetFloatSymmetry();
-										if (num10 >= 0f)
+										float r = rymUtil.FastSqrt(this.m_rand.GetFloat());
+										ptcl.pos.x = 0.1f * r * sin;
+										ptcl.pos.y = 0.75f * r * cos;
+										r *= rymConst.M_PI_2;
+										float sin2;
+										float cos2;
+										rymSinCos.Get(r, out sin2, out cos2);
+										r = this.m_rand.GetFloatSymmetry();
+										if (r >= 0f)
 										{
-											num10 = 1f - num10 * num10;
+											r = 1f - r * r;
 										}
 										else
 										{
-											num10 = -1f + num10 * num10;
+											r = -1f + r * r;
 										}
 										// z shrinks toward the rim through the cosine of r times a
 										// quarter turn, and the 1 - v*v shaping pushes it toward
 										// plus or minus 2.
-										ptcl.pos.z = 2f * num10 * rymUtil.FastSqrt(num12);
-										float z = 1.57079637f + this.m_rand.GetFloatSymmetry(4.712389f);
+										ptcl.pos.z = 2f * r * rymUtil.FastSqrt(cos2);
+										float z = rymConst.M_PI_2 + this.m_rand.GetFloatSymmetry(4.712389f);
 										rymUtil.QuaternionZXY(out ptcl.rot, z, 0f, 0f);
 										// Flies outward along its start offset, tilted by up to 30
 										// degrees per axis; a particle born exactly at the origin
@@ -145,13 +144,13 @@ namespace eel
 										ptcl.speed = ptcl.pos;
 										ptcl.speed.Normalize();
 										rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f), this.m_rand.GetFloatSymmetry(0.5235988f));
-										float num13 = this.m_rand.GetFloatSymmetry(0.25f);
+										float scale_rand = this.m_rand.GetFloatSymmetry(0.25f);
 										// The same random offset feeds both axes, so the quad
 										// keeps its aspect while varying 0.75 to 1.25.
-										float num14 = 1f + num13;
-										float num15 = 1f + num13;
-										ptcl.scale_x = num14;
-										ptcl.scale_y = num15;
+										float scale_x = 1f + scale_rand;
+										float scale_y = 1f + scale_rand;
+										ptcl.scale_x = scale_x;
+										ptcl.scale_y = scale_y;
 										ptcl.unique = this.m_rand.GetUIntMax();
 									}
 								}
@@ -169,34 +168,34 @@ namespace eel
 		/// </summary>
 		private void UpdatePtcl(float elapsed_frame)
 		{
-			Vector3 vector;
-			Vector3 vector2;
-			Vector3 lhs;
-			Vector3 vector4;
-			Vector3 vector5;
-			Quaternion quaternion2;
-			rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out vector, out quaternion2, out vector2, out rymMatrix3x, out lhs, out vector4, out vector5);
-			bool flag = elapsed_frame > 0f;
-			Vector2 a = new Vector2(0f, 0f);
-			Vector2 a2 = new Vector2(1f, 1f);
-			Vector2 rhs = default(Vector2);
-			Vector2 vector3 = default(Vector2);
-			Color color = this.m_plug.real_color;
-			Color color2 = default(Color);
+			Vector3 emit_pos;
+			Vector3 emit_scale;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			Quaternion emit_rot;
+			rymMatrix3x3 rot_mtx;
+			bool trs = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out rot_mtx, out pos, out right, out up);
+			bool advance = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv0 = default(Vector2);
+			Vector2 uv1 = default(Vector2);
+			Color real_color = this.m_plug.real_color;
+			Color color = default(Color);
 			this.m_update_color = true;
-			color2.r = color.r * 0.502935f;
-			color2.g = color.g * 0.502935f;
-			color2.b = color.b * 0.491194f;
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
-			Quaternion rot2VecBB = default(Quaternion);
+			color.r = real_color.r * 0.502935f;
+			color.g = real_color.g * 0.502935f;
+			color.b = real_color.b * 0.491194f;
+			bool update_color = this.m_plug.update_color || this.m_update_color;
+			Quaternion rot = default(Quaternion);
 			Vector3 scale = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
-			EeL_btl_crumble02_km01_a02p1.Block[] array = this.m_blocks;
-			for (int i = 0; i < array.Length; i++)
+			EeL_btl_crumble02_km01_a02p1.Block[] blocks = this.m_blocks;
+			for (int i = 0; i < blocks.Length; i++)
 			{
-				EeL_btl_crumble02_km01_a02p1.Block block = array[i];
+				EeL_btl_crumble02_km01_a02p1.Block block = blocks[i];
 				if (block == null)
 				{
 					break;
@@ -209,30 +208,30 @@ namespace eel
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_crumble02_km01_a02p1.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num = block.idx_top + (j << 2);
-							float num2;
-							float num3;
+							int idx = block.idx_top + (j << 2);
+							float rate;
+							float step;
 							float frame;
-							if (flag)
+							if (advance)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num3 = elapsed_frame;
-									ptcl.frame += num3;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
-									num3 = -ptcl.frame;
-									ptcl.frame = num3;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								if (ptcl.frame > ptcl.life)
 								{
 									// Clearing the quad's vertices hides it; the slot becomes free
 									// again by restoring the float.MaxValue sentinel.
-									base.ClearVtx(num);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(idx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
 									if (--use_count == 0)
@@ -244,117 +243,117 @@ namespace eel
 								else
 								{
 									frame = ptcl.frame;
-									num2 = frame / ptcl.life;
-									float num4 = num2;
+									rate = frame / ptcl.life;
+									float t = rate;
 									// Ease-out 1 - (1-t)^2; speed falls from 0.04 to 0 per frame,
 									// e.g. t = 0.5 gives 0.75 and speed 0.01.
-									num4 = -num4 * (num4 - 2f);
-									float num5 = 0.04f + -0.04f * num4;
-									num3 = num5 * num3;
-									ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * num3;
-									ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * num3;
-									ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * num3;
+									t = -t * (t - 2f);
+									float velocity = 0.04f + -0.04f * t;
+									step = velocity * step;
+									ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * step;
+									ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * step;
+									ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * step;
 								}
 							}
 							else
 							{
 								frame = ptcl.frame;
-								num2 = frame / ptcl.life;
+								rate = frame / ptcl.life;
 							}
-							rot2VecBB = ptcl.rot;
-							float num6 = num2;
-							float num7;
-							float num8;
+							rot = ptcl.rot;
+							float scale_t = rate;
+							float size_y;
+							float size_x;
 							// Scale shrinks to half over the first 10% of life, then grows back to
 							// full by the end (1.111 is 1/0.9).
-							if (num6 < 0.1f)
+							if (scale_t < 0.1f)
 							{
-								num6 *= 10f;
-								num8 = 1f + -0.5f * num6;
-								num7 = 1f + -0.5f * num6;
+								scale_t *= 10f;
+								size_x = 1f + -0.5f * scale_t;
+								size_y = 1f + -0.5f * scale_t;
 							}
 							else
 							{
-								num6 = (num6 - 0.1f) * 1.11111116f;
-								num8 = 0.5f + 0.5f * num6;
-								num7 = 0.5f + 0.5f * num6;
+								scale_t = (scale_t - 0.1f) * 1.11111116f;
+								size_x = 0.5f + 0.5f * scale_t;
+								size_y = 0.5f + 0.5f * scale_t;
 							}
-							scale.x = ptcl.scale_x * num8;
-							scale.y = ptcl.scale_y * num7;
-							float num9;
-							float num10 = num2;
+							scale.x = ptcl.scale_x * size_x;
+							scale.y = ptcl.scale_y * size_y;
+							float alpha;
+							float alpha_t = rate;
 							// Alpha rises linearly over the first 20% of life and falls to 0 at
 							// its end (1.25 is 1/0.8).
-							if (num10 < 0.2f)
+							if (alpha_t < 0.2f)
 							{
-								num10 *= 5f;
-								num9 = num10;
+								alpha_t *= 5f;
+								alpha = alpha_t;
 							}
 							else
 							{
-								num10 = (num10 - 0.2f) * 1.25f;
-								num9 = 1f - num10;
+								alpha_t = (alpha_t - 0.2f) * 1.25f;
+								alpha = 1f - alpha_t;
 							}
-							color2.a = color.a * num9;
+							color.a = real_color.a * alpha;
 							// Two random bits pick horizontal and vertical texture mirroring per
 							// particle.
 							if ((ptcl.unique & 65536u) == 0u)
 							{
-								rhs.x = a2.x;
-								vector3.x = a.x;
+								uv0.x = uv_max.x;
+								uv1.x = uv_min.x;
 							}
 							else
 							{
-								rhs.x = a.x;
-								vector3.x = a2.x;
+								uv0.x = uv_min.x;
+								uv1.x = uv_max.x;
 							}
 							if ((ptcl.unique & 131072u) == 0u)
 							{
-								rhs.y = a2.y;
-								vector3.y = a.y;
+								uv0.y = uv_max.y;
+								uv1.y = uv_min.y;
 							}
 							else
 							{
-								rhs.y = a.y;
-								vector3.y = a2.y;
+								uv0.y = uv_min.y;
+								uv1.y = uv_max.y;
 							}
 							if (trs)
 							{
-								lhs.x = ptcl.pos.x * vector2.x;
-								lhs.y = ptcl.pos.y * vector2.y;
-								lhs.z = ptcl.pos.z * vector2.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
-								lhs = ptcl.pos;
+								pos = ptcl.pos;
 							}
 							// Rotating the position but adding then removing the translation
 							// leaves vertices local to the object.
-							rymMatrix3x.GetRotate(out lhs, ref lhs);
-							lhs.x += vector.x;
-							lhs.y += vector.y;
-							lhs.z += vector.z;
-							base.Rot2VecBB(out vector4, out vector5, ref rot2VecBB);
-							lhs.x -= vector.x;
-							lhs.y -= vector.y;
-							lhs.z -= vector.z;
-							float num11 = scale.x * vector2.x;
-							float num12 = scale.y * vector2.y;
-							vector4.x *= num11;
-							vector4.y *= num11;
-							vector4.z *= num11;
-							vector5.x *= num12;
-							vector5.y *= num12;
-							vector5.z *= num12;
-							base.SetVtxPos(num, ref lhs, ref vector4, ref vector5);
-							rymFXParticle2Base.SetVtxUV(uvs, num, ref rhs, ref vector3);
-							if (flag2)
+							rot_mtx.GetRotate(out pos, ref pos);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							base.Rot2VecBB(out right, out up, ref rot);
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = scale.x * emit_scale.x;
+							float height = scale.y * emit_scale.y;
+							right.x *= width;
+							right.y *= width;
+							right.z *= width;
+							up.x *= height;
+							up.y *= height;
+							up.z *= height;
+							base.SetVtxPos(idx, ref pos, ref right, ref up);
+							rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv0, ref uv1);
+							if (update_color)
 							{
-								rymFXParticle2Base.SetVtxColor(colors, num, ref color2);
+								rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 							}
 							else
 							{
-								rymFXParticle2Base.SetVtxAlpha(colors, num, ref color2);
+								rymFXParticle2Base.SetVtxAlpha(colors, idx, ref color);
 							}
 							if (--use_count == 0)
 							{
@@ -376,7 +375,7 @@ namespace eel
 			public float scale_x;
 			public float scale_y;
 			public uint unique;
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 		}
 		private class Block
 		{

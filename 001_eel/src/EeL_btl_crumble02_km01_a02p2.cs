@@ -37,9 +37,9 @@ namespace eel
 		}
 		private void Emit(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag)
+			float local_frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable)
 			{
 				if (base.CanEmit())
 				{
@@ -51,61 +51,60 @@ namespace eel
 						// emitted per two frames elapsed, including catch-up after a long frame.
 						while (this.m_emit_frame <= 0f)
 						{
-							float frame_num = num;
-							float num2 = frame_num / this.m_plug.frame_num;
+							float rate = local_frame / this.m_plug.frame_num;
 							for (int i = 2; i > 0; i--)
 							{
-								float num3 = -this.m_emit_frame;
-								float num4 = 45f + this.m_rand.GetFloatSymmetry(15f);
+								float over = -this.m_emit_frame;
+								float life = 45f + this.m_rand.GetFloatSymmetry(15f);
 								// Flakes whose lag already exceeds their 30 to 60 frame life are
 								// never spawned.
-								if (num3 <= num4)
+								if (over <= life)
 								{
 									EeL_btl_crumble02_km01_a02p2.Ptcl ptcl = null;
-									int num5 = this.m_find_x;
-									int num6 = this.m_find_y;
+									int find_x = this.m_find_x;
+									int find_y = this.m_find_y;
 									// Free slots are marked by float.MaxValue; after 32 failed
 									// checks the flake is dropped.
 									for (int j = 32; j > 0; )
 									{
-										EeL_btl_crumble02_km01_a02p2.Block block = this.m_blocks[num6];
-										while (num5 < 16)
+										EeL_btl_crumble02_km01_a02p2.Block block = this.m_blocks[find_y];
+										while (find_x < 16)
 										{
-											if (block.ptcls[num5].frame == 3.40282347E+38f)
+											if (block.ptcls[find_x].frame == float.MaxValue)
 											{
-												ptcl = block.ptcls[num5];
+												ptcl = block.ptcls[find_x];
 												block.use_count++;
 												this.m_active_num++;
-												this.m_find_x = num5 + 1;
-												this.m_find_y = num6;
+												this.m_find_x = find_x + 1;
+												this.m_find_y = find_y;
 												j = 0;
 												break;
 											}
 											else
 											{
-												num5++;
+												find_x++;
 												j--;
 											}
 										}
-										num5 = 0;
-										if (++num6 >= 2)
+										find_x = 0;
+										if (++find_y >= 2)
 										{
-											num6 = 0;
+											find_y = 0;
 										}
 									}
-									this.m_find_x = num5;
-									this.m_find_y = num6;
+									this.m_find_x = find_x;
+									this.m_find_y = find_y;
 									if (ptcl != null)
 									{
-										ptcl.life = num4;
+										ptcl.life = life;
 										// Negative frame marks a newborn; the update converts it
 										// to the lag it was born with.
-										ptcl.frame = -num3;
+										ptcl.frame = -over;
 										ptcl.init_pos = position;
 										ptcl.pos.x = this.m_rand.GetFloatSymmetry(2.5f);
 										ptcl.pos.y = this.m_rand.GetFloatSymmetry(1f);
 										ptcl.pos.z = 0f;
-										float z = 1.57079637f + this.m_rand.GetFloatSymmetry(4.712389f);
+										float z = rymConst.M_PI_2 + this.m_rand.GetFloatSymmetry(4.712389f);
 										rymUtil.QuaternionZXY(out ptcl.rot, z, 0f, 0f);
 										ptcl.speed.x = 0f;
 										ptcl.speed.y = -0.5f;
@@ -113,9 +112,9 @@ namespace eel
 										// negative z, then jittered by up to 15 degrees per axis.
 										ptcl.speed.z = -0.8660254f;
 										rymUtil.RotateZXY(ref ptcl.speed, this.m_rand.GetFloatSymmetry(0.2617994f), this.m_rand.GetFloatSymmetry(0.2617994f), this.m_rand.GetFloatSymmetry(0.2617994f));
-										float num7 = this.m_rand.GetFloatSymmetry(0.25f);
-										float scale_x = 2f + num7;
-										float scale_y = 2f + num7;
+										float scale_rand = this.m_rand.GetFloatSymmetry(0.25f);
+										float scale_x = 2f + scale_rand;
+										float scale_y = 2f + scale_rand;
 										ptcl.scale_x = scale_x;
 										ptcl.scale_y = scale_y;
 										ptcl.unique = this.m_rand.GetUIntMax();
@@ -135,34 +134,34 @@ namespace eel
 		}
 		private void UpdatePtcl(float elapsed_frame)
 		{
-			Vector3 vector;
-			Vector3 vector2;
-			Vector3 vector3;
-			Vector3 vector5;
-			Vector3 vector6;
-			Quaternion quaternion2;
-			rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out vector, out quaternion2, out vector2, out rymMatrix3x, out vector3, out vector5, out vector6);
-			bool flag = elapsed_frame > 0f;
-			Vector2 a = new Vector2(0f, 0f);
-			Vector2 a2 = new Vector2(1f, 1f);
-			Vector2 rhs = default(Vector2);
-			Vector2 vector4 = default(Vector2);
-			Color color = this.m_plug.real_color;
-			Color color2 = default(Color);
+			Vector3 emit_pos;
+			Vector3 emit_scale;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			Quaternion emit_rot;
+			rymMatrix3x3 rot_mtx;
+			bool trs = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out rot_mtx, out pos, out right, out up);
+			bool advance = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv0 = default(Vector2);
+			Vector2 uv1 = default(Vector2);
+			Color real_color = this.m_plug.real_color;
+			Color color = default(Color);
 			this.m_update_color = true;
-			color2.r = color.r * 0.502935f;
-			color2.g = color.g * 0.502935f;
-			color2.b = color.b * 0.491194f;
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
-			Quaternion rot2VecBB = default(Quaternion);
+			color.r = real_color.r * 0.502935f;
+			color.g = real_color.g * 0.502935f;
+			color.b = real_color.b * 0.491194f;
+			bool update_color = this.m_plug.update_color || this.m_update_color;
+			Quaternion rot = default(Quaternion);
 			Vector3 scale = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
-			EeL_btl_crumble02_km01_a02p2.Block[] array = this.m_blocks;
-			for (int i = 0; i < array.Length; i++)
+			EeL_btl_crumble02_km01_a02p2.Block[] blocks = this.m_blocks;
+			for (int i = 0; i < blocks.Length; i++)
 			{
-				EeL_btl_crumble02_km01_a02p2.Block block = array[i];
+				EeL_btl_crumble02_km01_a02p2.Block block = blocks[i];
 				if (block == null)
 				{
 					break;
@@ -173,30 +172,30 @@ namespace eel
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_crumble02_km01_a02p2.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num = block.idx_top + (j << 2);
-							float num2;
-							float num3;
+							int idx = block.idx_top + (j << 2);
+							float rate;
+							float step;
 							float frame;
-							if (flag)
+							if (advance)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num3 = elapsed_frame;
-									ptcl.frame += num3;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
 									// A newborn moves by its whole lag on its first update,
 									// keeping late-spawned flakes in step with earlier ones.
-									num3 = -ptcl.frame;
-									ptcl.frame = num3;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								if (ptcl.frame > ptcl.life)
 								{
-									base.ClearVtx(num);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(idx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
 									if (--use_count == 0)
@@ -208,115 +207,115 @@ namespace eel
 								else
 								{
 									frame = ptcl.frame;
-									num2 = frame / ptcl.life;
-									float num4 = num2;
-									num4 = -num4 * (num4 - 2f);
+									rate = frame / ptcl.life;
+									float t = rate;
+									t = -t * (t - 2f);
 									// Speed eases out from w0 to w1 with 1 - (1-t)^2, so flakes
 									// slow to a stop at end of life.
-									float num5 = ptcl.w0 + (ptcl.w1 - ptcl.w0) * num4;
-									num3 = num5 * num3;
-									ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * num3;
-									ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * num3;
-									ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * num3;
+									float velocity = ptcl.w0 + (ptcl.w1 - ptcl.w0) * t;
+									step = velocity * step;
+									ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * step;
+									ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * step;
+									ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * step;
 								}
 							}
 							else
 							{
 								frame = ptcl.frame;
-								num2 = frame / ptcl.life;
+								rate = frame / ptcl.life;
 							}
-							rot2VecBB = ptcl.rot;
-							float num6 = num2;
-							float num7;
-							float num8;
+							rot = ptcl.rot;
+							float scale_t = rate;
+							float size_y;
+							float size_x;
 							// Scale halves over the first 10% of life, then returns to full by the
 							// end.
-							if (num6 < 0.1f)
+							if (scale_t < 0.1f)
 							{
-								num6 *= 10f;
-								num8 = 1f + -0.5f * num6;
-								num7 = 1f + -0.5f * num6;
+								scale_t *= 10f;
+								size_x = 1f + -0.5f * scale_t;
+								size_y = 1f + -0.5f * scale_t;
 							}
 							else
 							{
-								num6 = (num6 - 0.1f) * 1.11111116f;
-								num8 = 0.5f + 0.5f * num6;
-								num7 = 0.5f + 0.5f * num6;
+								scale_t = (scale_t - 0.1f) * 1.11111116f;
+								size_x = 0.5f + 0.5f * scale_t;
+								size_y = 0.5f + 0.5f * scale_t;
 							}
-							scale.x = ptcl.scale_x * num8;
-							scale.y = ptcl.scale_y * num7;
-							float num9;
-							float num10 = num2;
+							scale.x = ptcl.scale_x * size_x;
+							scale.y = ptcl.scale_y * size_y;
+							float alpha;
+							float alpha_t = rate;
 							// Fades in over the first 20% of life and out linearly to 0 at the
 							// end.
-							if (num10 < 0.2f)
+							if (alpha_t < 0.2f)
 							{
-								num10 *= 5f;
-								num9 = num10;
+								alpha_t *= 5f;
+								alpha = alpha_t;
 							}
 							else
 							{
-								num10 = (num10 - 0.2f) * 1.25f;
-								num9 = 1f - num10;
+								alpha_t = (alpha_t - 0.2f) * 1.25f;
+								alpha = 1f - alpha_t;
 							}
-							color2.a = color.a * num9;
+							color.a = real_color.a * alpha;
 							if ((ptcl.unique & 65536u) == 0u)
 							{
-								rhs.x = a2.x;
-								vector4.x = a.x;
+								uv0.x = uv_max.x;
+								uv1.x = uv_min.x;
 							}
 							else
 							{
-								rhs.x = a.x;
-								vector4.x = a2.x;
+								uv0.x = uv_min.x;
+								uv1.x = uv_max.x;
 							}
 							if ((ptcl.unique & 131072u) == 0u)
 							{
-								rhs.y = a2.y;
-								vector4.y = a.y;
+								uv0.y = uv_max.y;
+								uv1.y = uv_min.y;
 							}
 							else
 							{
-								rhs.y = a.y;
-								vector4.y = a2.y;
+								uv0.y = uv_min.y;
+								uv1.y = uv_max.y;
 							}
 							if (trs)
 							{
-								vector3.x = ptcl.pos.x * vector2.x;
-								vector3.y = ptcl.pos.y * vector2.y;
-								vector3.z = ptcl.pos.z * vector2.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
-								vector3 = ptcl.pos;
+								pos = ptcl.pos;
 							}
 							// Positions stay object-local; the translation is added and removed
 							// around the billboard orientation step.
-							rymMatrix3x.GetRotate(out vector3, ref vector3);
-							vector3.x += vector.x;
-							vector3.y += vector.y;
-							vector3.z += vector.z;
-							base.Rot2VecBB(out vector5, out vector6, ref rot2VecBB);
-							vector3.x -= vector.x;
-							vector3.y -= vector.y;
-							vector3.z -= vector.z;
-							float num11 = scale.x * vector2.x;
-							float num12 = scale.y * vector2.y;
-							vector5.x *= num11;
-							vector5.y *= num11;
-							vector5.z *= num11;
-							vector6.x *= num12;
-							vector6.y *= num12;
-							vector6.z *= num12;
-							base.SetVtxPos(num, ref vector3, ref vector5, ref vector6);
-							rymFXParticle2Base.SetVtxUV(uvs, num, ref rhs, ref vector4);
-							if (flag2)
+							rot_mtx.GetRotate(out pos, ref pos);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							base.Rot2VecBB(out right, out up, ref rot);
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = scale.x * emit_scale.x;
+							float height = scale.y * emit_scale.y;
+							right.x *= width;
+							right.y *= width;
+							right.z *= width;
+							up.x *= height;
+							up.y *= height;
+							up.z *= height;
+							base.SetVtxPos(idx, ref pos, ref right, ref up);
+							rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv0, ref uv1);
+							if (update_color)
 							{
-								rymFXParticle2Base.SetVtxColor(colors, num, ref color2);
+								rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 							}
 							else
 							{
-								rymFXParticle2Base.SetVtxAlpha(colors, num, ref color2);
+								rymFXParticle2Base.SetVtxAlpha(colors, idx, ref color);
 							}
 							if (--use_count == 0)
 							{
@@ -340,7 +339,7 @@ namespace eel
 			public uint unique;
 			public float w0;
 			public float w1;
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 		}
 		private class Block
 		{

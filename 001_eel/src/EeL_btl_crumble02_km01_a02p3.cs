@@ -35,9 +35,9 @@ namespace eel
 		}
 		private void Emit(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag)
+			float local_frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable)
 			{
 				if (base.CanEmit())
 				{
@@ -47,57 +47,56 @@ namespace eel
 						Vector3 position = this.m_plug.transform.position;
 						while (this.m_emit_frame <= 0f)
 						{
-							float frame_num = num;
-							float num2 = frame_num / this.m_plug.frame_num;
-							float num3 = -this.m_emit_frame;
+							float rate = local_frame / this.m_plug.frame_num;
+							float over = -this.m_emit_frame;
 							// One chip per batch, living 60 to 120 frames; chips already past
 							// their life at spawn are skipped.
-							float num4 = 90f + this.m_rand.GetFloatSymmetry(30f);
-							if (num3 <= num4)
+							float life = 90f + this.m_rand.GetFloatSymmetry(30f);
+							if (over <= life)
 							{
 								EeL_btl_crumble02_km01_a02p3.Ptcl ptcl = null;
-								int num5 = this.m_find_x;
-								int num6 = this.m_find_y;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
 								// Round-robin search for a float.MaxValue slot; after 32 failures
 								// nothing is spawned.
 								for (int i = 32; i > 0; )
 								{
-									EeL_btl_crumble02_km01_a02p3.Block block = this.m_blocks[num6];
-									while (num5 < 16)
+									EeL_btl_crumble02_km01_a02p3.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
-										if (block.ptcls[num5].frame == 3.40282347E+38f)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											ptcl = block.ptcls[num5];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = num5 + 1;
-											this.m_find_y = num6;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
 											i = 0;
 											break;
 										}
 										else
 										{
-											num5++;
+											find_x++;
 											i--;
 										}
 									}
-									num5 = 0;
-									if (++num6 >= 2)
+									find_x = 0;
+									if (++find_y >= 2)
 									{
-										num6 = 0;
+										find_y = 0;
 									}
 								}
-								this.m_find_x = num5;
-								this.m_find_y = num6;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (ptcl != null)
 								{
-									ptcl.life = num4;
-									ptcl.frame = -num3;
+									ptcl.life = life;
+									ptcl.frame = -over;
 									ptcl.init_pos = position;
 									ptcl.pos.x = this.m_rand.GetFloatSymmetry(2f);
 									ptcl.pos.y = this.m_rand.GetFloatSymmetry(0.5f);
 									ptcl.pos.z = 0f;
-									float z = this.m_rand.GetFloatSymmetry(6.28318548f);
+									float z = this.m_rand.GetFloatSymmetry(rymConst.M_2PI);
 									rymUtil.QuaternionZXY(out ptcl.rot, z, 0f, 0f);
 									ptcl.speed.x = 0f;
 									ptcl.speed.y = -0.173648179f;
@@ -117,7 +116,7 @@ namespace eel
 									ptcl.w2 = 0f;
 									// w3 is the total extra spin over the life, up to half a turn
 									// either way; w2 is the start angle, 0.
-									ptcl.w3 = this.m_rand.GetFloatSymmetry(3.14159274f);
+									ptcl.w3 = this.m_rand.GetFloatSymmetry(Mathf.PI);
 								}
 							}
 							this.m_emit_frame += 2f;
@@ -129,30 +128,30 @@ namespace eel
 		}
 		private void UpdatePtcl(float elapsed_frame)
 		{
-			Vector3 vector;
-			Vector3 vector2;
-			Vector3 vector3;
-			Vector3 vector5;
-			Vector3 vector6;
-			Quaternion quaternion2;
-			rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out vector, out quaternion2, out vector2, out rymMatrix3x, out vector3, out vector5, out vector6);
-			bool flag = elapsed_frame > 0f;
-			Vector2 a = new Vector2(0f, 0f);
-			Vector2 a2 = new Vector2(1f, 1f);
-			Vector2 rhs = default(Vector2);
-			Vector2 vector4 = default(Vector2);
+			Vector3 emit_pos;
+			Vector3 emit_scale;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			Quaternion emit_rot;
+			rymMatrix3x3 rot_mtx;
+			bool trs = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out rot_mtx, out pos, out right, out up);
+			bool advance = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv0 = default(Vector2);
+			Vector2 uv1 = default(Vector2);
 			// Alpha is never faded in this layer; only the base colour tint is applied.
 			Color color = new Color(this.m_plug.real_color.r * 0.502935f, this.m_plug.real_color.g * 0.502935f, this.m_plug.real_color.b * 0.502935f, this.m_plug.real_color.a);
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
-			Quaternion rot2VecBB = default(Quaternion);
+			bool update_color = this.m_plug.update_color || this.m_update_color;
+			Quaternion rot = default(Quaternion);
 			Vector3 scale = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
-			EeL_btl_crumble02_km01_a02p3.Block[] array = this.m_blocks;
-			for (int i = 0; i < array.Length; i++)
+			EeL_btl_crumble02_km01_a02p3.Block[] blocks = this.m_blocks;
+			for (int i = 0; i < blocks.Length; i++)
 			{
-				EeL_btl_crumble02_km01_a02p3.Block block = array[i];
+				EeL_btl_crumble02_km01_a02p3.Block block = blocks[i];
 				if (block == null)
 				{
 					break;
@@ -163,28 +162,28 @@ namespace eel
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_crumble02_km01_a02p3.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num = block.idx_top + (j << 2);
-							float num2;
-							float num3;
+							int idx = block.idx_top + (j << 2);
+							float rate;
+							float step;
 							float frame;
-							if (flag)
+							if (advance)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num3 = elapsed_frame;
-									ptcl.frame += num3;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
-									num3 = -ptcl.frame;
-									ptcl.frame = num3;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								if (ptcl.frame > ptcl.life)
 								{
-									base.ClearVtx(num);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(idx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
 									if (--use_count == 0)
@@ -196,92 +195,91 @@ namespace eel
 								else
 								{
 									frame = ptcl.frame;
-									num2 = frame / ptcl.life;
-									float num4 = num2;
-									num4 *= num4;
-									float num5 = ptcl.w0 + (ptcl.w1 - ptcl.w0) * num4;
-									num3 = num5 * num3;
-									ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * num3;
-									ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * num3;
-									ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * num3;
+									rate = frame / ptcl.life;
+									float t = rate;
+									t *= t;
+									float velocity = ptcl.w0 + (ptcl.w1 - ptcl.w0) * t;
+									step = velocity * step;
+									ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * step;
+									ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * step;
+									ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * step;
 								}
 							}
 							else
 							{
 								frame = ptcl.frame;
-								num2 = frame / ptcl.life;
+								rate = frame / ptcl.life;
 							}
-							float num6 = num2;
 							// Spin angle grows linearly with age and is combined with the fixed
 							// random start rotation.
-							float num7 = ptcl.w2 + (ptcl.w3 - ptcl.w2) * num6;
-							rymUtil.QuaternionZXY(out rot2VecBB, num7, 0f, 0f);
-							rymUtil.QuaternionMul(ref rot2VecBB, ref ptcl.rot);
-							float num8 = num2;
+							float spin = ptcl.w2 + (ptcl.w3 - ptcl.w2) * rate;
+							rymUtil.QuaternionZXY(out rot, spin, 0f, 0f);
+							rymUtil.QuaternionMul(ref rot, ref ptcl.rot);
+							float scale_t = rate;
 							// Scale shrinks to 40% by end of life along t squared.
-							num8 *= num8;
-							float num9 = 1f + -0.6f * num8;
-							float num10 = 1f + -0.6f * num8;
-							scale.x = ptcl.scale_x * num9;
-							scale.y = ptcl.scale_y * num10;
+							scale_t *= scale_t;
+							float size_x = 1f + -0.6f * scale_t;
+							float size_y = 1f + -0.6f * scale_t;
+							scale.x = ptcl.scale_x * size_x;
+							scale.y = ptcl.scale_y * size_y;
 							if ((ptcl.unique & 65536u) == 0u)
 							{
-								rhs.x = a2.x;
-								vector4.x = a.x;
+								uv0.x = uv_max.x;
+								uv1.x = uv_min.x;
 							}
 							else
 							{
-								rhs.x = a.x;
-								vector4.x = a2.x;
+								uv0.x = uv_min.x;
+								uv1.x = uv_max.x;
 							}
 							if ((ptcl.unique & 131072u) == 0u)
 							{
-								rhs.y = a2.y;
-								vector4.y = a.y;
+								uv0.y = uv_max.y;
+								uv1.y = uv_min.y;
 							}
 							else
 							{
-								rhs.y = a.y;
-								vector4.y = a2.y;
+								uv0.y = uv_min.y;
+								uv1.y = uv_max.y;
 							}
 							if (trs)
 							{
-								vector3.x = ptcl.pos.x * vector2.x;
-								vector3.y = ptcl.pos.y * vector2.y;
-								vector3.z = ptcl.pos.z * vector2.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
-								vector3 = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out vector3, ref vector3);
-							vector3.x += vector.x;
-							vector3.y += vector.y;
-							vector3.z += vector.z;
-							float frame2 = ptcl.frame;
+							rot_mtx.GetRotate(out pos, ref pos);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							float age = ptcl.frame;
 							// Triangular sum frame*(frame+1)/2 gives a constant-acceleration drop,
 							// e.g. 0.002 * 1830 = 3.66 units at frame 60.
-							float num11 = frame2 * 0.5f * (frame2 + 1f);
-							vector3.y += num11 * -0.002f;
-							base.Rot2VecBB(out vector5, out vector6, ref rot2VecBB);
-							vector3.x -= vector.x;
-							vector3.y -= vector.y;
-							vector3.z -= vector.z;
-							float num12 = scale.x * vector2.x;
-							float num13 = scale.y * vector2.y;
-							vector5.x *= num12;
-							vector5.y *= num12;
-							vector5.z *= num12;
-							vector6.x *= num13;
-							vector6.y *= num13;
-							vector6.z *= num13;
-							base.SetVtxPos(num, ref vector3, ref vector5, ref vector6);
-							rymFXParticle2Base.SetVtxUV(uvs, num, ref rhs, ref vector4);
+							float fall_sum = age * 0.5f * (age + 1f);
+							pos.y += fall_sum * -0.002f;
+							base.Rot2VecBB(out right, out up, ref rot);
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = scale.x * emit_scale.x;
+							float height = scale.y * emit_scale.y;
+							right.x *= width;
+							right.y *= width;
+							right.z *= width;
+							up.x *= height;
+							up.y *= height;
+							up.z *= height;
+							base.SetVtxPos(idx, ref pos, ref right, ref up);
+							rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv0, ref uv1);
 							// Colour is rewritten only when colour updates are flagged; otherwise
 							// the mesh keeps its colours from InitMesh.
-							if (flag2)
+							if (update_color)
 							{
-								rymFXParticle2Base.SetVtxColor(colors, num, ref color);
+								rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 							}
 							if (--use_count == 0)
 							{
@@ -307,7 +305,7 @@ namespace eel
 			public float w1;
 			public float w2;
 			public float w3;
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 		}
 		private class Block
 		{

@@ -97,9 +97,9 @@ namespace eel
 
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - m_plug.start;
-			bool flag = m_plug.IsEnable(cur_frame);
-			if (flag && CanEmit())
+			float local_frame = cur_frame - m_plug.start;
+			bool enable = m_plug.IsEnable(cur_frame);
+			if (enable && CanEmit())
 			{
 				// Emission runs on a countdown; each pass through the loop below spends 2 frames,
 				// so a large step emits several bursts at once.
@@ -109,57 +109,56 @@ namespace eel
 					Vector3 position = m_plug.transform.position;
 					while (m_emit_frame <= 0f)
 					{
-						float num2 = num;
-						_ = num2 / m_plug.frame_num;
-						int num3 = 2;
+						_ = local_frame / m_plug.frame_num;
+						int count = 2;
 						// How many frames ago this burst should have happened, used to backdate
 						// the new particles.
-						float num4 = 0f - m_emit_frame;
-						while (num3 > 0)
+						float over = 0f - m_emit_frame;
+						while (count > 0)
 						{
-							float num5 = 45f + m_rand.GetFloatSymmetry(15f);
+							float life = 45f + m_rand.GetFloatSymmetry(15f);
 							// A burst older than its own life would already be dead, so it is
 							// skipped rather than spawned.
-							if (num4 <= num5)
+							if (over <= life)
 							{
 								Ptcl ptcl = null;
-								int num6 = m_find_x;
-								int num7 = m_find_y;
-								int num8 = 32;
+								int find_x = m_find_x;
+								int find_y = m_find_y;
+								int rest = 32;
 								// Scans at most all 32 slots once, starting after the last slot
 								// taken; if all are busy nothing is spawned.
-								while (num8 > 0)
+								while (rest > 0)
 								{
-									Block block = m_blocks[num7];
-									while (num6 < 16)
+									Block block = m_blocks[find_y];
+									while (find_x < 16)
 									{
-										if (block.ptcls[num6].frame == float.MaxValue)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											ptcl = block.ptcls[num6];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											m_active_num++;
-											m_find_x = num6 + 1;
-											m_find_y = num7;
-											num8 = 0;
+											m_find_x = find_x + 1;
+											m_find_y = find_y;
+											rest = 0;
 											break;
 										}
-										num6++;
-										num8--;
+										find_x++;
+										rest--;
 									}
-									num6 = 0;
-									if (++num7 >= 2)
+									find_x = 0;
+									if (++find_y >= 2)
 									{
-										num7 = 0;
+										find_y = 0;
 									}
 								}
-								m_find_x = num6;
-								m_find_y = num7;
+								m_find_x = find_x;
+								m_find_y = find_y;
 								if (ptcl != null)
 								{
-									ptcl.life = num5;
+									ptcl.life = life;
 									// Negative frame tells P to advance this particle by the
 									// backlog on its first update.
-									ptcl.frame = 0f - num4;
+									ptcl.frame = 0f - over;
 									ptcl.init_pos = position;
 									ptcl.pos.x = m_rand.GetFloatSymmetry(2.5f);
 									ptcl.pos.y = m_rand.GetFloatSymmetry(1f);
@@ -174,14 +173,14 @@ namespace eel
 									// axis, then jittered up to 15 degrees per axis.
 									ptcl.speed.z = -0.8660254f;
 									rhyme.rymUtil.RotateZXY(ref ptcl.speed, m_rand.GetFloatSymmetry((float)Math.PI / 12f), m_rand.GetFloatSymmetry((float)Math.PI / 12f), m_rand.GetFloatSymmetry((float)Math.PI / 12f));
-									float num9 = m_rand.GetFloatSymmetry(0.25f);
-									ptcl.scale_x = (ptcl.scale_y = 2f + num9);
+									float scale_rand = m_rand.GetFloatSymmetry(0.25f);
+									ptcl.scale_x = (ptcl.scale_y = 2f + scale_rand);
 									ptcl.unique = m_rand.GetUIntMax();
 									ptcl.w0 = 0.1f + m_rand.GetFloatSymmetry(0.05f);
 									ptcl.w1 = 0f;
 								}
 							}
-							num3--;
+							count--;
 						}
 						m_emit_frame += 2f;
 					}
@@ -192,26 +191,26 @@ namespace eel
 
 		private void P(float elapsed_frame)
 		{
-			bool use_scale = GetTRS(out var trans, out var _, out var scale, out var rot, out var _, out var _, out var _);
+			bool use_scale = GetTRS(out var trans, out var _, out var scale, out var rot_mtx, out var _, out var _, out var _);
 			// Particles advance only on a positive step; otherwise the pose is redrawn from the
 			// stored frame.
-			bool flip = elapsed_frame > 0f;
-			Vector2[] array = new Vector2[2]
+			bool advance = elapsed_frame > 0f;
+			Vector2[] uv_bounds = new Vector2[2]
 			{
 				new Vector2(0f, 0f),
 				new Vector2(1f, 1f)
 			};
-			Vector2 p = default(Vector2);
-			Vector2 p2 = default(Vector2);
-			Color reference = m_plug.real_color;
-			Color p3 = default(Color);
+			Vector2 uv0 = default(Vector2);
+			Vector2 uv1 = default(Vector2);
+			Color real_color = m_plug.real_color;
+			Color color = default(Color);
 			m_update_color = true;
-			p3.r = reference.r * 0.502935f;
-			p3.g = reference.g * 0.502935f;
-			p3.b = reference.b * 0.491194f;
+			color.r = real_color.r * 0.502935f;
+			color.g = real_color.g * 0.502935f;
+			color.b = real_color.b * 0.491194f;
 			bool update_color = m_plug.update_color || m_update_color;
-			Quaternion q = new Quaternion();
-			Vector3 vector = new Vector3(1f, 1f, 1f);
+			Quaternion rot = new Quaternion();
+			Vector3 size = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = m_uvs;
 			Color[] colors = m_colors;
 			Block[] blocks = m_blocks;
@@ -227,155 +226,155 @@ namespace eel
 				}
 				// Counts down live particles so the scan stops once every used slot in the block
 				// has been seen.
-				int num = block.use_count;
-				for (int num2 = 15; num2 >= 0; num2--)
+				int use_count = block.use_count;
+				for (int j = 15; j >= 0; j--)
 				{
-					Ptcl ptcl = block.ptcls[num2];
+					Ptcl ptcl = block.ptcls[j];
 					if (ptcl.frame != float.MaxValue)
 					{
-						int num3 = block.idx_top + (num2 << 2);
-						float num5;
-						if (flip)
+						int idx = block.idx_top + (j << 2);
+						float rate;
+						if (advance)
 						{
-							float num4;
+							float step;
 							if (ptcl.frame >= 0f)
 							{
-								num4 = elapsed_frame;
-								ptcl.frame += num4;
+								step = elapsed_frame;
+								ptcl.frame += step;
 							}
 							else
 							{
 								// First update after spawn: frame becomes the backlog and the
 								// particle moves by that many frames.
-								num4 = (ptcl.frame = 0f - ptcl.frame);
+								step = (ptcl.frame = 0f - ptcl.frame);
 							}
 							if (ptcl.frame > ptcl.life)
 							{
-								ClearVtx(num3);
+								ClearVtx(idx);
 								ptcl.frame = float.MaxValue;
 								block.use_count--;
 								m_active_num--;
-								if (--num == 0)
+								if (--use_count == 0)
 								{
 									break;
 								}
 								continue;
 							}
 							float frame = ptcl.frame;
-							num5 = frame / ptcl.life;
-							float num6 = num5;
+							rate = frame / ptcl.life;
+							float t = rate;
 							// Ease-out 1-(1-t)^2; e.g. t=0.5 gives 0.75, so speed blends from w0
 							// toward w1 quickly at first.
-							num6 = 0f - num6 * (num6 - 2f);
-							float num7 = ptcl.w0 + (ptcl.w1 - ptcl.w0) * num6;
-							num4 *= num7;
-							ptcl.pos.x += ptcl.speed.x * num4;
-							ptcl.pos.y += ptcl.speed.y * num4;
-							ptcl.pos.z += ptcl.speed.z * num4;
+							t = 0f - t * (t - 2f);
+							float velocity = ptcl.w0 + (ptcl.w1 - ptcl.w0) * t;
+							step *= velocity;
+							ptcl.pos.x += ptcl.speed.x * step;
+							ptcl.pos.y += ptcl.speed.y * step;
+							ptcl.pos.z += ptcl.speed.z * step;
 						}
 						else
 						{
-							float frame2 = ptcl.frame;
-							num5 = frame2 / ptcl.life;
+							float frame = ptcl.frame;
+							rate = frame / ptcl.life;
 						}
-						q = ptcl.rot;
-						float num8 = num5;
+						rot = ptcl.rot;
+						float scale_t = rate;
 						// Scale dips from 1x to 0.5x in the first 10% of life, then grows back to
 						// 1x by the end; 1.111111 maps 0.1..1 onto 0..1.
-						if (num8 < 0.1f)
+						if (scale_t < 0.1f)
 						{
-							num8 *= 10f;
-							float num9 = 1f + -0.5f * num8;
-							float num10 = 1f + -0.5f * num8;
-							vector.x = ptcl.scale_x * num9;
-							vector.y = ptcl.scale_y * num10;
+							scale_t *= 10f;
+							float size_x = 1f + -0.5f * scale_t;
+							float size_y = 1f + -0.5f * scale_t;
+							size.x = ptcl.scale_x * size_x;
+							size.y = ptcl.scale_y * size_y;
 						}
 						else
 						{
-							num8 = (num8 - 0.1f) * 1.111111f;
-							float num9 = 0.5f + 0.5f * num8;
-							float num10 = 0.5f + 0.5f * num8;
-							vector.x = ptcl.scale_x * num9;
-							vector.y = ptcl.scale_y * num10;
+							scale_t = (scale_t - 0.1f) * 1.111111f;
+							float size_x = 0.5f + 0.5f * scale_t;
+							float size_y = 0.5f + 0.5f * scale_t;
+							size.x = ptcl.scale_x * size_x;
+							size.y = ptcl.scale_y * size_y;
 						}
-						float num11 = num5;
+						float alpha_t = rate;
 						// Alpha rises over the first 20% of life and falls to zero at the end;
 						// 1.25 maps 0.2..1 onto 0..1.
-						if (num11 < 0.2f)
+						if (alpha_t < 0.2f)
 						{
-							num11 *= 5f;
-							float a = num11;
-							p3.a = reference.a * a;
+							alpha_t *= 5f;
+							float alpha = alpha_t;
+							color.a = real_color.a * alpha;
 						}
 						else
 						{
-							num11 = (num11 - 0.2f) * 1.25f;
-							float a2 = 1f - num11;
-							p3.a = reference.a * a2;
+							alpha_t = (alpha_t - 0.2f) * 1.25f;
+							float alpha = 1f - alpha_t;
+							color.a = real_color.a * alpha;
 						}
 						// Two random bits choose whether the quad is mirrored in u and in v.
 						if ((ptcl.unique & 0x10000) == 0)
 						{
-							p.x = array[1].x;
-							p2.x = array[0].x;
+							uv0.x = uv_bounds[1].x;
+							uv1.x = uv_bounds[0].x;
 						}
 						else
 						{
-							p.x = array[0].x;
-							p2.x = array[1].x;
+							uv0.x = uv_bounds[0].x;
+							uv1.x = uv_bounds[1].x;
 						}
 						if ((ptcl.unique & 0x20000) == 0)
 						{
-							p.y = array[1].y;
-							p2.y = array[0].y;
+							uv0.y = uv_bounds[1].y;
+							uv1.y = uv_bounds[0].y;
 						}
 						else
 						{
-							p.y = array[0].y;
-							p2.y = array[1].y;
+							uv0.y = uv_bounds[0].y;
+							uv1.y = uv_bounds[1].y;
 						}
-						Vector3 t;
+						Vector3 pos;
 						if (use_scale)
 						{
-							t.x = ptcl.pos.x * scale.x;
-							t.y = ptcl.pos.y * scale.y;
-							t.z = ptcl.pos.z * scale.z;
+							pos.x = ptcl.pos.x * scale.x;
+							pos.y = ptcl.pos.y * scale.y;
+							pos.z = ptcl.pos.z * scale.z;
 						}
 						else
 						{
-							t = ptcl.pos;
+							pos = ptcl.pos;
 						}
-						rot.GetRotate(out t, ref t);
-						t.x += trans.x;
-						t.y += trans.y;
-						t.z += trans.z;
-						Vector3 p4;
-						Vector3 p5;
-						Rot2VecBB(out p4, out p5, ref q);
+						rot_mtx.GetRotate(out pos, ref pos);
+						pos.x += trans.x;
+						pos.y += trans.y;
+						pos.z += trans.z;
+						Vector3 right;
+						Vector3 up;
+						Rot2VecBB(out right, out up, ref rot);
 						// Translation is removed again, so the vertex position is rotated and
 						// scaled but not offset by trans.
-						t.x -= trans.x;
-						t.y -= trans.y;
-						t.z -= trans.z;
-						float num12 = vector.x * scale.x;
-						float num13 = vector.y * scale.y;
-						p4.x *= num12;
-						p4.y *= num12;
-						p4.z *= num12;
-						p5.x *= num13;
-						p5.y *= num13;
-						p5.z *= num13;
-						SetVtxPos(num3, ref t, ref p4, ref p5);
-						rhyme.rymFXParticle2Base.SetVtxUV(uvs, num3, ref p, ref p2);
+						pos.x -= trans.x;
+						pos.y -= trans.y;
+						pos.z -= trans.z;
+						float width = size.x * scale.x;
+						float height = size.y * scale.y;
+						right.x *= width;
+						right.y *= width;
+						right.z *= width;
+						up.x *= height;
+						up.y *= height;
+						up.z *= height;
+						SetVtxPos(idx, ref pos, ref right, ref up);
+						rhyme.rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv0, ref uv1);
 						if (update_color)
 						{
-							rhyme.rymFXParticle2Base.SetVtxColor(colors, num3, ref p3);
+							rhyme.rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 						}
 						else
 						{
-							rhyme.rymFXParticle2Base.SetVtxAlpha(colors, num3, ref p3);
+							rhyme.rymFXParticle2Base.SetVtxAlpha(colors, idx, ref color);
 						}
-						if (--num == 0)
+						if (--use_count == 0)
 						{
 							break;
 						}

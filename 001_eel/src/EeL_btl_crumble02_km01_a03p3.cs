@@ -90,9 +90,9 @@ namespace eel
 
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - m_plug.start;
-			bool flag = m_plug.IsEnable(cur_frame);
-			if (flag && CanEmit())
+			float local_frame = cur_frame - m_plug.start;
+			bool enable = m_plug.IsEnable(cur_frame);
+			if (enable && CanEmit())
 			{
 				m_emit_frame -= elapsed_frame;
 				if (m_emit_frame <= 0f)
@@ -101,47 +101,46 @@ namespace eel
 					// One attempt per 2 elapsed frames; each burst holds a single particle here.
 					for (; m_emit_frame <= 0f; m_emit_frame += 2f)
 					{
-						float num2 = num;
-						_ = num2 / m_plug.frame_num;
-						float num3 = 0f - m_emit_frame;
+						_ = local_frame / m_plug.frame_num;
+						float over = 0f - m_emit_frame;
 						// Life ranges 60 to 120 frames; bursts older than their life are skipped.
-						float num4 = 90f + m_rand.GetFloatSymmetry(30f);
-						if (!(num3 > num4))
+						float life = 90f + m_rand.GetFloatSymmetry(30f);
+						if (!(over > life))
 						{
 							Ptcl ptcl = null;
-							int num5 = m_find_x;
-							int num6 = m_find_y;
-							int num7 = 32;
-							while (num7 > 0)
+							int find_x = m_find_x;
+							int find_y = m_find_y;
+							int rest = 32;
+							while (rest > 0)
 							{
-								Block block = m_blocks[num6];
-								while (num5 < 16)
+								Block block = m_blocks[find_y];
+								while (find_x < 16)
 								{
-									if (block.ptcls[num5].frame == float.MaxValue)
+									if (block.ptcls[find_x].frame == float.MaxValue)
 									{
-										ptcl = block.ptcls[num5];
+										ptcl = block.ptcls[find_x];
 										block.use_count++;
 										m_active_num++;
-										m_find_x = num5 + 1;
-										m_find_y = num6;
-										num7 = 0;
+										m_find_x = find_x + 1;
+										m_find_y = find_y;
+										rest = 0;
 										break;
 									}
-									num5++;
-									num7--;
+									find_x++;
+									rest--;
 								}
-								num5 = 0;
-								if (++num6 >= 2)
+								find_x = 0;
+								if (++find_y >= 2)
 								{
-									num6 = 0;
+									find_y = 0;
 								}
 							}
-							m_find_x = num5;
-							m_find_y = num6;
+							m_find_x = find_x;
+							m_find_y = find_y;
 							if (ptcl != null)
 							{
-								ptcl.life = num4;
-								ptcl.frame = 0f - num3;
+								ptcl.life = life;
+								ptcl.frame = 0f - over;
 								ptcl.init_pos = position;
 								ptcl.pos.x = m_rand.GetFloatSymmetry(2f);
 								ptcl.pos.y = m_rand.GetFloatSymmetry(0.5f);
@@ -155,10 +154,10 @@ namespace eel
 								ptcl.speed.y = -0.1736482f;
 								ptcl.speed.z = -0.9848078f;
 								rhyme.rymUtil.RotateZXY(ref ptcl.speed, m_rand.GetFloatSymmetry((float)Math.PI / 18f), m_rand.GetFloatSymmetry((float)Math.PI / 18f), m_rand.GetFloatSymmetry((float)Math.PI / 18f));
-								float scale_ = 0.25f + m_rand.GetFloatSymmetry(0.1f);
-								float scale_2 = 0.25f + m_rand.GetFloatSymmetry(0.1f);
-								ptcl.scale_x = scale_;
-								ptcl.scale_y = scale_2;
+								float scale_x = 0.25f + m_rand.GetFloatSymmetry(0.1f);
+								float scale_y = 0.25f + m_rand.GetFloatSymmetry(0.1f);
+								ptcl.scale_x = scale_x;
+								ptcl.scale_y = scale_y;
 								ptcl.unique = m_rand.GetUIntMax();
 								ptcl.w0 = 0.12f + m_rand.GetFloatSymmetry(0.03f);
 								// Speed factor goes from about 0.12 toward about 0.04 over life.
@@ -177,19 +176,19 @@ namespace eel
 
 		private void P(float elapsed_frame)
 		{
-			bool use_scale = GetTRS(out var trans, out var _, out var scale, out var rot, out var _, out var _, out var _);
-			bool flip = elapsed_frame > 0f;
-			Vector2[] array = new Vector2[2]
+			bool use_scale = GetTRS(out var trans, out var _, out var scale, out var rot_mtx, out var _, out var _, out var _);
+			bool advance = elapsed_frame > 0f;
+			Vector2[] uv_bounds = new Vector2[2]
 			{
 				new Vector2(0f, 0f),
 				new Vector2(1f, 1f)
 			};
-			Vector2 p = default(Vector2);
-			Vector2 p2 = default(Vector2);
-			Color p3 = new Color(m_plug.real_color.r * 0.502935f, m_plug.real_color.g * 0.502935f, m_plug.real_color.b * 0.502935f, m_plug.real_color.a);
+			Vector2 uv0 = default(Vector2);
+			Vector2 uv1 = default(Vector2);
+			Color color = new Color(m_plug.real_color.r * 0.502935f, m_plug.real_color.g * 0.502935f, m_plug.real_color.b * 0.502935f, m_plug.real_color.a);
 			bool update_color = m_plug.update_color || m_update_color;
-			Quaternion q = new Quaternion();
-			Vector3 vector = new Vector3(1f, 1f, 1f);
+			Quaternion rot = new Quaternion();
+			Vector3 size = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = m_uvs;
 			Color[] colors = m_colors;
 			Block[] blocks = m_blocks;
@@ -203,133 +202,133 @@ namespace eel
 				{
 					continue;
 				}
-				int num = block.use_count;
-				for (int num2 = 15; num2 >= 0; num2--)
+				int use_count = block.use_count;
+				for (int j = 15; j >= 0; j--)
 				{
-					Ptcl ptcl = block.ptcls[num2];
+					Ptcl ptcl = block.ptcls[j];
 					if (ptcl.frame != float.MaxValue)
 					{
-						int num3 = block.idx_top + (num2 << 2);
-						float value;
-						if (flip)
+						int idx = block.idx_top + (j << 2);
+						float rate;
+						if (advance)
 						{
-							float num4;
+							float step;
 							if (ptcl.frame >= 0f)
 							{
-								num4 = elapsed_frame;
-								ptcl.frame += num4;
+								step = elapsed_frame;
+								ptcl.frame += step;
 							}
 							else
 							{
-								num4 = (ptcl.frame = 0f - ptcl.frame);
+								step = (ptcl.frame = 0f - ptcl.frame);
 							}
 							if (ptcl.frame > ptcl.life)
 							{
-								ClearVtx(num3);
+								ClearVtx(idx);
 								ptcl.frame = float.MaxValue;
 								block.use_count--;
 								m_active_num--;
-								if (--num == 0)
+								if (--use_count == 0)
 								{
 									break;
 								}
 								continue;
 							}
 							float frame = ptcl.frame;
-							value = frame / ptcl.life;
-							float time = value;
+							rate = frame / ptcl.life;
+							float t = rate;
 							// Quadratic blend: the slowdown from w0 to w1 mostly happens late,
 							// e.g. t=0.5 gives only 25% of it.
-							time *= time;
-							float num5 = ptcl.w0 + (ptcl.w1 - ptcl.w0) * time;
-							num4 *= num5;
-							ptcl.pos.x += ptcl.speed.x * num4;
-							ptcl.pos.y += ptcl.speed.y * num4;
-							ptcl.pos.z += ptcl.speed.z * num4;
+							t *= t;
+							float velocity = ptcl.w0 + (ptcl.w1 - ptcl.w0) * t;
+							step *= velocity;
+							ptcl.pos.x += ptcl.speed.x * step;
+							ptcl.pos.y += ptcl.speed.y * step;
+							ptcl.pos.z += ptcl.speed.z * step;
 						}
 						else
 						{
-							float frame2 = ptcl.frame;
-							value = frame2 / ptcl.life;
+							float frame = ptcl.frame;
+							rate = frame / ptcl.life;
 						}
-						float y;
-						float time2 = (y = value);
-						float num6 = ptcl.w2 + (ptcl.w3 - ptcl.w2) * y;
-						rhyme.rymUtil.QuaternionZXY(out var to, num6, 0f, 0f);
+						float spin_t;
+						float scale_rate = (spin_t = rate);
+						float spin = ptcl.w2 + (ptcl.w3 - ptcl.w2) * spin_t;
+						rhyme.rymUtil.QuaternionZXY(out var spin_rot, spin, 0f, 0f);
 						// Extra spin is applied on top of the spawn rotation, so the start angle
 						// is kept.
-						rhyme.rymUtil.QuaternionMul(ref to, ref ptcl.rot);
-						q = to;
-						float num7 = time2;
-						num7 *= num7;
+						rhyme.rymUtil.QuaternionMul(ref spin_rot, ref ptcl.rot);
+						rot = spin_rot;
+						float scale_t = scale_rate;
+						scale_t *= scale_t;
 						// Size shrinks as 1-0.6*t^2, e.g. 40% at the end of life.
-						float num8 = 1f + -0.6f * num7;
-						float num9 = 1f + -0.6f * num7;
-						vector.x = ptcl.scale_x * num8;
-						vector.y = ptcl.scale_y * num9;
+						float size_x = 1f + -0.6f * scale_t;
+						float size_y = 1f + -0.6f * scale_t;
+						size.x = ptcl.scale_x * size_x;
+						size.y = ptcl.scale_y * size_y;
 						if ((ptcl.unique & 0x10000) == 0)
 						{
-							p.x = array[1].x;
-							p2.x = array[0].x;
+							uv0.x = uv_bounds[1].x;
+							uv1.x = uv_bounds[0].x;
 						}
 						else
 						{
-							p.x = array[0].x;
-							p2.x = array[1].x;
+							uv0.x = uv_bounds[0].x;
+							uv1.x = uv_bounds[1].x;
 						}
 						if ((ptcl.unique & 0x20000) == 0)
 						{
-							p.y = array[1].y;
-							p2.y = array[0].y;
+							uv0.y = uv_bounds[1].y;
+							uv1.y = uv_bounds[0].y;
 						}
 						else
 						{
-							p.y = array[0].y;
-							p2.y = array[1].y;
+							uv0.y = uv_bounds[0].y;
+							uv1.y = uv_bounds[1].y;
 						}
-						Vector3 t;
+						Vector3 pos;
 						if (use_scale)
 						{
-							t.x = ptcl.pos.x * scale.x;
-							t.y = ptcl.pos.y * scale.y;
-							t.z = ptcl.pos.z * scale.z;
+							pos.x = ptcl.pos.x * scale.x;
+							pos.y = ptcl.pos.y * scale.y;
+							pos.z = ptcl.pos.z * scale.z;
 						}
 						else
 						{
-							t = ptcl.pos;
+							pos = ptcl.pos;
 						}
-						rot.GetRotate(out t, ref t);
-						t.x += trans.x;
-						t.y += trans.y;
-						t.z += trans.z;
-						float num10 = ptcl.frame;
+						rot_mtx.GetRotate(out pos, ref pos);
+						pos.x += trans.x;
+						pos.y += trans.y;
+						pos.z += trans.z;
+						float age = ptcl.frame;
 						// Triangular number frame*(frame+1)/2 gives an accelerating fall; e.g. at
 						// frame 100 the drop is 5050*0.002, about 10.1 units.
-						float num11 = num10 * 0.5f * (num10 + 1f);
-						t.y += num11 * -0.002f;
-						Vector3 p4;
-						Vector3 p5;
-						Rot2VecBB(out p4, out p5, ref q);
-						t.x -= trans.x;
-						t.y -= trans.y;
-						t.z -= trans.z;
-						float num12 = vector.x * scale.x;
-						float num13 = vector.y * scale.y;
-						p4.x *= num12;
-						p4.y *= num12;
-						p4.z *= num12;
-						p5.x *= num13;
-						p5.y *= num13;
-						p5.z *= num13;
-						SetVtxPos(num3, ref t, ref p4, ref p5);
-						rhyme.rymFXParticle2Base.SetVtxUV(uvs, num3, ref p, ref p2);
+						float fall_sum = age * 0.5f * (age + 1f);
+						pos.y += fall_sum * -0.002f;
+						Vector3 right;
+						Vector3 up;
+						Rot2VecBB(out right, out up, ref rot);
+						pos.x -= trans.x;
+						pos.y -= trans.y;
+						pos.z -= trans.z;
+						float width = size.x * scale.x;
+						float height = size.y * scale.y;
+						right.x *= width;
+						right.y *= width;
+						right.z *= width;
+						up.x *= height;
+						up.y *= height;
+						up.z *= height;
+						SetVtxPos(idx, ref pos, ref right, ref up);
+						rhyme.rymFXParticle2Base.SetVtxUV(uvs, idx, ref uv0, ref uv1);
 						// Unlike the other layer, alpha is left untouched when colour is not
 						// refreshed, so these puffs do not fade.
 						if (update_color)
 						{
-							rhyme.rymFXParticle2Base.SetVtxColor(colors, num3, ref p3);
+							rhyme.rymFXParticle2Base.SetVtxColor(colors, idx, ref color);
 						}
-						if (--num == 0)
+						if (--use_count == 0)
 						{
 							break;
 						}

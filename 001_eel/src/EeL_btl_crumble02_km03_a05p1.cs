@@ -51,9 +51,9 @@ namespace eel
         {
             // Frame count since this plug started; read by the emit loop but not otherwise used
             // here.
-            float num = cur_frame - this.m_plug.start;
-            bool flag = this.m_plug.IsEnable(cur_frame);
-            if (flag && this.CanEmit())
+            float local_frame = cur_frame - this.m_plug.start;
+            bool enable = this.m_plug.IsEnable(cur_frame);
+            if (enable && this.CanEmit())
             {
                 // m_emit_frame is a countdown; going non-positive means one or more emissions are
                 // due this frame.
@@ -82,18 +82,17 @@ namespace eel
                         // still emits every due burst.
                         while (m_emit_frame <= 0f)
                         {
-                            float ex_cur_frame = num;
-                            float frame_num = ex_cur_frame / m_plug.frame_num;
+                            float rate = local_frame / m_plug.frame_num;
 
                             // Each due interval emits up to six pieces.
                             for (int i = 6; i > 0; --i)
                             {
                                 // Lifetime 30 to 60 frames.
-                                float max_frame = (45f + m_rand.GetFloatSymmetry(15f));
+                                float life = (45f + m_rand.GetFloatSymmetry(15f));
                                 // How far past its spawn time this piece already is; pieces
                                 // overdue by more than their whole life are skipped.
-                                float local_frame = -m_emit_frame;
-                                if (local_frame <= max_frame)
+                                float over = -m_emit_frame;
+                                if (over <= life)
                                 {
                                     Ptcl particle = null;
                                     int find_x = m_find_x;
@@ -136,11 +135,11 @@ namespace eel
                                     this.m_find_y = find_y;
                                     if (particle != null)
                                     {
-                                        particle.life = max_frame;
+                                        particle.life = life;
                                         // Negative frame records the overdue time; UpdateParticles
                                         // turns it positive on the first step so late pieces start
                                         // partly advanced.
-                                        particle.frame = -local_frame;
+                                        particle.frame = -over;
                                         particle.init_pos = pos;
                                         // fv0 is a per-frame drift in emitter space, rotated into
                                         // world space, added linearly with age.
@@ -178,10 +177,10 @@ namespace eel
                                             m_rand.GetFloatSymmetry(0.523599f));
                                         {
                                             // Base quad size 0.075 to 0.325.
-                                            var rsx = 0.2f + m_rand.GetFloatSymmetry(0.125f);
-                                            var rsy = 0.2f + m_rand.GetFloatSymmetry(0.125f);
-                                            particle.scale_x = rsx;
-                                            particle.scale_y = rsy;
+                                            var scale_x = 0.2f + m_rand.GetFloatSymmetry(0.125f);
+                                            var scale_y = 0.2f + m_rand.GetFloatSymmetry(0.125f);
+                                            particle.scale_x = scale_x;
+                                            particle.scale_y = scale_y;
                                         }
                                         // Random bits 16 and 17 later choose horizontal and
                                         // vertical texture flips.
@@ -207,21 +206,21 @@ namespace eel
             Vector3 trs_s;
             Quaternion trs_r;
             rymMatrix3x3 trs_m;
-            Vector3 trs_obj_p;
-            Vector3 trs_obj_t;
+            Vector3 right;
+            Vector3 up;
             Vector3 trs_obj_b;
-            bool get_trs = base.GetTRS(out trs_t, out trs_r, out trs_s, out trs_m, out trs_obj_p, out trs_obj_t, out trs_obj_b);
+            bool get_trs = base.GetTRS(out trs_t, out trs_r, out trs_s, out trs_m, out right, out up, out trs_obj_b);
             // With zero or negative elapsed time particles are only redrawn at their current age,
             // not advanced.
-            bool flag = elapsed_frame > 0f;
-            Vector2 p = new Vector2(0f, 0f);
-            Vector2 v = new Vector2(1f, 1f);
-            Vector2 f = new Vector2();
-            Vector2 f2 = new Vector2();
+            bool advance = elapsed_frame > 0f;
+            Vector2 uv_min = new Vector2(0f, 0f);
+            Vector2 uv_max = new Vector2(1f, 1f);
+            Vector2 uv0 = new Vector2();
+            Vector2 uv1 = new Vector2();
             Color color = new Color(this.m_plug.real_color.r * 0.502935f, this.m_plug.real_color.g * 0.502935f, this.m_plug.real_color.b * 0.502935f, this.m_plug.real_color.a);
-            bool flag2 = this.m_plug.update_color || this.m_update_color;
-            Quaternion q = new Quaternion();
-            Vector3 vector = new Vector3(1f, 1f, 1f);
+            bool update_color = this.m_plug.update_color || this.m_update_color;
+            Quaternion rot = new Quaternion();
+            Vector3 scale = new Vector3(1f, 1f, 1f);
             Vector2[] uvs = this.m_uvs;
             Color[] colors = this.m_colors;
 
@@ -245,8 +244,8 @@ namespace eel
                             // First of this particle's four vertices.
                             int idx = block.idx_top + (i << 2);
                             float n;
-                            float num;
-                            if (flag)
+                            float rate;
+                            if (advance)
                             {
                                 if (ptcl.frame >= 0f)
                                 {
@@ -276,58 +275,58 @@ namespace eel
                                 else
                                 {
                                     float cur = ptcl.frame;
-                                    num = cur / ptcl.life;
+                                    rate = cur / ptcl.life;
                                     // Outward speed is 0.04 units per frame along the launch
                                     // direction.
-                                    float num2 = 0.04f * n;
+                                    float dist = 0.04f * n;
 
-                                    ptcl.pos.x += ptcl.speed.x * num2;
-                                    ptcl.pos.y += ptcl.speed.y * num2;
-                                    ptcl.pos.z += ptcl.speed.z * num2;
+                                    ptcl.pos.x += ptcl.speed.x * dist;
+                                    ptcl.pos.y += ptcl.speed.y * dist;
+                                    ptcl.pos.z += ptcl.speed.z * dist;
                                 }
                             }
                             else
                             {
                                 n = ptcl.frame;
-                                num = n / ptcl.life;
+                                rate = n / ptcl.life;
                             }
 
                             {
-                                q = ptcl.rot;
+                                rot = ptcl.rot;
 
                                 float scale_x;
                                 float scale_y;
                                 {
-                                    float num4 = num;
+                                    float t = rate;
                                     // Quadratic shrink: 100% at birth, 80% at half life, 20% at
                                     // end of life.
-                                    num4 *= num4;
-                                    scale_x = 1f + -0.8f * num4;
-                                    scale_y = 1f + -0.8f * num4;
-                                    vector.x = ptcl.scale_x * scale_x;
-                                    vector.y= ptcl.scale_y * scale_y;
+                                    t *= t;
+                                    scale_x = 1f + -0.8f * t;
+                                    scale_y = 1f + -0.8f * t;
+                                    scale.x = ptcl.scale_x * scale_x;
+                                    scale.y= ptcl.scale_y * scale_y;
                                 }
 
-                                // Swapping f and f2 mirrors the texture on that axis.
+                                // Swapping uv0 and uv1 mirrors the texture on that axis.
                                 if ((ptcl.unique & 0x10000) == 0)
                                 {
-                                    f.x = v.x;
-                                    f2.x = p.x;
+                                    uv0.x = uv_max.x;
+                                    uv1.x = uv_min.x;
                                 }
                                 else
                                 {
-                                    f.x = p.x;
-                                    f2.x = v.x;
+                                    uv0.x = uv_min.x;
+                                    uv1.x = uv_max.x;
                                 }
                                 if ((ptcl.unique & 0x20000) == 0)
                                 {
-                                    f.y = v.y;
-                                    f2.y = p.y;
+                                    uv0.y = uv_max.y;
+                                    uv1.y = uv_min.y;
                                 }
                                 else
                                 {
-                                    f.y = p.y;
-                                    f2.y = v.y;
+                                    uv0.y = uv_min.y;
+                                    uv1.y = uv_max.y;
                                 }
 
                                 Vector3 pos;
@@ -352,23 +351,23 @@ namespace eel
                                 {
                                     // Drift uses total age, not the step, so it is recomputed from
                                     // spawn each frame.
-                                    var z = ptcl.frame;
-                                    pos.x += z * ptcl.fv0.x;
-                                    pos.y += z * ptcl.fv0.y;
-                                    pos.z += z * ptcl.fv0.z;
+                                    var age = ptcl.frame;
+                                    pos.x += age * ptcl.fv0.x;
+                                    pos.y += age * ptcl.fv0.y;
+                                    pos.z += age * ptcl.fv0.z;
                                 }
 
                                 {
-                                    var z = ptcl.frame;
+                                    var age = ptcl.frame;
                                     // Age*(age+1)/2: at age 10 the acceleration term is 55 times
                                     // fv1.
-                                    float delta_v = z * 0.5f * (z + 1f);
+                                    float delta_v = age * 0.5f * (age + 1f);
                                     pos.x += delta_v * ptcl.fv1.x;
                                     pos.y += delta_v * ptcl.fv1.y;
                                     pos.z += delta_v * ptcl.fv1.z;
                                 }
 
-                                base.Rot2VecBB(out trs_obj_p, out trs_obj_t, ref q);
+                                base.Rot2VecBB(out right, out up, ref rot);
 
                                 // Translation is removed again, so vertices are written relative
                                 // to the emitter.
@@ -379,19 +378,19 @@ namespace eel
                                 {
                                     // Billboard axes are sized by the particle scale times the
                                     // emitter scale.
-                                    float z = vector.x * trs_s.x;
-                                    float z2 = vector.y * trs_s.y;
-                                    trs_obj_p.x *= z;
-                                    trs_obj_p.y *= z;
-                                    trs_obj_p.z *= z;
-                                    trs_obj_t.x *= z2;
-                                    trs_obj_t.y *= z2;
-                                    trs_obj_t.z *= z2;
+                                    float width = scale.x * trs_s.x;
+                                    float height = scale.y * trs_s.y;
+                                    right.x *= width;
+                                    right.y *= width;
+                                    right.z *= width;
+                                    up.x *= height;
+                                    up.y *= height;
+                                    up.z *= height;
                                 }
-                                base.SetVtxPos(idx, ref pos, ref trs_obj_p, ref trs_obj_t);
-                                SetVtxUV(uvs, idx, ref f, ref f2);
+                                base.SetVtxPos(idx, ref pos, ref right, ref up);
+                                SetVtxUV(uvs, idx, ref uv0, ref uv1);
 
-                                if (flag2)
+                                if (update_color)
                                 {
                                     SetVtxColor(colors, idx, ref color);
                                 }

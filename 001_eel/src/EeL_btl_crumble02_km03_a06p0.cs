@@ -40,9 +40,9 @@ namespace eel
 
         private void Emit(float elapsed_frame, float cur_frame)
         {
-            float num = cur_frame - this.m_plug.start;
-            bool flag = this.m_plug.IsEnable(cur_frame);
-            if (flag && this.CanEmit())
+            float local_frame = cur_frame - this.m_plug.start;
+            bool enable = this.m_plug.IsEnable(cur_frame);
+            if (enable && this.CanEmit())
             {
                 this.m_emit_frame -= elapsed_frame;
                 if (m_emit_frame <= 0f)
@@ -53,10 +53,10 @@ namespace eel
                         // debris emitter.
                         while (m_emit_frame <= 0f)
                         {
-                            float frame_num = num / m_plug.frame_num;
-                            float local_frame = -m_emit_frame;
-                            float max_frame = (45f + m_rand.GetFloatSymmetry(15f));
-                            if (local_frame <= max_frame)
+                            float rate = local_frame / m_plug.frame_num;
+                            float over = -m_emit_frame;
+                            float life = (45f + m_rand.GetFloatSymmetry(15f));
+                            if (over <= life)
                             {
                                 Ptcl particle = null;
                                 int find_x = m_find_x;
@@ -92,8 +92,8 @@ namespace eel
                                 m_find_y = find_y;
                                 if (particle != null)
                                 {
-                                    particle.life = max_frame;
-                                    particle.frame = -local_frame;
+                                    particle.life = life;
+                                    particle.frame = -over;
                                     particle.init_pos = position;
 
                                     {
@@ -112,24 +112,24 @@ namespace eel
                                         particle.pos.y = 1.25f * len * cos;
 
                                         {
-                                            float len2 = len * 1.570796f;
+                                            float r = len * 1.570796f;
                                             float sin2;
                                             float cos2;
-                                            rymSinCos.Get(len2, out sin2, out cos2);
+                                            rymSinCos.Get(r, out sin2, out cos2);
 
                                             // Pushes z toward plus or minus 1, then limits it by
                                             // the square root of cos(len*pi/2), so depth shrinks
                                             // to 0 at the rim.
-                                            len2 = m_rand.GetFloatSymmetry();
-                                            if (len2 >= 0f)
+                                            r = m_rand.GetFloatSymmetry();
+                                            if (r >= 0f)
                                             {
-                                                len2 = 1f - len2 * len2;
+                                                r = 1f - r * r;
                                             }
                                             else
                                             {
-                                                len2 = -1f + len2 * len2;
+                                                r = -1f + r * r;
                                             }
-                                            particle.pos.z = len2 * rymUtil.FastSqrt(cos2);
+                                            particle.pos.z = r * rymUtil.FastSqrt(cos2);
                                         }
                                     }
 
@@ -143,16 +143,16 @@ namespace eel
                                     rymUtil.RotateZXY(ref particle.speed, m_rand.GetFloatSymmetry(0.523599f), m_rand.GetFloatSymmetry(0.523599f), m_rand.GetFloatSymmetry(0.523599f));
 
                                     {
-                                        float sx, sy;
+                                        float scale_x, scale_y;
                                         {
                                             // One random value drives both axes, so the puff stays
                                             // square, size 1.5 to 2.5.
-                                            float ss = m_rand.GetFloatSymmetry(0.5f);
-                                            sx = 2f + ss;
-                                            sy = 2f + ss;
+                                            float scale_rand = m_rand.GetFloatSymmetry(0.5f);
+                                            scale_x = 2f + scale_rand;
+                                            scale_y = 2f + scale_rand;
                                         }
-                                        particle.scale_x = sx;
-                                        particle.scale_y = sy;
+                                        particle.scale_x = scale_x;
+                                        particle.scale_y = scale_y;
                                     }
 
                                     particle.unique = m_rand.GetUIntMax();
@@ -172,15 +172,15 @@ namespace eel
             Vector3 trs_s;
             Quaternion trs_r;
             rymMatrix3x3 trs_m;
-            Vector3 trs_obj_p;
-            Vector3 trs_obj_t;
+            Vector3 right;
+            Vector3 up;
             Vector3 trs_obj_b;
-            bool get_trs = this.GetTRS(out trs_t, out trs_r, out trs_s, out trs_m, out trs_obj_p, out trs_obj_t, out trs_obj_b);
-            bool flag = elapsed_frame > 0f;
-            Vector2 p = new Vector2(0f, 0f);
-            Vector2 v = new Vector2(1f, 1f);
-            Vector2 f = default(Vector2);
-            Vector2 f2 = default(Vector2);
+            bool get_trs = this.GetTRS(out trs_t, out trs_r, out trs_s, out trs_m, out right, out up, out trs_obj_b);
+            bool advance = elapsed_frame > 0f;
+            Vector2 uv_min = new Vector2(0f, 0f);
+            Vector2 uv_max = new Vector2(1f, 1f);
+            Vector2 uv0 = default(Vector2);
+            Vector2 uv1 = default(Vector2);
 
             Color rcolor = this.m_plug.real_color;
             Color color = default(Color);
@@ -192,9 +192,9 @@ namespace eel
                 // Blue channel uses the lower tint to match Init.
                 color.b = rcolor.b * 0.491194f;
             }
-            bool flag2 = this.m_plug.update_color || this.m_update_color;
-            Quaternion q = default(Quaternion);
-            Vector3 vector = new Vector3(1f, 1f, 1f);
+            bool update_color = this.m_plug.update_color || this.m_update_color;
+            Quaternion rot = default(Quaternion);
+            Vector3 scale = new Vector3(1f, 1f, 1f);
             Vector2[] uvs = this.m_uvs;
             Color[] colors = this.m_colors;
 
@@ -214,8 +214,8 @@ namespace eel
                         {
                             int idx = block.idx_top + (i << 2);
                             float n;
-                            float num;
-                            if (flag)
+                            float rate;
+                            if (advance)
                             {
                                 if (ptcl.frame >= 0f)
                                 {
@@ -243,14 +243,14 @@ namespace eel
                                 else
                                 {
                                     float cur = ptcl.frame;
-                                    num = cur / ptcl.life;
+                                    rate = cur / ptcl.life;
                                     {
-                                        float vv = num;
+                                        float t = rate;
                                         // Ease-out -t(t-2): speed falls from 0.04 at birth to 0 at
                                         // end of life.
-                                        vv = -vv * (vv - 2f);
-                                        float temp_v = 0.04f + -0.04f*vv;
-                                        float add_len = temp_v * n;
+                                        t = -t * (t - 2f);
+                                        float velocity = 0.04f + -0.04f*t;
+                                        float add_len = velocity * n;
                                         ptcl.pos.x += ptcl.speed.x * add_len;
                                         ptcl.pos.y += ptcl.speed.y * add_len;
                                         ptcl.pos.z += ptcl.speed.z * add_len;
@@ -260,31 +260,31 @@ namespace eel
                             else
                             {
                                 n = ptcl.frame;
-                                num = n / ptcl.life;
+                                rate = n / ptcl.life;
                             }
-                            q = ptcl.rot;
+                            rot = ptcl.rot;
 
                             float scale_x;
                             float scale_y;
                             {
-                                float num4 = num;
+                                float scale_t = rate;
                                 const float border = 0.1f;
                                 // Scale dips to half over the first 10% of life, then regrows to
                                 // full by the end.
-                                if (num4 < border)
+                                if (scale_t < border)
                                 {
-                                    num4 *= 1f / border;
-                                    scale_x = 1f + -0.5f * num4;
-                                    scale_y = 1f + -0.5f * num4;
+                                    scale_t *= 1f / border;
+                                    scale_x = 1f + -0.5f * scale_t;
+                                    scale_y = 1f + -0.5f * scale_t;
                                 }
                                 else
                                 {
-                                    num4 = (num4 - border) * (1f / (1f - border));
-                                    scale_x = 0.5f + 0.5f * num4;
-                                    scale_y = 0.5f + 0.5f * num4;
+                                    scale_t = (scale_t - border) * (1f / (1f - border));
+                                    scale_x = 0.5f + 0.5f * scale_t;
+                                    scale_y = 0.5f + 0.5f * scale_t;
                                 }
-                                vector.x = ptcl.scale_x * scale_x;
-                                vector.y = ptcl.scale_y * scale_y;
+                                scale.x = ptcl.scale_x * scale_x;
+                                scale.y = ptcl.scale_y * scale_y;
                             }
 
                             float alpha;
@@ -292,39 +292,39 @@ namespace eel
                                 // Alpha rises linearly over the first 20% of life and fades to 0
                                 // by the end; at 60% life it is 0.5.
                                 const float border = 0.2f;
-                                float num5 = num;
-                                if (num5 < border)
+                                float alpha_t = rate;
+                                if (alpha_t < border)
                                 {
-                                    num5 *= 1f / border;
-                                    alpha = num5;
+                                    alpha_t *= 1f / border;
+                                    alpha = alpha_t;
                                 }
                                 else
                                 {
-                                    num5 = (num5 - border) * (1f / (1f - border));
-                                    alpha = 1f - num5;
+                                    alpha_t = (alpha_t - border) * (1f / (1f - border));
+                                    alpha = 1f - alpha_t;
                                 }
                                 color.a = rcolor.a * alpha;
                             }
 
                             if ((ptcl.unique & 0x10000) == 0)
                             {
-                                f.x = v.x;
-                                f2.x = p.x;
+                                uv0.x = uv_max.x;
+                                uv1.x = uv_min.x;
                             }
                             else
                             {
-                                f.x = p.x;
-                                f2.x = v.x;
+                                uv0.x = uv_min.x;
+                                uv1.x = uv_max.x;
                             }
                             if ((ptcl.unique & 0x20000) == 0)
                             {
-                                f.y = v.y;
-                                f2.y = p.y;
+                                uv0.y = uv_max.y;
+                                uv1.y = uv_min.y;
                             }
                             else
                             {
-                                f.y = p.y;
-                                f2.y = v.y;
+                                uv0.y = uv_min.y;
+                                uv1.y = uv_max.y;
                             }
 
                             Vector3 position;
@@ -345,26 +345,26 @@ namespace eel
                             position.z += trs_t.z;
 
                             // No drift or gravity here; the puff only moves along its speed.
-                            base.Rot2VecBB(out trs_obj_p, out trs_obj_t, ref q);
+                            base.Rot2VecBB(out right, out up, ref rot);
 
                             position.x -= trs_t.x;
                             position.y -= trs_t.y;
                             position.z -= trs_t.z;
 
                             {
-                                float z = vector.x * trs_s.x;
-                                float z2 = vector.y * trs_s.y;
-                                trs_obj_p.x *= z;
-                                trs_obj_p.y *= z;
-                                trs_obj_p.z *= z;
-                                trs_obj_t.x *= z2;
-                                trs_obj_t.y *= z2;
-                                trs_obj_t.z *= z2;
+                                float width = scale.x * trs_s.x;
+                                float height = scale.y * trs_s.y;
+                                right.x *= width;
+                                right.y *= width;
+                                right.z *= width;
+                                up.x *= height;
+                                up.y *= height;
+                                up.z *= height;
                             }
-                            base.SetVtxPos(idx, ref position, ref trs_obj_p, ref trs_obj_t);
-                            SetVtxUV(uvs, idx, ref f, ref f2);
+                            base.SetVtxPos(idx, ref position, ref right, ref up);
+                            SetVtxUV(uvs, idx, ref uv0, ref uv1);
 
-                            if (flag2)
+                            if (update_color)
                             {
                                 SetVtxColor(colors, idx, ref color);
                             }

@@ -110,8 +110,7 @@ namespace eel
 					Vector3	emitter_translate = m_plug.transform.position;
 
 					while (m_emit_frame <= 0.0f) {
-						float	ef = emit_elapse_frame;
-						float	ratio = ef / m_plug.frame_num;
+						float	ratio = emit_elapse_frame / m_plug.frame_num;
 
 						int	emit_num = 10;
 						// How long ago this burst was due; particles whose life is shorter than
@@ -220,21 +219,21 @@ namespace eel
 
 		private void UpdateParticle(float elapsed_frame)
 		{
-			Vector3		pti;
-			Quaternion	ptr;
-			Vector3		pts;
-			rymMatrix3x3	ptb;
+			Vector3		emit_pos;
+			Quaternion	emit_rot;
+			Vector3		emit_scale;
+			rymMatrix3x3	rot_mtx;
 			Vector3		pos;
-			Vector3		vec0;
-			Vector3		vec1;
+			Vector3		right;
+			Vector3		up;
 			bool	valid_trs = GetTRS(
-				out pti,
-				out ptr,
-				out pts,
-				out ptb,
+				out emit_pos,
+				out emit_rot,
+				out emit_scale,
+				out rot_mtx,
 				out pos,
-				out vec0,
-				out vec1
+				out right,
+				out up
 			);
 
 			bool	is_dt = elapsed_frame > 0.0f;
@@ -415,9 +414,9 @@ namespace eel
 					}
 
 					if (valid_trs) {
-						pos.x = ptcl.pos.x * pts.x;
-						pos.y = ptcl.pos.y * pts.y;
-						pos.z = ptcl.pos.z * pts.z;
+						pos.x = ptcl.pos.x * emit_scale.x;
+						pos.y = ptcl.pos.y * emit_scale.y;
+						pos.z = ptcl.pos.z * emit_scale.z;
 					}
 					else {
 						pos = ptcl.pos;
@@ -425,27 +424,27 @@ namespace eel
 
 					// The offset is rotated into the emitter's frame before the translation is
 					// added.
-					ptb.GetRotate(out pos, ref pos);
-					pos.x += pti.x;
-					pos.y += pti.y;
-					pos.z += pti.z;
+					rot_mtx.GetRotate(out pos, ref pos);
+					pos.x += emit_pos.x;
+					pos.y += emit_pos.y;
+					pos.z += emit_pos.z;
 
-					Rot2VecBB(out vec0, out vec1, ref rot);
+					Rot2VecBB(out right, out up, ref rot);
 
-					// pti is taken off again, so SetVtxPos gets a position relative to the
+					// emit_pos is taken off again, so SetVtxPos gets a position relative to the
 					// emitter.
-					pos.x -= pti.x;
-					pos.y -= pti.y;
-					pos.z -= pti.z;
+					pos.x -= emit_pos.x;
+					pos.y -= emit_pos.y;
+					pos.z -= emit_pos.z;
 
-					float	sx = scale.x * pts.x;
-					float	sy = scale.y * pts.y;
-					vec0.x *= sx; vec0.y *= sx; vec0.z *= sx;
-					vec1.x *= sy; vec1.y *= sy; vec1.z *= sy;
+					float	sx = scale.x * emit_scale.x;
+					float	sy = scale.y * emit_scale.y;
+					right.x *= sx; right.y *= sx; right.z *= sx;
+					up.x *= sy; up.y *= sy; up.z *= sy;
 
 					SetVtxPos(
 						idx,
-						ref pos, ref vec0, ref vec1
+						ref pos, ref right, ref up
 					);
 
 					SetVtxUV(uvs, idx, ref uv_pos0, ref uv_pos1);

@@ -133,8 +133,7 @@ namespace eel
 					}
 
 					while (m_emit_frame <= 0.0f) {
-						float	ef = emit_elapse_frame;
-						float	ratio = ef / m_plug.frame_num;
+						float	ratio = emit_elapse_frame / m_plug.frame_num;
 
 						// Four particles every 2 frames, each living 30 to 60 frames.
 						int	emit_num = 4;
@@ -248,21 +247,21 @@ namespace eel
 
 		private void UpdateParticle(float elapsed_frame)
 		{
-			Vector3		pti;
-			Quaternion	ptr;
-			Vector3		pts;
-			rymMatrix3x3	ptb;
+			Vector3		emit_pos;
+			Quaternion	emit_rot;
+			Vector3		emit_scale;
+			rymMatrix3x3	rot_mtx;
 			Vector3		pos;
-			Vector3		vec0;
-			Vector3		vec1;
+			Vector3		right;
+			Vector3		up;
 			bool	valid_trs = GetTRS(
-				out pti,
-				out ptr,
-				out pts,
-				out ptb,
+				out emit_pos,
+				out emit_rot,
+				out emit_scale,
+				out rot_mtx,
 				out pos,
-				out vec0,
-				out vec1
+				out right,
+				out up
 			);
 
 			bool	is_dt = elapsed_frame > 0.0f;
@@ -418,18 +417,18 @@ namespace eel
 					}
 
 					if (valid_trs) {
-						pos.x = ptcl.pos.x * pts.x;
-						pos.y = ptcl.pos.y * pts.y;
-						pos.z = ptcl.pos.z * pts.z;
+						pos.x = ptcl.pos.x * emit_scale.x;
+						pos.y = ptcl.pos.y * emit_scale.y;
+						pos.z = ptcl.pos.z * emit_scale.z;
 					}
 					else {
 						pos = ptcl.pos;
 					}
 
-					ptb.GetRotate(out pos, ref pos);
-					pos.x += pti.x;
-					pos.y += pti.y;
-					pos.z += pti.z;
+					rot_mtx.GetRotate(out pos, ref pos);
+					pos.x += emit_pos.x;
+					pos.y += emit_pos.y;
+					pos.z += emit_pos.z;
 
 					{
 						float	ef;
@@ -451,20 +450,20 @@ namespace eel
 						pos.z += sec_pow2_hf * ptcl.fv1.z;
 					}
 
-					Rot2VecBB(out vec0, out vec1, ref rot);
+					Rot2VecBB(out right, out up, ref rot);
 
-					pos.x -= pti.x;
-					pos.y -= pti.y;
-					pos.z -= pti.z;
+					pos.x -= emit_pos.x;
+					pos.y -= emit_pos.y;
+					pos.z -= emit_pos.z;
 
-					float	w = scale.x * pts.x;
-					float	h = scale.y * pts.y;
-					vec0.x *= w; vec0.y *= w; vec0.z *= w;
-					vec1.x *= h; vec1.y *= h; vec1.z *= h;
+					float	w = scale.x * emit_scale.x;
+					float	h = scale.y * emit_scale.y;
+					right.x *= w; right.y *= w; right.z *= w;
+					up.x *= h; up.y *= h; up.z *= h;
 
 					SetVtxPos(
 						idx,
-						ref pos, ref vec0, ref vec1
+						ref pos, ref right, ref up
 					);
 
 					SetVtxUV(uvs, idx, ref uv_pos0, ref uv_pos1);

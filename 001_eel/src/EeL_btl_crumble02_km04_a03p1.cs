@@ -55,8 +55,7 @@ namespace eel
 					Vector3 pos = m_plug.transform.position;
 					while( m_emit_frame <= 0 )
 					{
-						float pos_ratio = frame;
-						float time_ratio = pos_ratio / m_plug.frame_num;
+						float time_ratio = frame / m_plug.frame_num;
 						float num_f = 2f + m_rand.GetFloatSymmetry( 1f );				// 出すパーティクルの数
 						// The 0.1 bias keeps a draw landing just under a whole number from
 						// truncating down a step; with 2 ± 1 this yields 1 to 3 fragments per
@@ -185,11 +184,11 @@ namespace eel
 			Vector2 uv_y = new Vector2();
 
 			// 色
-			Color color = m_plug.real_color;
-			Color color2 = new Color();
+			Color real_color = m_plug.real_color;
+			Color color = new Color();
 			m_update_color = true;
-			Quaternion rot2;
-			Vector3 scale2 = new Vector3( 1, 1, 1 );
+			Quaternion rot;
+			Vector3 size = new Vector3( 1, 1, 1 );
 			Vector2[] uvs = m_uvs;
 			Color[] colors = m_colors;
 
@@ -258,11 +257,11 @@ namespace eel
 								life_ratio = ptcl.frame;
 								life_ratio /= ptcl.life;
 							}
-							rot2 = ptcl.rot;
+							rot = ptcl.rot;
 
 							// サイズ
-							scale2.x = ptcl.scale_x;
-							scale2.y = ptcl.scale_y;
+							size.x = ptcl.scale_x;
+							size.y = ptcl.scale_y;
 
 							// Squared ratio makes growth slow at first; at ratio 0.5 the weight is
 							// a quarter of the way to its target.
@@ -270,8 +269,8 @@ namespace eel
 							float w0 = ptcl.w0 + (ptcl.w1 - ptcl.w0) * t;	// LerpParamでやるとめんどくさい
 							float w1 = ptcl.w2 + (ptcl.w3 - ptcl.w2) * t;
 							float w2 = ptcl.w4 + (ptcl.w5 - ptcl.w4) * t;
-							scale2.x *= w0;
-							scale2.y *= w1;
+							size.x *= w0;
+							size.y *= w1;
 							cinfo.scale.x = w0 * scale.x;
 							cinfo.scale.y = w1 * scale.y;
 							cinfo.scale.z = w2 * scale.z;
@@ -304,9 +303,9 @@ namespace eel
 								g = 0.252446f + (0.0f - 0.252446f) * t;
 								b = 0.252446f + (0.0f - 0.252446f) * t;
 							}
-							color2.r = color.r * r;
-							color2.g = color.g * g;
-							color2.b = color.b * b;
+							color.r = real_color.r * r;
+							color.g = real_color.g * g;
+							color.b = real_color.b * b;
 
 							// α
 							float a;
@@ -324,7 +323,7 @@ namespace eel
 								t *= t;
 								a = 1 - t;
 							}
-							color2.a = color.a * a;
+							color.a = real_color.a * a;
 
 							// Two bits of the random id mirror the texture in x and y
 							// independently.
@@ -357,21 +356,21 @@ namespace eel
 								vpos.z *= scale.z;
 							}
 							mat.GetRotate( out vpos, ref vpos );
-							rhyme.rymUtil.QuaternionMul( ref rot2, ref q );
+							rhyme.rymUtil.QuaternionMul( ref rot, ref q );
 							vpos.x += pos.x;
 							vpos.y += pos.y;
 							vpos.z += pos.z;
 							// Edge vectors come from the rotation after the emitter rotation is
 							// multiplied in.
-							Rot2Vec( out px, out py, ref rot2 );
+							Rot2Vec( out px, out py, ref rot );
 							// Children receive the world position; the quad itself is written
 							// relative to the emitter.
 							cinfo.pos = vpos;
 							vpos.x -= pos.x;
 							vpos.y -= pos.y;
 							vpos.z -= pos.z;
-							float sx = scale2.x * scale.x;
-							float sy = scale2.y * scale.y;
+							float sx = size.x * scale.x;
+							float sy = size.y * scale.y;
 							px.x *= sx;
 							px.y *= sx;
 							px.z *= sx;
@@ -382,13 +381,13 @@ namespace eel
 							{
 								SetVtxPos( base_vi, ref vpos, ref px, ref py );
 								SetVtxUV( uvs, base_vi, ref uv_x, ref uv_y );
-								SetVtxColor( colors, base_vi, ref color2 );
+								SetVtxColor( colors, base_vi, ref color );
 							}
 
 							// 子要素
 							cinfo.life = ptcl.life;
-							cinfo.rot = rot2;
-							cinfo.color = color2;
+							cinfo.rot = rot;
+							cinfo.color = color;
 							// Children update even on the dying frame so they see ratio 1 before
 							// being freed.
 							P2ChildObject_Script_Proc( ref cinfo, ptcl.child_objects, life_ratio );

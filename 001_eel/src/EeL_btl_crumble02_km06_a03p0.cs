@@ -74,8 +74,7 @@ namespace eel
 					// particles per interval, with elapsed telling how far back each one was born.
 					while (m_emit_frame <= 0)
 					{
-						float cur_frame_tmp = frame;
-						float normalized_time = cur_frame_tmp / m_plug.frame_num;
+						float normalized_time = frame / m_plug.frame_num;
 
 						int num = 2;
 						float elapsed = -m_emit_frame;
@@ -183,11 +182,11 @@ namespace eel
 			Vector3 scale0;
 			rhyme.rymMatrix3x3 rot_mtx0;
 			Vector3 pos;
-			Vector3 df2;
-			Vector3 df3;
-			bool use_trs = GetTRS(out pos0, out rot0, out scale0, out rot_mtx0, out pos, out df2, out df3);
+			Vector3 right;
+			Vector3 up;
+			bool use_trs = GetTRS(out pos0, out rot0, out scale0, out rot_mtx0, out pos, out right, out up);
 			// With no time advancing, particles keep their state and are only redrawn.
-			bool nan = elapsed_frame > 0;
+			bool advance = elapsed_frame > 0;
 
 			Vector2 ll_uv = new Vector2(0, 0);
 			Vector2 lr_uv = new Vector2(1, 1);
@@ -220,7 +219,7 @@ namespace eel
 
 							// Calculate normalized life time
 							float elapsed, life_rate;
-							if (nan)
+							if (advance)
 							{
 								if (ptcl.frame >= 0)
 								{
@@ -316,16 +315,16 @@ namespace eel
 							pos.y += frame * ptcl.fv0.y;
 							pos.z += frame * ptcl.fv0.z;
 
-							float frame2 = ptcl.frame;
+							float age = ptcl.frame;
 							// Discrete accumulation of acceleration: after n frames the offset is
 							// n(n+1)/2 times fv1, for example 3 frames gives 6.
-							float md1 = frame2 * 0.5f * (frame2 + 1.0f);
-							pos.x += md1 * ptcl.fv1.x;
-							pos.y += md1 * ptcl.fv1.y;
-							pos.z += md1 * ptcl.fv1.z;
+							float accel_sum = age * 0.5f * (age + 1.0f);
+							pos.x += accel_sum * ptcl.fv1.x;
+							pos.y += accel_sum * ptcl.fv1.y;
+							pos.z += accel_sum * ptcl.fv1.z;
 
 							// calc rot
-							Rot2VecBB(out df2, out df3, ref rot);
+							Rot2VecBB(out right, out up, ref rot);
 
 							// Adding and then removing pos0 leaves a vertex relative to the
 							// emitter origin.
@@ -333,17 +332,17 @@ namespace eel
 							pos.y -= pos0.y;
 							pos.z -= pos0.z;
 
-							float scale_x2 = scale.x * scale0.x;
-							float scale_y2 = scale.y * scale0.y;
-							df2.x *= scale_x2;
-							df2.y *= scale_x2;
-							df2.z *= scale_x2;
-							df3.x *= scale_y2;
-							df3.y *= scale_y2;
-							df3.z *= scale_y2;
+							float width = scale.x * scale0.x;
+							float height = scale.y * scale0.y;
+							right.x *= width;
+							right.y *= width;
+							right.z *= width;
+							up.x *= height;
+							up.y *= height;
+							up.z *= height;
 
 							// converting
-							SetVtxPos(idx, ref pos, ref df2, ref df3);
+							SetVtxPos(idx, ref pos, ref right, ref up);
 							rhyme.rymFXParticle2Base.SetVtxUV(uvs, idx, ref ll_uv_inv, ref lr_uv_inv);
 							if (update_color) { rhyme.rymFXParticle2Base.SetVtxColor(colors, idx, ref color_in); }
 

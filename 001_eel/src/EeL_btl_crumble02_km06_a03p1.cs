@@ -58,8 +58,7 @@ namespace eel
 					// since the last frame.
 					for (; m_emit_frame <= 0; m_emit_frame += 2)
 					{
-						float cur_frame_tmp = frame;
-						float normalized_time = cur_frame_tmp / m_plug.frame_num;
+						float normalized_time = frame / m_plug.frame_num;
 
 						float elapsed = -m_emit_frame;
 						float life = 45 + m_rand.GetFloatSymmetry(15);
@@ -112,40 +111,40 @@ namespace eel
 									// The square root of a uniform value spreads points evenly
 									// over the area of the ellipse rather than bunching them at
 									// its centre.
-									float radius = Util.FastSqrt(m_rand.GetFloat());
-									float dis_x = 0.1f * radius;
-									float dis_y = 0.75f * radius;
+									float r = Util.FastSqrt(m_rand.GetFloat());
+									float dis_x = 0.1f * r;
+									float dis_y = 0.75f * r;
 									ptcl.pos.x = dis_x * sin_y;
 									ptcl.pos.y = dis_y * cos_y;
-									radius *= 1.5707964f;
+									r *= rhyme.rymConst.M_PI_2;
 									{
 										float dummy0, cos_x;
-										SinCos.Get(radius, out dummy0, out cos_x);
-										radius = m_rand.GetFloatSymmetry();
-										if (radius >= 0)
+										SinCos.Get(r, out dummy0, out cos_x);
+										r = m_rand.GetFloatSymmetry();
+										if (r >= 0)
 										{
-											radius = 1.0f - radius * radius;
+											r = 1.0f - r * r;
 										}
 										else
 										{
-											radius = -1.0f + radius * radius;
+											r = -1.0f + r * r;
 										}
 										// Depth is largest at the centre and zero at the rim,
-										// since the cosine of radius times pi/2 falls to zero as
-										// radius reaches 1.
-										ptcl.pos.z = 0.5f * radius * Util.FastSqrt(cos_x);
+										// since the cosine of r times pi/2 falls to zero as
+										// r reaches 1.
+										ptcl.pos.z = 0.5f * r * Util.FastSqrt(cos_x);
 									}
 								}
 								// The spin angle spans from -pi to 2pi, centred on a quarter turn.
-								float rz = 1.5707964f + m_rand.GetFloatSymmetry(Mathf.PI * 1.5f);
+								float rz = rhyme.rymConst.M_PI_2 + m_rand.GetFloatSymmetry(Mathf.PI * 1.5f);
 								Util.QuaternionZXY(out ptcl.rot, rz, 0, 0);
 								ptcl.speed = ptcl.pos;
 								ptcl.speed.Normalize();
 								Util.RotateZXY(ref ptcl.speed, m_rand.GetFloatSymmetry(0.5235987f), m_rand.GetFloatSymmetry(0.5235987f), m_rand.GetFloatSymmetry(0.5235987f));
 								float scale_x, scale_y;
-								float min_scale = m_rand.GetFloatSymmetry(0.25f);
-								scale_x = 1 + min_scale;
-								scale_y = 1 + min_scale;
+								float scale_rand = m_rand.GetFloatSymmetry(0.25f);
+								scale_x = 1 + scale_rand;
+								scale_y = 1 + scale_rand;
 								ptcl.scale_x = scale_x;
 								ptcl.scale_y = scale_y;
 								ptcl.unique = m_rand.GetUIntMax();
@@ -166,23 +165,23 @@ namespace eel
 			Vector3 scale0;
 			rhyme.rymMatrix3x3 rot_mtx0;
 			Vector3 pos;
-			Vector3 df2;
-			Vector3 df3;
-			bool use_trs = GetTRS(out pos0, out rot0, out scale0, out rot_mtx0, out pos, out df2, out df3);
-			bool nan = elapsed_frame > 0;
+			Vector3 right;
+			Vector3 up;
+			bool use_trs = GetTRS(out pos0, out rot0, out scale0, out rot_mtx0, out pos, out right, out up);
+			bool advance = elapsed_frame > 0;
 
 			Vector2 ll_uv = new Vector2(0, 0);
 			Vector2 lr_uv = new Vector2(1, 1);
 			Vector2 ll_uv_inv; ll_uv_inv = new Vector2();
 			Vector2 lr_uv_inv; lr_uv_inv = new Vector2();
 			Color color_in = m_plug.real_color;
-			Color c1; c1 = new Color();
+			Color base_color; base_color = new Color();
 			{
 				// Forces a full colour write every frame because alpha is animated per particle.
 				m_update_color = true;
-				c1.r = color_in.r * 0.502935f;
-				c1.g = color_in.g * 0.502935f;
-				c1.b = color_in.b * 0.491194f;
+				base_color.r = color_in.r * 0.502935f;
+				base_color.g = color_in.g * 0.502935f;
+				base_color.b = color_in.b * 0.491194f;
 			}
 			bool update_color = m_plug.update_color || m_update_color;
 			Quaternion rot; rot = new Quaternion();
@@ -209,7 +208,7 @@ namespace eel
 
 							// Calculate normalized life time
 							float elapsed, life_rate;
-							if (nan)
+							if (advance)
 							{
 								if (ptcl.frame >= 0)
 								{
@@ -238,13 +237,13 @@ namespace eel
 								float current = ptcl.frame;
 								life_rate = current / ptcl.life;
 								{
-									float tmp;
+									float velocity;
 									float t = life_rate;
 									// Ease-out curve: speed starts at 0.04 per frame and drops to
 									// zero at end of life; at half life t is 0.75, giving 0.01.
 									t = -t * (t - 2.0f);
-									tmp = 0.04f + -0.04f * t;
-									elapsed = tmp * elapsed;
+									velocity = 0.04f + -0.04f * t;
+									elapsed = velocity * elapsed;
 								}
 								ptcl.pos.x += ptcl.speed.x * elapsed;
 								ptcl.pos.y += ptcl.speed.y * elapsed;
@@ -280,25 +279,25 @@ namespace eel
 
 							Color color; color = new Color();
 							{
-								float collar;
+								float alpha;
 								float t = life_rate;
 								// Fades in over the first 20 percent of life, then fades out
 								// linearly; at life_rate 0.6 the alpha factor is 0.5.
 								if (t < 0.2f)
 								{
 									t *= 5.0f;
-									collar = t;
+									alpha = t;
 								}
 								else
 								{
 									t = (t - 0.2f) * (1.0f / (1.0f - 0.2f));
-									collar = 1.0f - t;
+									alpha = 1.0f - t;
 								}
-								color.a = color_in.a * collar;
+								color.a = color_in.a * alpha;
 							}
-							color.r = c1.r;
-							color.g = c1.g;
-							color.b = c1.b;
+							color.r = base_color.r;
+							color.g = base_color.g;
+							color.b = base_color.b;
 
 							// calc uv
 							if ((ptcl.unique & 65536) == 0)
@@ -339,7 +338,7 @@ namespace eel
 							pos.z += pos0.z;
 
 							// calc rot
-							Rot2VecBB(out df2, out df3, ref rot);
+							Rot2VecBB(out right, out up, ref rot);
 
 							// Adding and then removing pos0 leaves a vertex relative to the
 							// emitter origin.
@@ -347,17 +346,17 @@ namespace eel
 							pos.y -= pos0.y;
 							pos.z -= pos0.z;
 
-							float scale_x2 = scale.x * scale0.x;
-							float scale_y2 = scale.y * scale0.y;
-							df2.x *= scale_x2;
-							df2.y *= scale_x2;
-							df2.z *= scale_x2;
-							df3.x *= scale_y2;
-							df3.y *= scale_y2;
-							df3.z *= scale_y2;
+							float width = scale.x * scale0.x;
+							float height = scale.y * scale0.y;
+							right.x *= width;
+							right.y *= width;
+							right.z *= width;
+							up.x *= height;
+							up.y *= height;
+							up.z *= height;
 
 							// converting
-							SetVtxPos(idx, ref pos, ref df2, ref df3);
+							SetVtxPos(idx, ref pos, ref right, ref up);
 							rhyme.rymFXParticle2Base.SetVtxUV(uvs, idx, ref ll_uv_inv, ref lr_uv_inv);
 							if (update_color)
 							{

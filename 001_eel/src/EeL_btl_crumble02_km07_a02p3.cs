@@ -91,8 +91,7 @@ namespace eel
                         // -3, -1) before the value is positive again.
                         while (m_emit_frame <= 0.0f)
                         {
-                            float rhythm_frame = disp_frame;
-                            float rhythm = rhythm_frame / m_plug.frame_num;
+                            float rhythm = disp_frame / m_plug.frame_num;
                             int num = 2;
                             // elapsed is how many frames late this batch is; it becomes the
                             // negative start frame, so the particle catches up on its first
@@ -228,8 +227,8 @@ namespace eel
             // otherwise the colour set in Init stays.
             bool is_update_color = m_plug.update_color || m_update_color;
 
-            Quaternion init_rot = new Quaternion();
-            Vector3 init_scale = new Vector3(1, 1, 1);
+            Quaternion ptcl_rot = new Quaternion();
+            Vector3 size = new Vector3(1, 1, 1);
 
             //おまじない
             Vector2[] uvs = m_uvs;
@@ -301,7 +300,7 @@ namespace eel
                                 rate = cur_frame / p.life;
                             }
 
-                            init_rot = p.rot;
+                            ptcl_rot = p.rot;
 
                             float cur_scale_x;
                             float cur_scale_y;
@@ -314,8 +313,8 @@ namespace eel
                                 cur_scale_x = 1 + (-0.8f) * ratio;
                                 cur_scale_y = 1 + (-0.8f) * ratio;
                             }
-                            init_scale.x = p.scale_x * cur_scale_x;
-                            init_scale.y = p.scale_y * cur_scale_y;
+                            size.x = p.scale_x * cur_scale_x;
+                            size.y = p.scale_y * cur_scale_y;
 
                             // Bit 16 of the random value mirrors the texture horizontally and bit
                             // 17 vertically, giving four variants from one image.
@@ -360,23 +359,23 @@ namespace eel
                             tmp_pos.z += pos.z;
 
                             //Y方向の位置を補正
-                            float cur_frame2;
+                            float lift_frame;
                             // Lift of 0.04 per frame of age, added in world space after rotation
                             // so it is always straight up.
-                            cur_frame2 = p.frame;
-                            tmp_pos.y += cur_frame2 * 0.04f;
+                            lift_frame = p.frame;
+                            tmp_pos.y += lift_frame * 0.04f;
 
                             //Y方向の重力補正
-                            float frame3;
-                            frame3 = p.frame;
+                            float fall_frame;
+                            fall_frame = p.frame;
                             // Gravity uses the sum 1 + 2 + ... + frame = frame(frame+1)/2 times
                             // 0.002; at frame 30 this is 465 x 0.002 = 0.93 down against a 1.2
                             // lift.
-                            float num3 = frame3 * 0.5f * (frame3 + 1);
-                            tmp_pos.y += num3 * (-0.002f);//重力
+                            float fall_sum = fall_frame * 0.5f * (fall_frame + 1);
+                            tmp_pos.y += fall_sum * (-0.002f);//重力
 
                             //回転行列から各ベクトル成分を取り出す
-                            Rot2VecBB(out axis_x, out axis_y, ref init_rot);
+                            Rot2VecBB(out axis_x, out axis_y, ref ptcl_rot);
 
                             //回転中心補正
                             tmp_pos.x -= pos.x;
@@ -384,12 +383,12 @@ namespace eel
                             tmp_pos.z -= pos.z;
 
                             //それぞれのベクト成分に拡縮値の影響を反映させる
-                            float num1, num2;
+                            float width, height;
                             // Quad half-axes carry the particle size times the emitter scale.
-                            num1 = init_scale.x * scale.x;
-                            num2 = init_scale.y * scale.y;
-                            axis_x.x *= num1; axis_x.y *= num1; axis_x.z *= num1;
-                            axis_y.x *= num2; axis_y.y *= num2; axis_y.z *= num2;
+                            width = size.x * scale.x;
+                            height = size.y * scale.y;
+                            axis_x.x *= width; axis_x.y *= width; axis_x.z *= width;
+                            axis_y.x *= height; axis_y.y *= height; axis_y.z *= height;
 
                             //ベクトルを適用する
                             SetVtxPos(tmp_idx_vtx, ref tmp_pos, ref axis_x, ref axis_y);

@@ -75,8 +75,7 @@ namespace eel
                         Vector3 init_pos = m_plug.transform.position;
                         while (m_emit_frame <= 0.0f)
                         {
-                            float rhythm_frame = disp_frame;
-                            float rhythm = rhythm_frame / m_plug.frame_num;
+                            float rhythm = disp_frame / m_plug.frame_num;
                             int num = 3;
                             // Lateness of this batch in frames; puffs whose life is shorter are
                             // skipped.
@@ -126,29 +125,29 @@ namespace eel
 
                                     //座標設定
                                     {
-                                        float tmp1;
-                                        float tmp2;
+                                        float sin;
+                                        float cos;
                                         // A random angle in [0, π) and a square-root radius spread
                                         // points evenly over half an ellipse 0.1 wide and 2.5
                                         // tall; with the sign from the random angle range, X is
                                         // never negative.
-                                        rymSinCos.Get(m_rand.GetFloat(rymUtil.PI), out tmp1, out tmp2);
-                                        float num1 = rymUtil.FastSqrt(m_rand.GetFloat());
-                                        ptcl.pos.x = 0.1f * (float)num1 * tmp1;
-                                        ptcl.pos.y = 2.5f * (float)num1 * tmp2;
+                                        rymSinCos.Get(m_rand.GetFloat(rymUtil.PI), out sin, out cos);
+                                        float r = rymUtil.FastSqrt(m_rand.GetFloat());
+                                        ptcl.pos.x = 0.1f * r * sin;
+                                        ptcl.pos.y = 2.5f * r * cos;
                                         // The radius is mapped to an angle up to π/2; the root of
                                         // its cosine thins Z towards the edge.
-                                        num1 *= rymUtil.PI2 / 4.0f;
+                                        r *= rymUtil.PI2 / 4.0f;
 
-                                        float tmp3;
-                                        float tmp4;
-                                        rymSinCos.Get((float)num1, out tmp3, out tmp4);
-                                        num1 = m_rand.GetFloatSymmetry();
+                                        float sin2;
+                                        float cos2;
+                                        rymSinCos.Get(r, out sin2, out cos2);
+                                        r = m_rand.GetFloatSymmetry();
                                         // 1 - r² with the sign kept pushes depth values away from
                                         // zero; Z reaches ±0.25 at the centre and 0 at the rim.
-                                        if (num1 >= 0) num1 = 1.0f - num1 * num1;
-                                        else num1 = -(1.0f - num1 * num1);
-                                        ptcl.pos.z = 0.25f * (float)num1 * rymUtil.FastSqrt(tmp4);
+                                        if (r >= 0) r = 1.0f - r * r;
+                                        else r = -(1.0f - r * r);
+                                        ptcl.pos.z = 0.25f * r * rymUtil.FastSqrt(cos2);
                                     }
 
                                     //向きの設定
@@ -216,8 +215,8 @@ namespace eel
             color.b = color_o.b * 0.491194f;
             bool is_update_color = m_plug.update_color || m_update_color;
 
-            Quaternion init_rot = new Quaternion();
-            Vector3 init_scale = new Vector3(1, 1, 1);
+            Quaternion ptcl_rot = new Quaternion();
+            Vector3 size = new Vector3(1, 1, 1);
 
             //おまじない
             Vector2[] uvs = m_uvs;
@@ -284,7 +283,7 @@ namespace eel
                                 rate = cur_frame / p.life;
                             }
 
-                            init_rot = p.rot;
+                            ptcl_rot = p.rot;
 
                             float cur_scale_x;
                             float cur_scale_y;
@@ -307,8 +306,8 @@ namespace eel
                                     cur_scale_y = 0.5f + (0.5f) * ratio;
                                 }
                             }
-                            init_scale.x = p.scale_x * cur_scale_x;
-                            init_scale.y = p.scale_y * cur_scale_y;
+                            size.x = p.scale_x * cur_scale_x;
+                            size.y = p.scale_y * cur_scale_y;
 
                             {
                                 float alpha;
@@ -370,7 +369,7 @@ namespace eel
                             tmp_pos.z += pos.z;
 
                             //回転行列から各ベクトル成分を取り出す
-                            Rot2VecBB(out axis_x, out axis_y, ref init_rot);
+                            Rot2VecBB(out axis_x, out axis_y, ref ptcl_rot);
 
                             //回転中心補正
                             tmp_pos.x -= pos.x;
@@ -378,11 +377,11 @@ namespace eel
                             tmp_pos.z -= pos.z;
 
                             //それぞれのベクト成分に拡縮値の影響を反映させる
-                            float num1, num2;
-                            num1 = init_scale.x * scale.x;
-                            num2 = init_scale.y * scale.y;
-                            axis_x.x *= num1; axis_x.y *= num1; axis_x.z *= num1;
-                            axis_y.x *= num2; axis_y.y *= num2; axis_y.z *= num2;
+                            float width, height;
+                            width = size.x * scale.x;
+                            height = size.y * scale.y;
+                            axis_x.x *= width; axis_x.y *= width; axis_x.z *= width;
+                            axis_y.x *= height; axis_y.y *= height; axis_y.z *= height;
 
                             //ベクトルを適用する
                             SetVtxPos(tmp_idx_vtx, ref tmp_pos, ref axis_x, ref axis_y);

@@ -72,8 +72,7 @@ namespace eel
                         Vector3 init_pos = m_plug.transform.position;
                         while (m_emit_frame <= 0.0f)
                         {
-                            float rhythm_frame = disp_frame;
-                            float rhythm = rhythm_frame / m_plug.frame_num;
+                            float rhythm = disp_frame / m_plug.frame_num;
                             int num = 2;
                             // Lateness of this batch in frames; fragments whose life is shorter
                             // are skipped.
@@ -182,8 +181,8 @@ namespace eel
             Color color = new Color(m_plug.real_color.r * 0.502935f, m_plug.real_color.g * 0.502935f, m_plug.real_color.b * 0.502935f, m_plug.real_color.a);
             bool is_update_color = m_plug.update_color || m_update_color;
 
-            Quaternion init_rot = new Quaternion();
-            Vector3 init_scale = new Vector3(1, 1, 1);
+            Quaternion ptcl_rot = new Quaternion();
+            Vector3 size = new Vector3(1, 1, 1);
 
             //おまじない
             Vector2[] uvs = m_uvs;
@@ -244,7 +243,7 @@ namespace eel
                                 rate = cur_frame / p.life;
                             }
 
-                            init_rot = p.rot;
+                            ptcl_rot = p.rot;
 
                             float cur_scale_x;
                             float cur_scale_y;
@@ -256,8 +255,8 @@ namespace eel
                                 cur_scale_x = 1 + (-0.8f) * ratio;
                                 cur_scale_y = 1 + (-0.8f) * ratio;
                             }
-                            init_scale.x = p.scale_x * cur_scale_x;
-                            init_scale.y = p.scale_y * cur_scale_y;
+                            size.x = p.scale_x * cur_scale_x;
+                            size.y = p.scale_y * cur_scale_y;
 
                             if ((p.unique & 0x10000) == 0)
                             {
@@ -298,20 +297,20 @@ namespace eel
                             tmp_pos.z += pos.z;
 
                             //Y方向の位置を補正
-                            float cur_frame2;
-                            cur_frame2 = p.frame;
+                            float lift_frame;
+                            lift_frame = p.frame;
                             // Rise of 0.04 per frame against gravity of 0.002 x frame(frame+1)/2;
                             // the net height is highest near frame 19.
-                            tmp_pos.y += cur_frame2 * 0.04f;
+                            tmp_pos.y += lift_frame * 0.04f;
 
                             //Y方向の重力補正
-                            float frame3;
-                            frame3 = p.frame;
-                            float num3 = frame3 * 0.5f * (frame3 + 1);
-                            tmp_pos.y += num3 * (-0.002f);//重力
+                            float fall_frame;
+                            fall_frame = p.frame;
+                            float fall_sum = fall_frame * 0.5f * (fall_frame + 1);
+                            tmp_pos.y += fall_sum * (-0.002f);//重力
 
                             //回転行列から各ベクトル成分を取り出す
-                            Rot2VecBB(out axis_x, out axis_y, ref init_rot);
+                            Rot2VecBB(out axis_x, out axis_y, ref ptcl_rot);
 
                             //回転中心補正
                             tmp_pos.x -= pos.x;
@@ -319,11 +318,11 @@ namespace eel
                             tmp_pos.z -= pos.z;
 
                             //それぞれのベクト成分に拡縮値の影響を反映させる
-                            float num1, num2;
-                            num1 = init_scale.x * scale.x;
-                            num2 = init_scale.y * scale.y;
-                            axis_x.x *= num1; axis_x.y *= num1; axis_x.z *= num1;
-                            axis_y.x *= num2; axis_y.y *= num2; axis_y.z *= num2;
+                            float width, height;
+                            width = size.x * scale.x;
+                            height = size.y * scale.y;
+                            axis_x.x *= width; axis_x.y *= width; axis_x.z *= width;
+                            axis_y.x *= height; axis_y.y *= height; axis_y.z *= height;
 
                             //ベクトルを適用する
                             SetVtxPos(tmp_idx_vtx, ref tmp_pos, ref axis_x, ref axis_y);
