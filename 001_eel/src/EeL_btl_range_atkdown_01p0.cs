@@ -38,7 +38,7 @@ namespace eel {
 
         private void E(float elapsed_frame, float cur_frame, bool enable_skip) {
             // Frames elapsed since the plug's start.
-            float num = cur_frame - this.m_plug.start;
+            float local_frame = cur_frame - this.m_plug.start;
             bool isActive = this.m_plug.IsEnable(cur_frame);
             if (isActive && base.CanEmit()) {
                 // The emit timer runs down by the elapsed time; each time it reaches zero or
@@ -49,52 +49,51 @@ namespace eel {
                     // Catches up on every spawn missed in a long frame; each pass adds 8 so the
                     // loop always ends.
                     while (this.m_emit_frame <= 0f) {
-                        float num3 = num;
-                        float num4 = num3 / this.m_plug.frame_num;
+                        float rate = local_frame / this.m_plug.frame_num;
                         // How far past its due time this spawn is, in frames; 0 when it fell
                         // exactly on this frame.
-                        float num5 = -this.m_emit_frame;
+                        float late_frame = -this.m_emit_frame;
                         // A spawn more than 16 frames late would already be past its lifetime, so
                         // it is skipped, but the timer still moves on.
-                        if (num5 <= 16f) {
+                        if (late_frame <= 16f) {
                             Ptcl ptcl = null;
-                            int index = this.m_find_x;
-                            int num9 = this.m_find_y;
+                            int find_x = this.m_find_x;
+                            int find_y = this.m_find_y;
                             // Visits at most 16 slots, one full block, so a full pool ends the
                             // search with no particle.
-                            int num10 = 0x10;
+                            int tries = 0x10;
                             // Round-robin search from the last position; a free slot has frame
                             // equal to float.MaxValue.
-                            while (num10 > 0) {
-                                Block block2 = this.m_blocks[num9];
-                                while (index < 0x10) {
-                                    if (block2.ptcls[index].frame == float.MaxValue) {
-                                        ptcl = block2.ptcls[index];
-                                        block2.use_count++;
+                            while (tries > 0) {
+                                Block block = this.m_blocks[find_y];
+                                while (find_x < 0x10) {
+                                    if (block.ptcls[find_x].frame == float.MaxValue) {
+                                        ptcl = block.ptcls[find_x];
+                                        block.use_count++;
                                         this.m_active_num++;
-                                        this.m_find_x = index + 1;
-                                        this.m_find_y = num9;
-                                        num10 = 0;
+                                        this.m_find_x = find_x + 1;
+                                        this.m_find_y = find_y;
+                                        tries = 0;
                                         break;
                                     }
-                                    index++;
-                                    num10--;
+                                    find_x++;
+                                    tries--;
                                 }
-                                index = 0;
+                                find_x = 0;
                                 // With one block the block index always returns to 0.
-                                if (++num9 >= 1) {
-                                    num9 = 0;
+                                if (++find_y >= 1) {
+                                    find_y = 0;
                                 }
                             }
                             // Saves the search position for the next spawn; this overwrites the
-                            // index+1 saved above with the post-loop reset values.
-                            this.m_find_x = index;
-                            this.m_find_y = num9;
+                            // find_x+1 saved above with the post-loop reset values.
+                            this.m_find_x = find_x;
+                            this.m_find_y = find_y;
                             if (ptcl != null) {
                                 // A negative frame marks a new particle; P turns it into the
                                 // positive lateness on its first update, so a spawn 3 frames late
                                 // starts at age 3.
-                                ptcl.frame = -num5;
+                                ptcl.frame = -late_frame;
                                 ptcl.init_pos = position;
                                 ptcl.pos.x = ptcl.pos.y = ptcl.pos.z = 0f;
                                 ptcl.speed.x = 0f;
@@ -102,11 +101,11 @@ namespace eel {
                                 ptcl.speed.z = -1f;
                                 // One random value in [-1, 1] sets both axes, so the quad keeps
                                 // its shape with a base size of 5 to 7.
-                                float num11 = this.m_rand.GetFloatSymmetry(1f);
-                                float num12 = 6f + num11;
-                                float num13 = 6f + num11;
-                                ptcl.scale_x = num12;
-                                ptcl.scale_y = num13;
+                                float size_var = this.m_rand.GetFloatSymmetry(1f);
+                                float scale_x = 6f + size_var;
+                                float scale_y = 6f + size_var;
+                                ptcl.scale_x = scale_x;
+                                ptcl.scale_y = scale_y;
                             }
                         }
                         // The next spawn is due 8 frames later.
@@ -120,41 +119,41 @@ namespace eel {
         /// Ages, moves and retires particles, then writes quad vertices and colours.
         /// </summary>
         private void P(float elapsed_frame) {
-            Quaternion quaternion;
-            Vector3 vector;
-            Vector3 vector3;
-            Vector3 vector4;
-            Vector3 vector5;
-            Vector3 vector6;
-            rymMatrix3x3 matrixx;
-            // flag is true when the transform carries a scale; vector3 is then the scale applied
-            // per axis below.
-            bool flag = base.GetTRS(out vector, out quaternion, out vector3, out matrixx, out vector4, out vector5, out vector6);
+            Quaternion rot;
+            Vector3 trans;
+            Vector3 scale;
+            Vector3 pos;
+            Vector3 right;
+            Vector3 up;
+            rymMatrix3x3 rot_mtx;
+            // scaled is true when the transform carries a scale; scale then holds the per-axis
+            // factors applied below.
+            bool scaled = base.GetTRS(out trans, out rot, out scale, out rot_mtx, out pos, out right, out up);
             // With zero elapsed time particles are only redrawn, neither aged nor moved.
-            bool flag2 = elapsed_frame > 0f;
+            bool advance = elapsed_frame > 0f;
             Color real_color = this.m_plug.real_color;
-            Color color2 = new Color();
+            Color col = new Color();
             this.m_update_color = true;
-            color2.a = real_color.a;
-            Vector3 one = new Vector3(1f, 0f, 0f);
+            col.a = real_color.a;
+            Vector3 base_right = new Vector3(1f, 0f, 0f);
             Vector3 forward = new Vector3(0f, 0f, 1f);
-            Vector3 zero = new Vector3(1f, 1f, 1f);
-            Vector2[] m_uvs = this.m_uvs;
-            Color[] m_colors = this.m_colors;
-            foreach (EeL_btl_range_atkdown_01p0.Block block3 in this.m_blocks) {
-                if (block3 == null) {
+            Vector3 size = new Vector3(1f, 1f, 1f);
+            Vector2[] uvs = this.m_uvs;
+            Color[] colors = this.m_colors;
+            foreach (EeL_btl_range_atkdown_01p0.Block block in this.m_blocks) {
+                if (block == null) {
                     break;
                 }
-                if (block3.use_count > 0) {
-                    int num8 = block3.use_count;
+                if (block.use_count > 0) {
+                    int left_num = block.use_count;
                     // Walks slots from the top down and stops once it has seen use_count live
                     // particles.
                     for (int i = 15; i >= 0; i--) {
-                        EeL_btl_range_atkdown_01p0.Ptcl ptcl = block3.ptcls[i];
+                        EeL_btl_range_atkdown_01p0.Ptcl ptcl = block.ptcls[i];
                         if (ptcl.frame != float.MaxValue) {
-                            int num10 = block3.idx_top + (i << 2);
-                            float num3;
-                            if (flag2) {
+                            int vtx_idx = block.idx_top + (i << 2);
+                            float t;
+                            if (advance) {
                                 float frame;
                                 if (ptcl.frame >= 0f) {
                                     frame = elapsed_frame;
@@ -169,102 +168,100 @@ namespace eel {
                                 // Particles older than 16 frames free their slot and have their
                                 // quad cleared.
                                 if (ptcl.frame > 16f) {
-                                    base.ClearVtx(num10);
+                                    base.ClearVtx(vtx_idx);
                                     ptcl.frame = float.MaxValue;
-                                    block3.use_count--;
+                                    block.use_count--;
                                     this.m_active_num--;
-                                    if (--num8 == 0) {
+                                    if (--left_num == 0) {
                                         break;
                                     }
                                     continue;
                                 }
-                                float num12 = ptcl.frame;
                                 // Normalised age t = frame/16; at frame 8, t = 0.5.
-                                num3 = num12 * 0.0625f;
+                                t = ptcl.frame * 0.0625f;
                                 // Speed grows as 2t², so movement starts at rest and speeds up; at
                                 // t = 0.5 a 1-frame step moves 0.5 units.
-                                float num13 = (2f * num3) * num3;
-                                frame *= num13;
+                                float speed_rate = (2f * t) * t;
+                                frame *= speed_rate;
                                 ptcl.pos.x += ptcl.speed.x * frame;
                                 ptcl.pos.y += ptcl.speed.y * frame;
                                 ptcl.pos.z += ptcl.speed.z * frame;
                             }
                             else {
-                                float num14 = ptcl.frame;
-                                num3 = num14 * 0.0625f;
+                                t = ptcl.frame * 0.0625f;
                             }
-                            vector5 = one;
-                            vector6 = forward;
-                            float num15 = num3;
-                            num15 *= num15;
+                            right = base_right;
+                            up = forward;
+                            float t_sq = t;
+                            t_sq *= t_sq;
                             // Width falls from 1x to 0.1x and height rises from 0.5x to 2x over
                             // t²; at t = 0.5, 0.775x and 0.875x.
-                            float x = 1f + (-0.9f * num15);
-                            float y = 0.5f + (1.5f * num15);
-                            zero.x = ptcl.scale_x * x;
-                            zero.y = ptcl.scale_y * y;
-                            float num18 = num3;
+                            float x = 1f + (-0.9f * t_sq);
+                            float y = 0.5f + (1.5f * t_sq);
+                            size.x = ptcl.scale_x * x;
+                            size.y = ptcl.scale_y * y;
+                            float seg_t = t;
                             float vc;
                             // Colour curve in three pieces with joins at t = 0.2 and 0.5; each
                             // piece rescales its part of t to 0..1.
-                            if (num18 < 0.2f) {
-                                num18 *= 5f;
+                            if (seg_t < 0.2f) {
+                                seg_t *= 5f;
                                 // Red climbs to 0.502935 by t = 0.2, falls to 0.252446 by 0.5 and
                                 // to 0 by 1.
-                                vc = 0.502935f * num18;
-                                color2.g = 0.127202f * num18;
-                                color2.b = 0.127202f * num18;
+                                vc = 0.502935f * seg_t;
+                                col.g = 0.127202f * seg_t;
+                                col.b = 0.127202f * seg_t;
                             }
-                            else if (num18 < 0.5f) {
-                                num18 = (num18 - 0.2f) * 3.333333f;
-                                vc = 0.502935f + (-0.250489f * num18);
-                                color2.g = 0.127202f;
-                                color2.b = 0.127202f + (-0.127202f * num18);
+                            else if (seg_t < 0.5f) {
+                                seg_t = (seg_t - 0.2f) * 3.333333f;
+                                vc = 0.502935f + (-0.250489f * seg_t);
+                                col.g = 0.127202f;
+                                col.b = 0.127202f + (-0.127202f * seg_t);
                             }
                             else {
-                                num18 = (num18 - 0.5f) * 2f;
-                                vc = 0.252446f + (-0.252446f * num18);
-                                color2.g = 0.127202f + (-0.127202f * num18);
-                                color2.b = 0f;
+                                seg_t = (seg_t - 0.5f) * 2f;
+                                vc = 0.252446f + (-0.252446f * seg_t);
+                                col.g = 0.127202f + (-0.127202f * seg_t);
+                                col.b = 0f;
                             }
 
                             // The curve values are scaled by the plug's colour; alpha stays at the
                             // plug's alpha.
-                            color2.r = real_color.r * vc;
-                            color2.g = real_color.g * color2.g;
-                            color2.b = real_color.b * color2.b;
-                            if (flag) {
-                                vector4.x = ptcl.pos.x * vector3.x;
-                                vector4.y = ptcl.pos.y * vector3.y;
-                                vector4.z = ptcl.pos.z * vector3.z;
+                            col.r = real_color.r * vc;
+                            col.g = real_color.g * col.g;
+                            col.b = real_color.b * col.b;
+                            if (scaled) {
+                                pos.x = ptcl.pos.x * scale.x;
+                                pos.y = ptcl.pos.y * scale.y;
+                                pos.z = ptcl.pos.z * scale.z;
                             }
                             else {
-                                vector4 = ptcl.pos;
+                                pos = ptcl.pos;
                             }
                             // Rotates the local offset into world space; Rot2Vec turns the quad's
                             // width and height axes the same way.
-                            matrixx.GetRotate(out vector4, ref vector4);
-                            base.Rot2Vec(ref vector5, ref vector6, ref matrixx);
+                            rot_mtx.GetRotate(out pos, ref pos);
+                            base.Rot2Vec(ref right, ref up, ref rot_mtx);
                             // The translation is added and then taken out again, so vertices stay
                             // relative to the mesh's own transform.
-                            vector4.x += vector.x;
-                            vector4.y += vector.y;
-                            vector4.z += vector.z;
-                            vector4.x -= vector.x;
-                            vector4.y -= vector.y;
-                            vector4.z -= vector.z;
+                            pos.x += trans.x;
+                            pos.y += trans.y;
+                            pos.z += trans.z;
+                            pos.x -= trans.x;
+                            pos.y -= trans.y;
+                            pos.z -= trans.z;
                             // Width and height are scaled by the transform's x and y scale.
-                            float num19 = zero.x * vector3.x;
-                            float num20 = zero.y * vector3.y;
-                            vector5.x *= num19;
-                            vector5.y *= num19;
-                            vector5.z *= num19;
-                            vector6.x *= num20;
-                            vector6.y *= num20;
-                            vector6.z *= num20;
-                            base.SetVtxPos(num10, ref vector4, ref vector5, ref vector6);
-                            rymFXParticle2Base.SetVtxColor(m_colors, num10, ref color2);
-                            if (--num8 == 0) {
+                            float width = size.x * scale.x;
+                            float height = size.y * scale.y;
+                            right.x *= width;
+                            right.y *= width;
+                            right.z *= width;
+                            up.x *= height;
+                            up.y *= height;
+                            up.z *= height;
+                            base.SetVtxPos(vtx_idx, ref pos, ref right, ref up);
+                            rymFXParticle2Base.SetVtxColor(colors, vtx_idx, ref col);
+                            if (--left_num == 0) {
                                 break;
                             }
                         }

@@ -60,8 +60,7 @@ namespace eel
 					// Emits one particle per elapsed frame. A negative m_emit_frame carries the
 					// backlog, and f is how many frames late each one is born.
 					for( ; m_emit_frame <= 0; ++m_emit_frame ) {
-						float time = frame;
-						float t = time / m_plug.frame_num;
+						float t = frame / m_plug.frame_num;
 						float f = -m_emit_frame;
 						// Particles born more than 32 frames late would already be past their
 						// lifetime, so they are not spawned.
@@ -119,10 +118,10 @@ namespace eel
 							// The same jitter is added to width and height, so width 0.15..0.25
 							// always stays 0.2 below height 0.35..0.45.
 							float rand_add = m_rand.GetFloatSymmetry( 0.05f );
-							float scale_y1 = 0.2f + rand_add;
-							float scale_z1 = 0.4f + rand_add;
-							ptcl.scale_x = scale_y1;
-							ptcl.scale_y = scale_z1;
+							float scale_x = 0.2f + rand_add;
+							float scale_y = 0.4f + rand_add;
+							ptcl.scale_x = scale_x;
+							ptcl.scale_y = scale_y;
 							ptcl.unique = m_rand.GetUIntMax();
 							ptcl.w0 = 0.01f + m_rand.GetFloatSymmetry( 0.01f );
 							// MaxValue flags mean no previous position and no direction yet; the
@@ -136,20 +135,20 @@ namespace eel
 			ParticleUpdate( elapsed_frame );
 		}
 		void ParticleUpdate( float elapsed_frame ) {
-			Vector3 pos0, mtx_pos, mtx_scale, forward, up;
+			Vector3 pos0, mtx_pos, mtx_scale, right, up;
 			Quaternion mtx_quat;
 			rymMatrix3x3 mat;
-			bool trs = GetTRS( out mtx_pos, out mtx_quat, out mtx_scale, out mat, out pos0, out forward, out up );
-			bool time_skip = elapsed_frame > 0;
+			bool trs = GetTRS( out mtx_pos, out mtx_quat, out mtx_scale, out mat, out pos0, out right, out up );
+			bool advance = elapsed_frame > 0;
 			Vector2 uv0 = new Vector2( 0.0f, 0.0f );
 			Vector2 uv1 = new Vector2( 1.0f, 1.0f );
 			Vector2 uv0_new = new Vector2();
 			Vector2 uv1_new = new Vector2();
-			Color color0 = m_plug.real_color;
+			Color real_color = m_plug.real_color;
 			Color c = new Color();
 			m_update_color = true;
-			c.r = color0.r;
-			c.a = color0.a;
+			c.r = real_color.r;
+			c.a = real_color.a;
 			Vector3 scale = new Vector3( 1.0f, 1.0f, 1.0f );
 			Vector2[] uvs = m_uvs;
 			Color[] vcs = m_colors;
@@ -160,8 +159,8 @@ namespace eel
 				if( block.use_count <= 0 ) {
 					continue;
 				}
-				int work2 = block.use_count;
-				// Walks slots from high to low. work2 stops the walk once every live particle in
+				int left_num = block.use_count;
+				// Walks slots from high to low. left_num stops the walk once every live particle in
 				// the block has been visited.
 				for( int i = 15; i >= 0; --i ) {
 					Ptcl ptcl = block.ptcls[i];
@@ -172,7 +171,7 @@ namespace eel
 					float t;
 					float f;
 					float step;
-					if( time_skip ) {
+					if( advance ) {
 						if( ptcl.frame >= 0 ) {
 							step = elapsed_frame;
 							ptcl.frame += step;
@@ -187,7 +186,7 @@ namespace eel
 							ptcl.frame = float.MaxValue;
 							block.use_count--;
 							m_active_num--;
-							if( --work2 == 0 ) {
+							if( --left_num == 0 ) {
 								break;
 							}
 							continue;
@@ -195,8 +194,7 @@ namespace eel
 						f = ptcl.frame;
 						// 0.03125 is 1/32, so t runs from 0 to 1 over the lifetime.
 						t = f * 0.03125f;
-						float mul = ptcl.w0;
-						step = mul * step;
+						step = ptcl.w0 * step;
 						ptcl.pos.x += ptcl.speed.x * step;
 						ptcl.pos.y += ptcl.speed.y * step;
 						ptcl.pos.z += ptcl.speed.z * step;
@@ -207,8 +205,8 @@ namespace eel
 					scale.x = ptcl.scale_x;
 					scale.y = ptcl.scale_y;
 					f = t;
-					c.g = color0.g * ( 0.753425f - 0.753425f * f );
-					c.b = color0.b * ( 0.127202f - 0.127202f * f );
+					c.g = real_color.g * ( 0.753425f - 0.753425f * f );
+					c.b = real_color.b * ( 0.127202f - 0.127202f * f );
 					// Bits 16 and 17 of the random value decide whether to mirror the quad
 					// horizontally and vertically.
 					if( ( ptcl.unique & 65536u ) == 0 ) {
@@ -264,7 +262,7 @@ namespace eel
 					// drawn this frame.
 					if( ptcl.prev_pos.x == float.MaxValue ) {
 						ptcl.prev_pos = pos0 - mtx_pos;
-						if( --work2 == 0 ) {
+						if( --left_num == 0 ) {
 							break;
 						}
 						continue;
@@ -285,13 +283,13 @@ namespace eel
 					} else if( ptcl.move_dir.x != float.MaxValue ) {
 						up = ptcl.move_dir;
 					} else {
-						if( --work2 == 0 ) {
+						if( --left_num == 0 ) {
 							break;
 						}
 						continue;
 					}
 					if( up.x == 0 && up.y == 0 && up.z == 0 ) {
-						forward = rymFXObject._cam_right;
+						right = rymFXObject._cam_right;
 					} else {
 						// Width runs along up×(toward camera), so the stretched quad faces the
 						// camera around its direction of motion.
@@ -299,26 +297,26 @@ namespace eel
 						v.x = rymFXObject._cam_pos.x - pos0.x;
 						v.y = rymFXObject._cam_pos.y - pos0.y;
 						v.z = rymFXObject._cam_pos.z - pos0.z;
-						forward.x = up.y * v.z - v.y * up.z;
-						forward.y = up.z * v.x - v.z * up.x;
-						forward.z = up.x * v.y - v.x * up.y;
-						forward.Normalize();
+						right.x = up.y * v.z - v.y * up.z;
+						right.y = up.z * v.x - v.z * up.x;
+						right.z = up.x * v.y - v.x * up.y;
+						right.Normalize();
 					}
 					pos0.x -= mtx_pos.x;
 					pos0.y -= mtx_pos.y;
 					pos0.z -= mtx_pos.z;
 					float w = scale.x * mtx_scale.x;
 					float h = scale.y * mtx_scale.y;
-					forward.x *= w;
-					forward.y *= w;
-					forward.z *= w;
+					right.x *= w;
+					right.y *= w;
+					right.z *= w;
 					up.x *= h;
 					up.y *= h;
 					up.z *= h;
-					SetVtxPos( j, ref pos0, ref forward, ref up );
+					SetVtxPos( j, ref pos0, ref right, ref up );
 					SetVtxUV( uvs, j, ref uv0_new, ref uv1_new );
 					SetVtxColor( vcs, j, ref c );
-					if( --work2 == 0 ) {
+					if( --left_num == 0 ) {
 						break;
 					}
 				}

@@ -34,8 +34,7 @@ namespace eel
 				if( m_emit_frame <= 0 ) {
 					Vector3 pos0 = m_plug.transform.position;
 					for( ; m_emit_frame <= 0; m_emit_frame += 10.0f ) {
-						float time = frame;
-						float t = time / m_plug.frame_num;
+						float t = frame / m_plug.frame_num;
 						float f = -m_emit_frame;
 						// Emissions more than 30 frames late are dropped, since they would already
 						// have expired.
@@ -81,22 +80,22 @@ namespace eel
 			ParticleUpdate( elapsed_frame );
 		}
 		void ParticleUpdate( float elapsed_frame ) {
-			Vector3 pos0, mtx_pos, mtx_scale, forward, up;
+			Vector3 pos0, mtx_pos, mtx_scale, right, up;
 			Quaternion mtx_quat;
 			rymMatrix3x3 mat;
-			bool trs = GetTRS( out mtx_pos, out mtx_quat, out mtx_scale, out mat, out pos0, out forward, out up );
-			bool time_skip = elapsed_frame > 0;
+			bool trs = GetTRS( out mtx_pos, out mtx_quat, out mtx_scale, out mat, out pos0, out right, out up );
+			bool advance = elapsed_frame > 0;
 			Vector2 uv0 = new Vector2( 0.0f, 0.0f );
 			Vector2 uv1 = new Vector2( 1.0f, 1.0f );
 			Vector2 uv0_new = new Vector2();
 			Vector2 uv1_new = new Vector2();
-			Color color0 = m_plug.real_color;
+			Color real_color = m_plug.real_color;
 			Color c = new Color();
 			m_update_color = true;
 			c.b = 0;
-			c.a = color0.a;
-			Vector3 forward0 = new Vector3( 1, 0, 0 );
-			Vector3 up0 = new Vector3( 0, 0, 1 );
+			c.a = real_color.a;
+			Vector3 base_right = new Vector3( 1, 0, 0 );
+			Vector3 base_up = new Vector3( 0, 0, 1 );
 			Vector3 scale = new Vector3( 1.0f, 1.0f, 1.0f );
 			Vector2[] uvs = m_uvs;
 			Color[] vcs = m_colors;
@@ -107,7 +106,7 @@ namespace eel
 				if( block.use_count <= 0 ) {
 					continue;
 				}
-				int work2 = block.use_count;
+				int left_num = block.use_count;
 				for( int i = 15; i >= 0; --i ) {
 					Ptcl ptcl = block.ptcls[i];
 					if( ptcl.frame == float.MaxValue ) {
@@ -117,7 +116,7 @@ namespace eel
 					float t;
 					float f;
 					float step;
-					if( time_skip ) {
+					if( advance ) {
 						if( ptcl.frame >= 0 ) {
 							step = elapsed_frame;
 							ptcl.frame += step;
@@ -131,7 +130,7 @@ namespace eel
 							ptcl.frame = float.MaxValue;
 							block.use_count--;
 							m_active_num--;
-							if( --work2 == 0 ) {
+							if( --left_num == 0 ) {
 								break;
 							}
 							continue;
@@ -143,8 +142,8 @@ namespace eel
 						f = ptcl.frame;
 						t = f * 0.033333f;
 					}
-					forward = forward0;
-					up = up0;
+					right = base_right;
+					up = base_up;
 					float mul;
 					f = t;
 					// Ease-out: -t(t-2) rises from 0 to 1, so the scale grows from 3 to 6, fast at
@@ -158,16 +157,16 @@ namespace eel
 					// end. Red fades to zero by t=1, and green peaks at t=0.2.
 					if( f < 0.2f ) {
 						f *= 5;
-						c.r = color0.r * ( 1 );
-						c.g = color0.g * ( 0.252446f * f );
+						c.r = real_color.r * ( 1 );
+						c.g = real_color.g * ( 0.252446f * f );
 					} else if( f < 0.5f ) {
 						f = ( f - 0.2f ) * 3.333333f;
-						c.r = color0.r * ( 1 + -0.497065f * f );
-						c.g = color0.g * ( 0.252446f + -0.252446f * f );
+						c.r = real_color.r * ( 1 + -0.497065f * f );
+						c.g = real_color.g * ( 0.252446f + -0.252446f * f );
 					} else {
 						f = ( f - 0.5f ) * 2f;
-						c.r = color0.r * ( 0.502935f + -0.502935f * f );
-						c.g = color0.g * ( 0 );
+						c.r = real_color.r * ( 0.502935f + -0.502935f * f );
+						c.g = real_color.g * ( 0 );
 					}
 					// Bits 16 and 17 of the random value mirror the full-texture quad on each
 					// axis.
@@ -195,7 +194,7 @@ namespace eel
 					mat.GetRotate( out pos0, ref pos0 );
 					// The quad lies in the emitter's rotated XZ plane and does not face the
 					// camera.
-					Rot2Vec( ref forward, ref up, ref mat );
+					Rot2Vec( ref right, ref up, ref mat );
 					pos0.x += mtx_pos.x;
 					pos0.y += mtx_pos.y;
 					pos0.z += mtx_pos.z;
@@ -204,16 +203,16 @@ namespace eel
 					pos0.z -= mtx_pos.z;
 					float w = scale.x * mtx_scale.x;
 					float h = scale.y * mtx_scale.y;
-					forward.x *= w;
-					forward.y *= w;
-					forward.z *= w;
+					right.x *= w;
+					right.y *= w;
+					right.z *= w;
 					up.x *= h;
 					up.y *= h;
 					up.z *= h;
-					SetVtxPos( j, ref pos0, ref forward, ref up );
+					SetVtxPos( j, ref pos0, ref right, ref up );
 					SetVtxUV( uvs, j, ref uv0_new, ref uv1_new );
 					SetVtxColor( vcs, j, ref c );
-					if( --work2 == 0 ) {
+					if( --left_num == 0 ) {
 						break;
 					}
 				}

@@ -35,8 +35,7 @@ namespace eel
 				if( m_emit_frame <= 0 ) {
 					Vector3 pos0 = m_plug.transform.position;
 					for( ; m_emit_frame <= 0; m_emit_frame += 4.0f ) {
-						float time = frame;
-						float t = time / m_plug.frame_num;
+						float t = frame / m_plug.frame_num;
 						float f = -m_emit_frame;
 						// Particles born more than 15 frames late are past their lifetime, so they
 						// are not spawned.
@@ -80,21 +79,21 @@ namespace eel
 			ParticleUpdate( elapsed_frame );
 		}
 		void ParticleUpdate( float elapsed_frame ) {
-			Vector3 pos0, mtx_pos, mtx_scale, forward, up;
+			Vector3 pos0, mtx_pos, mtx_scale, right, up;
 			Quaternion mtx_quat;
 			rymMatrix3x3 mat;
-			bool trs = GetTRS( out mtx_pos, out mtx_quat, out mtx_scale, out mat, out pos0, out forward, out up );
-			bool time_skip = elapsed_frame > 0;
+			bool trs = GetTRS( out mtx_pos, out mtx_quat, out mtx_scale, out mat, out pos0, out right, out up );
+			bool advance = elapsed_frame > 0;
 			Vector2 uv0 = new Vector2( 0.0f, 0.0f );
 			Vector2 uv1 = new Vector2( 1.0f, 1.0f );
 			Vector2 uv0_new = new Vector2();
 			Vector2 uv1_new = new Vector2();
-			Color color0 = m_plug.real_color;
+			Color real_color = m_plug.real_color;
 			Color c = new Color();
 			m_update_color = true;
-			c.a = color0.a;
-			Vector3 forward0 = new Vector3( 1, 0, 0 );
-			Vector3 up0 = new Vector3( 0, 0, 1 );
+			c.a = real_color.a;
+			Vector3 base_right = new Vector3( 1, 0, 0 );
+			Vector3 base_up = new Vector3( 0, 0, 1 );
 			Vector3 scale = new Vector3( 1.0f, 1.0f, 1.0f );
 			Vector2[] uvs = m_uvs;
 			Color[] vcs = m_colors;
@@ -105,7 +104,7 @@ namespace eel
 				if( block.use_count <= 0 ) {
 					continue;
 				}
-				int work2 = block.use_count;
+				int left_num = block.use_count;
 				for( int i = 15; i >= 0; --i ) {
 					Ptcl ptcl = block.ptcls[i];
 					if( ptcl.frame == float.MaxValue ) {
@@ -115,7 +114,7 @@ namespace eel
 					float t;
 					float f;
 					float step;
-					if( time_skip ) {
+					if( advance ) {
 						if( ptcl.frame >= 0 ) {
 							step = elapsed_frame;
 							ptcl.frame += step;
@@ -129,7 +128,7 @@ namespace eel
 							ptcl.frame = float.MaxValue;
 							block.use_count--;
 							m_active_num--;
-							if( --work2 == 0 ) {
+							if( --left_num == 0 ) {
 								break;
 							}
 							continue;
@@ -140,8 +139,8 @@ namespace eel
 						f = ptcl.frame;
 						t = f * 0.066667f;
 					}
-					forward = forward0;
-					up = up0;
+					right = base_right;
+					up = base_up;
 					float mul;
 					f = t;
 					// Shrinks linearly from scale 5 to 1 over the lifetime.
@@ -153,19 +152,19 @@ namespace eel
 					// black over the last fifth.
 					if( f < 0.5f ) {
 						f *= 2;
-						c.r = color0.r * ( 0.252446f * f );
-						c.g = color0.g * ( 0.753425f * f );
-						c.b = color0.b * ( f );
+						c.r = real_color.r * ( 0.252446f * f );
+						c.g = real_color.g * ( 0.753425f * f );
+						c.b = real_color.b * ( f );
 					} else if( f < 0.8f ) {
 						f = ( f - 0.5f ) * 3.333333f;
-						c.r = color0.r * ( 0.252446f );
-						c.g = color0.g * ( 0.753425f );
-						c.b = color0.b * ( 1 );
+						c.r = real_color.r * ( 0.252446f );
+						c.g = real_color.g * ( 0.753425f );
+						c.b = real_color.b * ( 1 );
 					} else {
 						f = ( f - 0.8f ) * 5;
-						c.r = color0.r * ( 0.252446f + -0.252446f * f );
-						c.g = color0.g * ( 0.753425f + -0.753425f * f );
-						c.b = color0.b * ( 1 - f );
+						c.r = real_color.r * ( 0.252446f + -0.252446f * f );
+						c.g = real_color.g * ( 0.753425f + -0.753425f * f );
+						c.b = real_color.b * ( 1 - f );
 					}
 					// Bits 16 and 17 of the random value mirror the quad so that successive rings
 					// differ.
@@ -191,7 +190,7 @@ namespace eel
 						pos0 = ptcl.pos;
 					}
 					mat.GetRotate( out pos0, ref pos0 );
-					Rot2Vec( ref forward, ref up, ref mat );
+					Rot2Vec( ref right, ref up, ref mat );
 					pos0.x += mtx_pos.x;
 					pos0.y += mtx_pos.y;
 					pos0.z += mtx_pos.z;
@@ -200,16 +199,16 @@ namespace eel
 					pos0.z -= mtx_pos.z;
 					float w = scale.x * mtx_scale.x;
 					float h = scale.y * mtx_scale.y;
-					forward.x *= w;
-					forward.y *= w;
-					forward.z *= w;
+					right.x *= w;
+					right.y *= w;
+					right.z *= w;
 					up.x *= h;
 					up.y *= h;
 					up.z *= h;
-					SetVtxPos( j, ref pos0, ref forward, ref up );
+					SetVtxPos( j, ref pos0, ref right, ref up );
 					SetVtxUV( uvs, j, ref uv0_new, ref uv1_new );
 					SetVtxColor( vcs, j, ref c );
-					if( --work2 == 0 ) {
+					if( --left_num == 0 ) {
 						break;
 					}
 				}

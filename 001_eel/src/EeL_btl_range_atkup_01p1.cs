@@ -17,7 +17,7 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 	public override void Init()
 	{
 		this.m_max_ptcl_num = 2u;
-		Vector2[] array = new Vector2[]
+		Vector2[] uvs = new Vector2[]
 		{
 			new Vector2(0f, 0f),
 			new Vector2(1f, 0f),
@@ -25,7 +25,7 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 			new Vector2(1f, 1f)
 		};
 		// Mesh sized for 16 quads, matching one block of 16 slots.
-		base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * this.m_plug.real_color, array);
+		base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * this.m_plug.real_color, uvs);
 		for (int i = 0; i < 1; i++)
 		{
 			this.m_blocks[i] = new Block(i * 64);
@@ -42,9 +42,9 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 
 	private void EffectMain(float elapsed_frame, float cur_frame, bool enable_skip)
 	{
-		float num = cur_frame - this.m_plug.start;
-		bool flag = this.m_plug.IsEnable(cur_frame);
-		if (flag && this.CanEmit())
+		float local_frame = cur_frame - this.m_plug.start;
+		bool enable = this.m_plug.IsEnable(cur_frame);
+		if (enable && this.CanEmit())
 		{
 			this.m_emit_frame -= elapsed_frame;
 			if (this.m_emit_frame <= 0f)
@@ -52,18 +52,17 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 				Vector3 position = this.m_plug.transform.position;
 				while (this.m_emit_frame <= 0f)
 				{
-					float num2 = num;
-					float num3 = num2 / this.m_plug.frame_num;
-					float num4 = -this.m_emit_frame;
+					float rate = local_frame / this.m_plug.frame_num;
+					float late_frame = -this.m_emit_frame;
 					// Overdue spawns older than the 16-frame life are skipped, but the timer still
 					// advances by 8.
-					if (num4 <= (float)16)
+					if (late_frame <= (float)16)
 					{
 						Ptcl ptcl = null;
 						int x = this.m_find_x;
 						int y = this.m_find_y;
-						int num5 = 16;
-						while (num5 > 0)
+						int tries = 16;
+						while (tries > 0)
 						{
 							Block block = this.m_blocks[y];
 							while (x < 16)
@@ -75,11 +74,11 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 									this.m_active_num++;
 									this.m_find_x = x + 1;
 									this.m_find_y = y;
-									num5 = 0;
+									tries = 0;
 									break;
 								}
 								x++;
-								num5--;
+								tries--;
 							}
 							x = 0;
 							y++;
@@ -93,16 +92,16 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 						if (ptcl != null)
 						{
 							// Negative frame carries the overdue time into the first Main update.
-							ptcl.frame = -num4;
+							ptcl.frame = -late_frame;
 							ptcl.init_pos = position;
 							ptcl.pos.x = (ptcl.pos.y = (ptcl.pos.z = 0f));
-							float num6 = this.m_rand.GetFloatSymmetry(1f);
+							float size_var = this.m_rand.GetFloatSymmetry(1f);
 							// Both axes share one random offset, so the quad is square at a size
 							// between 5 and 7.
-							float num7 = 6f + num6;
-							float num8 = 6f + num6;
-							ptcl.scale_x = num7;
-							ptcl.scale_y = num8;
+							float scale_x = 6f + size_var;
+							float scale_y = 6f + size_var;
+							ptcl.scale_x = scale_x;
+							ptcl.scale_y = scale_y;
 						}
 					}
 					this.m_emit_frame += 8f;
@@ -117,44 +116,41 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 		Vector3 position;
 		Vector3 lossyScale;
 		Vector3 base_pos;
-		Quaternion quaternion;
-		rymMatrix3x3 locW2LTM;
-		bool trs = base.GetTRS(out base_pos, out quaternion, out lossyScale, out locW2LTM, out position, out position, out position);
-		bool flag = elapsed_frame > 0f;
+		Quaternion rot;
+		rymMatrix3x3 rot_mtx;
+		bool trs = base.GetTRS(out base_pos, out rot, out lossyScale, out rot_mtx, out position, out position, out position);
+		bool advance = elapsed_frame > 0f;
 		Color real_color = this.m_plug.real_color;
 		Color c = new Color();
 		this.m_update_color = true;
 		c.a = real_color.a;
-		Vector3 vector = new Vector3(1f, 0f, 0f);
-		Vector3 vector2 = new Vector3(0f, 0f, 1f);
-		Vector3 v = new Vector3(1f, 1f, 1f);
+		Vector3 base_right = new Vector3(1f, 0f, 0f);
+		Vector3 base_up = new Vector3(0f, 0f, 1f);
+		Vector3 size = new Vector3(1f, 1f, 1f);
 		Vector2[] uvs = this.m_uvs;
 		Color[] colors = this.m_colors;
 		Block[] blocks = this.m_blocks;
 		for (int i = 0; i < blocks.Length; i++)
 		{
 			Block block = blocks[i];
-			bool flag2 = block == null;
-			if (flag2)
+			if (block == null)
 			{
 				break;
 			}
-			bool flag3 = block.use_count > 0;
-			if (flag3)
+			if (block.use_count > 0)
 			{
-				int j = block.use_count;
-				for (int num = 15; num >= 0; num--)
+				int left_num = block.use_count;
+				for (int slot = 15; slot >= 0; slot--)
 				{
-					Ptcl ptcl = block.ptcls[num];
+					Ptcl ptcl = block.ptcls[slot];
 					if (ptcl.frame != 3.402823E+38f)
 					{
-						int num2 = block.idx_top + (num << 2);
-						float num3;
-						if (flag)
+						int vtx_idx = block.idx_top + (slot << 2);
+						float t;
+						if (advance)
 						{
 							float step;
-							bool flag4 = ptcl.frame >= 0f;
-							if (flag4)
+							if (ptcl.frame >= 0f)
 							{
 								step = elapsed_frame;
 								ptcl.frame += step;
@@ -165,16 +161,14 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 								ptcl.frame = step;
 							}
 							// At 16 frames the particle dies and its vertices are cleared.
-							bool flag5 = ptcl.frame > (float)16;
-							if (flag5)
+							if (ptcl.frame > (float)16)
 							{
-								base.ClearVtx(num2);
+								base.ClearVtx(vtx_idx);
 								ptcl.frame = 3.402823E+38f;
 								block.use_count--;
 								this.m_active_num--;
-								j--;
-								bool flag6 = j == 0;
-								if (flag6)
+								left_num--;
+								if (left_num == 0)
 								{
 									break;
 								}
@@ -182,61 +176,56 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 							}
 							else
 							{
-								float frame = ptcl.frame;
 								// Normalised age over the 16-frame life (1/16 = 0.0625).
-								num3 = frame * 0.0625f;
+								t = ptcl.frame * 0.0625f;
 							}
 						}
 						else
 						{
-							float frame = ptcl.frame;
-							num3 = frame * 0.0625f;
+							t = ptcl.frame * 0.0625f;
 						}
-						Vector3 right = vector;
-						Vector3 up = vector2;
-						float num4 = num3;
-						num4 *= num4;
-						float num5 = 1f + -0.9f * num4;
-						float num6 = 0.5f + 1.5f * num4;
-						v.x = ptcl.scale_x * num5;
-						v.y = ptcl.scale_y * num6;
-						float num7;
-						float num8;
-						float num9;
-						float num10 = num3;
+						Vector3 right = base_right;
+						Vector3 up = base_up;
+						float t_sq = t;
+						t_sq *= t_sq;
+						float width_rate = 1f + -0.9f * t_sq;
+						float height_rate = 0.5f + 1.5f * t_sq;
+						size.x = ptcl.scale_x * width_rate;
+						size.y = ptcl.scale_y * height_rate;
+						float red;
+						float green;
+						float blue;
+						float seg_t = t;
 						// Colour ramp with different keys from layer 0; red peaks at 1 at t = 0.2,
 						// and every channel reaches 0 at t = 1.
-						bool flag7 = num10 < 0.2f;
-						if (flag7)
+						if (seg_t < 0.2f)
 						{
-							num10 *= 5f;
-							num7 = num10;
-							num8 = 0.377691f * num10;
-							num9 = 0.127202f * num10;
+							seg_t *= 5f;
+							red = seg_t;
+							green = 0.377691f * seg_t;
+							blue = 0.127202f * seg_t;
 						}
 						else
 						{
-							bool flag8 = num10 < 0.5f;
-							if (flag8)
+							if (seg_t < 0.5f)
 							{
-								num10 = (num10 - 0.2f) * 3.33333325f;
-								num7 = 1f + -0.747554f * num10;
-								num8 = 0.377691f + -0.250489f * num10;
-								num9 = 0.127202f + 0.375733f * num10;
+								seg_t = (seg_t - 0.2f) * 3.33333325f;
+								red = 1f + -0.747554f * seg_t;
+								green = 0.377691f + -0.250489f * seg_t;
+								blue = 0.127202f + 0.375733f * seg_t;
 							}
 							else
 							{
-								num10 = (num10 - 0.5f) * 2f;
-								num7 = 0.252446f + -0.252446f * num10;
-								num8 = 0.127202f + -0.127202f * num10;
-								num9 = 0.502935f + -0.502935f * num10;
+								seg_t = (seg_t - 0.5f) * 2f;
+								red = 0.252446f + -0.252446f * seg_t;
+								green = 0.127202f + -0.127202f * seg_t;
+								blue = 0.502935f + -0.502935f * seg_t;
 							}
 						}
-						c.r = real_color.r * num7;
-						c.g = real_color.g * num8;
-						c.b = real_color.b * num9;
-						bool flag9 = trs;
-						if (flag9)
+						c.r = real_color.r * red;
+						c.g = real_color.g * green;
+						c.b = real_color.b * blue;
+						if (trs)
 						{
 							position.x = ptcl.pos.x * lossyScale.x;
 							position.y = ptcl.pos.y * lossyScale.y;
@@ -246,8 +235,8 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 						{
 							position = ptcl.pos;
 						}
-						locW2LTM.GetRotate(out position, ref position);
-						base.Rot2Vec(ref right, ref up, ref locW2LTM);
+						rot_mtx.GetRotate(out position, ref position);
+						base.Rot2Vec(ref right, ref up, ref rot_mtx);
 						// The add and subtract of base_pos cancel, leaving the position relative
 						// to base_pos.
 						position.x = position.x + base_pos.x;
@@ -256,23 +245,22 @@ internal class EeL_btl_range_atkup_01p1 : rymFXParticle2Base
 						position.x = position.x - base_pos.x;
 						position.y = position.y - base_pos.y;
 						position.z = position.z - base_pos.z;
-						float num11 = v.x * lossyScale.x;
-						float num12 = v.y * lossyScale.y;
-						float num13 = -0.8f * num12;
-						position.x = position.x + up.x * num13;
-						position.y = position.y + up.y * num13;
-						position.z = position.z + up.z * num13;
-						right.x = right.x * num11;
-						right.y = right.y * num11;
-						right.z = right.z * num11;
-						up.x = up.x * num12;
-						up.y = up.y * num12;
-						up.z = up.z * num12;
-						base.SetVtxPos(num2, ref position, ref right, ref up);
-						rymFXParticle2Base.SetVtxColor(colors, num2, ref c);
-						j--;
-						bool flag10 = j == 0;
-						if (flag10)
+						float width = size.x * lossyScale.x;
+						float height = size.y * lossyScale.y;
+						float shift = -0.8f * height;
+						position.x = position.x + up.x * shift;
+						position.y = position.y + up.y * shift;
+						position.z = position.z + up.z * shift;
+						right.x = right.x * width;
+						right.y = right.y * width;
+						right.z = right.z * width;
+						up.x = up.x * height;
+						up.y = up.y * height;
+						up.z = up.z * height;
+						base.SetVtxPos(vtx_idx, ref position, ref right, ref up);
+						rymFXParticle2Base.SetVtxColor(colors, vtx_idx, ref c);
+						left_num--;
+						if (left_num == 0)
 						{
 							break;
 						}

@@ -41,9 +41,9 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 	}
 	private void EffectMain(float elapsed_frame, float cur_frame, bool enable_skip)
 	{
-		float num = cur_frame - this.m_plug.start;
-		bool flag = this.m_plug.IsEnable(cur_frame);
-		if (flag && this.CanEmit())
+		float local_frame = cur_frame - this.m_plug.start;
+		bool enable = this.m_plug.IsEnable(cur_frame);
+		if (enable && this.CanEmit())
 		{
 			this.m_emit_frame -= elapsed_frame;
 			if (this.m_emit_frame <= 0f)
@@ -56,30 +56,28 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 				Vector3 lossyScale = this.m_plug.transform.lossyScale;
 				// A scale of 1 on all axes is flagged by setting x to float.MaxValue, so fv0 is
 				// left unscaled.
-				bool flag2 = Mathf.Abs(1f - lossyScale.x) < 1E-06f && Mathf.Abs(1f - lossyScale.y) < 1E-06f && Mathf.Abs(1f - lossyScale.z) < 1E-06f;
-				if (flag2)
+				if (Mathf.Abs(1f - lossyScale.x) < 1E-06f && Mathf.Abs(1f - lossyScale.y) < 1E-06f && Mathf.Abs(1f - lossyScale.z) < 1E-06f)
 				{
 					lossyScale.x = 3.402823E+38f;
 				}
 				while (this.m_emit_frame <= 0f)
 				{
-					float num2 = num;
-					float num3 = num2 / this.m_plug.frame_num;
-					int num4 = 2;
-					float num5 = -this.m_emit_frame;
+					float rate = local_frame / this.m_plug.frame_num;
+					int count = 2;
+					float late_frame = -this.m_emit_frame;
 					// Spawns overdue by more than the 32-frame life are dropped, yet the timer
 					// still advances.
-					if (num5 <= (float)32)
+					if (late_frame <= (float)32)
 					{
-						while (num4 > 0)
+						while (count > 0)
 						{
 							Ptcl ptcl = null;
 							int x = this.m_find_x;
 							int y = this.m_find_y;
 							// Scans up to 64 slots across all blocks, wrapping at 4, so a full
 							// pool gives up rather than spinning.
-							int num6 = 64;
-							while (num6 > 0)
+							int tries = 64;
+							while (tries > 0)
 							{
 								Block block = this.m_blocks[y];
 								while (x < 16)
@@ -91,11 +89,11 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 										this.m_active_num++;
 										this.m_find_x = x + 1;
 										this.m_find_y = y;
-										num6 = 0;
+										tries = 0;
 										break;
 									}
 									x++;
-									num6--;
+									tries--;
 								}
 								x = 0;
 								y++;
@@ -108,13 +106,12 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 							this.m_find_y = y;
 							if (ptcl != null)
 							{
-								ptcl.frame = -num5;
+								ptcl.frame = -late_frame;
 								ptcl.init_pos = position;
 								// fv0 is a small downward acceleration in the emitter's rotation,
 								// applied through the quadratic term in Main.
 								rot_mtx.GetRotate(out ptcl.fv0, 0f, -0.005f, 0f);
-								bool flag3 = lossyScale.x != 3.402823E+38f;
-								if (flag3)
+								if (lossyScale.x != 3.402823E+38f)
 								{
 									ptcl.fv0.x = ptcl.fv0.x * lossyScale.x;
 									ptcl.fv0.y = ptcl.fv0.y * lossyScale.y;
@@ -129,11 +126,11 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 								ptcl.speed.x = 0f;
 								ptcl.speed.y = 0f;
 								ptcl.speed.z = 1f;
-								float num7 = this.m_rand.GetFloatSymmetry(0.1f);
-								float num8 = 0.25f + num7;
-								float num9 = 0.5f + num7;
-								ptcl.scale_x = num8;
-								ptcl.scale_y = num9;
+								float size_var = this.m_rand.GetFloatSymmetry(0.1f);
+								float scale_x = 0.25f + size_var;
+								float scale_y = 0.5f + size_var;
+								ptcl.scale_x = scale_x;
+								ptcl.scale_y = scale_y;
 								// Bits 16 and 17 of this random value pick per-particle UV
 								// mirroring in x and y.
 								ptcl.unique = this.m_rand.GetUIntMax();
@@ -143,7 +140,7 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 								ptcl.prev_pos.x = 3.402823E+38f;
 								ptcl.move_dir.x = 3.402823E+38f;
 							}
-							num4--;
+							count--;
 						}
 					}
 					// Emits once per frame, two particles each time.
@@ -160,50 +157,47 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 		Vector3 lossyScale;
 		Vector3 base_pos;
 		Vector3 dir;
-		Quaternion quaternion;
-		rymMatrix3x3 locW2LTM;
+		Quaternion rot;
+		rymMatrix3x3 rot_mtx;
 		// dir is a throwaway out target here; it is overwritten before use.
-		bool trs = base.GetTRS(out base_pos, out quaternion, out lossyScale, out locW2LTM, out position, out position, out dir);
-		bool flag = elapsed_frame > 0f;
-		Vector2 vector = new Vector2(0f, 0f);
-		Vector2 vector2 = new Vector2(1f, 1f);
-		Vector2 vector3;
-		vector3 = new Vector2();
-		Vector2 other;
-		other = new Vector2();
+		bool trs = base.GetTRS(out base_pos, out rot, out lossyScale, out rot_mtx, out position, out position, out dir);
+		bool advance = elapsed_frame > 0f;
+		Vector2 uv_min = new Vector2(0f, 0f);
+		Vector2 uv_max = new Vector2(1f, 1f);
+		Vector2 uv0;
+		uv0 = new Vector2();
+		Vector2 uv1;
+		uv1 = new Vector2();
 		Color real_color = this.m_plug.real_color;
 		Color c = new Color();
 		this.m_update_color = true;
 		c.r = real_color.r;
 		c.a = real_color.a;
-		Vector3 v = new Vector3(1f, 1f, 1f);
+		Vector3 size = new Vector3(1f, 1f, 1f);
 		Vector2[] uvs = this.m_uvs;
 		Color[] colors = this.m_colors;
 		Block[] blocks = this.m_blocks;
 		for (int i = 0; i < blocks.Length; i++)
 		{
 			Block block = blocks[i];
-			bool flag2 = block == null;
-			if (flag2)
+			if (block == null)
 			{
 				break;
 			}
-			bool flag3 = block.use_count > 0;
-			if (flag3)
+			if (block.use_count > 0)
 			{
-				int j = block.use_count;
-				for (int num = 15; num >= 0; num--)
+				int left_num = block.use_count;
+				for (int slot = 15; slot >= 0; slot--)
 				{
-					Ptcl ptcl = block.ptcls[num];
+					Ptcl ptcl = block.ptcls[slot];
 					if (ptcl.frame != 3.402823E+38f)
 					{
-						int num2 = block.idx_top + (num << 2);
-						float num4;
-						if (flag)
+						int vtx_idx = block.idx_top + (slot << 2);
+						float t;
+						if (advance)
 						{
 							float step;
-							bool flag4 = ptcl.frame >= 0f;
-							if (flag4)
+							if (ptcl.frame >= 0f)
 							{
 								step = elapsed_frame;
 								ptcl.frame += step;
@@ -213,17 +207,15 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 								step = -ptcl.frame;
 								ptcl.frame = step;
 							}
-							bool flag5 = ptcl.frame > (float)32;
 							// At 32 frames the particle dies.
-							if (flag5)
+							if (ptcl.frame > (float)32)
 							{
-								base.ClearVtx(num2);
+								base.ClearVtx(vtx_idx);
 								ptcl.frame = 3.402823E+38f;
 								block.use_count--;
 								this.m_active_num--;
-								j--;
-								bool flag6 = j == 0;
-								if (flag6)
+								left_num--;
+								if (left_num == 0)
 								{
 									break;
 								}
@@ -231,12 +223,10 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 							}
 							else
 							{
-								float frame = ptcl.frame;
 								// Normalised age over 32 frames (0.03125 = 1/32).
-								num4 = frame * 0.03125f;
-								float w = ptcl.w0;
+								t = ptcl.frame * 0.03125f;
 								// Drift along speed (+z) scales with w0, 0.01 to 0.03 per frame.
-								step = w * step;
+								step = ptcl.w0 * step;
 								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * step;
 								ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * step;
 								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * step;
@@ -244,69 +234,63 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 						}
 						else
 						{
-							float frame = ptcl.frame;
-							num4 = frame * 0.03125f;
+							t = ptcl.frame * 0.03125f;
 						}
-						v.x = ptcl.scale_x;
-						v.y = ptcl.scale_y;
-						float num5;
-						float num6;
-						float num7 = num4;
-						num5 = 0.753425f + -0.753425f * num7;
-						num6 = 0.127202f + -0.127202f * num7;
-						c.g = real_color.g * num5;
-						c.b = real_color.b * num6;
-						bool flag7 = (ptcl.unique & 65536u) == 0u;
-						if (flag7)
+						size.x = ptcl.scale_x;
+						size.y = ptcl.scale_y;
+						float green;
+						float blue;
+						float seg_t = t;
+						green = 0.753425f + -0.753425f * seg_t;
+						blue = 0.127202f + -0.127202f * seg_t;
+						c.g = real_color.g * green;
+						c.b = real_color.b * blue;
+						if ((ptcl.unique & 65536u) == 0u)
 						{
-							vector3.x = vector2.x;
-							other.x = vector.x;
+							uv0.x = uv_max.x;
+							uv1.x = uv_min.x;
 						}
 						else
 						{
-							vector3.x = vector.x;
-							other.x = vector2.x;
+							uv0.x = uv_min.x;
+							uv1.x = uv_max.x;
 						}
-						bool flag8 = (ptcl.unique & 131072u) == 0u;
-						if (flag8)
+						if ((ptcl.unique & 131072u) == 0u)
 						{
-							vector3.y = vector2.y;
-							other.y = vector.y;
+							uv0.y = uv_max.y;
+							uv1.y = uv_min.y;
 						}
 						else
 						{
-							vector3.y = vector.y;
-							other.y = vector2.y;
+							uv0.y = uv_min.y;
+							uv1.y = uv_max.y;
 						}
 						// Flipbook frame 0 to 15; 15.999 keeps t = 1 from indexing past the
 						// 16-entry table.
-						uint num8 = (uint)(15.999f * num4);
-						bool flag9 = (ptcl.unique & 65536u) == 0u;
-						if (flag9)
+						uint cell = (uint)(15.999f * t);
+						if ((ptcl.unique & 65536u) == 0u)
 						{
-							// Flipped case: the cell is mirrored so that vector3 and other still
+							// Flipped case: the cell is mirrored so that uv0 and uv1 still
 							// span one 0.25-wide cell in reverse.
-							vector3.x = vector3.x - (1f - ms_uvs[(int)num8].x) + 0.25f;
-							other.x = vector3.x - 0.25f;
+							uv0.x = uv0.x - (1f - ms_uvs[(int)cell].x) + 0.25f;
+							uv1.x = uv0.x - 0.25f;
 						}
 						else
 						{
-							vector3.x = vector3.x + ms_uvs[(int)num8].x;
-							other.x = vector3.x + 0.25f;
+							uv0.x = uv0.x + ms_uvs[(int)cell].x;
+							uv1.x = uv0.x + 0.25f;
 						}
-						bool flag10 = (ptcl.unique & 131072u) == 0u;
-						if (flag10)
+						if ((ptcl.unique & 131072u) == 0u)
 						{
-							vector3.y = vector3.y - (1f - ms_uvs[(int)num8].y) + 0.25f;
-							other.y = vector3.y - 0.25f;
+							uv0.y = uv0.y - (1f - ms_uvs[(int)cell].y) + 0.25f;
+							uv1.y = uv0.y - 0.25f;
 						}
 						else
 						{
-							vector3.y = vector3.y + ms_uvs[(int)num8].y;
-							other.y = vector3.y + 0.25f;
+							uv0.y = uv0.y + ms_uvs[(int)cell].y;
+							uv1.y = uv0.y + 0.25f;
 						}
-						bool flag11 = trs;
-						if (flag11)
+						if (trs)
 						{
 							position.x = ptcl.pos.x * lossyScale.x;
 							position.y = ptcl.pos.y * lossyScale.y;
@@ -316,24 +300,22 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 						{
 							position = ptcl.pos;
 						}
-						locW2LTM.GetRotate(out position, ref position);
+						rot_mtx.GetRotate(out position, ref position);
 						position.x = position.x + base_pos.x;
 						position.y = position.y + base_pos.y;
 						position.z = position.z + base_pos.z;
-						float num9 = ptcl.frame;
+						float age = ptcl.frame;
 						// frame*(frame+1)/2 adds fv0 cumulatively each frame; at frame 10 that is
 						// 55 times fv0.
-						float num10 = num9 * 0.5f * (num9 + 1f);
-						position.x = position.x + num10 * ptcl.fv0.x;
-						position.y = position.y + num10 * ptcl.fv0.y;
-						position.z = position.z + num10 * ptcl.fv0.z;
-						bool flag12 = ptcl.prev_pos.x == 3.402823E+38f;
-						if (flag12)
+						float fall = age * 0.5f * (age + 1f);
+						position.x = position.x + fall * ptcl.fv0.x;
+						position.y = position.y + fall * ptcl.fv0.y;
+						position.z = position.z + fall * ptcl.fv0.z;
+						if (ptcl.prev_pos.x == 3.402823E+38f)
 						{
 							ptcl.prev_pos = position - base_pos;
-							j--;
-							bool flag13 = j == 0;
-							if (flag13)
+							left_num--;
+							if (left_num == 0)
 							{
 								break;
 							}
@@ -343,27 +325,25 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 							dir.x = position.x - base_pos.x - ptcl.prev_pos.x;
 							dir.y = position.y - base_pos.y - ptcl.prev_pos.y;
 							dir.z = position.z - base_pos.z - ptcl.prev_pos.z;
-							float num11 = dir.x * dir.x + dir.y * dir.y + dir.z * dir.z;
+							float len = dir.x * dir.x + dir.y * dir.y + dir.z * dir.z;
 							// Tiny moves keep the last direction so a stalled spark doesn't
 							// jitter; with no direction yet it is skipped.
-							bool flag14 = num11 > 0.0001f;
-							if (flag14)
+							if (len > 0.0001f)
 							{
-								num11 = 1f / Mathf.Sqrt(num11);
-								dir.x = dir.x * num11;
-								dir.y = dir.y * num11;
-								dir.z = dir.z * num11;
+								len = 1f / Mathf.Sqrt(len);
+								dir.x = dir.x * len;
+								dir.y = dir.y * len;
+								dir.z = dir.z * len;
 								ptcl.move_dir = dir;
 								ptcl.prev_pos = position - base_pos;
 							}
 							else
 							{
-								bool flag15 = ptcl.move_dir.x != 3.402823E+38f;
-								if (!flag15)
+								bool has_dir = ptcl.move_dir.x != 3.402823E+38f;
+								if (!has_dir)
 								{
-									j--;
-									bool flag16 = j == 0;
-									if (flag16)
+									left_num--;
+									if (left_num == 0)
 									{
 										break;
 									}
@@ -373,44 +353,43 @@ internal class EeL_btl_range_atkup_01p2 : rymFXParticle2Base
 							}
 							// A zero direction falls back to the camera's right vector, avoiding a
 							// degenerate cross product.
-							bool flag17 = dir.x == 0f && dir.y == 0f && dir.z == 0f;
+							bool zero_dir = dir.x == 0f && dir.y == 0f && dir.z == 0f;
 							Vector3 right;
-							if (flag17)
+							if (zero_dir)
 							{
 								right = rymFXObject._cam_right;
 							}
 							else
 							{
-								float num12 = rymFXObject._cam_pos.x - position.x;
-								float num13 = rymFXObject._cam_pos.y - position.y;
-								float num14 = rymFXObject._cam_pos.z - position.z;
+								float to_cam_x = rymFXObject._cam_pos.x - position.x;
+								float to_cam_y = rymFXObject._cam_pos.y - position.y;
+								float to_cam_z = rymFXObject._cam_pos.z - position.z;
 								// Cross of the motion direction with the vector to the camera
 								// gives a width axis that faces the camera while stretching along
 								// the motion.
-								right.x = dir.y * num14 - num13 * dir.z;
-								right.y = dir.z * num12 - num14 * dir.x;
-								right.z = dir.x * num13 - num12 * dir.y;
+								right.x = dir.y * to_cam_z - to_cam_y * dir.z;
+								right.y = dir.z * to_cam_x - to_cam_z * dir.x;
+								right.z = dir.x * to_cam_y - to_cam_x * dir.y;
 								right.Normalize();
 							}
 							position.x = position.x - base_pos.x;
 							position.y = position.y - base_pos.y;
 							position.z = position.z - base_pos.z;
-							float num15 = v.x * lossyScale.x;
-							float num16 = v.y * lossyScale.y;
-							right.x = right.x * num15;
-							right.y = right.y * num15;
-							right.z = right.z * num15;
-							dir.x = dir.x * num16;
-							dir.y = dir.y * num16;
-							dir.z = dir.z * num16;
+							float width = size.x * lossyScale.x;
+							float height = size.y * lossyScale.y;
+							right.x = right.x * width;
+							right.y = right.y * width;
+							right.z = right.z * width;
+							dir.x = dir.x * height;
+							dir.y = dir.y * height;
+							dir.z = dir.z * height;
 							// The quad's height runs along dir, so the spark stretches along its
 							// travel.
-							base.SetVtxPos(num2, ref position, ref right, ref dir);
-							rymFXParticle2Base.SetVtxUV(uvs, num2, ref vector3, ref other);
-							rymFXParticle2Base.SetVtxColor(colors, num2, ref c);
-							j--;
-							bool flag18 = j == 0;
-							if (flag18)
+							base.SetVtxPos(vtx_idx, ref position, ref right, ref dir);
+							rymFXParticle2Base.SetVtxUV(uvs, vtx_idx, ref uv0, ref uv1);
+							rymFXParticle2Base.SetVtxColor(colors, vtx_idx, ref c);
+							left_num--;
+							if (left_num == 0)
 							{
 								break;
 							}

@@ -113,8 +113,7 @@ namespace eel
 					// One particle is emitted per elapsed frame; after a long step, m_emit_frame
 					// is far below zero and several spawn in one call.
 					for(; m_emit_frame <= 0.0f; m_emit_frame += 1.0f) {
-						float	z_pos = emit_frame;
-						float	z_speed = z_pos / m_plug.frame_num;
+						float	rate = emit_frame / m_plug.frame_num;
 
 						float	frame = -m_emit_frame;
 						// A spawn that would already be more than 16 frames old would be gone at
@@ -164,7 +163,7 @@ namespace eel
 
 							// The angle is drawn from -2π/3 to +2π/3, a 240° fan around the local
 							// +Y, on a circle of radius 2.5.
-							float	range_angle = m_rand.GetFloat((float)Mathf.PI * 4.0f / 3.0f) - (float)Mathf.PI * 2.0f / 3.0f;
+							float	range_angle = m_rand.GetFloat(Mathf.PI * 4.0f / 3.0f) - Mathf.PI * 2.0f / 3.0f;
 							ptcl.pos.x = rhyme.rymSinCos.Sin(range_angle) * 2.5f;
 							ptcl.pos.y = rhyme.rymSinCos.Cos(range_angle) * 2.5f;
 							ptcl.pos.z = 0;
@@ -173,9 +172,9 @@ namespace eel
 							// comes from w0.
 							ptcl.speed = ptcl.pos;
 							ptcl.speed.Normalize();
-							float		scale_z = m_rand.GetFloatSymmetry(0.1f);
-							ptcl.scale_x = 1.25f + scale_z;
-							ptcl.scale_y = 1.25f + scale_z;
+							float		size_var = m_rand.GetFloatSymmetry(0.1f);
+							ptcl.scale_x = 1.25f + size_var;
+							ptcl.scale_y = 1.25f + size_var;
 
 							ptcl.unique = m_rand.GetUIntMax();
 
@@ -194,9 +193,9 @@ namespace eel
 		{
 			Vector3 emit_pos;
 			Quaternion emit_quat;
-			Vector3 eff_scl, scl, pos, wk0, wk1;
+			Vector3 eff_scl, vtx_pos, pos, right, up;
 			rhyme.rymMatrix3x3 rot;
-			bool valid_trs = GetTRS(out emit_pos, out emit_quat, out eff_scl, out rot, out pos, out wk0, out wk1);
+			bool valid_trs = GetTRS(out emit_pos, out emit_quat, out eff_scl, out rot, out pos, out right, out up);
 
 			bool enable_simulation = (elapsed_frame > 0.0f);
 
@@ -204,13 +203,13 @@ namespace eel
 			Vector2	uv_rb = new Vector2(1.0f, 1.0f);
 			Vector2	uv_min = new Vector2(), uv_max = new Vector2();
 
-			Color	color = m_plug.real_color;
-			Color	color2 = new Color();
+			Color	real_color = m_plug.real_color;
+			Color	col = new Color();
 			m_update_color = true;
-			color2.a = color.a;
+			col.a = real_color.a;
 
-			Vector3		vec0 = new Vector3(1.0f, 0.0f, 0.0f);
-			Vector3		vec1 = new Vector3(0.0f, 1.0f, 0.0f);
+			Vector3		base_right = new Vector3(1.0f, 0.0f, 0.0f);
+			Vector3		base_up = new Vector3(0.0f, 1.0f, 0.0f);
 			Vector3		scale = new Vector3(1.0f, 1.0f, 1.0f);
 
 			Vector2[]	uvs = m_uvs;
@@ -256,8 +255,7 @@ namespace eel
 							ratio = frame * (1.0f / 16.0f);
 						}
 
-						float	speed_ratio = ptcl.w0;
-						add_frame *= speed_ratio;
+						add_frame *= ptcl.w0;
 
 						ptcl.pos.x += ptcl.speed.x * add_frame;
 						ptcl.pos.y += ptcl.speed.y * add_frame;
@@ -269,7 +267,7 @@ namespace eel
 
 					// calc
 					{
-						wk0 = vec0;	wk1 = vec1;
+						right = base_right;	up = base_up;
 
 						{
 							float	scl_x;
@@ -303,9 +301,9 @@ namespace eel
 						}
 
 						{
-							color2.r = color.r * col_r;
-							color2.g = color.g * col_g;
-							color2.b = color.b * col_b;
+							col.r = real_color.r * col_r;
+							col.g = real_color.g * col_g;
+							col.b = real_color.b * col_b;
 						}
 
 						// Two random bits choose a horizontal and a vertical UV flip for each
@@ -322,44 +320,44 @@ namespace eel
 						}
 
 						if(valid_trs) {
-							scl.x = ptcl.pos.x * eff_scl.x;
-							scl.y = ptcl.pos.y * eff_scl.y;
-							scl.z = ptcl.pos.z * eff_scl.z;
+							vtx_pos.x = ptcl.pos.x * eff_scl.x;
+							vtx_pos.y = ptcl.pos.y * eff_scl.y;
+							vtx_pos.z = ptcl.pos.z * eff_scl.z;
 						} else {
-							scl = ptcl.pos;
+							vtx_pos = ptcl.pos;
 						}
-						rot.GetRotate(out scl, ref scl);
+						rot.GetRotate(out vtx_pos, ref vtx_pos);
 
-						Rot2Vec(ref wk0, ref wk1, ref rot);
-						scl.x = scl.x + emit_pos.x;
-						scl.y = scl.y + emit_pos.y;
-						scl.z = scl.z + emit_pos.z;
+						Rot2Vec(ref right, ref up, ref rot);
+						vtx_pos.x = vtx_pos.x + emit_pos.x;
+						vtx_pos.y = vtx_pos.y + emit_pos.y;
+						vtx_pos.z = vtx_pos.z + emit_pos.z;
 						{
-							float	lya_acc = ptcl.frame;
+							float	age = ptcl.frame;
 							// Gravity gives f(f+1)/2 times fv0, so it falls 1, 3, then 6 steps
 							// after 1, 2 and 3 frames, and 136 steps (2.72 units unscaled) at
 							// frame 16.
-							float	free_fall = lya_acc * (0.5f * (lya_acc + 1.0f));
-							scl.x = scl.x + (free_fall * ptcl.fv0.x);
-							scl.y = scl.y + (free_fall * ptcl.fv0.y);
-							scl.z = scl.z + (free_fall * ptcl.fv0.z);
+							float	free_fall = age * (0.5f * (age + 1.0f));
+							vtx_pos.x = vtx_pos.x + (free_fall * ptcl.fv0.x);
+							vtx_pos.y = vtx_pos.y + (free_fall * ptcl.fv0.y);
+							vtx_pos.z = vtx_pos.z + (free_fall * ptcl.fv0.z);
 						}
 						// The emitter position is added and then taken away again, so the vertices
 						// stay relative to the emitter.
-						scl.x = scl.x - emit_pos.x;
-						scl.y = scl.y - emit_pos.y;
-						scl.z = scl.z - emit_pos.z;
+						vtx_pos.x = vtx_pos.x - emit_pos.x;
+						vtx_pos.y = vtx_pos.y - emit_pos.y;
+						vtx_pos.z = vtx_pos.z - emit_pos.z;
 
 						{
 							float	scx = scale.x * eff_scl.x;
 							float	scy = scale.y * eff_scl.y;
-							wk0.x *= scx;	wk0.y *= scx;	wk0.z *= scx;
-							wk1.x *= scy;	wk1.y *= scy;	wk1.z *= scy;
+							right.x *= scx;	right.y *= scx;	right.z *= scx;
+							up.x *= scy;	up.y *= scy;	up.z *= scy;
 						}
 
-						SetVtxPos(ptcl_vtx_num, ref scl, ref wk0, ref wk1);
+						SetVtxPos(ptcl_vtx_num, ref vtx_pos, ref right, ref up);
 						SetVtxUV(uvs, ptcl_vtx_num, ref uv_min, ref uv_max);
-						SetVtxColor(colors, ptcl_vtx_num, ref color2);
+						SetVtxColor(colors, ptcl_vtx_num, ref col);
 					}
 
 					if(--loop_num == 0) { break; }

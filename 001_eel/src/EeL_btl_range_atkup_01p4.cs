@@ -92,8 +92,7 @@ namespace eel
 
 					// This emits one ring every 10 frames; a long step can spawn more than one.
 					for(; m_emit_frame <= 0.0f; m_emit_frame += 10.0f) {
-						float	z_pos = emit_frame;
-						float	z_speed = z_pos / m_plug.frame_num;
+						float	rate = emit_frame / m_plug.frame_num;
 
 						float	frame = -m_emit_frame;
 						// A spawn already more than 30 frames old would never be seen, so it is
@@ -146,9 +145,9 @@ namespace eel
 		{
 			Vector3 emit_pos;
 			Quaternion emit_quat;
-			Vector3 eff_scl, scl, pos, wk0, wk1;
+			Vector3 eff_scl, vtx_pos, pos, right, up;
 			rhyme.rymMatrix3x3 rot;
-			bool valid_trs = GetTRS(out emit_pos, out emit_quat, out eff_scl, out rot, out pos, out wk0, out wk1);
+			bool valid_trs = GetTRS(out emit_pos, out emit_quat, out eff_scl, out rot, out pos, out right, out up);
 
 			bool enable_simulation = (elapsed_frame > 0.0f);
 
@@ -156,15 +155,15 @@ namespace eel
 			Vector2	uv_rb = new Vector2(1.0f, 1.0f);
 			Vector2	uv_min = new Vector2(), uv_max = new Vector2();
 
-			Color	color = m_plug.real_color;
-			Color	color2 = new Color();
+			Color	real_color = m_plug.real_color;
+			Color	col = new Color();
 			m_update_color = true;
-			color2.a = color.a;
+			col.a = real_color.a;
 
-			Vector3		vec0 = new Vector3(1.0f, 0.0f, 0.0f);
+			Vector3		base_right = new Vector3(1.0f, 0.0f, 0.0f);
 			// The quad spans local X and Z, so the ring lies flat and is not turned to face the
 			// camera.
-			Vector3		vec1 = new Vector3(0.0f, 0.0f, 1.0f);
+			Vector3		base_up = new Vector3(0.0f, 0.0f, 1.0f);
 			Vector3		scale = new Vector3(1.0f, 1.0f, 1.0f);
 
 			Vector2[]	uvs = m_uvs;
@@ -214,7 +213,7 @@ namespace eel
 
 					// calc
 					{
-						wk0 = vec0;	wk1 = vec1;
+						right = base_right;	up = base_up;
 
 						{
 							float	scl_x, scl_y;
@@ -249,9 +248,9 @@ namespace eel
 						}
 
 						{
-							color2.r = color.r * col_r;
-							color2.g = color.g * col_g;
-							color2.b = color.b * col_b;
+							col.r = real_color.r * col_r;
+							col.g = real_color.g * col_g;
+							col.b = real_color.b * col_b;
 						}
 
 						// Random bits from unique flip the texture per ring for variety.
@@ -267,33 +266,33 @@ namespace eel
 						}
 
 						if(valid_trs) {
-							scl.x = ptcl.pos.x * eff_scl.x;
-							scl.y = ptcl.pos.y * eff_scl.y;
-							scl.z = ptcl.pos.z * eff_scl.z;
+							vtx_pos.x = ptcl.pos.x * eff_scl.x;
+							vtx_pos.y = ptcl.pos.y * eff_scl.y;
+							vtx_pos.z = ptcl.pos.z * eff_scl.z;
 						} else {
-							scl = ptcl.pos;
+							vtx_pos = ptcl.pos;
 						}
-						rot.GetRotate(out scl, ref scl);
+						rot.GetRotate(out vtx_pos, ref vtx_pos);
 
-						Rot2Vec(ref wk0, ref wk1, ref rot);
-						scl.x = scl.x + emit_pos.x;
-						scl.y = scl.y + emit_pos.y;
-						scl.z = scl.z + emit_pos.z;
+						Rot2Vec(ref right, ref up, ref rot);
+						vtx_pos.x = vtx_pos.x + emit_pos.x;
+						vtx_pos.y = vtx_pos.y + emit_pos.y;
+						vtx_pos.z = vtx_pos.z + emit_pos.z;
 						// This adds and takes away emit_pos, leaving the ring at local zero.
-						scl.x = scl.x - emit_pos.x;
-						scl.y = scl.y - emit_pos.y;
-						scl.z = scl.z - emit_pos.z;
+						vtx_pos.x = vtx_pos.x - emit_pos.x;
+						vtx_pos.y = vtx_pos.y - emit_pos.y;
+						vtx_pos.z = vtx_pos.z - emit_pos.z;
 
 						{
 							float	scx = scale.x * eff_scl.x;
 							float	scy = scale.y * eff_scl.y;
-							wk0.x *= scx;	wk0.y *= scx;	wk0.z *= scx;
-							wk1.x *= scy;	wk1.y *= scy;	wk1.z *= scy;
+							right.x *= scx;	right.y *= scx;	right.z *= scx;
+							up.x *= scy;	up.y *= scy;	up.z *= scy;
 						}
 
-						SetVtxPos(ptcl_vtx_num, ref scl, ref wk0, ref wk1);
+						SetVtxPos(ptcl_vtx_num, ref vtx_pos, ref right, ref up);
 						SetVtxUV(uvs, ptcl_vtx_num, ref uv_min, ref uv_max);
-						SetVtxColor(colors, ptcl_vtx_num, ref color2);
+						SetVtxColor(colors, ptcl_vtx_num, ref col);
 					}
 
 					if(--loop_num == 0) { break; }

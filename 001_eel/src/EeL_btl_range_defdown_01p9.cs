@@ -129,21 +129,21 @@ internal class EeL_btl_range_defdown_01p9 : rymFXParticle2Base
     private void Calc(float elapsed_frame)
     {
         bool scaled = GetTRS(out var t, out var r, out var s, out var mtx, out var vertex, out var right, out var up);
-        bool flag = elapsed_frame > 0f;
+        bool advance = elapsed_frame > 0f;
         Color real_color = m_plug.real_color;
         Color color = default(Color);
         m_update_color = true;
         color.a = real_color.a;
         // Quad axes are the same for every particle, so they are scaled and rotated once per
         // update rather than per particle; half extent 5 gives a 10-unit quad.
-        Vector3 vector = new Vector3(5f, 0f, 0f);
-        Vector3 vector2 = new Vector3(0f, 5f, 0f);
-        vector *= s.x;
-        vector2 *= s.y;
-        mtx.GetRotate(out vector, ref vector);
-        mtx.GetRotate(out vector2, ref vector2);
-        right = vector;
-        up = vector2;
+        Vector3 axis_x = new Vector3(5f, 0f, 0f);
+        Vector3 axis_y = new Vector3(0f, 5f, 0f);
+        axis_x *= s.x;
+        axis_y *= s.y;
+        mtx.GetRotate(out axis_x, ref axis_x);
+        mtx.GetRotate(out axis_y, ref axis_y);
+        right = axis_x;
+        up = axis_y;
         Color[] colors = m_colors;
         Block[] blocks = m_blocks;
         foreach (Block block in blocks)
@@ -166,7 +166,7 @@ internal class EeL_btl_range_defdown_01p9 : rymFXParticle2Base
                     float rate;
                     float step;
                     float frame;
-                    if (flag)
+                    if (advance)
                     {
                         if (ptcl.frame >= 0f)
                         {

@@ -11,7 +11,7 @@ namespace eel
 			public Vector3 pos;
 			public Vector3 init_pos;
 			public rymMatrix3x3 init_rot;
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 			public float life;
 			public Vector3 speed;
 			public float scale_x;
@@ -55,7 +55,7 @@ namespace eel
 			};
 			// Each instance gets room for 40 quads, matching m_max_ptcl_num, so the mesh holds num
 			// * 40 particles.
-			base.InitMesh(num * 40, new Color(1f, 1f, 1f, 1f) * ((rymFXObject)this.m_p2child_work.root).m_plug.real_color, uvs);
+			base.InitMesh(num * 40, new Color(1f, 1f, 1f, 1f) * this.m_p2child_work.root.m_plug.real_color, uvs);
 		}
 
 		public override void Init()
@@ -80,8 +80,8 @@ namespace eel
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
 			float fx_cur_frame = cur_frame;
-			bool flag = cur_frame <= this.m_p2child_plug.end;
-			if (flag && base.CanEmit())
+			bool enable = cur_frame <= this.m_p2child_plug.end;
+			if (enable && base.CanEmit())
 			{
 				this.m_emit_frame -= elapsed_frame;
 				if (this.m_emit_frame <= 0f)
@@ -94,86 +94,82 @@ namespace eel
 					// every batch it skipped.
 					while (this.m_emit_frame <= 0f)
 					{
-						float cur = fx_cur_frame;
-						float num = cur / this.m_p2child_plug.end;
+						float rate = fx_cur_frame / this.m_p2child_plug.end;
 						int i = 4;
-						// num2 is how far past its due time this batch is. It becomes a negative
+						// late_frame is how far past its due time this batch is. It becomes a negative
 						// start frame so late particles are aged to match.
-						float num2 = -this.m_emit_frame;
+						float late_frame = -this.m_emit_frame;
 						while (i > 0)
 						{
-							float num3 = 30f + this.m_rand.GetFloatSymmetry(10f);
+							float life = 30f + this.m_rand.GetFloatSymmetry(10f);
 							// A batch later than the particle's own life (20 to 40 frames) would
 							// already be dead, so it is skipped.
-							bool flag2 = num2 <= num3;
-							if (flag2)
+							if (late_frame <= life)
 							{
 								EeL_btl_range_heal_01p6.Ptcl ptcl = null;
-								int j = this.m_find_x;
-								int num4 = this.m_find_y;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
 								// 48 is the total slot count across the three blocks, so at most
 								// one full pass is made before giving up.
-								int num5 = 48;
+								int tries = 48;
 								// Round-robin search that resumes after the last slot taken. A
 								// slot is free while its frame holds float.MaxValue.
 								for (;;)
 								{
-									EeL_btl_range_heal_01p6.Block block = this.m_blocks[num4];
-									while (j < 16)
+									EeL_btl_range_heal_01p6.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
-										bool flag3 = block.ptcls[j].frame == 3.40282347E+38f;
-										if (flag3)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											ptcl = block.ptcls[j];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = j + 1;
-											this.m_find_y = num4;
-											num5 = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											tries = 0;
 											break;
 										}
-										j++;
-										num5--;
+										find_x++;
+										tries--;
 									}
-									j = 0;
-									bool flag4 = ++num4 >= 3;
-									if (flag4)
+									find_x = 0;
+									if (++find_y >= 3)
 									{
-										num4 = 0;
+										find_y = 0;
 									}
-									if (num5 <= 0)
+									if (tries <= 0)
 									{
 										break;
 									}
 								}
-								this.m_find_x = j;
-								this.m_find_y = num4;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								// When every slot is busy the particle is dropped and emission
 								// carries on.
-								bool flag5 = ptcl == null;
-								if (!flag5)
+								bool not_found = ptcl == null;
+								if (!not_found)
 								{
-									ptcl.life = num3;
-									ptcl.frame = -num2;
+									ptcl.life = life;
+									ptcl.frame = -late_frame;
 									ptcl.init_pos = pos;
 									ptcl.init_rot = initrot;
-									float floatMax = this.m_rand.GetFloat(6.283185f);
+									float radian = this.m_rand.GetFloat(6.283185f);
 									// Starts on a circle of radius 0.25. Its outward direction
 									// becomes the unit drift direction.
-									ptcl.pos.x = rymSinCos.Sin(floatMax) * 0.25f;
-									ptcl.pos.y = rymSinCos.Cos(floatMax) * 0.25f;
+									ptcl.pos.x = rymSinCos.Sin(radian) * 0.25f;
+									ptcl.pos.y = rymSinCos.Cos(radian) * 0.25f;
 									ptcl.pos.z = 0f;
 									ptcl.speed = ptcl.pos;
 									ptcl.speed.Normalize();
-									float num6 = 0.125f + this.m_rand.GetFloatSymmetry(0.05f);
-									float num7 = 0.25f + this.m_rand.GetFloatSymmetry(0.1f);
-									ptcl.scale_x = num6;
-									ptcl.scale_y = num7;
+									float scale_x = 0.125f + this.m_rand.GetFloatSymmetry(0.05f);
+									float scale_y = 0.25f + this.m_rand.GetFloatSymmetry(0.1f);
+									ptcl.scale_x = scale_x;
+									ptcl.scale_y = scale_y;
 									ptcl.w0 = 0.1f + this.m_rand.GetFloatSymmetry(0.05f);
 									// float.MaxValue marks "no previous position" and "no
 									// direction yet" for the facing logic in CA.
-									ptcl.prev_pos.x = 3.40282347E+38f;
-									ptcl.move_dir.x = 3.40282347E+38f;
+									ptcl.prev_pos.x = float.MaxValue;
+									ptcl.move_dir.x = float.MaxValue;
 								}
 							}
 							i--;
@@ -195,19 +191,19 @@ namespace eel
 			// Elapsed time is consumed once, so a second call without a new Update draws without
 			// aging.
 			this.m_elapsed_frame = 0f;
-			Vector3 vector6;
-			Vector3 vector2;
-			Quaternion rotation;
-			Vector3 vector3;
-			rymMatrix3x3 rymMatrix3x;
-			Vector3 vector7;
-			Vector3 vector;
-			Vector3 vector4;
-			bool trs_C = base.GetTRS_C(out vector6, out vector2, out rotation, out vector3, out rymMatrix3x, out vector7, out vector, out vector4);
-			bool flag = elapsed_frame > 0f;
+			Vector3 trans;
+			Vector3 origin;
+			Quaternion rot;
+			Vector3 scale;
+			rymMatrix3x3 rot_mtx;
+			Vector3 pos;
+			Vector3 right;
+			Vector3 up;
+			bool trs_C = base.GetTRS_C(out trans, out origin, out rot, out scale, out rot_mtx, out pos, out right, out up);
+			bool advance = elapsed_frame > 0f;
 			Color color = new Color(this.m_p2child_plug.color.r, this.m_p2child_plug.color.g, this.m_p2child_plug.color.b, this.m_p2child_plug.color.a);
 			bool update_color = this.m_update_color;
-			Vector3 vector5 = new Vector3(1f, 1f, 1f);
+			Vector3 size = new Vector3(1f, 1f, 1f);
 			rymFXObject sample = this.m_p2child_work.sample;
 			int child_pi = sample.m_child_pi;
 			Vector2[] uvs = sample.m_uvs;
@@ -216,13 +212,11 @@ namespace eel
 			for (int i = 0; i < blocks.Length; i++)
 			{
 				EeL_btl_range_heal_01p6.Block block = blocks[i];
-				bool flag2 = block == null;
-				if (flag2)
+				if (block == null)
 				{
 					break;
 				}
-				bool flag3 = block.use_count > 0;
-				if (flag3)
+				if (block.use_count > 0)
 				{
 					int use_count = block.use_count;
 					// Walks the slots backwards and stops as soon as every used slot in the block
@@ -230,39 +224,35 @@ namespace eel
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_range_heal_01p6.Ptcl ptcl = block.ptcls[j];
-						bool flag4 = ptcl.frame != 3.40282347E+38f;
-						if (flag4)
+						if (ptcl.frame != float.MaxValue)
 						{
-							float num;
-							float num2;
-							float num3;
-							if (flag)
+							float step;
+							float age;
+							float t;
+							if (advance)
 							{
 								// A negative frame is a newly emitted particle. Negating it
 								// applies its missed time once instead of adding this step's
 								// elapsed time.
-								bool flag5 = ptcl.frame >= 0f;
-								if (flag5)
+								if (ptcl.frame >= 0f)
 								{
-									num = elapsed_frame;
-									ptcl.frame += num;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
-									num2 = ptcl.frame;
-									num = num2 * -1f;
-									ptcl.frame = num;
+									age = ptcl.frame;
+									step = age * -1f;
+									ptcl.frame = step;
 								}
 								// Past its life the slot is freed by restoring the float.MaxValue
 								// marker.
-								bool flag6 = ptcl.frame > ptcl.life;
-								if (flag6)
+								if (ptcl.frame > ptcl.life)
 								{
-									ptcl.frame = 3.40282347E+38f;
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									bool flag7 = --use_count == 0;
-									if (flag7)
+									if (--use_count == 0)
 									{
 										break;
 									}
@@ -270,137 +260,127 @@ namespace eel
 								}
 								else
 								{
-									num2 = ptcl.frame;
-									num3 = num2 / ptcl.life;
-									float num4 = ptcl.w0;
+									age = ptcl.frame;
+									t = age / ptcl.life;
 									// Drift speed is scaled per particle by w0 (0.05 to 0.15 per
 									// frame).
-									num *= num4;
-									ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * num;
-									ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * num;
-									ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * num;
+									step *= ptcl.w0;
+									ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * step;
+									ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * step;
+									ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * step;
 								}
 							}
 							else
 							{
-								num2 = ptcl.frame;
-								num3 = num2 / ptcl.life;
+								age = ptcl.frame;
+								t = age / ptcl.life;
 							}
-							float num5 = num3;
+							float ease = t;
 							// Ease-out curve: t=0.5 gives 0.75. Width shrinks to 0 and height to
 							// 0.2 of its start by end of life.
-							num5 = -num5 * (num5 - 2f);
-							float num6 = 1f - num5;
-							float num7 = 1f + -0.8f * num5;
-							vector5.x = ptcl.scale_x * num6;
-							vector5.y = ptcl.scale_y * num7;
-							bool flag8 = trs_C;
-							if (flag8)
+							ease = -ease * (ease - 2f);
+							float width_rate = 1f - ease;
+							float height_rate = 1f + -0.8f * ease;
+							size.x = ptcl.scale_x * width_rate;
+							size.y = ptcl.scale_y * height_rate;
+							if (trs_C)
 							{
-								vector7.x = ptcl.pos.x * vector3.x;
-								vector7.y = ptcl.pos.y * vector3.y;
-								vector7.z = ptcl.pos.z * vector3.z;
+								pos.x = ptcl.pos.x * scale.x;
+								pos.y = ptcl.pos.y * scale.y;
+								pos.z = ptcl.pos.z * scale.z;
 							}
 							else
 							{
-								vector7 = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							ptcl.init_rot.GetRotate(out vector7, ref vector7);
-							vector7.x = vector7.x + ptcl.init_pos.x;
-							vector7.y = vector7.y + ptcl.init_pos.y;
-							vector7.z = vector7.z + ptcl.init_pos.z;
-							float frame = ptcl.frame;
+							ptcl.init_rot.GetRotate(out pos, ref pos);
+							pos.x = pos.x + ptcl.init_pos.x;
+							pos.y = pos.y + ptcl.init_pos.y;
+							pos.z = pos.z + ptcl.init_pos.z;
 							// Rises 0.1 per frame minus a falling term. At frame 20 that is 2 -
 							// 0.004*210 = 1.16.
-							vector7.y = vector7.y + frame * 0.1f;
-							float frame2 = ptcl.frame;
-							float num8 = frame2 * 0.5f * (frame2 + 1f);
-							vector7.y = vector7.y + num8 * -0.004f;
+							pos.y = pos.y + ptcl.frame * 0.1f;
+							float fall_age = ptcl.frame;
+							float fall = fall_age * 0.5f * (fall_age + 1f);
+							pos.y = pos.y + fall * -0.004f;
 							// The first drawn frame only records the position. No quad is written
 							// because there is no motion direction yet.
-							bool flag9 = ptcl.prev_pos.x == 3.40282347E+38f;
-							if (flag9)
+							if (ptcl.prev_pos.x == float.MaxValue)
 							{
-								ptcl.prev_pos = vector7;
-								bool flag10 = --use_count == 0;
-								if (flag10)
+								ptcl.prev_pos = pos;
+								if (--use_count == 0)
 								{
 									break;
 								}
 							}
 							else
 							{
-								vector4.x = vector7.x - ptcl.prev_pos.x;
-								vector4.y = vector7.y - ptcl.prev_pos.y;
-								vector4.z = vector7.z - ptcl.prev_pos.z;
-								float num9 = vector4.x * vector4.x + vector4.y * vector4.y + vector4.z * vector4.z;
+								up.x = pos.x - ptcl.prev_pos.x;
+								up.y = pos.y - ptcl.prev_pos.y;
+								up.z = pos.z - ptcl.prev_pos.z;
+								float len = up.x * up.x + up.y * up.y + up.z * up.z;
 								// Moves shorter than 0.01 reuse the last direction so the quad
 								// does not flip on tiny steps.
-								bool flag11 = num9 > 0.0001f;
-								if (flag11)
+								if (len > 0.0001f)
 								{
-									num9 = 1f / Mathf.Sqrt(num9);
-									vector4.x = vector4.x * num9;
-									vector4.y = vector4.y * num9;
-									vector4.z = vector4.z * num9;
-									ptcl.move_dir = vector4;
-									ptcl.prev_pos = vector7;
+									len = 1f / Mathf.Sqrt(len);
+									up.x = up.x * len;
+									up.y = up.y * len;
+									up.z = up.z * len;
+									ptcl.move_dir = up;
+									ptcl.prev_pos = pos;
 								}
 								else
 								{
-									bool flag12 = ptcl.move_dir.x != 3.40282347E+38f;
-									if (flag12)
+									if (ptcl.move_dir.x != float.MaxValue)
 									{
-										vector4 = ptcl.move_dir;
+										up = ptcl.move_dir;
 									}
 									else
 									{
 										// With no direction ever recorded the particle stays
 										// undrawn this frame.
-										bool flag13 = --use_count == 0;
-										if (flag13)
+										if (--use_count == 0)
 										{
 											break;
 										}
 										continue;
 									}
 								}
-								bool flag14 = vector4.x == 0f && vector4.y == 0f && vector4.z == 0f;
-								if (flag14)
+								if (up.x == 0f && up.y == 0f && up.z == 0f)
 								{
-									vector = rymFXObject._cam_right;
+									right = rymFXObject._cam_right;
 								}
 								else
 								{
 									// Width axis is perpendicular to both the motion and the view
 									// ray, so the quad stretches along its path and faces the
 									// camera.
-									float num10 = rymFXObject._cam_pos.x - vector7.x;
-									float num11 = rymFXObject._cam_pos.y - vector7.y;
-									float num12 = rymFXObject._cam_pos.z - vector7.z;
-									vector.x = vector4.y * num12 - num11 * vector4.z;
-									vector.y = vector4.z * num10 - num12 * vector4.x;
-									vector.z = vector4.x * num11 - num10 * vector4.y;
-									vector.Normalize();
+									float to_cam_x = rymFXObject._cam_pos.x - pos.x;
+									float to_cam_y = rymFXObject._cam_pos.y - pos.y;
+									float to_cam_z = rymFXObject._cam_pos.z - pos.z;
+									right.x = up.y * to_cam_z - to_cam_y * up.z;
+									right.y = up.z * to_cam_x - to_cam_z * up.x;
+									right.z = up.x * to_cam_y - to_cam_x * up.y;
+									right.Normalize();
 								}
-								vector7.x = vector7.x - vector2.x;
-								vector7.y = vector7.y - vector2.y;
-								vector7.z = vector7.z - vector2.z;
-								float num13 = vector5.x * vector3.x;
-								float num14 = vector5.y * vector3.y;
-								vector.x = vector.x * num13;
-								vector.y = vector.y * num13;
-								vector.z = vector.z * num13;
-								vector4.x = vector4.x * num14;
-								vector4.y = vector4.y * num14;
-								vector4.z = vector4.z * num14;
-								base.SetVtxPos_C(child_pi, ref vector7, ref vector, ref vector4, ref uvs, ref colors);
+								pos.x = pos.x - origin.x;
+								pos.y = pos.y - origin.y;
+								pos.z = pos.z - origin.z;
+								float width = size.x * scale.x;
+								float height = size.y * scale.y;
+								right.x = right.x * width;
+								right.y = right.y * width;
+								right.z = right.z * width;
+								up.x = up.x * height;
+								up.y = up.y * height;
+								up.z = up.z * height;
+								base.SetVtxPos_C(child_pi, ref pos, ref right, ref up, ref uvs, ref colors);
 								rymFXParticle2Base.SetVtxColor(colors, child_pi, ref color);
 								// Quads are packed after the shared sample's current index, which
 								// is stored back for the next child.
 								child_pi += 4;
-								bool flag15 = --use_count == 0;
-								if (flag15)
+								if (--use_count == 0)
 								{
 									break;
 								}

@@ -10,7 +10,7 @@ namespace eel
 			public Vector3 pos;
 			public Vector3 init_pos;
 			public uint unique;
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 		}
 
 		private class Block
@@ -64,9 +64,9 @@ namespace eel
 
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float fxCurFrame = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag && base.CanEmit())
+			float local_frame = cur_frame - this.m_plug.start;
+			bool enable = this.m_plug.IsEnable(cur_frame);
+			if (enable && base.CanEmit())
 			{
 				this.m_emit_frame -= elapsed_frame;
 				if (this.m_emit_frame <= 0f)
@@ -74,56 +74,52 @@ namespace eel
 					Vector3 position = this.m_plug.transform.position;
 					while (this.m_emit_frame <= 0f)
 					{
-						float cur = fxCurFrame;
-						float num = cur / this.m_plug.frame_num;
-						float num2 = -this.m_emit_frame;
+						float rate = local_frame / this.m_plug.frame_num;
+						float late_frame = -this.m_emit_frame;
 						// A particle emitted more than 60 frames late would already be dead, so it
 						// is skipped.
-						bool flag2 = num2 <= 60f;
-						if (flag2)
+						if (late_frame <= 60f)
 						{
 							EeL_btl_range_tornado_01p0.Ptcl ptcl = null;
-							int i = this.m_find_x;
-							int num3 = this.m_find_y;
-							int num4 = 16;
+							int find_x = this.m_find_x;
+							int find_y = this.m_find_y;
+							int tries = 16;
 							for (;;)
 							{
-								EeL_btl_range_tornado_01p0.Block block = this.m_blocks[num3];
-								while (i < 16)
+								EeL_btl_range_tornado_01p0.Block block = this.m_blocks[find_y];
+								while (find_x < 16)
 								{
-									bool flag3 = block.ptcls[i].frame == 3.40282347E+38f;
-									if (flag3)
+									if (block.ptcls[find_x].frame == float.MaxValue)
 									{
-										ptcl = block.ptcls[i];
+										ptcl = block.ptcls[find_x];
 										block.use_count++;
 										this.m_active_num++;
-										this.m_find_x = i + 1;
-										this.m_find_y = num3;
-										num4 = 0;
+										this.m_find_x = find_x + 1;
+										this.m_find_y = find_y;
+										tries = 0;
 										break;
 									}
-									i++;
-									num4--;
+									find_x++;
+									tries--;
 								}
-								i = 0;
-								bool flag4 = ++num3 >= 1;
-								if (flag4)
+								find_x = 0;
+								if (++find_y >= 1)
 								{
-									num3 = 0;
+									find_y = 0;
 								}
-								if (num4 <= 0)
+								if (tries <= 0)
 								{
 									break;
 								}
 							}
-							this.m_find_x = i;
-							this.m_find_y = num3;
-							bool flag5 = ptcl == null;
-							if (!flag5)
+							this.m_find_x = find_x;
+							this.m_find_y = find_y;
+							bool not_found = ptcl == null;
+							if (!not_found)
 							{
 								// A negative frame records how late the particle is. P turns it
 								// positive on the next aging step.
-								ptcl.frame = -num2;
+								ptcl.frame = -late_frame;
 								ptcl.init_pos = position;
 								ptcl.pos.x = (ptcl.pos.y = (ptcl.pos.z = 0f));
 								// Random bits from unique choose the UV flips for this particle's
@@ -140,57 +136,53 @@ namespace eel
 
 		private void P(float elapsed_frame)
 		{
-			Vector3 vector;
-			Vector3 vector2;
-			Vector3 vector3;
-			Quaternion rotation;
-			rymMatrix3x3 rymMatrix3x;
-			Vector3 vector4;
-			Vector3 vector5;
-			bool trs = base.GetTRS(out vector4, out rotation, out vector, out rymMatrix3x, out vector2, out vector5, out vector3);
-			bool flag = elapsed_frame > 0f;
-			Vector2 zero = new Vector2(0f, 0f);
-			Vector2 one = new Vector2(1f, 1f);
-			Vector2 zero2 = default(Vector2);
-			Vector2 zero3 = default(Vector2);
-			Color realColor = this.m_plug.real_color;
+			Vector3 scale;
+			Vector3 pos;
+			Vector3 up;
+			Quaternion rot;
+			rymMatrix3x3 rot_mtx;
+			Vector3 trans;
+			Vector3 right;
+			bool trs = base.GetTRS(out trans, out rot, out scale, out rot_mtx, out pos, out right, out up);
+			bool advance = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv0 = default(Vector2);
+			Vector2 uv1 = default(Vector2);
+			Color real_color = this.m_plug.real_color;
 			Color color = default(Color);
 			this.m_update_color = true;
-			color.a = realColor.a;
-			Vector3 right = Vector3.right;
+			color.a = real_color.a;
+			Vector3 base_right = Vector3.right;
 			Vector3 forward = Vector3.forward;
-			Vector3 vector6 = new Vector3(1f, 1f, 1f);
+			Vector3 size = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
 			EeL_btl_range_tornado_01p0.Block[] blocks = this.m_blocks;
 			for (int i = 0; i < blocks.Length; i++)
 			{
 				EeL_btl_range_tornado_01p0.Block block = blocks[i];
-				bool flag2 = block == null;
-				if (flag2)
+				if (block == null)
 				{
 					break;
 				}
-				bool flag3 = block.use_count > 0;
-				if (flag3)
+				if (block.use_count > 0)
 				{
 					int use_count = block.use_count;
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_range_tornado_01p0.Ptcl ptcl = block.ptcls[j];
-						bool flag4 = ptcl.frame != 3.40282347E+38f;
-						if (flag4)
+						if (ptcl.frame != float.MaxValue)
 						{
 							// Four vertices per quad, so slot j starts at idx_top + 4*j.
-							int num = block.idx_top + (j << 2);
-							float num2;
+							int vtx_idx = block.idx_top + (j << 2);
+							float r;
 							float frame;
-							if (flag)
+							if (advance)
 							{
 								// A negative frame is a newly emitted particle. Negating it
 								// applies its missed time in place of this step's elapsed time.
-								bool flag5 = ptcl.frame >= 0f;
-								if (flag5)
+								if (ptcl.frame >= 0f)
 								{
 									frame = elapsed_frame;
 									ptcl.frame += frame;
@@ -198,20 +190,18 @@ namespace eel
 								else
 								{
 									frame = ptcl.frame;
-									num2 = frame * -1f;
-									ptcl.frame = num2;
+									r = frame * -1f;
+									ptcl.frame = r;
 								}
-								bool flag6 = ptcl.frame > 60f;
-								if (flag6)
+								if (ptcl.frame > 60f)
 								{
 									// Expired quads are cleared so they stop drawing before the
 									// slot is reused.
-									base.ClearVtx(num);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(vtx_idx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									bool flag7 = --use_count == 0;
-									if (flag7)
+									if (--use_count == 0)
 									{
 										break;
 									}
@@ -221,90 +211,86 @@ namespace eel
 								{
 									frame = ptcl.frame;
 									// 0.016667 is about 1/60, mapping the 60-frame life onto 0..1.
-									num2 = frame * 0.016667f;
+									r = frame * 0.016667f;
 								}
 							}
 							else
 							{
 								frame = ptcl.frame;
-								num2 = frame * 0.016667f;
+								r = frame * 0.016667f;
 							}
-							vector5 = right;
-							vector3 = forward;
-							float num3 = num2;
+							right = base_right;
+							up = forward;
+							float ease = r;
 							// Ease-out: size grows from 3 at birth to 6 at death, e.g. 5.25 at
 							// mid-life.
-							num3 = -num3 * (num3 - 2f);
-							float num4 = 0.5f + 0.5f * num3;
-							float num5 = 0.5f + 0.5f * num3;
-							vector6.x = 6f * num4;
-							vector6.y = 6f * num5;
-							float num6 = num2;
-							num6 *= num6;
+							ease = -ease * (ease - 2f);
+							float width_rate = 0.5f + 0.5f * ease;
+							float height_rate = 0.5f + 0.5f * ease;
+							size.x = 6f * width_rate;
+							size.y = 6f * height_rate;
+							float t_sq = r;
+							t_sq *= t_sq;
 							// Colour fades as 0.252446*(1-t²): 0.19 at t=0.5 and 0 at the end.
 							// Alpha stays at the plug's value.
-							float num7 = 0.252446f + -0.252446f * num6;
-							float num8 = 0.252446f + -0.252446f * num6;
-							float num9 = 0.252446f + -0.252446f * num6;
-							color.r = realColor.r * num7;
-							color.g = realColor.g * num8;
-							color.b = realColor.b * num9;
+							float red = 0.252446f + -0.252446f * t_sq;
+							float green = 0.252446f + -0.252446f * t_sq;
+							float blue = 0.252446f + -0.252446f * t_sq;
+							color.r = real_color.r * red;
+							color.g = real_color.g * green;
+							color.b = real_color.b * blue;
 							// Bit 16 mirrors U and bit 17 mirrors V, giving four random
 							// orientations.
-							bool flag8 = (ptcl.unique & 65536u) == 0u;
-							if (flag8)
+							if ((ptcl.unique & 65536u) == 0u)
 							{
-								zero2.x = one.x;
-								zero3.x = zero.x;
+								uv0.x = uv_max.x;
+								uv1.x = uv_min.x;
 							}
 							else
 							{
-								zero2.x = zero.x;
-								zero3.x = one.x;
+								uv0.x = uv_min.x;
+								uv1.x = uv_max.x;
 							}
-							bool flag9 = (ptcl.unique & 131072u) == 0u;
-							if (flag9)
+							if ((ptcl.unique & 131072u) == 0u)
 							{
-								zero2.y = one.y;
-								zero3.y = zero.y;
+								uv0.y = uv_max.y;
+								uv1.y = uv_min.y;
 							}
 							else
 							{
-								zero2.y = zero.y;
-								zero3.y = one.y;
+								uv0.y = uv_min.y;
+								uv1.y = uv_max.y;
 							}
-							bool flag10 = trs;
-							if (flag10)
+							if (trs)
 							{
-								vector2.x = ptcl.pos.x * vector.x;
-								vector2.y = ptcl.pos.y * vector.y;
-								vector2.z = ptcl.pos.z * vector.z;
+								pos.x = ptcl.pos.x * scale.x;
+								pos.y = ptcl.pos.y * scale.y;
+								pos.z = ptcl.pos.z * scale.z;
 							}
 							else
 							{
-								vector2 = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out vector2, ref vector2);
-							base.Rot2Vec(ref vector5, ref vector3, ref rymMatrix3x);
-							vector2.x = vector2.x + vector4.x;
-							vector2.y = vector2.y + vector4.y;
-							vector2.z = vector2.z + vector4.z;
-							vector2.x = vector2.x - vector4.x;
-							vector2.y = vector2.y - vector4.y;
-							vector2.z = vector2.z - vector4.z;
-							float num10 = vector6.x * vector.x;
-							float num11 = vector6.y * vector.y;
-							vector5.x = vector5.x * num10;
-							vector5.y = vector5.y * num10;
-							vector5.z = vector5.z * num10;
-							vector3.x = vector3.x * num11;
-							vector3.y = vector3.y * num11;
-							vector3.z = vector3.z * num11;
-							base.SetVtxPos(num, ref vector2, ref vector5, ref vector3);
-							rymFXParticle2Base.SetVtxUV(uvs, num, ref zero2, ref zero3);
-							rymFXParticle2Base.SetVtxColor(colors, num, ref color);
-							bool flag11 = --use_count == 0;
-							if (flag11)
+							rot_mtx.GetRotate(out pos, ref pos);
+							base.Rot2Vec(ref right, ref up, ref rot_mtx);
+							pos.x = pos.x + trans.x;
+							pos.y = pos.y + trans.y;
+							pos.z = pos.z + trans.z;
+							pos.x = pos.x - trans.x;
+							pos.y = pos.y - trans.y;
+							pos.z = pos.z - trans.z;
+							float width = size.x * scale.x;
+							float height = size.y * scale.y;
+							right.x = right.x * width;
+							right.y = right.y * width;
+							right.z = right.z * width;
+							up.x = up.x * height;
+							up.y = up.y * height;
+							up.z = up.z * height;
+							base.SetVtxPos(vtx_idx, ref pos, ref right, ref up);
+							rymFXParticle2Base.SetVtxUV(uvs, vtx_idx, ref uv0, ref uv1);
+							rymFXParticle2Base.SetVtxColor(colors, vtx_idx, ref color);
+							if (--use_count == 0)
 							{
 								break;
 							}

@@ -108,9 +108,9 @@ namespace eel
 					while ( m_emit_frame <= 0 )
 					{
 						float local_frame;
-						float d;
+						float rate;
 						local_frame = frame;
-						d = local_frame / m_plug.frame_num;
+						rate = local_frame / m_plug.frame_num;
 
 						// Two sparks per emission step.
 						for ( int i = 0, ie = 2; ie > 0;
@@ -124,8 +124,8 @@ namespace eel
 							// arrival, so it is not created.
 							if ( absolute_emit_frame <= life )
 							{
-								Ptcl f;
-								f = null;
+								Ptcl ptcl;
+								ptcl = null;
 								int x;
 								int y;
 								x = m_find_x;
@@ -133,7 +133,7 @@ namespace eel
 								int j;
 								j = 48;
 								// j caps the scan at 48 slots, one lap over all blocks from the
-								// last free position; on a full pool f stays null and the spark is
+								// last free position; on a full pool ptcl stays null and the spark is
 								// dropped.
 								while ( j > 0 )
 								{
@@ -144,7 +144,7 @@ namespace eel
 										if ( block.ptcls[x].frame
 											== float.MaxValue )
 										{
-											f = block.ptcls[x]; // push
+											ptcl = block.ptcls[x]; // push
 											block.use_count += 1;
 											++m_active_num;
 											m_find_x = x + 1;
@@ -161,90 +161,90 @@ namespace eel
 								}
 								m_find_x = x;
 								m_find_y = y;
-								if ( f == null )
+								if ( ptcl == null )
 									continue;
-								f.life = life;
+								ptcl.life = life;
 								// A negative frame marks a late start; P turns it into that many
 								// frames already elapsed on first update.
-								f.frame = -absolute_emit_frame;
-								f.init_pos = initial_pos;
-								f.init_rot = initial_rot;
-								f.init_rot.GetRotate(
-									out f.fv0, 0.1f, 0.2f, 0 );
+								ptcl.frame = -absolute_emit_frame;
+								ptcl.init_pos = initial_pos;
+								ptcl.init_rot = initial_rot;
+								ptcl.init_rot.GetRotate(
+									out ptcl.fv0, 0.1f, 0.2f, 0 );
 								if ( lossy_scale.x != float.MaxValue )
 								{
-									f.fv0.x *= lossy_scale.x;
-									f.fv0.y *= lossy_scale.y;
-									f.fv0.z *= lossy_scale.z;
+									ptcl.fv0.x *= lossy_scale.x;
+									ptcl.fv0.y *= lossy_scale.y;
+									ptcl.fv0.z *= lossy_scale.z;
 								}
 
 								const float sx = 25;
 								const float sy = 25;
-								float f2_rot0;
-								float f1;
-								f2_rot0 = m_rand.GetFloat( UnityEngine.Mathf.PI * 2 );
+								float radian;
+								float radius;
+								radian = m_rand.GetFloat( UnityEngine.Mathf.PI * 2 );
 								// The square root of a uniform value spreads start positions
 								// evenly over a disc of radius 75 instead of bunching at the
 								// centre.
-								f1 = rymUtil.FastSqrt( m_rand.GetFloat() );
-								f.pos.x = f1 * rymSinCos.Sin( f2_rot0 ) * (3*sx);
-								f.pos.y = f1 * rymSinCos.Cos( f2_rot0 ) * (3*sy);
-								f.pos.z = 0;
-								float f2_rot;
-								f2_rot = m_rand.GetFloatSymmetry( UnityEngine.Mathf.PI * 2);
-								rymUtil.QuaternionZXY( out f.rot
-									, f2_rot
+								radius = rymUtil.FastSqrt( m_rand.GetFloat() );
+								ptcl.pos.x = radius * rymSinCos.Sin( radian ) * (3*sx);
+								ptcl.pos.y = radius * rymSinCos.Cos( radian ) * (3*sy);
+								ptcl.pos.z = 0;
+								float spin;
+								spin = m_rand.GetFloatSymmetry( UnityEngine.Mathf.PI * 2);
+								rymUtil.QuaternionZXY( out ptcl.rot
+									, spin
 									, 0, 0 );
 
-								f.speed = f.pos;
-								f.speed.Normalize();
+								ptcl.speed = ptcl.pos;
+								ptcl.speed.Normalize();
 								float speed_rate;
-								float f3 = d;
+								float speed_t = rate;
 								// Over the first quarter of the effect the outward speed falls
-								// linearly from 1.2 to 0.2, then holds at 0.2; f3 is not used
+								// linearly from 1.2 to 0.2, then holds at 0.2; speed_t is not used
 								// further on the later branch.
-								if ( f3 < 0.25f )
+								if ( speed_t < 0.25f )
 								{
-									f3 *= 4;
-									speed_rate = 1.2f - f3;
+									speed_t *= 4;
+									speed_rate = 1.2f - speed_t;
 								}
 								else
 								{
-									f3 -= 0.25f;
-									f3 *= 1.333333f;
+									speed_t -= 0.25f;
+									speed_t *= 1.333333f;
 									speed_rate = 0.2f;
 								}
-								f.speed.x *= speed_rate;
-								f.speed.y *= speed_rate;
-								f.speed.z *= speed_rate;
+								ptcl.speed.x *= speed_rate;
+								ptcl.speed.y *= speed_rate;
+								ptcl.speed.z *= speed_rate;
 
-								float rate;
-								float fa;
-								fa = m_rand.GetFloatSymmetry( 10 );
-								rate = 40 + fa;
-								f.scale_x = rate;
-								rate = 50 + fa;
-								f.scale_y = rate;
-								f.unique = m_rand.GetUIntMax();
-								f.w0 = 5 + m_rand.GetFloatSymmetry(2);
-								f.w1 = 0;
+								float scale;
+								float size_var;
+								size_var = m_rand.GetFloatSymmetry( 10 );
+								scale = 40 + size_var;
+								ptcl.scale_x = scale;
+								scale = 50 + size_var;
+								ptcl.scale_y = scale;
+								ptcl.unique = m_rand.GetUIntMax();
+								ptcl.w0 = 5 + m_rand.GetFloatSymmetry(2);
+								ptcl.w1 = 0;
 							}
 						}
 
 						float emit_frame;
-						float f4 = d;
+						float emit_t = rate;
 						// The emission interval grows from 1 to 4 frames over the first quarter on
-						// a squared curve (d = 0.125 gives 1 + 3*0.25 = 1.75), then stays at 4.
-						if ( f4 < 0.25f )
+						// a squared curve (rate = 0.125 gives 1 + 3*0.25 = 1.75), then stays at 4.
+						if ( emit_t < 0.25f )
 						{
-							f4 *= 4;
-							f4 *= f4;
-							emit_frame = 1 + 3 * f4;
+							emit_t *= 4;
+							emit_t *= emit_t;
+							emit_frame = 1 + 3 * emit_t;
 						}
 						else
 						{
-							f4 -= 0.25f;
-							f4 *= 1.333333f;
+							emit_t -= 0.25f;
+							emit_t *= 1.333333f;
 							emit_frame = 4;
 						}
 						// The interval is held at one frame or more, so this loop always ends.
@@ -262,14 +262,14 @@ namespace eel
 			UnityEngine.Vector3 proj_local_scale;
 			UnityEngine.Vector3 on_pos;
 			UnityEngine.Quaternion on_rot;
-			UnityEngine.Vector3 vec0;
-			UnityEngine.Vector3 vec1;
-			UnityEngine.Vector3 vec2;
+			UnityEngine.Vector3 pos;
+			UnityEngine.Vector3 right;
+			UnityEngine.Vector3 up;
 			rymMatrix3x3 m;
 			bool is_trs_needed;
 			is_trs_needed = GetTRS( out on_pos, out on_rot
 				, out proj_local_scale
-				, out m, out proj_local_pos, out vec0, out vec1 );
+				, out m, out proj_local_pos, out pos, out right );
 			bool update_frame;
 			update_frame = elapsed_frame > 0;
 			UnityEngine.Vector2 uv0;
@@ -280,14 +280,14 @@ namespace eel
 			uv1 = new UnityEngine.Vector2(1,1);
 			uv = new UnityEngine.Vector2();
 			uv2 = new UnityEngine.Vector2();
-			UnityEngine.Color color0;
+			UnityEngine.Color real_color;
 			UnityEngine.Color color;
-			color0 = m_plug.real_color;
+			real_color = m_plug.real_color;
 			color = new UnityEngine.Color();
 			m_update_color = true;
-			color.r = color0.r;
+			color.r = real_color.r;
 			color.b = 0;
-			color.a = color0.a;
+			color.a = real_color.a;
 
 			UnityEngine.Quaternion rot0;
 			rot0 = new UnityEngine.Quaternion();
@@ -304,9 +304,9 @@ namespace eel
 
 				if ( block.use_count <= 0 )
 					continue;
-				int u;
-				u = block.use_count;
-				// u counts the live particles left in the block, so the scan stops once all have
+				int left_num;
+				left_num = block.use_count;
+				// left_num counts the live particles left in the block, so the scan stops once all have
 				// been drawn.
 				for ( int i = 16-1; i>=0; --i)
 				{
@@ -339,54 +339,54 @@ namespace eel
 							p.frame = float.MaxValue;
 							block.use_count -= 1;
 							--m_active_num;
-							if ( ( --u ) == 0 )
+							if ( ( --left_num ) == 0 )
 								break;
 							continue;
 						}
-						float o;
-						o = p.frame;
-						ratio = o / p.life;
+						float age;
+						age = p.frame;
+						ratio = age / p.life;
 
-						float f;
+						float speed_rate;
 						float r = ratio;
 						r *= r;
 						// The speed multiplier eases from w0 to w1 on ratio squared, so motion
 						// slows quickly near the end of life.
-						f = p.w0 + (p.w1 - p.w0)*r;
-						e *= f;
+						speed_rate = p.w0 + (p.w1 - p.w0)*r;
+						e *= speed_rate;
 						p.pos.x += p.speed.x * e;
 						p.pos.y += p.speed.y * e;
 						p.pos.z += p.speed.z * e;
 					}
 					else
 					{
-						float o;
-						o = p.frame;
-						ratio = o / p.life;
+						float age;
+						age = p.frame;
+						ratio = age / p.life;
 					}
 
 					rot0 = p.rot;
 
 					float local_scale;
-					float r2 = ratio;
+					float ease = ratio;
 					// The quad shrinks from 1.2x to 1.0x of its base size on an ease-out curve:
 					// ratio 0.5 gives 1.2 - 0.15 = 1.05.
-					r2 = -r2 * (r2 - 2) * 0.2f;
-					local_scale = 1.2f - r2;
+					ease = -ease * (ease - 2) * 0.2f;
+					local_scale = 1.2f - ease;
 					scale.x = p.scale_x * local_scale;
-					r2 = ratio;
-					r2 = -r2 * (r2 - 2) * 0.2f;
-					local_scale = 1.2f - r2;
+					ease = ratio;
+					ease = -ease * (ease - 2) * 0.2f;
+					local_scale = 1.2f - ease;
 					scale.y = p.scale_y * local_scale;
 
-					float alpha;
-					float r3;
-					r3 = ratio;
-					r3 = -r3 * (r3-2);
+					float green;
+					float fade_t;
+					fade_t = ratio;
+					fade_t = -fade_t * (fade_t-2);
 					// Green eases from about half of the plug colour down to zero by end of life;
 					// red and alpha follow the plug, blue stays zero.
-					alpha = 0.502935f + (-0.502935f) * r3;
-					color.g = color0.g * alpha;
+					green = 0.502935f + (-0.502935f) * fade_t;
+					color.g = real_color.g * green;
 
 					// Bits 16 and 17 of the random value mirror the sprite horizontally and
 					// vertically per particle.
@@ -437,18 +437,18 @@ namespace eel
 
 					if ( is_trs_needed )
 					{
-						vec0.x = p.pos.x * proj_local_scale.x;
-						vec0.y = p.pos.y * proj_local_scale.y;
-						vec0.z = p.pos.z * proj_local_scale.z;
+						pos.x = p.pos.x * proj_local_scale.x;
+						pos.y = p.pos.y * proj_local_scale.y;
+						pos.z = p.pos.z * proj_local_scale.z;
 					}
 					else
 					{
-						vec0 = p.pos;
+						pos = p.pos;
 					}
-					p.init_rot.GetRotate( out vec0, ref vec0 );
-					vec0.x += p.init_pos.x;
-					vec0.y += p.init_pos.y;
-					vec0.z += p.init_pos.z;
+					p.init_rot.GetRotate( out pos, ref pos );
+					pos.x += p.init_pos.x;
+					pos.y += p.init_pos.y;
+					pos.z += p.init_pos.z;
 
 					float frame = p.frame;
 					if ( 1 <= frame )
@@ -458,30 +458,30 @@ namespace eel
 						// The offset along fv0 adds triangular numbers, 0, 1, 3, 6 and so on,
 						// which acts like a constant acceleration per frame.
 						magni = 0.5f * frame * ( frame + 1 ); // (1/2)(n)(n+1)
-						vec0.x += magni * p.fv0.x;
-						vec0.y += magni * p.fv0.y;
-						vec0.z += magni * p.fv0.z;
+						pos.x += magni * p.fv0.x;
+						pos.y += magni * p.fv0.y;
+						pos.z += magni * p.fv0.z;
 					}
 
-					Rot2Vec( out vec1, out vec2, ref rot0 );
-					vec0.x -= on_pos.x;
-					vec0.y -= on_pos.y;
-					vec0.z -= on_pos.z;
+					Rot2Vec( out right, out up, ref rot0 );
+					pos.x -= on_pos.x;
+					pos.y -= on_pos.y;
+					pos.z -= on_pos.z;
 
 					float world_scale_x;
 					float world_scale_y;
 					world_scale_x = scale.x * proj_local_scale.x;
 					world_scale_y = scale.y * proj_local_scale.y;
-					vec1.x *= world_scale_x;
-					vec1.y *= world_scale_x;
-					vec1.z *= world_scale_x;
-					vec2.x *= world_scale_y;
-					vec2.y *= world_scale_y;
-					vec2.z *= world_scale_y;
-					SetVtxPos( top, ref vec0, ref vec1, ref vec2 );
+					right.x *= world_scale_x;
+					right.y *= world_scale_x;
+					right.z *= world_scale_x;
+					up.x *= world_scale_y;
+					up.y *= world_scale_y;
+					up.z *= world_scale_y;
+					SetVtxPos( top, ref pos, ref right, ref up );
 					SetVtxUV( uvs, top, ref uv, ref uv2 );
 					SetVtxColor( colors, top, ref color );
-					if ( ( --u ) == 0 )
+					if ( ( --left_num ) == 0 )
 						break;
 				}
 			}

@@ -57,9 +57,9 @@ namespace eel
 					while ( m_emit_frame <= 0 )
 					{
 						float local_frame;
-						float d;
+						float rate;
 						local_frame = frame;
-						d = local_frame / m_plug.frame_num;
+						rate = local_frame / m_plug.frame_num;
 
 						float absolute_emit_frame;
 						absolute_emit_frame = -m_emit_frame;
@@ -70,8 +70,8 @@ namespace eel
 						{
 							++m_emit_count;
 
-							Ptcl f;
-							f = null;
+							Ptcl ptcl;
+							ptcl = null;
 							int x;
 							int y;
 							x = m_find_x;
@@ -87,7 +87,7 @@ namespace eel
 									if ( block.ptcls[x].frame
 										== float.MaxValue )
 									{
-										f = block.ptcls[x]; // push
+										ptcl = block.ptcls[x]; // push
 										block.use_count += 1;
 										++m_active_num;
 										m_find_x = x + 1;
@@ -104,13 +104,13 @@ namespace eel
 							}
 							m_find_x = x;
 							m_find_y = y;
-							if ( f == null )
+							if ( ptcl == null )
 								continue;
-							f.frame = -absolute_emit_frame;
-							f.init_pos = initial_pos;
-							f.pos.x = 0;
-							f.pos.y = 0;
-							f.pos.z = 0;
+							ptcl.frame = -absolute_emit_frame;
+							ptcl.init_pos = initial_pos;
+							ptcl.pos.x = 0;
+							ptcl.pos.y = 0;
+							ptcl.pos.z = 0;
 						}
 
 						m_emit_frame += 15;
@@ -127,14 +127,14 @@ namespace eel
 			UnityEngine.Vector3 proj_local_scale;
 			UnityEngine.Vector3 on_pos;
 			UnityEngine.Quaternion on_rot;
-			UnityEngine.Vector3 vec0;
-			UnityEngine.Vector3 vec1;
-			UnityEngine.Vector3 vec2;
+			UnityEngine.Vector3 pos;
+			UnityEngine.Vector3 right;
+			UnityEngine.Vector3 up;
 			rymMatrix3x3 m;
 			bool is_trs_needed;
 			is_trs_needed = GetTRS( out on_pos, out on_rot
 				, out proj_local_scale
-				, out m, out proj_local_pos, out vec0, out vec1 );
+				, out m, out proj_local_pos, out pos, out right );
 			bool update_frame;
 			update_frame = elapsed_frame > 0;
 			UnityEngine.Vector2 uv0;
@@ -147,9 +147,9 @@ namespace eel
 			UnityEngine.Vector2 uv2;
 			uv = new UnityEngine.Vector2();
 			uv2 = new UnityEngine.Vector2();
-			UnityEngine.Color color0;
+			UnityEngine.Color real_color;
 			UnityEngine.Color color;
-			color0 = m_plug.real_color;
+			real_color = m_plug.real_color;
 			color = new UnityEngine.Color();
 			m_update_color = true;
 
@@ -168,8 +168,8 @@ namespace eel
 
 				if ( block.use_count <= 0 )
 					continue;
-				int u;
-				u = block.use_count;
+				int left_num;
+				left_num = block.use_count;
 				for ( int i = 16-1; i>=0; --i)
 				{
 					Ptcl p;
@@ -202,44 +202,43 @@ namespace eel
 							p.frame = float.MaxValue;
 							block.use_count -= 1;
 							--m_active_num;
-							if ( ( --u ) == 0 )
+							if ( ( --left_num ) == 0 )
 								break;
 							continue;
 						}
 
-						float o;
-						o = p.frame;
-						ratio = o * (1.0f/60);
+						float age;
+						age = p.frame;
+						ratio = age * (1.0f/60);
 					}
 					else
 					{
-						float o;
-						o = p.frame;
-						ratio = o * (1.0f/60);
+						float age;
+						age = p.frame;
+						ratio = age * (1.0f/60);
 					}
 
 					float theta;
-					float t = ratio;
 					// Two full turns over the lifetime.
-					theta = 4*UnityEngine.Mathf.PI * t;
+					theta = 4*UnityEngine.Mathf.PI * ratio;
 					rymUtil.QuaternionZXY( out rot0, theta, 0, 0 );
 
 					float local_scale;
 					float local_scale2;
-					float a0 = ratio;
+					float scale_t = ratio;
 					// Size rises 15% by mid-life and falls back, peaking at 112 by 104 units.
-					if ( a0 < 0.5f )
+					if ( scale_t < 0.5f )
 					{
-						a0 *= 2;
-						local_scale = 1.0f + 0.15f*a0;
-						local_scale2 = 1.0f + 0.15f*a0;
+						scale_t *= 2;
+						local_scale = 1.0f + 0.15f*scale_t;
+						local_scale2 = 1.0f + 0.15f*scale_t;
 					}
 					else
 					{
-						a0 -= 0.5f;
-						a0 *= 2;
-						local_scale = 1.15f + -0.15f*a0;
-						local_scale2 = 1.15f + -0.15f*a0;
+						scale_t -= 0.5f;
+						scale_t *= 2;
+						local_scale = 1.15f + -0.15f*scale_t;
+						local_scale2 = 1.15f + -0.15f*scale_t;
 					}
 					scale.x = 2 * 56 * local_scale;
 					scale.y = 2 * 52 * local_scale2;
@@ -247,43 +246,43 @@ namespace eel
 					float r;
 					float g;
 					float b;
-					float a1 = ratio;
+					float color_t = ratio;
 					// Colour keeps full red while green and blue fall over the first 30% of life;
 					// then red fades out, green reaches zero and blue climbs back to full.
-					if ( a1 < 0.30f )
+					if ( color_t < 0.30f )
 					{
-						a1 *= 3.333333f;
+						color_t *= 3.333333f;
 						r = 1;
-						g = 1.0f + (-0.497065f)*a1;
-						b = 1.0f + (-0.872798f)*a1;
+						g = 1.0f + (-0.497065f)*color_t;
+						b = 1.0f + (-0.872798f)*color_t;
 					}
 					else
 					{
-						a1 -= 0.30f;
-						a1 *= 1.428571f;
-						r = 1.0f - a1;
-						g = 0.502935f + (-0.502935f)*a1;
-						b = 0.127202f + 0.872798f*a1;
+						color_t -= 0.30f;
+						color_t *= 1.428571f;
+						r = 1.0f - color_t;
+						g = 0.502935f + (-0.502935f)*color_t;
+						b = 0.127202f + 0.872798f*color_t;
 					}
-					color.r = color0.r * r;
-					color.g = color0.g * g;
-					color.b = color0.b * b;
+					color.r = real_color.r * r;
+					color.g = real_color.g * g;
+					color.b = real_color.b * b;
 
 					float alpha;
-					float a2 = ratio;
+					float alpha_t = ratio;
 					// Opaque for the first half, then fading linearly to transparent.
-					if ( a2 < 0.5f )
+					if ( alpha_t < 0.5f )
 					{
-						a2 *= 2;
+						alpha_t *= 2;
 						alpha = 1.0f;
 					}
 					else
 					{
-						a2 -= 0.5f;
-						a2 *= 2;
-						alpha = 1.0f - a2;
+						alpha_t -= 0.5f;
+						alpha_t *= 2;
+						alpha = 1.0f - alpha_t;
 					}
-					color.a = color0.a * alpha;
+					color.a = real_color.a * alpha;
 
 					uv.x = uv0.x;
 					uv2.x = uv1.x;
@@ -292,45 +291,44 @@ namespace eel
 
 					if ( is_trs_needed )
 					{
-						vec0.x = p.pos.x * proj_local_scale.x;
-						vec0.y = p.pos.y * proj_local_scale.y;
-						vec0.z = p.pos.z * proj_local_scale.z;
+						pos.x = p.pos.x * proj_local_scale.x;
+						pos.y = p.pos.y * proj_local_scale.y;
+						pos.z = p.pos.z * proj_local_scale.z;
 						m.GetRotate(
-							out vec0, ref vec0 );
+							out pos, ref pos );
 					}
 					else
 					{
-						vec0 = p.pos;
+						pos = p.pos;
 						m.GetRotate(
-							out vec0, ref vec0 );
+							out pos, ref pos );
 					}
 					rymUtil.QuaternionMul( ref rot0, ref on_rot );
-					vec0.x += on_pos.x;
-					vec0.y += on_pos.y;
-					vec0.z += on_pos.z;
-					Rot2Vec( out vec1, out vec2, ref rot0 );
-					vec0.x -= on_pos.x;
-					vec0.y -= on_pos.y;
-					vec0.z -= on_pos.z;
+					pos.x += on_pos.x;
+					pos.y += on_pos.y;
+					pos.z += on_pos.z;
+					Rot2Vec( out right, out up, ref rot0 );
+					pos.x -= on_pos.x;
+					pos.y -= on_pos.y;
+					pos.z -= on_pos.z;
 
 					float world_scale_x;
 					float world_scale_y;
 					world_scale_x = scale.x * proj_local_scale.x;
 					world_scale_y = scale.y * proj_local_scale.y;
-					vec1.x *= world_scale_x;
-					vec1.y *= world_scale_x;
-					vec1.z *= world_scale_x;
-					vec2.x *= world_scale_y;
-					vec2.y *= world_scale_y;
-					vec2.z *= world_scale_y;
-					SetVtxPos( top, ref vec0, ref vec1, ref vec2 );
+					right.x *= world_scale_x;
+					right.y *= world_scale_x;
+					right.z *= world_scale_x;
+					up.x *= world_scale_y;
+					up.y *= world_scale_y;
+					up.z *= world_scale_y;
+					SetVtxPos( top, ref pos, ref right, ref up );
 					float rd;
-					float d = ratio;
-					rd = -4 * UnityEngine.Mathf.PI * d;
+					rd = -4 * UnityEngine.Mathf.PI * ratio;
 					// The texture turns opposite to the quad, by the same angle.
 					SetVtxUVRot( uvs, top, -rd, ref uv, ref uv2 );
 					SetVtxColor( colors, top, ref color );
-					if ( ( --u ) == 0 )
+					if ( ( --left_num ) == 0 )
 						break;
 				}
 			}

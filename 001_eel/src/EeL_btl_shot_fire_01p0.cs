@@ -15,7 +15,7 @@ namespace eel
             /// float.MaxValue marks a free slot; the emit search and the update loop both test for
             /// exactly this value.
             /// </summary>
-            public float frame = 3.40282347E+38f;
+            public float frame = float.MaxValue;
 
             public Vector3 pos;
 
@@ -107,8 +107,8 @@ namespace eel
         {
             // Matches the 16 slots of the single block; the mesh is sized for 16 quads.
             m_max_ptcl_num = 16u;
-            Vector2[] array = new Vector2[4];
-            base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * m_plug.real_color, array);
+            Vector2[] uvs = new Vector2[4];
+            base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * m_plug.real_color, uvs);
             for (int i = 0; i < 1; i++)
             {
                 m_blocks[i] = new Block(i * 64);
@@ -126,8 +126,8 @@ namespace eel
 
         private void E(float elapsed_frame, float cur_frame, bool enable_skip)
         {
-            bool flag = m_plug.IsEnable(cur_frame);
-            if (flag && CanEmit())
+            bool enable = m_plug.IsEnable(cur_frame);
+            if (enable && CanEmit())
             {
                 // m_emit_frame counts down to the next spawn; one frame step may drop it below
                 // zero by several frames.
@@ -144,50 +144,50 @@ namespace eel
                     {
                         // How many frames ago this spawn was due; the particle starts that far
                         // into its life.
-                        float num4 = 0f - m_emit_frame;
+                        float late_frame = 0f - m_emit_frame;
                         // Life is 24 frames plus or minus up to 8, drawn again for every spawn.
-                        float num5 = 24f + m_rand.GetFloatSymmetry(8f);
+                        float life = 24f + m_rand.GetFloatSymmetry(8f);
                         // A spawn due longer ago than its own life would be dead already, so it is
                         // skipped and only the counter advances.
-                        if (!(num4 > num5))
+                        if (!(late_frame > life))
                         {
                             Ptcl ptcl = null;
-                            int num6 = m_find_x;
-                            int num7 = m_find_y;
+                            int find_x = m_find_x;
+                            int find_y = m_find_y;
                             // Visits at most 16 slots starting after the last slot taken, wrapping
                             // across the single block; if none is free the spawn is dropped.
                             for (int i = 16; i > 0;)
                             {
-                                Block block = m_blocks[num7];
-                                while (num6 < 16)
+                                Block block = m_blocks[find_y];
+                                while (find_x < 16)
                                 {
-                                    if (block.ptcls[num6].frame == float.MaxValue)
+                                    if (block.ptcls[find_x].frame == float.MaxValue)
                                     {
-                                        ptcl = block.ptcls[num6];
+                                        ptcl = block.ptcls[find_x];
                                         block.use_count++;
                                         m_active_num++;
-                                        m_find_x = num6 + 1;
-                                        m_find_y = num7;
+                                        m_find_x = find_x + 1;
+                                        m_find_y = find_y;
                                         i = 0;
                                         break;
                                     }
-                                    num6++;
+                                    find_x++;
                                     i--;
                                 }
-                                num6 = 0;
-                                if (++num7 >= 1)
+                                find_x = 0;
+                                if (++find_y >= 1)
                                 {
-                                    num7 = 0;
+                                    find_y = 0;
                                 }
                             }
-                            m_find_x = num6;
-                            m_find_y = num7;
+                            m_find_x = find_x;
+                            m_find_y = find_y;
                             if (ptcl != null)
                             {
-                                ptcl.life = num5;
+                                ptcl.life = life;
                                 // A negative frame signals a late spawn; P turns it positive on
                                 // its first step and advances it by that catch-up amount.
-                                ptcl.frame = 0f - num4;
+                                ptcl.frame = 0f - late_frame;
                                 ptcl.init_pos = position;
                                 ptcl.init_rot = init_rot;
                                 ptcl.pos.x = ptcl.pos.y = ptcl.pos.z = 0f;
@@ -197,13 +197,13 @@ namespace eel
                                 // Normalised, so speed is a unit direction and the travel per
                                 // frame comes from w0 and w1.
                                 ptcl.speed.Normalize();
-                                float floatSymmetry = m_rand.GetFloatSymmetry(0.1f);
+                                float size_var = m_rand.GetFloatSymmetry(0.1f);
                                 // Width and length share one random offset, so each quad keeps its
                                 // 1:1 proportions; range 0.2 to 0.4.
-                                float num8 = 0.3f + floatSymmetry;
-                                float num9 = 0.3f + floatSymmetry;
-                                ptcl.scale_x = num8;
-                                ptcl.scale_y = num9;
+                                float scale_x = 0.3f + size_var;
+                                float scale_y = 0.3f + size_var;
+                                ptcl.scale_x = scale_x;
+                                ptcl.scale_y = scale_y;
                                 ptcl.unique = m_rand.GetUIntMax();
                                 // Speed starts near 0.04 and eases to w1 = 0 over the life, so
                                 // sparks slow down to a stop.
@@ -222,13 +222,13 @@ namespace eel
 
         private void P(float elapsed_frame)
         {
-            bool trs = GetTRS(out var p, out var _, out var s, out var _, out var vector, out var v, out var init_rot);
+            bool trs = GetTRS(out var trans, out var _, out var scale, out var _, out var pos, out var right, out var dir);
             // A zero or negative step draws the current state without aging or moving particles.
-            bool num = elapsed_frame > 0f;
-            Vector2 v3 = new Vector2(0f, 0f);
-            Vector2 v4 = new Vector2(1f, 1f);
-            Vector2 v5 = default(Vector2);
-            Vector2 v6 = default(Vector2);
+            bool advance = elapsed_frame > 0f;
+            Vector2 uv_min = new Vector2(0f, 0f);
+            Vector2 uv_max = new Vector2(1f, 1f);
+            Vector2 uv0 = default(Vector2);
+            Vector2 uv1 = default(Vector2);
             Color color = m_plug.real_color;
             Color c = default(Color);
             // Red and alpha follow the plug colour unchanged; only green and blue fade over the
@@ -236,7 +236,7 @@ namespace eel
             m_update_color = true;
             c.r = color.r;
             c.a = color.a;
-            Vector3 s2 = new Vector3(1f, 1f, 1f);
+            Vector3 size = new Vector3(1f, 1f, 1f);
             Vector2[] uvs = m_uvs;
             Color[] colors = m_colors;
             Block[] blocks = m_blocks;
@@ -250,31 +250,31 @@ namespace eel
                 {
                     continue;
                 }
-                int num2 = block.use_count;
-                // Walks the slots backwards and stops as soon as num2 live particles have been
+                int left_num = block.use_count;
+                // Walks the slots backwards and stops as soon as left_num live particles have been
                 // handled.
-                for (int num3 = 15; num3 >= 0; num3--)
+                for (int i = 15; i >= 0; i--)
                 {
-                    Ptcl ptcl = block.ptcls[num3];
+                    Ptcl ptcl = block.ptcls[i];
                     if (ptcl.frame == float.MaxValue)
                     {
                         continue;
                     }
-                    int vi = block.idx_top + (num3 << 2);
-                    float num4;
-                    float num5;
-                    if (num)
+                    int vi = block.idx_top + (i << 2);
+                    float t;
+                    float frame;
+                    if (advance)
                     {
                         if (ptcl.frame >= 0f)
                         {
-                            num5 = elapsed_frame;
-                            ptcl.frame += num5;
+                            frame = elapsed_frame;
+                            ptcl.frame += frame;
                         }
                         else
                         {
                             // First step of a late spawn: the catch-up frames become the step
                             // length used for movement.
-                            num5 = (ptcl.frame = 0f - ptcl.frame);
+                            frame = (ptcl.frame = 0f - ptcl.frame);
                         }
                         if (ptcl.frame > ptcl.life)
                         {
@@ -282,171 +282,170 @@ namespace eel
                             ptcl.frame = float.MaxValue;
                             block.use_count--;
                             m_active_num--;
-                            if (--num2 == 0)
+                            if (--left_num == 0)
                             {
                                 break;
                             }
                             continue;
                         }
-                        float num7 = ptcl.frame;
-                        num4 = num7 / ptcl.life;
-                        float num8 = num4;
+                        t = ptcl.frame / ptcl.life;
+                        float ease = t;
                         // Ease-out 1-(1-t)^2 rearranged; e.g. t = 0.5 gives 0.75, so speed is
                         // mostly gone by mid-life.
-                        num8 = 0f - num8 * (num8 - 2f);
-                        float num9 = ptcl.w0 + (ptcl.w1 - ptcl.w0) * num8;
-                        num5 *= num9;
-                        ptcl.pos.x += ptcl.speed.x * num5;
-                        ptcl.pos.y += ptcl.speed.y * num5;
-                        ptcl.pos.z += ptcl.speed.z * num5;
+                        ease = 0f - ease * (ease - 2f);
+                        float speed_rate = ptcl.w0 + (ptcl.w1 - ptcl.w0) * ease;
+                        frame *= speed_rate;
+                        ptcl.pos.x += ptcl.speed.x * frame;
+                        ptcl.pos.y += ptcl.speed.y * frame;
+                        ptcl.pos.z += ptcl.speed.z * frame;
                     }
                     else
                     {
-                        num5 = ptcl.frame;
-                        num4 = num5 / ptcl.life;
+                        frame = ptcl.frame;
+                        t = frame / ptcl.life;
                     }
-                    s2.x = ptcl.scale_x;
-                    s2.y = ptcl.scale_y;
-                    float num10 = num4;
+                    size.x = ptcl.scale_x;
+                    size.y = ptcl.scale_y;
+                    float col_t = t;
                     // Green goes linearly from 0.753425 of the plug colour to 0 and blue from
                     // 0.127202 to 0, shifting the tint toward red.
-                    float num11 = 0.753425f + -0.753425f * num10;
-                    float num12 = 0.127202f + -0.127202f * num10;
-                    c.g = color.g * num11;
-                    c.b = color.b * num12;
+                    float green = 0.753425f + -0.753425f * col_t;
+                    float blue = 0.127202f + -0.127202f * col_t;
+                    c.g = color.g * green;
+                    c.b = color.b * blue;
                     // Bits 16 and 17 of the random value pick a per-particle horizontal and
                     // vertical flip of the sheet cell.
                     if ((ptcl.unique & 0x10000u) == 0)
                     {
-                        v5.x = v4.x;
-                        v6.x = v3.x;
+                        uv0.x = uv_max.x;
+                        uv1.x = uv_min.x;
                     }
                     else
                     {
-                        v5.x = v3.x;
-                        v6.x = v4.x;
+                        uv0.x = uv_min.x;
+                        uv1.x = uv_max.x;
                     }
                     if ((ptcl.unique & 0x20000u) == 0)
                     {
-                        v5.y = v4.y;
-                        v6.y = v3.y;
+                        uv0.y = uv_max.y;
+                        uv1.y = uv_min.y;
                     }
                     else
                     {
-                        v5.y = v3.y;
-                        v6.y = v4.y;
+                        uv0.y = uv_min.y;
+                        uv1.y = uv_max.y;
                     }
                     // 15.999 keeps the index at or below 15 when t reaches exactly 1; e.g. t = 0.5
                     // gives cell 7.
-                    uint num13 = (uint)(15.999f * num4);
+                    uint cell = (uint)(15.999f * t);
                     if ((ptcl.unique & 0x10000u) == 0)
                     {
-                        v5.x = v5.x - (1f - ms_uvs[num13].x) + 0.25f;
-                        v6.x = v5.x - 0.25f;
+                        uv0.x = uv0.x - (1f - ms_uvs[cell].x) + 0.25f;
+                        uv1.x = uv0.x - 0.25f;
                     }
                     else
                     {
-                        v5.x = v5.x + ms_uvs[num13].x;
-                        v6.x = v5.x + 0.25f;
+                        uv0.x = uv0.x + ms_uvs[cell].x;
+                        uv1.x = uv0.x + 0.25f;
                     }
                     if ((ptcl.unique & 0x20000u) == 0)
                     {
-                        v5.y = v5.y - (1f - ms_uvs[num13].y) + 0.25f;
-                        v6.y = v5.y - 0.25f;
+                        uv0.y = uv0.y - (1f - ms_uvs[cell].y) + 0.25f;
+                        uv1.y = uv0.y - 0.25f;
                     }
                     else
                     {
-                        v5.y = v5.y + ms_uvs[num13].y;
-                        v6.y = v5.y + 0.25f;
+                        uv0.y = uv0.y + ms_uvs[cell].y;
+                        uv1.y = uv0.y + 0.25f;
                     }
                     if (trs)
                     {
-                        vector.x = ptcl.pos.x * s.x;
-                        vector.y = ptcl.pos.y * s.y;
-                        vector.z = ptcl.pos.z * s.z;
+                        pos.x = ptcl.pos.x * scale.x;
+                        pos.y = ptcl.pos.y * scale.y;
+                        pos.z = ptcl.pos.z * scale.z;
                     }
                     else
                     {
-                        vector = ptcl.pos;
+                        pos = ptcl.pos;
                     }
-                    ptcl.init_rot.GetRotate(out vector, ref vector);
-                    vector.x += ptcl.init_pos.x;
-                    vector.y += ptcl.init_pos.y;
-                    vector.z += ptcl.init_pos.z;
-                    float num14 = ptcl.frame;
+                    ptcl.init_rot.GetRotate(out pos, ref pos);
+                    pos.x += ptcl.init_pos.x;
+                    pos.y += ptcl.init_pos.y;
+                    pos.z += ptcl.init_pos.z;
+                    float age = ptcl.frame;
                     // Rising offset f(f+1)/2 * 0.002; at frame 20 this lifts the spark by 0.42.
-                    float num15 = num14 * 0.5f * (num14 + 1f);
-                    vector.y += num15 * 0.002f;
+                    float fall = age * 0.5f * (age + 1f);
+                    pos.y += fall * 0.002f;
                     // The first frame only records a position and is not drawn; the quad stays as
                     // set by the last ClearVtx.
                     if (ptcl.prev_pos.x == float.MaxValue)
                     {
-                        ptcl.prev_pos = vector;
-                        if (--num2 == 0)
+                        ptcl.prev_pos = pos;
+                        if (--left_num == 0)
                         {
                             break;
                         }
                         continue;
                     }
-                    init_rot.x = vector.x - ptcl.prev_pos.x;
-                    init_rot.y = vector.y - ptcl.prev_pos.y;
-                    init_rot.z = vector.z - ptcl.prev_pos.z;
-                    float num16 = init_rot.x * init_rot.x + init_rot.y * init_rot.y + init_rot.z * init_rot.z;
+                    dir.x = pos.x - ptcl.prev_pos.x;
+                    dir.y = pos.y - ptcl.prev_pos.y;
+                    dir.z = pos.z - ptcl.prev_pos.z;
+                    float len = dir.x * dir.x + dir.y * dir.y + dir.z * dir.z;
                     // A movement shorter than 0.01 reuses the previous direction so a near-still
                     // spark does not spin.
-                    if (num16 > 0.0001f)
+                    if (len > 0.0001f)
                     {
-                        num16 = 1f / Mathf.Sqrt(num16);
-                        init_rot.x *= num16;
-                        init_rot.y *= num16;
-                        init_rot.z *= num16;
-                        ptcl.move_dir = init_rot;
-                        ptcl.prev_pos = vector;
+                        len = 1f / Mathf.Sqrt(len);
+                        dir.x *= len;
+                        dir.y *= len;
+                        dir.z *= len;
+                        ptcl.move_dir = dir;
+                        ptcl.prev_pos = pos;
                     }
                     else
                     {
                         if (ptcl.move_dir.x == float.MaxValue)
                         {
-                            if (--num2 == 0)
+                            if (--left_num == 0)
                             {
                                 break;
                             }
                             continue;
                         }
-                        init_rot = ptcl.move_dir;
+                        dir = ptcl.move_dir;
                     }
-                    if (init_rot.x == 0f && init_rot.y == 0f && init_rot.z == 0f)
+                    if (dir.x == 0f && dir.y == 0f && dir.z == 0f)
                     {
-                        v = rymFXObject._cam_right;
+                        right = rymFXObject._cam_right;
                     }
                     else
                     {
-                        float num17 = rymFXObject._cam_pos.x - vector.x;
-                        float num18 = rymFXObject._cam_pos.y - vector.y;
-                        float num19 = rymFXObject._cam_pos.z - vector.z;
+                        float to_cam_x = rymFXObject._cam_pos.x - pos.x;
+                        float to_cam_y = rymFXObject._cam_pos.y - pos.y;
+                        float to_cam_z = rymFXObject._cam_pos.z - pos.z;
                         // Cross product of travel direction and the direction to the camera gives
                         // the width axis, so the quad faces the camera while lying along its path.
-                        v.x = init_rot.y * num19 - num18 * init_rot.z;
-                        v.y = init_rot.z * num17 - num19 * init_rot.x;
-                        v.z = init_rot.x * num18 - num17 * init_rot.y;
-                        v.Normalize();
+                        right.x = dir.y * to_cam_z - to_cam_y * dir.z;
+                        right.y = dir.z * to_cam_x - to_cam_z * dir.x;
+                        right.z = dir.x * to_cam_y - to_cam_x * dir.y;
+                        right.Normalize();
                     }
-                    // Vertices are stored relative to the emitter position p.
-                    vector.x -= p.x;
-                    vector.y -= p.y;
-                    vector.z -= p.z;
-                    float num20 = s2.x * s.x;
-                    float num21 = s2.y * s.y;
-                    v.x *= num20;
-                    v.y *= num20;
-                    v.z *= num20;
-                    init_rot.x *= num21;
-                    init_rot.y *= num21;
-                    init_rot.z *= num21;
-                    SetVtxPos(vi, ref vector, ref v, ref init_rot);
-                    SetVtxUV(uvs, vi, ref v5, ref v6);
+                    // Vertices are stored relative to the emitter position trans.
+                    pos.x -= trans.x;
+                    pos.y -= trans.y;
+                    pos.z -= trans.z;
+                    float width = size.x * scale.x;
+                    float height = size.y * scale.y;
+                    right.x *= width;
+                    right.y *= width;
+                    right.z *= width;
+                    dir.x *= height;
+                    dir.y *= height;
+                    dir.z *= height;
+                    SetVtxPos(vi, ref pos, ref right, ref dir);
+                    SetVtxUV(uvs, vi, ref uv0, ref uv1);
                     SetVtxColor(colors, vi, ref c);
-                    if (--num2 == 0)
+                    if (--left_num == 0)
                     {
                         break;
                     }

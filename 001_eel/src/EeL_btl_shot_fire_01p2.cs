@@ -11,7 +11,7 @@ namespace eel
     {
         private class Ptcl
         {
-            public float frame = 3.40282347E+38f;
+            public float frame = float.MaxValue;
 
             public Vector3 pos;
 
@@ -50,8 +50,8 @@ namespace eel
         public override void Init()
         {
             m_max_ptcl_num = 1u;
-            Vector2[] array = new Vector2[4];
-            base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * m_plug.real_color, array);
+            Vector2[] uvs = new Vector2[4];
+            base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * m_plug.real_color, uvs);
             for (int i = 0; i < 1; i++)
             {
                 m_blocks[i] = new Block(i * 64);
@@ -65,12 +65,12 @@ namespace eel
             m_mesh.uv = m_uvs;
         }
 
-        private void E(float ep, float cur_frame, bool enable_skip)
+        private void E(float elapsed_frame, float cur_frame, bool enable_skip)
         {
-            bool flag = m_plug.IsEnable(cur_frame);
-            if (flag && CanEmit())
+            bool enable = m_plug.IsEnable(cur_frame);
+            if (enable && CanEmit())
             {
-                m_emit_frame -= ep;
+                m_emit_frame -= elapsed_frame;
                 if (m_emit_frame <= 0f)
                 {
                     Vector3 position = m_plug.transform.position;
@@ -79,43 +79,43 @@ namespace eel
                     init_rot.FromQuaternion(ref rotation);
                     while (m_emit_frame <= 0f)
                     {
-                        float num4 = 0f - m_emit_frame;
+                        float late_frame = 0f - m_emit_frame;
                         // The burst lives 15 frames; a spawn due longer ago than that would
                         // already be dead.
-                        if (!(num4 > 15f))
+                        if (!(late_frame > 15f))
                         {
                             Ptcl ptcl = null;
-                            int num5 = m_find_x;
-                            int num6 = m_find_y;
+                            int find_x = m_find_x;
+                            int find_y = m_find_y;
                             for (int i = 16; i > 0;)
                             {
-                                Block block = m_blocks[num6];
-                                while (num5 < 16)
+                                Block block = m_blocks[find_y];
+                                while (find_x < 16)
                                 {
-                                    if (block.ptcls[num5].frame == float.MaxValue)
+                                    if (block.ptcls[find_x].frame == float.MaxValue)
                                     {
-                                        ptcl = block.ptcls[num5];
+                                        ptcl = block.ptcls[find_x];
                                         block.use_count++;
                                         m_active_num++;
-                                        m_find_x = num5 + 1;
-                                        m_find_y = num6;
+                                        m_find_x = find_x + 1;
+                                        m_find_y = find_y;
                                         i = 0;
                                         break;
                                     }
-                                    num5++;
+                                    find_x++;
                                     i--;
                                 }
-                                num5 = 0;
-                                if (++num6 >= 1)
+                                find_x = 0;
+                                if (++find_y >= 1)
                                 {
-                                    num6 = 0;
+                                    find_y = 0;
                                 }
                             }
-                            m_find_x = num5;
-                            m_find_y = num6;
+                            m_find_x = find_x;
+                            m_find_y = find_y;
                             if (ptcl != null)
                             {
-                                ptcl.frame = 0f - num4;
+                                ptcl.frame = 0f - late_frame;
                                 ptcl.init_pos = position;
                                 ptcl.init_rot = init_rot;
                                 ptcl.pos.x = ptcl.pos.y = ptcl.pos.z = 0f;
@@ -128,26 +128,26 @@ namespace eel
                     }
                 }
             }
-            P(ep);
+            P(elapsed_frame);
         }
 
         private void P(float elapsed_frame)
         {
-            bool trs = GetTRS(out var p, out var _, out var s, out var init_rot, out var vector, out var v, out var v2);
-            bool num = elapsed_frame > 0f;
-            Vector2 v3 = new Vector2(0f, 0f);
-            Vector2 v4 = new Vector2(1f, 1f);
-            Vector2 v5 = default(Vector2);
-            Vector2 v6 = default(Vector2);
+            bool trs = GetTRS(out var trans, out var _, out var scale, out var rot_mtx, out var pos, out var right, out var up);
+            bool advance = elapsed_frame > 0f;
+            Vector2 uv_min = new Vector2(0f, 0f);
+            Vector2 uv_max = new Vector2(1f, 1f);
+            Vector2 uv0 = default(Vector2);
+            Vector2 uv1 = default(Vector2);
             Color color = m_plug.real_color;
-            Color cola = default(Color);
+            Color col = default(Color);
             m_update_color = true;
-            cola.a = color.a;
-            Vector3 src_vec;
-            Vector3 src_vec2;
+            col.a = color.a;
+            Vector3 base_right;
+            Vector3 base_up;
             Quaternion rot = rymFXObject._cam_rot * new Quaternion(0f, 0f, 0f, 1f);
-            Rot2Vec(out src_vec, out src_vec2, ref rot);
-            Vector3 s2 = new Vector3(1f, 1f, 1f);
+            Rot2Vec(out base_right, out base_up, ref rot);
+            Vector3 size = new Vector3(1f, 1f, 1f);
             Vector2[] uvs = m_uvs;
             Color[] colors = m_colors;
             Block[] blocks = m_blocks;
@@ -161,27 +161,25 @@ namespace eel
                 {
                     continue;
                 }
-                int num2 = block.use_count;
-                for (int num3 = 15; num3 >= 0; num3--)
+                int left_num = block.use_count;
+                for (int i = 15; i >= 0; i--)
                 {
-                    Ptcl ptcl = block.ptcls[num3];
+                    Ptcl ptcl = block.ptcls[i];
                     if (ptcl.frame == float.MaxValue)
                     {
                         continue;
                     }
-                    int vi = block.idx_top + (num3 << 2);
-                    float num4;
-                    if (num)
+                    int vi = block.idx_top + (i << 2);
+                    float t;
+                    if (advance)
                     {
                         if (ptcl.frame >= 0f)
                         {
-                            float num5 = elapsed_frame;
-                            ptcl.frame += num5;
+                            ptcl.frame += elapsed_frame;
                         }
                         else
                         {
-                            float num6 = 0f - ptcl.frame;
-                            ptcl.frame = num6;
+                            ptcl.frame = 0f - ptcl.frame;
                         }
                         if (ptcl.frame > 15f)
                         {
@@ -189,111 +187,109 @@ namespace eel
                             ptcl.frame = float.MaxValue;
                             block.use_count--;
                             m_active_num--;
-                            if (--num2 == 0)
+                            if (--left_num == 0)
                             {
                                 break;
                             }
                             continue;
                         }
-                        float num7 = ptcl.frame;
                         // 0.066667 is 1/15, so t runs 0 to 1 over the life.
-                        num4 = num7 * 0.066667f;
+                        t = ptcl.frame * 0.066667f;
                     }
                     else
                     {
-                        float num8 = ptcl.frame;
-                        num4 = num8 * 0.066667f;
+                        t = ptcl.frame * 0.066667f;
                     }
-                    v = src_vec;
-                    v2 = src_vec2;
-                    float num9 = num4;
+                    right = base_right;
+                    up = base_up;
+                    float size_t = t;
                     // Width runs 0.25 to 2.5 and height 0 to 2.5; at t = 0.5 the quad is 1.375 by
                     // 1.25.
-                    float num10 = 0.1f + 0.9f * num9;
-                    float num11 = num9;
-                    s2.x = 2.5f * num10;
-                    s2.y = 2.5f * num11;
-                    float num12;
-                    float num13;
-                    float num14;
-                    float num15 = num4;
+                    float width_rate = 0.1f + 0.9f * size_t;
+                    float height_rate = size_t;
+                    size.x = 2.5f * width_rate;
+                    size.y = 2.5f * height_rate;
+                    float red;
+                    float green;
+                    float blue;
+                    float seg_t = t;
                     // Colour runs white, then yellow-red by 0.2, then red by 0.5, then fades to
                     // black at the end.
-                    if (num15 < 0.2f)
+                    if (seg_t < 0.2f)
                     {
-                        num15 *= 5f;
-                        num12 = 1f;
-                        num13 = 1f + -0.246575f * num15;
-                        num14 = 1f - num15;
+                        seg_t *= 5f;
+                        red = 1f;
+                        green = 1f + -0.246575f * seg_t;
+                        blue = 1f - seg_t;
                     }
-                    else if (num15 < 0.5f)
+                    else if (seg_t < 0.5f)
                     {
-                        num15 = (num15 - 0.2f) * 3.333333f;
-                        num12 = 1f + -0.497065f * num15;
-                        num13 = 0.753425f + -0.753425f * num15;
-                        num14 = 0f;
+                        seg_t = (seg_t - 0.2f) * 3.333333f;
+                        red = 1f + -0.497065f * seg_t;
+                        green = 0.753425f + -0.753425f * seg_t;
+                        blue = 0f;
                     }
                     else
                     {
-                        num15 = (num15 - 0.5f) * 2f;
-                        num12 = 0.502935f + -0.502935f * num15;
-                        num13 = 0f;
-                        num14 = 0f;
+                        seg_t = (seg_t - 0.5f) * 2f;
+                        red = 0.502935f + -0.502935f * seg_t;
+                        green = 0f;
+                        blue = 0f;
                     }
-                    cola.r = color.r * num12;
-                    cola.g = color.g * num13;
-                    cola.b = color.b * num14;
+                    col.r = color.r * red;
+                    col.g = color.g * green;
+                    col.b = color.b * blue;
                     if ((ptcl.unique & 0x10000u) == 0)
                     {
-                        v5.x = v4.x;
-                        v6.x = v3.x;
+                        uv0.x = uv_max.x;
+                        uv1.x = uv_min.x;
                     }
                     else
                     {
-                        v5.x = v3.x;
-                        v6.x = v4.x;
+                        uv0.x = uv_min.x;
+                        uv1.x = uv_max.x;
                     }
                     if ((ptcl.unique & 0x20000u) == 0)
                     {
-                        v5.y = v4.y;
-                        v6.y = v3.y;
+                        uv0.y = uv_max.y;
+                        uv1.y = uv_min.y;
                     }
                     else
                     {
-                        v5.y = v3.y;
-                        v6.y = v4.y;
+                        uv0.y = uv_min.y;
+                        uv1.y = uv_max.y;
                     }
                     if (trs)
                     {
-                        vector.x = ptcl.pos.x * s.x;
-                        vector.y = ptcl.pos.y * s.y;
-                        vector.z = ptcl.pos.z * s.z;
+                        pos.x = ptcl.pos.x * scale.x;
+                        pos.y = ptcl.pos.y * scale.y;
+                        pos.z = ptcl.pos.z * scale.z;
                     }
                     else
                     {
-                        vector = ptcl.pos;
+                        pos = ptcl.pos;
                     }
-                    ptcl.init_rot.GetRotate(out vector, ref vector);
+                    ptcl.init_rot.GetRotate(out pos, ref pos);
                     // Unlike the flash, the burst stays at the spawn position even if the emitter
                     // moves afterward.
-                    vector.x += ptcl.init_pos.x;
-                    vector.y += ptcl.init_pos.y;
-                    vector.z += ptcl.init_pos.z;
-                    vector.x -= p.x;
-                    vector.y -= p.y;
-                    vector.z -= p.z;
-                    float num16 = s2.x * s.x;
-                    float num17 = s2.y * s.y;
-                    v.x *= num16;
-                    v.y *= num16;
-                    v.z *= num16;
-                    v2.x *= num17;
-                    v2.y *= num17;
-                    v2.z *= num17;
-                    SetVtxPos(vi, ref vector, ref v, ref v2);
-                    SetVtxUV(uvs, vi, ref v5, ref v6);
-                    SetVtxColor(colors, vi, ref cola);
-                    if (--num2 == 0)
+                    pos.x += ptcl.init_pos.x;
+                    pos.y += ptcl.init_pos.y;
+                    pos.z += ptcl.init_pos.z;
+                    pos.x -= trans.x;
+                    pos.y -= trans.y;
+                    pos.z -= trans.z;
+                    float width = size.x * scale.x;
+                    float height = size.y * scale.y;
+                    right.x *= width;
+                    right.y *= width;
+                    right.z *= width;
+                    up.x *= height;
+                    up.y *= height;
+                    up.z *= height;
+                    SetVtxPos(vi, ref pos, ref right, ref up);
+                    SetVtxUV(uvs, vi, ref uv0, ref uv1);
+                    SetVtxColor(colors, vi, ref col);
+                    if (--left_num == 0)
                     {
                         break;
                     }

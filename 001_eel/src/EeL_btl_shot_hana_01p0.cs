@@ -114,15 +114,14 @@ static Vector2[] ms_uvs = {
 					// frames it missed.
 					for( ; m_emit_frame <= 0; m_emit_frame++ )	// 間隔調整.
 					{
-						float t0 = frame;
-						float t1 = t0 / m_plug.frame_num;
+						float rate = frame / m_plug.frame_num;
 						// Catch-up age of this petal. For example, if m_emit_frame dropped to
 						// -2.5, the first petal starts 2.5 frames old.
-						float life = -m_emit_frame;
+						float late_frame = -m_emit_frame;
 
 						float life_max = 40.0f + m_rand.GetFloatSymmetry(20.0f);
 						// A petal that would already be dead on arrival is not allocated.
-						if( life > life_max ) continue;
+						if( late_frame > life_max ) continue;
 
 						Ptcl ptcl = null;
 						int find_x = m_find_x;
@@ -155,7 +154,7 @@ static Vector2[] ms_uvs = {
 						ptcl.life = life_max;
 						// The negative age tells UpdateRender to advance this petal by its full
 						// catch-up age on its first step.
-						ptcl.frame = -life;
+						ptcl.frame = -late_frame;
 						ptcl.init_pos = pos;
 						ptcl.init_rot = mtx;
 
@@ -239,11 +238,11 @@ static Vector2[] ms_uvs = {
 			Vector2 uv0_tmp = new Vector2();
 			Vector2 uv1_tmp = new Vector2();
 
-			Color color0 = m_plug.real_color;
+			Color real_color = m_plug.real_color;
 			Color color_tmp = new Color();
 			m_update_color = true;
-			color_tmp.r = color0.r;
-			color_tmp.b = color0.b * 0.753424644f;
+			color_tmp.r = real_color.r;
+			color_tmp.b = real_color.b * 0.753424644f;
 
 			Quaternion rot_tmp = new Quaternion();
 
@@ -292,8 +291,7 @@ static Vector2[] ms_uvs = {
 							}
 
 							// 移動量計算.
-							float t1 = ptcl.frame;
-							float t0 = t1 / ptcl.life;
+							float t0 = ptcl.frame / ptcl.life;
 							full_t = t0;
 							float t2 = t0*t0;
 							// Speed is eased by t² from w0 toward w1.
@@ -306,8 +304,7 @@ static Vector2[] ms_uvs = {
 						else
 						{
 							// full_t ..
-							float t1 = ptcl.frame;
-							float t0 = t1 / ptcl.life;
+							float t0 = ptcl.frame / ptcl.life;
 							full_t = t0;
 						}
 
@@ -348,7 +345,7 @@ static Vector2[] ms_uvs = {
 
 						// col overwrite.
 						float t0_col_g = ptcl.w8;
-						color_tmp.g = color0.g * t0_col_g;
+						color_tmp.g = real_color.g * t0_col_g;
 						float t0_col_a;
 						float t0_col_a0 = full_t;
 						// Alpha stays full until 90% of life, then fades linearly. For example,
@@ -364,7 +361,7 @@ static Vector2[] ms_uvs = {
 							t0_col_a = 1.0f-t0_col_a0;
 						}
 
-						color_tmp.a = color0.a * t0_col_a;
+						color_tmp.a = real_color.a * t0_col_a;
 
 						// Bits 0x10000 and 0x20000 mirror the texture horizontally and vertically
 						// per petal.
@@ -393,47 +390,47 @@ static Vector2[] ms_uvs = {
 						else { uv0_tmp.y = uv0_tmp.y + ms_uvs[rand1].y; uv1_tmp.y = uv0_tmp.y + 0.5f; }
 
 
-						Vector3 tmp = ptcl.pos;
+						Vector3 pos = ptcl.pos;
 						if( plug_trs )
 						{
-							tmp.x *= plug_scl.x;
-							tmp.y *= plug_scl.y;
-							tmp.z *= plug_scl.z;
+							pos.x *= plug_scl.x;
+							pos.y *= plug_scl.y;
+							pos.z *= plug_scl.z;
 						}
 						{
-							ptcl.init_rot.GetRotate( out tmp, ref tmp );
+							ptcl.init_rot.GetRotate( out pos, ref pos );
 
-							tmp.x += ptcl.init_pos.x;
-							tmp.y += ptcl.init_pos.y;
-							tmp.z += ptcl.init_pos.z;
+							pos.x += ptcl.init_pos.x;
+							pos.y += ptcl.init_pos.y;
+							pos.z += ptcl.init_pos.z;
 
 							float t1 = ptcl.frame;
 							// Accumulated fall of frame(frame+1)/2 × 0.0004. For example, at frame
 							// 40 this is 820 × 0.0004 = 0.328 down.
 							float t0 = ((t1*0.5f)*(t1+1.0f));
-							tmp.y += t0*(-0.0004f);
+							pos.y += t0*(-0.0004f);
 
 							float t2_0 = ptcl.frame;
 							// Sideways sway with a 90-frame period, plus a slow rise of 0.005 per
 							// frame.
 							float t2_1 = rymSinCos.Sin(t2_0*(Mathf.PI/45.0f));
-							tmp.x += t2_1 * (0.1f);
-							tmp.z += t2_1 * (0.1f);
-							tmp.y += t2_0 * 0.005f;
+							pos.x += t2_1 * (0.1f);
+							pos.z += t2_1 * (0.1f);
+							pos.y += t2_0 * 0.005f;
 
 							Rot2Vec( out rot2vec_x, out rot2vec_z, ref rot_tmp );
 
 							// Vertices are written relative to the plug position.
-							tmp.x -= plug_pos.x;
-							tmp.y -= plug_pos.y;
-							tmp.z -= plug_pos.z;
+							pos.x -= plug_pos.x;
+							pos.y -= plug_pos.y;
+							pos.z -= plug_pos.z;
 							{
 								// Shifts the quad along its own z axis by 0.4 of its height, so
 								// the quad is offset from its centre point.
 								float ofs = 0.4f*scl_tmp.y*plug_scl.y;
-								tmp.x += rot2vec_z.x*ofs;
-								tmp.y += rot2vec_z.y*ofs;
-								tmp.z += rot2vec_z.z*ofs;
+								pos.x += rot2vec_z.x*ofs;
+								pos.y += rot2vec_z.y*ofs;
+								pos.z += rot2vec_z.z*ofs;
 							}
 							rot2vec_x.x *= scl_tmp.x*plug_scl.x;
 							rot2vec_x.y *= scl_tmp.x*plug_scl.x;
@@ -442,7 +439,7 @@ static Vector2[] ms_uvs = {
 							rot2vec_z.y *= scl_tmp.y*plug_scl.y;
 							rot2vec_z.z *= scl_tmp.y*plug_scl.y;
 
-							SetVtxPos( index, ref tmp, ref rot2vec_x, ref rot2vec_z );
+							SetVtxPos( index, ref pos, ref rot2vec_x, ref rot2vec_z );
 						}
 
 						SetVtxUV( uvs, index, ref uv0_tmp, ref uv1_tmp );

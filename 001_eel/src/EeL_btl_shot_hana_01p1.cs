@@ -81,12 +81,11 @@ namespace eel{
 					// frames are skipped.
 					for( ; m_emit_frame <= 0; m_emit_frame += 8 )	// 間隔調整.
 					{
-						float t0 = frame;
-						float t1 = t0 / m_plug.frame_num;
-						float life = -m_emit_frame;
+						float rate = frame / m_plug.frame_num;
+						float late_frame = -m_emit_frame;
 
 						const float life_width = 12;
-						if( life > life_width ) continue;
+						if( late_frame > life_width ) continue;
 
 						Ptcl ptcl = null;
 						int find_x = m_find_x;
@@ -118,7 +117,7 @@ namespace eel{
 
 						// The negative age is replaced by its absolute value on the first render
 						// step.
-						ptcl.frame = -life;
+						ptcl.frame = -late_frame;
 						ptcl.init_pos = pos;
 						ptcl.init_rot = mtx;
 
@@ -147,7 +146,7 @@ namespace eel{
 
 			bool update_vel = elapsed_frame > 0;
 
-			Color color0 = m_plug.real_color;
+			Color real_color = m_plug.real_color;
 			m_update_color = true;
 
 
@@ -168,7 +167,7 @@ namespace eel{
 				Vector3 rot2vec_x_tmp;
 				Vector3 rot2vec_z_tmp;
 				{
-					color_tmp.a = color0.a;
+					color_tmp.a = real_color.a;
 					// Every quad uses the camera orientation, computed once per frame.
 					Rot2Vec( out rot2vec_x_tmp, out rot2vec_z_tmp, ref camera_rot );
 				}
@@ -205,15 +204,13 @@ namespace eel{
 								continue;
 							}
 
-							float t1 = ptcl.frame;
-							float t0 = t1 / 12.0f;
+							float t0 = ptcl.frame / 12.0f;
 							full_t = t0;
 						}
 						else
 						{
 							// full_t ..
-							float t1 = ptcl.frame;
-							float t0 = t1 / 12.0f;
+							float t0 = ptcl.frame / 12.0f;
 							full_t = t0;
 						}
 
@@ -253,9 +250,9 @@ namespace eel{
 						}
 
 
-						color_tmp.r = color0.r * t0_col_r;
-						color_tmp.g = color0.g * t0_col_g;
-						color_tmp.b = color0.b * t0_col_b;
+						color_tmp.r = real_color.r * t0_col_r;
+						color_tmp.g = real_color.g * t0_col_g;
+						color_tmp.b = real_color.b * t0_col_b;
 
 						// Bits 0x10000 and 0x20000 of the random value mirror the texture per
 						// flash.
@@ -272,22 +269,22 @@ namespace eel{
 							uv1_tmp.y = uv1.y; }
 
 
-						Vector3 tmp = ptcl.pos;
+						Vector3 pos = ptcl.pos;
 						if( plug_trs )
 						{
-							tmp.x *= plug_scl.x;
-							tmp.y *= plug_scl.y;
-							tmp.z *= plug_scl.z;
+							pos.x *= plug_scl.x;
+							pos.y *= plug_scl.y;
+							pos.z *= plug_scl.z;
 						}
 						{
-							ptcl.init_rot.GetRotate( out tmp, ref tmp );
+							ptcl.init_rot.GetRotate( out pos, ref pos );
 
-							tmp.x += plug_pos.x;
-							tmp.y += plug_pos.y;
-							tmp.z += plug_pos.z;
-							tmp.x -= plug_pos.x;
-							tmp.y -= plug_pos.y;
-							tmp.z -= plug_pos.z;
+							pos.x += plug_pos.x;
+							pos.y += plug_pos.y;
+							pos.z += plug_pos.z;
+							pos.x -= plug_pos.x;
+							pos.y -= plug_pos.y;
+							pos.z -= plug_pos.z;
 
 							rot2vec_x.x *= scl_tmp.x*plug_scl.x;
 							rot2vec_x.y *= scl_tmp.x*plug_scl.x;
@@ -296,7 +293,7 @@ namespace eel{
 							rot2vec_z.y *= scl_tmp.y*plug_scl.y;
 							rot2vec_z.z *= scl_tmp.y*plug_scl.y;
 
-							SetVtxPos( index, ref tmp, ref rot2vec_x, ref rot2vec_z );
+							SetVtxPos( index, ref pos, ref rot2vec_x, ref rot2vec_z );
 						}
 
 						SetVtxUV( uvs, index, ref uv0_tmp, ref uv1_tmp );

@@ -1,5 +1,3 @@
-using LeadPhysicalTypeName = System.Single;
-using LeadSourceTypeName = System.Single;
 using System;
 using UnityEngine;
 using rhyme;
@@ -20,7 +18,7 @@ namespace eel {
 
 			public Vector3			speed = new Vector3();
 
-			public	LeadSourceTypeName		frame = float.MaxValue;
+			public	float		frame = float.MaxValue;
 		};
 		/// <summary>
 		/// A pool of 16 sprite slots. use_count lets Simulate stop scanning once every live slot
@@ -65,7 +63,7 @@ namespace eel {
 			_Update( elapsed_frame, m_fx.GetCurFrame(), true);
 			m_mesh.vertices = m_verts;
 		}
-		private	void	_Update(LeadSourceTypeName elapsed_frame, float cur_frame, bool enable_skip) {
+		private	void	_Update(float elapsed_frame, float cur_frame, bool enable_skip) {
 			float	elapsed = cur_frame - m_plug.start;
 
 			bool	plug_is_enable = m_plug.IsEnable(cur_frame);
@@ -76,13 +74,12 @@ namespace eel {
 					// This catches up on every 12-frame emit tick that has passed. m_emit_frame
 					// ends up as the lateness of each tick, for example -5 means 5 frames late.
 					for (; m_emit_frame<=0; m_emit_frame+=12) {
-						float	life = elapsed;
-						LeadSourceTypeName		ratio = life / m_plug.frame_num;
+						float		ratio = elapsed / m_plug.frame_num;
 
-						float	damage_elapsed = -m_emit_frame;
+						float	late_frame = -m_emit_frame;
 						// A tick more than 40 frames late would already be past its lifetime, so
 						// it is skipped. m_emit_count caps this layer at two sprites.
-						if (damage_elapsed <= 40.0f && m_emit_count < 2) {
+						if (late_frame <= 40.0f && m_emit_count < 2) {
 							m_emit_count++;
 
 							Ptcl	empty = null;
@@ -114,7 +111,7 @@ namespace eel {
 
 							// The negative frame holds the lateness. On its first simulated step
 							// the sprite jumps straight to that age and moves that far.
-							empty.frame = -damage_elapsed;
+							empty.frame = -late_frame;
 
 							empty.init_pos = plug_pos;
 							empty.pos.x = empty.pos.y = empty.pos.z = 0;
@@ -127,7 +124,7 @@ namespace eel {
 			}
 			Simulate( elapsed_frame);
 		}
-		private	void	Simulate( LeadSourceTypeName elapsed_frame) {
+		private	void	Simulate( float elapsed_frame) {
 			Vector3		plug_scale;
 			Quaternion	plug_quat;
 			Vector3		plug_pos;
@@ -145,7 +142,7 @@ namespace eel {
 
 			Vector3	unit_side = new Vector3( 1,0,0);
 			Vector3	unit_up = new Vector3( 0,1,0);
-			Vector3	percent3 = new Vector3( 1,1,1);
+			Vector3	size = new Vector3( 1,1,1);
 			Vector2[]	uvs = m_uvs;
 			Color[]	colors = m_colors;
 
@@ -182,10 +179,9 @@ namespace eel {
 									if (--remain == 0)	break;
 									else				continue;
 								}
-								float	ptcl_life = ptcl.frame;
 								// ratio = age/40, running from 0 to 1. For example, age 20 gives
 								// 0.5.
-								ptcl_ratio = ptcl_life * 0.025000f;
+								ptcl_ratio = ptcl.frame * 0.025000f;
 				//	移動
 								frame *= 5;
 								ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * frame;
@@ -193,18 +189,17 @@ namespace eel {
 								ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * frame;
 							}
 							else {
-								float	ptcl_life = ptcl.frame;
-								ptcl_ratio = ptcl_life * 0.025000f;
+								ptcl_ratio = ptcl.frame * 0.025000f;
 							}
-							Vector3	ptcl_sx_sylit = unit_side;
-							Vector3	ptcl_sy_sylit = unit_up;
+							Vector3	right = unit_side;
+							Vector3	up = unit_up;
 							Vector3	ptcl_pos;
 							// The size grows from 1x to 4x. With the base of 90, age 20 gives
 							// 90*2.5 = 225.
 							float	scale_x = 1.000000f + 3.000000f * ptcl_ratio;
 							float	scale_y = 1.000000f + 3.000000f * ptcl_ratio;
-							percent3.x = 90.000000f * scale_x;
-							percent3.y = 90.000000f * scale_y;
+							size.x = 90.000000f * scale_x;
+							size.y = 90.000000f * scale_y;
 							float	col_r, col_g, col_b;
 							float	col_ratio = ptcl_ratio;
 							// For the first 10% of life (4 frames) the colour goes from white to
@@ -237,22 +232,22 @@ namespace eel {
 								ptcl_pos = ptcl.pos;
 							}
 							plug_mtx.GetRotate( out ptcl_pos, ref ptcl_pos);
-							Rot2Vec( ref ptcl_sx_sylit, ref ptcl_sy_sylit, ref plug_mtx);
+							Rot2Vec( ref right, ref up, ref plug_mtx);
 							ptcl_pos.x = ptcl_pos.x + plug_pos.x;
 							ptcl_pos.y = ptcl_pos.y + plug_pos.y;
 							ptcl_pos.z = ptcl_pos.z + plug_pos.z;
 							ptcl_pos.x = ptcl_pos.x - plug_pos.x;
 							ptcl_pos.y = ptcl_pos.y - plug_pos.y;
 							ptcl_pos.z = ptcl_pos.z - plug_pos.z;
-							LeadSourceTypeName	sprite_scale_x = percent3.x * plug_scale.x;
-							LeadSourceTypeName	sprite_scale_y = percent3.y * plug_scale.y;
-							ptcl_sx_sylit.x = ptcl_sx_sylit.x * sprite_scale_x;
-							ptcl_sx_sylit.y = ptcl_sx_sylit.y * sprite_scale_x;
-							ptcl_sx_sylit.z = ptcl_sx_sylit.z * sprite_scale_x;
-							ptcl_sy_sylit.x = ptcl_sy_sylit.x * sprite_scale_y;
-							ptcl_sy_sylit.y = ptcl_sy_sylit.y * sprite_scale_y;
-							ptcl_sy_sylit.z = ptcl_sy_sylit.z * sprite_scale_y;
-							SetVtxPos( vtx_index, ref ptcl_pos, ref ptcl_sx_sylit, ref ptcl_sy_sylit);
+							float	sprite_scale_x = size.x * plug_scale.x;
+							float	sprite_scale_y = size.y * plug_scale.y;
+							right.x = right.x * sprite_scale_x;
+							right.y = right.y * sprite_scale_x;
+							right.z = right.z * sprite_scale_x;
+							up.x = up.x * sprite_scale_y;
+							up.y = up.y * sprite_scale_y;
+							up.z = up.z * sprite_scale_y;
+							SetVtxPos( vtx_index, ref ptcl_pos, ref right, ref up);
 							rymFXParticle2Base.SetVtxColor( colors, vtx_index, ref ptcl_color);
 							// Stop once every live sprite in the block has been processed.
 							if (--remain == 0)	break;
