@@ -172,11 +172,11 @@ namespace eel {
 			this.P(elapsed_frame);
 		}
 		void P(float elapsed_frame) {
-			Vector3 plug_pos,plug_scale_inv;
-			Vector3 scale, w, h, v;
+			Vector3 plug_pos,plug_scale;
+			Vector3 pos, w, up, right;
 			Quaternion plug_quat;
 			rymMatrix3x3 rot_mat;
-			bool trs_flg = this.GetTRS(out plug_pos,out plug_quat,out plug_scale_inv,out rot_mat,out scale,out w,out h);
+			bool trs_flg = this.GetTRS(out plug_pos,out plug_quat,out plug_scale,out rot_mat,out pos,out w,out up);
 			bool frame_progress = elapsed_frame > 0;
 			Color real_color = this.m_plug.real_color;
 			Color color = new Color();
@@ -187,7 +187,7 @@ namespace eel {
 			bool update_color = m_plug.update_color || m_update_color;
 			Vector3 w_vec = new Vector3(1,0,0);
 			Vector3 h_vec = new Vector3(0,1,0);
-			Vector3 vec = new Vector3(1,1,1);
+			Vector3 size = new Vector3(1,1,1);
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
 			//Update Ptcls
@@ -197,36 +197,36 @@ namespace eel {
 					break;
 				}
 				if (block.use_count > 0) {
-					int num1 = block.use_count;
+					int use_count = block.use_count;
 					for (int i2 = PTCL_MAX - 1; i2 >= 0; --i2) {
 						Ptcl ptcl = block.ptcls[i2];
 						if (ptcl.frame != float.MaxValue) {
-							// Each particle owns 4 consecutive vertices starting at top2.
-							int top2 = block.idx_top + (i2 << 2);
+							// Each particle owns 4 consecutive vertices starting at idx_vtx.
+							int idx_vtx = block.idx_top + (i2 << 2);
 							//Process Life
-							float true_frame,t,accel;
+							float true_frame,t,step;
 							if (frame_progress) {
 								{
 									// A new particle moves by its whole backlog in one step, so
 									// late spawns land where they would have been.
 									if (ptcl.frame >= 0) {
-										accel = elapsed_frame;
-										ptcl.frame += accel;
+										step = elapsed_frame;
+										ptcl.frame += step;
 									} else {
-										accel = -ptcl.frame;
-										ptcl.frame = accel;
+										step = -ptcl.frame;
+										ptcl.frame = step;
 									}
 								}
 								// Lifetime is 40 frames; an expired slot is cleared and marked
 								// free with float.MaxValue.
 								if (ptcl.frame > 40) {
-									this.ClearVtx(top2);
+									this.ClearVtx(idx_vtx);
 									ptcl.frame = float.MaxValue;
 									--block.use_count;
 									--m_active_num;
-									// num1 counts the live particles still to visit, so the loop
-									// stops early once all are seen.
-									if (--num1 == 0) {
+									// use_count counts the live particles still to visit, so the
+									// loop stops early once all are seen.
+									if (--use_count == 0) {
 										break;
 									}
 									continue;
@@ -234,31 +234,31 @@ namespace eel {
 								true_frame = ptcl.frame;/**/
 								t = true_frame / 40;/**/
 								{
-									float w_result;
+									float speed;
 									float n = t;
 									// Speed is 15 for the first 60% of life, then eases down with
 									// a square curve to 1. Example: at t = 0.8, n = 0.5, and speed
 									// = 15 - 14 * 0.25 = 11.5.
 									if (n < 3.0f / 5.0f) {n *= 5.0f / 3.0f;
-										w_result = 15f;
+										speed = 15f;
 									} else {
 										n = (n - 3.0f / 5.0f) / 2.0f * 5.0f;
 										n *= n;
-										w_result = 15f + (-14f) * n;
+										speed = 15f + (-14f) * n;
 									}
 									// Distance moved is speed times elapsed frames, so motion
 									// stays the same whatever the frame rate.
-									accel = w_result * accel;
+									step = speed * step;
 								}
-								ptcl.pos.x += (ptcl.speed.x * accel);
-								ptcl.pos.y += (ptcl.speed.y * accel);
-								ptcl.pos.z += (ptcl.speed.z * accel);
+								ptcl.pos.x += (ptcl.speed.x * step);
+								ptcl.pos.y += (ptcl.speed.y * step);
+								ptcl.pos.z += (ptcl.speed.z * step);
 							} else {
 								true_frame = ptcl.frame;
 								t = true_frame / 40;
 							}
-							v = w_vec;
-							h = h_vec;
+							right = w_vec;
+							up = h_vec;
 							{
 								float scale_x;
 								float n = t;
@@ -271,61 +271,61 @@ namespace eel {
 									n *= n;
 									scale_x = 1 + (-0.95f) * n;
 								}
-								vec.x = 60 * scale_x;
+								size.x = 60 * scale_x;
 							}
-							vec.y = 45;
+							size.y = 45;
 							{
-								float aslpha;
+								float alpha;
 								float n = t;
 								// Alpha stays at 0.7534247 for 70% of life, then fades out with an
 								// ease-out curve to 0 at t = 1. Example: at t = 0.85, n = 0.5, so
 								// alpha is 0.7534247 * (1 - 0.75).
 								if (n < 7.0f / 10.0f) {n *= 10.0f / 7.0f;
 									n *= n;
-									aslpha = 0.7534247f;
+									alpha = 0.7534247f;
 								} else {
 									n = (n - 7.0f / 10.0f) / 3.0f * 10.0f;
 									n = - n * (n - 2);
-									aslpha = 0.7534247f + (-0.7534247f) * n;
+									alpha = 0.7534247f + (-0.7534247f) * n;
 								}
-								color.a = real_color.a * aslpha;
+								color.a = real_color.a * alpha;
 							}
 							//Calc Ptcl Matrix
 							if (trs_flg) {
-								scale.x = ptcl.pos.x * plug_scale_inv.x;
-								scale.y = ptcl.pos.y * plug_scale_inv.y;
-								scale.z = ptcl.pos.z * plug_scale_inv.z;
+								pos.x = ptcl.pos.x * plug_scale.x;
+								pos.y = ptcl.pos.y * plug_scale.y;
+								pos.z = ptcl.pos.z * plug_scale.z;
 							} else {
-								scale = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rot_mat.GetRotate(out scale,ref scale);
-							this.Rot2Vec(ref v,ref h,ref rot_mat);
-							scale.x = scale.x + plug_pos.x;
-							scale.y = scale.y + plug_pos.y;
-							scale.z = scale.z + plug_pos.z;
+							rot_mat.GetRotate(out pos,ref pos);
+							this.Rot2Vec(ref right,ref up,ref rot_mat);
+							pos.x = pos.x + plug_pos.x;
+							pos.y = pos.y + plug_pos.y;
+							pos.z = pos.z + plug_pos.z;
 							// Adding then subtracting plug_pos leaves the position relative to the
 							// plug.
-							scale.x = scale.x - plug_pos.x;
-							scale.y = scale.y - plug_pos.y;
-							scale.z = scale.z - plug_pos.z;
-							// Quad width and height are also divided by the plug scale, to match
-							// the divided offsets.
-							float x2 = vec.x * plug_scale_inv.x;
-							float y2 = vec.y * plug_scale_inv.y;
-							v.x = v.x * x2;
-							v.y = v.y * x2;
-							v.z = v.z * x2;
-							h.x = h.x * y2;
-							h.y = h.y * y2;
-							h.z = h.z * y2;
-							SetVtxPos(top2,ref scale,ref v,ref h);
+							pos.x = pos.x - plug_pos.x;
+							pos.y = pos.y - plug_pos.y;
+							pos.z = pos.z - plug_pos.z;
+							// Quad width and height are also multiplied by the plug scale, to
+							// match the scaled offsets.
+							float width = size.x * plug_scale.x;
+							float height = size.y * plug_scale.y;
+							right.x = right.x * width;
+							right.y = right.y * width;
+							right.z = right.z * width;
+							up.x = up.x * height;
+							up.y = up.y * height;
+							up.z = up.z * height;
+							SetVtxPos(idx_vtx,ref pos,ref right,ref up);
 							//Calc Ptcl Color
 							if (update_color) {
-								rymFXParticle2Base.SetVtxColor(colors,top2,ref color);
+								rymFXParticle2Base.SetVtxColor(colors,idx_vtx,ref color);
 							} else {
-								rymFXParticle2Base.SetVtxAlpha(colors,top2,ref color);
+								rymFXParticle2Base.SetVtxAlpha(colors,idx_vtx,ref color);
 							}
-							if (--num1 == 0) {
+							if (--use_count == 0) {
 								break;
 							}
 						}
@@ -454,11 +454,11 @@ namespace eel {
 			this.P(elapsed_frame);
 		}
 		void P(float elapsed_frame) {
-			Vector3 plug_pos,plug_scale_inv;
-			Vector3 scale, w, h, v;
+			Vector3 plug_pos,plug_scale;
+			Vector3 pos, w, up, right;
 			Quaternion plug_quat;
 			rymMatrix3x3 rot_mat;
-			bool trs_flg = this.GetTRS(out plug_pos,out plug_quat,out plug_scale_inv,out rot_mat,out scale,out w,out h);
+			bool trs_flg = this.GetTRS(out plug_pos,out plug_quat,out plug_scale,out rot_mat,out pos,out w,out up);
 			bool frame_progress = elapsed_frame > 0;
 			Color real_color = this.m_plug.real_color;
 			Color color = new Color();
@@ -469,7 +469,7 @@ namespace eel {
 			bool update_color = m_plug.update_color || m_update_color;
 			Vector3 w_vec = new Vector3(1,0,0);
 			Vector3 h_vec = new Vector3(0,1,0);
-			Vector3 vec = new Vector3(1,1,1);
+			Vector3 size = new Vector3(1,1,1);
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
 			//Update Ptcls
@@ -479,29 +479,29 @@ namespace eel {
 					break;
 				}
 				if (block.use_count > 0) {
-					int num1 = block.use_count;
+					int use_count = block.use_count;
 					for (int i2 = PTCL_MAX - 1; i2 >= 0; --i2) {
 						Ptcl ptcl = block.ptcls[i2];
 						if (ptcl.frame != float.MaxValue) {
-							int top2 = block.idx_top + (i2 << 2);
+							int idx_vtx = block.idx_top + (i2 << 2);
 							//Process Life
-							float true_frame,t,accel;
+							float true_frame,t,step;
 							if (frame_progress) {
 								{
 									if (ptcl.frame >= 0) {
-										accel = elapsed_frame;
-										ptcl.frame += accel;
+										step = elapsed_frame;
+										ptcl.frame += step;
 									} else {
-										accel = -ptcl.frame;
-										ptcl.frame = accel;
+										step = -ptcl.frame;
+										ptcl.frame = step;
 									}
 								}
 								if (ptcl.frame > 40) {
-									this.ClearVtx(top2);
+									this.ClearVtx(idx_vtx);
 									ptcl.frame = float.MaxValue;
 									--block.use_count;
 									--m_active_num;
-									if (--num1 == 0) {
+									if (--use_count == 0) {
 										break;
 									}
 									continue;
@@ -509,26 +509,26 @@ namespace eel {
 								true_frame = ptcl.frame;/**/
 								t = true_frame / 40;/**/
 								{
-									float w_result;
+									float speed;
 									float n = t;
 									if (n < 3.0f / 5.0f) {n *= 5.0f / 3.0f;
-										w_result = 15f;
+										speed = 15f;
 									} else {
 										n = (n - 3.0f / 5.0f) / 2.0f * 5.0f;
 										n *= n;
-										w_result = 15f + (-14f) * n;
+										speed = 15f + (-14f) * n;
 									}
-									accel = w_result * accel;
+									step = speed * step;
 								}
-								ptcl.pos.x += (ptcl.speed.x * accel);
-								ptcl.pos.y += (ptcl.speed.y * accel);
-								ptcl.pos.z += (ptcl.speed.z * accel);
+								ptcl.pos.x += (ptcl.speed.x * step);
+								ptcl.pos.y += (ptcl.speed.y * step);
+								ptcl.pos.z += (ptcl.speed.z * step);
 							} else {
 								true_frame = ptcl.frame;
 								t = true_frame / 40;
 							}
-							v = w_vec;
-							h = h_vec;
+							right = w_vec;
+							up = h_vec;
 							{
 								float scale_x;
 								float n = t;
@@ -539,54 +539,54 @@ namespace eel {
 									n *= n;
 									scale_x = 1 + (-0.95f) * n;
 								}
-								vec.x = 60 * scale_x;
+								size.x = 60 * scale_x;
 							}
-							vec.y = 45;
+							size.y = 45;
 							{
-								float aslpha;
+								float alpha;
 								float n = t;
 								if (n < 7.0f / 10.0f) {n *= 10.0f / 7.0f;
 									n *= n;
-									aslpha = 0.7534247f;
+									alpha = 0.7534247f;
 								} else {
 									n = (n - 7.0f / 10.0f) / 3.0f * 10.0f;
 									n = - n * (n - 2);
-									aslpha = 0.7534247f + (-0.7534247f) * n;
+									alpha = 0.7534247f + (-0.7534247f) * n;
 								}
-								color.a = real_color.a * aslpha;
+								color.a = real_color.a * alpha;
 							}
 							//Calc Ptcl Matrix
 							if (trs_flg) {
-								scale.x = ptcl.pos.x * plug_scale_inv.x;
-								scale.y = ptcl.pos.y * plug_scale_inv.y;
-								scale.z = ptcl.pos.z * plug_scale_inv.z;
+								pos.x = ptcl.pos.x * plug_scale.x;
+								pos.y = ptcl.pos.y * plug_scale.y;
+								pos.z = ptcl.pos.z * plug_scale.z;
 							} else {
-								scale = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rot_mat.GetRotate(out scale,ref scale);
-							this.Rot2Vec(ref v,ref h,ref rot_mat);
-							scale.x = scale.x + plug_pos.x;
-							scale.y = scale.y + plug_pos.y;
-							scale.z = scale.z + plug_pos.z;
-							scale.x = scale.x - plug_pos.x;
-							scale.y = scale.y - plug_pos.y;
-							scale.z = scale.z - plug_pos.z;
-							float x2 = vec.x * plug_scale_inv.x;
-							float y2 = vec.y * plug_scale_inv.y;
-							v.x = v.x * x2;
-							v.y = v.y * x2;
-							v.z = v.z * x2;
-							h.x = h.x * y2;
-							h.y = h.y * y2;
-							h.z = h.z * y2;
-							SetVtxPos(top2,ref scale,ref v,ref h);
+							rot_mat.GetRotate(out pos,ref pos);
+							this.Rot2Vec(ref right,ref up,ref rot_mat);
+							pos.x = pos.x + plug_pos.x;
+							pos.y = pos.y + plug_pos.y;
+							pos.z = pos.z + plug_pos.z;
+							pos.x = pos.x - plug_pos.x;
+							pos.y = pos.y - plug_pos.y;
+							pos.z = pos.z - plug_pos.z;
+							float width = size.x * plug_scale.x;
+							float height = size.y * plug_scale.y;
+							right.x = right.x * width;
+							right.y = right.y * width;
+							right.z = right.z * width;
+							up.x = up.x * height;
+							up.y = up.y * height;
+							up.z = up.z * height;
+							SetVtxPos(idx_vtx,ref pos,ref right,ref up);
 							//Calc Ptcl Color
 							if (update_color) {
-								rymFXParticle2Base.SetVtxColor(colors,top2,ref color);
+								rymFXParticle2Base.SetVtxColor(colors,idx_vtx,ref color);
 							} else {
-								rymFXParticle2Base.SetVtxAlpha(colors,top2,ref color);
+								rymFXParticle2Base.SetVtxAlpha(colors,idx_vtx,ref color);
 							}
-							if (--num1 == 0) {
+							if (--use_count == 0) {
 								break;
 							}
 						}

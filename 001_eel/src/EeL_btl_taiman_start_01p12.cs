@@ -19,7 +19,7 @@ namespace eel
             /// float.MaxValue marks the slot as free; both the emitter and the updater test for
             /// exactly this value.
             /// </summary>
-            public float frame = 3.40282347E+38f;
+            public float frame = float.MaxValue;
         }
 
         /// <summary>
@@ -80,8 +80,8 @@ namespace eel
         private void E(float elapsed_frame, float cur_frame, bool enable_skip)
         {
             float frame = cur_frame - this.m_plug.start;
-            bool flag = this.m_plug.IsEnable(cur_frame);
-            if (flag)
+            bool is_enable = this.m_plug.IsEnable(cur_frame);
+            if (is_enable)
             {
                 if (base.CanEmit())
                 {
@@ -93,57 +93,56 @@ namespace eel
                         Vector3 init_pos = this.m_plug.transform.position;
                         while (this.m_emit_frame <= 0f)
                         {
-                            float num = frame;
-                            float t = num / this.m_plug.frame_num;
-                            // num2 is how far past the due time this emission is; it is stored
-                            // negated so the first update can age the particle by exactly that
-                            // overshoot.
-                            float num2 = -this.m_emit_frame;
+                            float t = frame / this.m_plug.frame_num;
+                            // frame_span is how far past the due time this emission is; it is
+                            // stored negated so the first update can age the particle by exactly
+                            // that overshoot.
+                            float frame_span = -this.m_emit_frame;
                             // Particles more than 110 frames overdue would already be dead, so
                             // they are skipped; m_emit_count caps this emitter at one particle in
                             // total.
-                            if (num2 <= 110f && this.m_emit_count < 1)
+                            if (frame_span <= 110f && this.m_emit_count < 1)
                             {
                                 this.m_emit_count++;
                                 EeL_btl_taiman_start_01p12.Ptcl ptcl = null;
-                                int num3 = this.m_find_x;
-                                int num4 = this.m_find_y;
+                                int cur_x = this.m_find_x;
+                                int cur_y = this.m_find_y;
                                 // The search wraps over all 16 slots at most once, starting from
                                 // the slot after the last one found; if every slot is busy ptcl
                                 // stays null and nothing is emitted.
                                 int i = 16;
                                 while (i > 0)
                                 {
-                                    EeL_btl_taiman_start_01p12.Block block = this.m_blocks[num4];
-                                    while (num3 < 16)
+                                    EeL_btl_taiman_start_01p12.Block block = this.m_blocks[cur_y];
+                                    while (cur_x < 16)
                                     {
-                                        if (block.ptcls[num3].frame == 3.40282347E+38f)
+                                        if (block.ptcls[cur_x].frame == float.MaxValue)
                                         {
-                                            ptcl = block.ptcls[num3];
+                                            ptcl = block.ptcls[cur_x];
                                             block.use_count++;
                                             this.m_active_num++;
-                                            this.m_find_x = num3 + 1;
-                                            this.m_find_y = num4;
+                                            this.m_find_x = cur_x + 1;
+                                            this.m_find_y = cur_y;
                                             i = 0;
                                             break;
                                         }
-                                        num3++;
+                                        cur_x++;
                                         i--;
                                     }
-                                    num3 = 0;
+                                    cur_x = 0;
                                     // With a single block the block index always wraps back to 0.
-                                    if (++num4 >= 1)
+                                    if (++cur_y >= 1)
                                     {
-                                        num4 = 0;
+                                        cur_y = 0;
                                     }
                                 }
                                 // This overwrites the m_find_x set on success with the post-loop
                                 // value 0, so the next search restarts at slot 0.
-                                this.m_find_x = num3;
-                                this.m_find_y = num4;
+                                this.m_find_x = cur_x;
+                                this.m_find_y = cur_y;
                                 if (ptcl != null)
                                 {
-                                    ptcl.frame = -num2;
+                                    ptcl.frame = -frame_span;
                                     ptcl.init_pos = init_pos;
                                     ptcl.pos.x = 0f;
                                     ptcl.pos.y = 0f;
@@ -162,36 +161,36 @@ namespace eel
 
         private void P(float elapsed_frame)
         {
-            Vector3 vector;
-            Vector3 vector2;
-            Quaternion quaternion;
+            Vector3 emit_pos;
+            Vector3 scale;
+            Quaternion rot;
             rymMatrix3x3 rotator;
-            Vector3 vector3;
-            Vector3 vector4;
-            Vector3 vector5;
-            bool tRS = base.GetTRS(out vector, out quaternion, out vector2, out rotator, out vector3, out vector4, out vector5);
+            Vector3 pos;
+            Vector3 w1;
+            Vector3 w2;
+            bool trs = base.GetTRS(out emit_pos, out rot, out scale, out rotator, out pos, out w1, out w2);
             // With zero or negative elapsed time particles are redrawn at their current age
             // without ageing or expiring.
-            bool flag = elapsed_frame > 0f;
+            bool frame_progress = elapsed_frame > 0f;
             Color real_color = this.m_plug.real_color;
             Color color;
             color.r = real_color.r;
             color.g = real_color.g;
             color.b = real_color.b;
-            // m_update_color is forced true, so flag2 is always true and full colour is written
-            // every frame; the alpha-only branch is never taken.
+            // m_update_color is forced true, so update_color is always true and full colour is
+            // written every frame; the alpha-only branch is never taken.
             this.m_update_color = true;
-            bool flag2 = this.m_plug.update_color || this.m_update_color;
-            Vector3 up;
-            Vector3 right;
+            bool update_color = this.m_plug.update_color || this.m_update_color;
+            Vector3 cam_right;
+            Vector3 cam_up;
             // The camera rotation is combined with a fixed roll quaternion (sin/cos of about 2.5
             // degrees) so the quad faces the camera slightly tilted.
-            Quaternion rhs = rymFXObject._cam_rot * new Quaternion(0f, 0f, 0.043619f, 0.999048f);
-            base.Rot2Vec(out up, out right, ref rhs);
-            Vector3 vector6;
-            vector6.x = 1f;
-            vector6.y = 1f;
-            vector6.z = 1f;
+            Quaternion quad_rot = rymFXObject._cam_rot * new Quaternion(0f, 0f, 0.043619f, 0.999048f);
+            base.Rot2Vec(out cam_right, out cam_up, ref quad_rot);
+            Vector3 size;
+            size.x = 1f;
+            size.y = 1f;
+            size.z = 1f;
             Vector2[] uvs = this.m_uvs;
             Color[] colors = this.m_colors;
             for (int i = 0; i < this.m_blocks.Length; i++)
@@ -203,40 +202,40 @@ namespace eel
                 }
                 if (block.use_count > 0)
                 {
-                    int num = block.use_count;
+                    int use_count = block.use_count;
                     // Slots are walked from high to low, stopping once use_count live particles
                     // have been visited so empty tail slots are not scanned.
                     for (int j = 15; j >= 0; j--)
                     {
                         EeL_btl_taiman_start_01p12.Ptcl ptcl = block.ptcls[j];
-                        if (ptcl.frame != 3.40282347E+38f)
+                        if (ptcl.frame != float.MaxValue)
                         {
-                            int num2 = block.idx_top + (j << 2);
-                            float num3;
-                            if (flag)
+                            int idx_vtx = block.idx_top + (j << 2);
+                            float t;
+                            if (frame_progress)
                             {
-                                float frame;
+                                float add_frame;
                                 // A negative frame is a fresh particle; its first update sets the
                                 // age to the emission overshoot instead of adding elapsed_frame.
                                 if (ptcl.frame >= 0f)
                                 {
-                                    frame = elapsed_frame;
-                                    ptcl.frame += frame;
+                                    add_frame = elapsed_frame;
+                                    ptcl.frame += add_frame;
                                 }
                                 else
                                 {
-                                    frame = -ptcl.frame;
-                                    ptcl.frame = frame;
+                                    add_frame = -ptcl.frame;
+                                    ptcl.frame = add_frame;
                                 }
                                 // Past 110 frames the quad is collapsed and the slot returned to
                                 // the free state, keeping use_count and m_active_num in step.
                                 if (ptcl.frame > 110f)
                                 {
-                                    base.ClearVtx(num2);
-                                    ptcl.frame = 3.40282347E+38f;
+                                    base.ClearVtx(idx_vtx);
+                                    ptcl.frame = float.MaxValue;
                                     block.use_count--;
                                     this.m_active_num--;
-                                    if (--num == 0)
+                                    if (--use_count == 0)
                                     {
                                         break;
                                     }
@@ -244,103 +243,101 @@ namespace eel
                                 }
                                 else
                                 {
-                                    float num4 = ptcl.frame;
                                     // 0.009091 is 1/110, turning age into normalised life t in
                                     // [0,1]; e.g. age 55 gives t of about 0.5.
-                                    num3 = num4 * 0.009091f;
+                                    t = ptcl.frame * 0.009091f;
                                 }
                             }
                             else
                             {
-                                float num5 = ptcl.frame;
-                                num3 = num5 * 0.009091f;
+                                t = ptcl.frame * 0.009091f;
                             }
-                            Vector3 vector8 = up;
-                            Vector3 vector7 = right;
-                            float num11;
-                            float num12;
-                            float num13;
-                            float num6;
+                            Vector3 right = cam_right;
+                            Vector3 up = cam_up;
+                            float scale_z;
+                            float scale_x;
+                            float scale_y;
+                            float scale_u;
                             // Over the first 10% of life the scale shrinks linearly from 7 to 1
                             // (t=0.05 gives 4), then holds at 1.
-                            if (num3 < 0.1f)
+                            if (t < 0.1f)
                             {
-                                num6 = num3 * 10f;
-                                num12 = 7f + -6f * num6;
-                                num13 = 7f + -6f * num6;
-                                num11 = 7f + -6f * num6;
+                                scale_u = t * 10f;
+                                scale_x = 7f + -6f * scale_u;
+                                scale_y = 7f + -6f * scale_u;
+                                scale_z = 7f + -6f * scale_u;
                             }
                             else
                             {
-                                num6 = (num3 - 0.1f) * 1.111111f;
-                                num12 = 1f;
-                                num13 = 1f;
-                                num11 = 1f;
+                                scale_u = (t - 0.1f) * 1.111111f;
+                                scale_x = 1f;
+                                scale_y = 1f;
+                                scale_z = 1f;
                             }
                             // Base quad size 256 by 64 units, multiplied by the animated scale;
                             // e.g. at t=0 it is 1792 by 448.
-                            vector6.x = 256f * num12;
-                            vector6.y = 64f * num13;
-                            float num14;
-                            float num15 = num3;
+                            size.x = 256f * scale_x;
+                            size.y = 64f * scale_y;
+                            float alpha;
+                            float alpha_u = t;
                             // Alpha ramps in over the first 10% of life, holds until 90%, then
                             // fades to zero by the end of life.
-                            if (num15 < 0.1f)
+                            if (alpha_u < 0.1f)
                             {
-                                num15 *= 10f;
-                                num14 = num15;
+                                alpha_u *= 10f;
+                                alpha = alpha_u;
                             }
-                            else if (num15 < 0.9f)
+                            else if (alpha_u < 0.9f)
                             {
-                                num15 = (num15 - 0.1f) * 1.25f;
-                                num14 = 1f;
-                            }
-                            else
-                            {
-                                num15 = (num15 - 0.9f) * 9.999998f;
-                                num14 = 1f - num15;
-                            }
-                            color.a = real_color.a * num14;
-                            if (tRS)
-                            {
-                                vector3.x = ptcl.pos.x * vector2.x;
-                                vector3.y = ptcl.pos.y * vector2.y;
-                                vector3.z = ptcl.pos.z * vector2.z;
+                                alpha_u = (alpha_u - 0.1f) * 1.25f;
+                                alpha = 1f;
                             }
                             else
                             {
-                                vector3 = ptcl.pos;
+                                alpha_u = (alpha_u - 0.9f) * 9.999998f;
+                                alpha = 1f - alpha_u;
+                            }
+                            color.a = real_color.a * alpha;
+                            if (trs)
+                            {
+                                pos.x = ptcl.pos.x * scale.x;
+                                pos.y = ptcl.pos.y * scale.y;
+                                pos.z = ptcl.pos.z * scale.z;
+                            }
+                            else
+                            {
+                                pos = ptcl.pos;
                             }
                             // The local offset is rotated by the emitter rotation; adding and then
                             // subtracting the translation leaves it unchanged, so only rotation
                             // and scale apply.
-                            rotator.GetRotate(out vector3, ref vector3);
-                            vector3.x += vector.x;
-                            vector3.y += vector.y;
-                            vector3.z += vector.z;
-                            vector3.x -= vector.x;
-                            vector3.y -= vector.y;
-                            vector3.z -= vector.z;
+                            rotator.GetRotate(out pos, ref pos);
+                            pos.x += emit_pos.x;
+                            pos.y += emit_pos.y;
+                            pos.z += emit_pos.z;
+                            pos.x -= emit_pos.x;
+                            pos.y -= emit_pos.y;
+                            pos.z -= emit_pos.z;
                             // Quad width and height are scaled by the emitter's x and y scale and
-                            // applied along the camera up and right vectors.
-                            float num16 = vector6.x * vector2.x;
-                            float num17 = vector6.y * vector2.y;
-                            vector8.x *= num16;
-                            vector8.y *= num16;
-                            vector8.z *= num16;
-                            vector7.x *= num17;
-                            vector7.y *= num17;
-                            vector7.z *= num17;
-                            base.SetVtxPos(num2, ref vector3, ref vector8, ref vector7);
-                            if (flag2)
+                            // applied along the camera right and up vectors.
+                            float width = size.x * scale.x;
+                            float height = size.y * scale.y;
+                            right.x *= width;
+                            right.y *= width;
+                            right.z *= width;
+                            up.x *= height;
+                            up.y *= height;
+                            up.z *= height;
+                            base.SetVtxPos(idx_vtx, ref pos, ref right, ref up);
+                            if (update_color)
                             {
-                                rymFXParticle2Base.SetVtxColor(colors, num2, ref color);
+                                rymFXParticle2Base.SetVtxColor(colors, idx_vtx, ref color);
                             }
                             else
                             {
-                                rymFXParticle2Base.SetVtxAlpha(colors, num2, ref color);
+                                rymFXParticle2Base.SetVtxAlpha(colors, idx_vtx, ref color);
                             }
-                            if (--num == 0)
+                            if (--use_count == 0)
                             {
                                 break;
                             }

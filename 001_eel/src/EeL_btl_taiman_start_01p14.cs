@@ -15,7 +15,7 @@ namespace eel
 
             public Vector3 init_pos;
 
-            public float frame = 3.40282347E+38f;
+            public float frame = float.MaxValue;
         }
 
         private class Block
@@ -69,8 +69,8 @@ namespace eel
         private void E(float elapsed_frame, float cur_frame, bool enable_skip)
         {
             float frame = cur_frame - this.m_plug.start;
-            bool flag = this.m_plug.IsEnable(cur_frame);
-            if (flag)
+            bool is_enable = this.m_plug.IsEnable(cur_frame);
+            if (is_enable)
             {
                 if (base.CanEmit())
                 {
@@ -80,51 +80,50 @@ namespace eel
                         Vector3 init_pos = this.m_plug.transform.position;
                         while (this.m_emit_frame <= 0f)
                         {
-                            float num = frame;
-                            float t = num / this.m_plug.frame_num;
-                            float num2 = -this.m_emit_frame;
+                            float t = frame / this.m_plug.frame_num;
+                            float frame_span = -this.m_emit_frame;
                             // Emissions over 30 frames overdue are skipped; m_emit_count permits a
                             // single emission overall.
-                            if (num2 <= 30f && this.m_emit_count < 1)
+                            if (frame_span <= 30f && this.m_emit_count < 1)
                             {
                                 this.m_emit_count++;
                                 EeL_btl_taiman_start_01p14.Ptcl ptcl = null;
-                                int num3 = this.m_find_x;
-                                int num4 = this.m_find_y;
+                                int cur_x = this.m_find_x;
+                                int cur_y = this.m_find_y;
                                 // At most one pass over the 16 slots; a full pool leaves ptcl null
                                 // and skips the particle.
                                 int i = 16;
                                 while (i > 0)
                                 {
-                                    EeL_btl_taiman_start_01p14.Block block = this.m_blocks[num4];
-                                    while (num3 < 16)
+                                    EeL_btl_taiman_start_01p14.Block block = this.m_blocks[cur_y];
+                                    while (cur_x < 16)
                                     {
-                                        if (block.ptcls[num3].frame == 3.40282347E+38f)
+                                        if (block.ptcls[cur_x].frame == float.MaxValue)
                                         {
-                                            ptcl = block.ptcls[num3];
+                                            ptcl = block.ptcls[cur_x];
                                             block.use_count++;
                                             this.m_active_num++;
-                                            this.m_find_x = num3 + 1;
-                                            this.m_find_y = num4;
+                                            this.m_find_x = cur_x + 1;
+                                            this.m_find_y = cur_y;
                                             i = 0;
                                             break;
                                         }
-                                        num3++;
+                                        cur_x++;
                                         i--;
                                     }
-                                    num3 = 0;
-                                    if (++num4 >= 1)
+                                    cur_x = 0;
+                                    if (++cur_y >= 1)
                                     {
-                                        num4 = 0;
+                                        cur_y = 0;
                                     }
                                 }
                                 // The search always restarts at slot 0 because the loop leaves
-                                // num3 at 0.
-                                this.m_find_x = num3;
-                                this.m_find_y = num4;
+                                // cur_x at 0.
+                                this.m_find_x = cur_x;
+                                this.m_find_y = cur_y;
                                 if (ptcl != null)
                                 {
-                                    ptcl.frame = -num2;
+                                    ptcl.frame = -frame_span;
                                     ptcl.init_pos = init_pos;
                                     ptcl.pos.x = 0f;
                                     ptcl.pos.y = 0f;
@@ -142,15 +141,15 @@ namespace eel
 
         private void P(float elapsed_frame)
         {
-            Vector3 vector;
-            Vector3 vector2;
-            Quaternion quaternion;
+            Vector3 emit_pos;
+            Vector3 scale;
+            Quaternion rot;
             rymMatrix3x3 rotator;
-            Vector3 vector3;
-            Vector3 vector4;
-            Vector3 vector5;
-            bool tRS = base.GetTRS(out vector, out quaternion, out vector2, out rotator, out vector3, out vector4, out vector5);
-            bool flag = elapsed_frame > 0f;
+            Vector3 pos;
+            Vector3 w1;
+            Vector3 w2;
+            bool trs = base.GetTRS(out emit_pos, out rot, out scale, out rotator, out pos, out w1, out w2);
+            bool frame_progress = elapsed_frame > 0f;
             Color real_color = this.m_plug.real_color;
             Color color;
             color.r = 0f;
@@ -158,14 +157,14 @@ namespace eel
             color.b = 0f;
             color.a = real_color.a;
             this.m_update_color = true;
-            Vector3 up;
-            Vector3 right;
-            Quaternion rhs = rymFXObject._cam_rot * new Quaternion(0f, 0f, 0f, 1f);
-            base.Rot2Vec(out up, out right, ref rhs);
-            Vector3 vector6;
-            vector6.x = 1f;
-            vector6.y = 1f;
-            vector6.z = 1f;
+            Vector3 cam_right;
+            Vector3 cam_up;
+            Quaternion quad_rot = rymFXObject._cam_rot * new Quaternion(0f, 0f, 0f, 1f);
+            base.Rot2Vec(out cam_right, out cam_up, ref quad_rot);
+            Vector3 size;
+            size.x = 1f;
+            size.y = 1f;
+            size.z = 1f;
             Vector2[] uvs = this.m_uvs;
             Color[] colors = this.m_colors;
             for (int i = 0; i < this.m_blocks.Length; i++)
@@ -177,38 +176,38 @@ namespace eel
                 }
                 if (block.use_count > 0)
                 {
-                    int num = block.use_count;
+                    int use_count = block.use_count;
                     for (int j = 15; j >= 0; j--)
                     {
                         EeL_btl_taiman_start_01p14.Ptcl ptcl = block.ptcls[j];
-                        if (ptcl.frame != 3.40282347E+38f)
+                        if (ptcl.frame != float.MaxValue)
                         {
-                            int num2 = block.idx_top + (j << 2);
-                            float num3;
-                            if (flag)
+                            int idx_vtx = block.idx_top + (j << 2);
+                            float t;
+                            if (frame_progress)
                             {
-                                float frame;
+                                float add_frame;
                                 if (ptcl.frame >= 0f)
                                 {
-                                    frame = elapsed_frame;
-                                    ptcl.frame += frame;
+                                    add_frame = elapsed_frame;
+                                    ptcl.frame += add_frame;
                                 }
                                 else
                                 {
                                     // A new particle's first age is its overshoot rather than the
                                     // frame delta.
-                                    frame = -ptcl.frame;
-                                    ptcl.frame = frame;
+                                    add_frame = -ptcl.frame;
+                                    ptcl.frame = add_frame;
                                 }
                                 // Past 30 frames the quad is cleared and the slot returned to the
                                 // pool.
                                 if (ptcl.frame > 30f)
                                 {
-                                    base.ClearVtx(num2);
-                                    ptcl.frame = 3.40282347E+38f;
+                                    base.ClearVtx(idx_vtx);
+                                    ptcl.frame = float.MaxValue;
                                     block.use_count--;
                                     this.m_active_num--;
-                                    if (--num == 0)
+                                    if (--use_count == 0)
                                     {
                                         break;
                                     }
@@ -216,80 +215,78 @@ namespace eel
                                 }
                                 else
                                 {
-                                    float num4 = ptcl.frame;
                                     // Age times 1/30 gives normalised life t in [0,1].
-                                    num3 = num4 * 0.033333f;
+                                    t = ptcl.frame * 0.033333f;
                                 }
                             }
                             else
                             {
-                                float num5 = ptcl.frame;
-                                num3 = num5 * 0.033333f;
+                                t = ptcl.frame * 0.033333f;
                             }
-                            Vector3 vector8 = up;
-                            Vector3 vector7 = right;
-                            float num11;
-                            float num12;
-                            float num6 = num3;
+                            Vector3 right = cam_right;
+                            Vector3 up = cam_up;
+                            float scale_x;
+                            float scale_y;
+                            float scale_u = t;
                             // Width scale grows linearly 1 to 4 and height shrinks 1 to 0.6; at
                             // t=0.5 the quad is 250 by 80 units.
-                            num11 = 1f + 3f * num6;
-                            num12 = 1f + -0.4f * num6;
-                            vector6.x = 100f * num11;
-                            vector6.y = 100f * num12;
-                            float num14;
-                            float num15;
-                            float num13;
-                            float num9 = num3;
+                            scale_x = 1f + 3f * scale_u;
+                            scale_y = 1f + -0.4f * scale_u;
+                            size.x = 100f * scale_x;
+                            size.y = 100f * scale_y;
+                            float green;
+                            float blue;
+                            float red;
+                            float color_u = t;
                             // In the first 10% blue drops to 0 and green to about 0.256 with red
                             // full; then red and green fade out to black by the end.
-                            if (num9 < 0.1f)
+                            if (color_u < 0.1f)
                             {
-                                num9 *= 10f;
-                                num13 = 1f;
-                                num14 = 1f + -0.74364f * num9;
-                                num15 = 1f - num9;
+                                color_u *= 10f;
+                                red = 1f;
+                                green = 1f + -0.74364f * color_u;
+                                blue = 1f - color_u;
                             }
                             else
                             {
-                                num9 = (num9 - 0.1f) * 1.111111f;
-                                num13 = 1f - num9;
-                                num14 = 0.25636f + -0.25636f * num9;
-                                num15 = 0f;
+                                color_u = (color_u - 0.1f) * 1.111111f;
+                                red = 1f - color_u;
+                                green = 0.25636f + -0.25636f * color_u;
+                                blue = 0f;
                             }
-                            color.r = real_color.r * num13;
-                            color.g = real_color.g * num14;
-                            color.b = real_color.b * num15;
-                            if (tRS)
+                            color.r = real_color.r * red;
+                            color.g = real_color.g * green;
+                            color.b = real_color.b * blue;
+                            if (trs)
                             {
-                                vector3.x = ptcl.pos.x * vector2.x;
-                                vector3.y = ptcl.pos.y * vector2.y;
-                                vector3.z = ptcl.pos.z * vector2.z;
+                                pos.x = ptcl.pos.x * scale.x;
+                                pos.y = ptcl.pos.y * scale.y;
+                                pos.z = ptcl.pos.z * scale.z;
                             }
                             else
                             {
-                                vector3 = ptcl.pos;
+                                pos = ptcl.pos;
                             }
                             // The translation is added and subtracted back, so the offset carries
                             // only rotation and scale.
-                            rotator.GetRotate(out vector3, ref vector3);
-                            vector3.x += vector.x;
-                            vector3.y += vector.y;
-                            vector3.z += vector.z;
-                            vector3.x -= vector.x;
-                            vector3.y -= vector.y;
-                            vector3.z -= vector.z;
-                            float num16 = vector6.x * vector2.x;
-                            float num17 = vector6.y * vector2.y;
-                            vector8.x *= num16;
-                            vector8.y *= num16;
-                            vector8.z *= num16;
-                            vector7.x *= num17;
-                            vector7.y *= num17;
-                            vector7.z *= num17;
-                            base.SetVtxPos(num2, ref vector3, ref vector8, ref vector7);
-                            rymFXParticle2Base.SetVtxColor(colors, num2, ref color);
-                            if (--num == 0)
+                            rotator.GetRotate(out pos, ref pos);
+                            pos.x += emit_pos.x;
+                            pos.y += emit_pos.y;
+                            pos.z += emit_pos.z;
+                            pos.x -= emit_pos.x;
+                            pos.y -= emit_pos.y;
+                            pos.z -= emit_pos.z;
+                            float width = size.x * scale.x;
+                            float height = size.y * scale.y;
+                            right.x *= width;
+                            right.y *= width;
+                            right.z *= width;
+                            up.x *= height;
+                            up.y *= height;
+                            up.z *= height;
+                            base.SetVtxPos(idx_vtx, ref pos, ref right, ref up);
+                            rymFXParticle2Base.SetVtxColor(colors, idx_vtx, ref color);
+                            if (--use_count == 0)
                             {
                                 break;
                             }

@@ -86,82 +86,77 @@ namespace eel
 
     private void Emit(float elapsed_frame, float cur_frame, bool enable_skip)
     {
-      float num = cur_frame - this.m_plug.start;
-      bool flag = this.m_plug.IsEnable(cur_frame);
-      if (flag && base.CanEmit())
+      float frame = cur_frame - this.m_plug.start;
+      bool is_enable = this.m_plug.IsEnable(cur_frame);
+      if (is_enable && base.CanEmit())
       {
         this.m_emit_frame -= elapsed_frame;
         if (this.m_emit_frame <= 0f)
         {
-          UnityEngine.Vector3 position = this.m_plug.transform.position;
+          UnityEngine.Vector3 emit_pos = this.m_plug.transform.position;
           UnityEngine.Quaternion rotation = this.m_plug.transform.rotation;
-          rhyme.rymMatrix3x3 r = new rhyme.rymMatrix3x3();
-          r.FromQuaternion(ref rotation);
+          rhyme.rymMatrix3x3 rot_mtx = new rhyme.rymMatrix3x3();
+          rot_mtx.FromQuaternion(ref rotation);
           UnityEngine.Vector3 lossyScale = this.m_plug.transform.lossyScale;
           // A scale of almost exactly 1 is flagged by putting float.MaxValue in lossyScale.x, so
           // the per-particle multiply is skipped.
-          bool flag2 = UnityEngine.Mathf.Abs(1f - lossyScale.x) < 1E-06f && UnityEngine.Mathf.Abs(1f - lossyScale.y) < 1E-06f && UnityEngine.Mathf.Abs(1f - lossyScale.z) < 1E-06f;
-          if (flag2)
+          bool unit_scale = UnityEngine.Mathf.Abs(1f - lossyScale.x) < 1E-06f && UnityEngine.Mathf.Abs(1f - lossyScale.y) < 1E-06f && UnityEngine.Mathf.Abs(1f - lossyScale.z) < 1E-06f;
+          if (unit_scale)
           {
             lossyScale.x = 3.402823E+38f;
           }
           while (this.m_emit_frame <= 0f)
           {
-            float num2 = num / this.m_plug.frame_num;
-            int num3 = 4;
-            float num4 = -this.m_emit_frame;
+            float t = frame / this.m_plug.frame_num;
+            int emit_num = 4;
+            float frame_span = -this.m_emit_frame;
             // Four sparks are tried on every 2-frame emission tick, each with its own random life.
-            while (num3 > 0)
+            while (emit_num > 0)
             {
-              float num5 = 20f + this.m_rand.GetFloatSymmetry(5f);
+              float life = 20f + this.m_rand.GetFloatSymmetry(5f);
               // A spark is skipped if it is already later than its own life.
-              bool flag3 = num4 <= num5;
-              if (flag3)
+              if (frame_span <= life)
               {
                 EeL_btl_taiman_start_01p3.Ptcl ptcl = null;
-                int num6 = this.m_find_x;
-                int i = this.m_find_y;
+                int cur_x = this.m_find_x;
+                int cur_y = this.m_find_y;
                 int j = 32;
                 while (j > 0)
                 {
-                  EeL_btl_taiman_start_01p3.Block block = this.m_blocks[i];
-                  while (num6 < 16)
+                  EeL_btl_taiman_start_01p3.Block block = this.m_blocks[cur_y];
+                  while (cur_x < 16)
                   {
-                    bool flag4 = block.ptcls[num6].frame == 3.402823E+38f;
-                    if (flag4)
+                    if (block.ptcls[cur_x].frame == 3.402823E+38f)
                     {
-                      ptcl = block.ptcls[num6];
+                      ptcl = block.ptcls[cur_x];
                       block.use_count++;
                       this.m_active_num++;
-                      this.m_find_x = num6 + 1;
-                      this.m_find_y = i;
+                      this.m_find_x = cur_x + 1;
+                      this.m_find_y = cur_y;
                       j = 0;
                       break;
                     }
-                    num6++;
+                    cur_x++;
                     j--;
                   }
-                  num6 = 0;
-                  i++;
-                  bool flag5 = i >= 2;
-                  if (flag5)
+                  cur_x = 0;
+                  cur_y++;
+                  if (cur_y >= 2)
                   {
-                    i = 0;
+                    cur_y = 0;
                   }
                 }
-                this.m_find_x = num6;
-                this.m_find_y = i;
-                bool flag6 = ptcl == null;
-                if (!flag6)
+                this.m_find_x = cur_x;
+                this.m_find_y = cur_y;
+                if (ptcl != null)
                 {
-                  ptcl.life = num5;
-                  ptcl.frame = -num4;
-                  ptcl.init_pos = position;
+                  ptcl.life = life;
+                  ptcl.frame = -frame_span;
+                  ptcl.init_pos = emit_pos;
                   // Gravity is half a unit per frame along the plug's local down axis, turned into
                   // world space and scaled unless the scale is 1.
-                  r.GetRotate(out ptcl.fv0, 0f, -0.5f, 0f);
-                  bool flag7 = lossyScale.x != 3.402823E+38f;
-                  if (flag7)
+                  rot_mtx.GetRotate(out ptcl.fv0, 0f, -0.5f, 0f);
+                  if (lossyScale.x != 3.402823E+38f)
                   {
                     ptcl.fv0.x *= lossyScale.x;
                     ptcl.fv0.y *= lossyScale.y;
@@ -176,10 +171,10 @@ namespace eel
                   // of 1 to 2.
                   ptcl.speed = ptcl.pos;
                   ptcl.speed.Normalize();
-                  float num7 = 1.5f + this.m_rand.GetFloatSymmetry(0.5f);
-                  ptcl.speed.x = ptcl.speed.x * num7;
-                  ptcl.speed.y = ptcl.speed.y * num7;
-                  ptcl.speed.z = ptcl.speed.z * num7;
+                  float speed_scale = 1.5f + this.m_rand.GetFloatSymmetry(0.5f);
+                  ptcl.speed.x = ptcl.speed.x * speed_scale;
+                  ptcl.speed.y = ptcl.speed.y * speed_scale;
+                  ptcl.speed.z = ptcl.speed.z * speed_scale;
                   ptcl.w0 = 1f;
                   ptcl.w1 = 0.1f;
                   // Width runs from 1 to 0.1 and length from w2 to 0.1 as t^2 grows; w2 is 0.5 to
@@ -191,7 +186,7 @@ namespace eel
                   ptcl.move_dir.x = 3.402823E+38f;
                 }
               }
-              num3--;
+              emit_num--;
             }
             this.m_emit_frame += 2f;
           }
@@ -216,113 +211,104 @@ namespace eel
       this.m_update_color = true;
       color.r = real_color.r;
       color.a = real_color.a;
-      UnityEngine.Vector3 vscale2 = new UnityEngine.Vector3(1f, 1f, 1f);
+      UnityEngine.Vector3 size = new UnityEngine.Vector3(1f, 1f, 1f);
       UnityEngine.Vector2[] uvs = this.m_uvs;
       UnityEngine.Color[] colors = this.m_colors;
       int k = 0;
-      int num = this.m_blocks.Length;
-      while (k < num)
+      int block_num = this.m_blocks.Length;
+      while (k < block_num)
       {
         EeL_btl_taiman_start_01p3.Block block = this.m_blocks[k];
-        bool flag = block == null;
-        if (flag)
+        if (block == null)
         {
           break;
         }
-        bool flag2 = block.use_count > 0;
-        if (flag2)
+        if (block.use_count > 0)
         {
           int use_count = block.use_count;
           for (int i = 15; i >= 0; i--)
           {
             EeL_btl_taiman_start_01p3.Ptcl ptcl = block.ptcls[i];
-            bool flag3 = ptcl.frame == 3.402823E+38f;
-            if (!flag3)
+            if (ptcl.frame != 3.402823E+38f)
             {
-              int num2 = block.idx_top + (i << 2);
-              float num3;
+              int idx_vtx = block.idx_top + (i << 2);
+              float true_frame;
               float t;
               if (has_dt)
               {
-                bool flag4 = ptcl.frame >= 0f;
-                float num4;
-                if (flag4)
+                float step;
+                if (ptcl.frame >= 0f)
                 {
-                  num4 = elapsed_frame;
-                  ptcl.frame += num4;
+                  step = elapsed_frame;
+                  ptcl.frame += step;
                 }
                 else
                 {
-                  num4 = (ptcl.frame = -ptcl.frame);
+                  step = (ptcl.frame = -ptcl.frame);
                 }
-                bool flag5 = ptcl.frame > ptcl.life;
-                if (flag5)
+                if (ptcl.frame > ptcl.life)
                 {
-                  base.ClearVtx(num2);
+                  base.ClearVtx(idx_vtx);
                   ptcl.frame = 3.402823E+38f;
                   block.use_count--;
                   this.m_active_num--;
                   use_count--;
-                  bool flag6 = use_count == 0;
-                  if (flag6)
+                  if (use_count == 0)
                   {
                     break;
                   }
                   continue;
                 }
-                num3 = ptcl.frame;
-                t = num3 / ptcl.life;
-                float num5;
-                float t3 = t;
+                true_frame = ptcl.frame;
+                t = true_frame / ptcl.life;
+                float speed_rate;
+                float speed_u = t;
                 // The speed factor eases from 20 down to 10 over the life, so sparks slow down but
                 // never stop.
-                t3 = -t3 * (t3 - 2f);
-                num5 = 20f + -10f * t3;
-                num4 *= num5;
-                ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * num4;
-                ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * num4;
-                ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * num4;
+                speed_u = -speed_u * (speed_u - 2f);
+                speed_rate = 20f + -10f * speed_u;
+                step *= speed_rate;
+                ptcl.pos.x = ptcl.pos.x + ptcl.speed.x * step;
+                ptcl.pos.y = ptcl.pos.y + ptcl.speed.y * step;
+                ptcl.pos.z = ptcl.pos.z + ptcl.speed.z * step;
               }
               else
               {
-                num3 = ptcl.frame;
-                t = num3 / ptcl.life;
+                true_frame = ptcl.frame;
+                t = true_frame / ptcl.life;
               }
-              float num6 = t * t;
-              float num7 = ptcl.w0 + (ptcl.w1 - ptcl.w0) * num6;
-              float y = ptcl.w2 + (ptcl.w3 - ptcl.w2) * num6;
-              vscale2.x = 2.5f * num7;
-              vscale2.y = 50f * y;
-              float num8;
-              float num9;
-              float t4 = t;
-              t4 = -t4 * (t4 - 2f);
+              float t_sq = t * t;
+              float scale_x = ptcl.w0 + (ptcl.w1 - ptcl.w0) * t_sq;
+              float scale_y = ptcl.w2 + (ptcl.w3 - ptcl.w2) * t_sq;
+              size.x = 2.5f * scale_x;
+              size.y = 50f * scale_y;
+              float green;
+              float blue;
+              float color_u = t;
+              color_u = -color_u * (color_u - 2f);
               // Green goes from 0.753 to 0.127 and blue from 0.503 to 0 of the plug colour.
-              num8 = 0.753425f + -0.626223f * t4;
-              num9 = 0.502935f + -0.502935f * t4;
-              color.g = real_color.g * num8;
-              color.b = real_color.b * num9;
-              bool flag7 = has_scale;
-              UnityEngine.Vector3 pos = (!flag7) ? ptcl.pos : new UnityEngine.Vector3(ptcl.pos.x * vscale.x, ptcl.pos.y * vscale.y, ptcl.pos.z * vscale.z);
+              green = 0.753425f + -0.626223f * color_u;
+              blue = 0.502935f + -0.502935f * color_u;
+              color.g = real_color.g * green;
+              color.b = real_color.b * blue;
+              UnityEngine.Vector3 pos = (!has_scale) ? ptcl.pos : new UnityEngine.Vector3(ptcl.pos.x * vscale.x, ptcl.pos.y * vscale.y, ptcl.pos.z * vscale.z);
               mtx.GetRotate(out p, ref pos);
               p.x += pos_offset.x;
               p.y += pos_offset.y;
               p.z += pos_offset.z;
               float d = ptcl.frame;
               // The gravity drop grows as d(d + 1) / 2, e.g. 55 times fv0 at frame 10.
-              float d2 = d * 0.5f * (d + 1f);
-              p.x += d2 * ptcl.fv0.x;
-              p.y += d2 * ptcl.fv0.y;
-              p.z += d2 * ptcl.fv0.z;
+              float drop = d * 0.5f * (d + 1f);
+              p.x += drop * ptcl.fv0.x;
+              p.y += drop * ptcl.fv0.y;
+              p.z += drop * ptcl.fv0.z;
               // The first tick only records the position and draws nothing, since a streak needs
               // two points to get a direction.
-              bool flag8 = ptcl.prev_pos.x == 3.402823E+38f;
-              if (flag8)
+              if (ptcl.prev_pos.x == 3.402823E+38f)
               {
                 ptcl.prev_pos = p - pos_offset;
                 use_count--;
-                bool flag9 = use_count == 0;
-                if (flag9)
+                if (use_count == 0)
                 {
                   break;
                 }
@@ -332,27 +318,24 @@ namespace eel
                 dir.x = p.x - pos_offset.x - ptcl.prev_pos.x;
                 dir.y = p.y - pos_offset.y - ptcl.prev_pos.y;
                 dir.z = p.z - pos_offset.z - ptcl.prev_pos.z;
-                float num10 = dir.x * dir.x + dir.y * dir.y + dir.z * dir.z;
+                float tmp = dir.x * dir.x + dir.y * dir.y + dir.z * dir.z;
                 // If the spark moved less than 0.01 units, the last direction is used again; if it
                 // has never had one, the spark is skipped for this frame.
-                bool flag10 = num10 > 0.0001f;
-                if (flag10)
+                if (tmp > 0.0001f)
                 {
-                  num10 = 1f / UnityEngine.Mathf.Sqrt(num10);
-                  dir.x *= num10;
-                  dir.y *= num10;
-                  dir.z *= num10;
+                  tmp = 1f / UnityEngine.Mathf.Sqrt(tmp);
+                  dir.x *= tmp;
+                  dir.y *= tmp;
+                  dir.z *= tmp;
                   ptcl.move_dir = dir;
                   ptcl.prev_pos = p - pos_offset;
                 }
                 else
                 {
-                  bool flag11 = ptcl.move_dir.x == 3.402823E+38f;
-                  if (flag11)
+                  if (ptcl.move_dir.x == 3.402823E+38f)
                   {
                     use_count--;
-                    bool flag12 = use_count == 0;
-                    if (flag12)
+                    if (use_count == 0)
                     {
                       break;
                     }
@@ -363,8 +346,7 @@ namespace eel
                     dir = ptcl.move_dir;
                   }
                 }
-                bool flag13 = dir.x == 0f && dir.y == 0f && dir.z == 0f;
-                if (flag13)
+                if (dir.x == 0f && dir.y == 0f && dir.z == 0f)
                 {
                   // With no direction, the camera right vector is used so the width axis is never
                   // zero.
@@ -373,31 +355,30 @@ namespace eel
                 else
                 {
                   float x = rhyme.rymFXObject._cam_pos.x - p.x;
-                  float y2 = rhyme.rymFXObject._cam_pos.y - p.y;
+                  float y = rhyme.rymFXObject._cam_pos.y - p.y;
                   float z = rhyme.rymFXObject._cam_pos.z - p.z;
                   // The width axis is the cross product of the move direction and the line to the
                   // camera, so the streak faces the viewer.
-                  right.x = dir.y * z - y2 * dir.z;
+                  right.x = dir.y * z - y * dir.z;
                   right.y = dir.z * x - z * dir.x;
-                  right.z = dir.x * y2 - x * dir.y;
+                  right.z = dir.x * y - x * dir.y;
                   right.Normalize();
                 }
                 p.x -= pos_offset.x;
                 p.y -= pos_offset.y;
                 p.z -= pos_offset.z;
-                float d3 = vscale2.x * vscale.x;
-                float d4 = vscale2.y * vscale.y;
-                right.x *= d3;
-                right.y *= d3;
-                right.z *= d3;
-                dir.x *= d4;
-                dir.y *= d4;
-                dir.z *= d4;
-                base.SetVtxPos(num2, ref p, ref right, ref dir);
-                rhyme.rymFXParticle2Base.SetVtxColor(colors, num2, ref color);
+                float width = size.x * vscale.x;
+                float height = size.y * vscale.y;
+                right.x *= width;
+                right.y *= width;
+                right.z *= width;
+                dir.x *= height;
+                dir.y *= height;
+                dir.z *= height;
+                base.SetVtxPos(idx_vtx, ref p, ref right, ref dir);
+                rhyme.rymFXParticle2Base.SetVtxColor(colors, idx_vtx, ref color);
                 use_count--;
-                bool flag14 = use_count == 0;
-                if (flag14)
+                if (use_count == 0)
                 {
                   break;
                 }

@@ -76,75 +76,70 @@ namespace eel
 
     private void Emit(float elapsed_frame, float cur_frame, bool enable_skip)
     {
-      float num = cur_frame - this.m_plug.start;
-      bool flag = this.m_plug.IsEnable(cur_frame);
-      if (flag && base.CanEmit())
+      float frame = cur_frame - this.m_plug.start;
+      bool is_enable = this.m_plug.IsEnable(cur_frame);
+      if (is_enable && base.CanEmit())
       {
         this.m_emit_frame -= elapsed_frame;
         if (this.m_emit_frame <= 0f)
         {
-          UnityEngine.Vector3 position = this.m_plug.transform.position;
+          UnityEngine.Vector3 emit_pos = this.m_plug.transform.position;
           while (this.m_emit_frame <= 0f)
           {
-            float num2 = num / this.m_plug.frame_num;
-            float num3 = -this.m_emit_frame;
+            float t = frame / this.m_plug.frame_num;
+            float frame_span = -this.m_emit_frame;
             // An emission more than 10 frames late is skipped, because its life would already be
             // over.
-            bool flag2 = num3 > 10f;
-            if (!flag2)
+            bool too_late = frame_span > 10f;
+            if (!too_late)
             {
               EeL_btl_taiman_start_01p4.Ptcl ptcl = null;
-              int num4 = this.m_find_x;
-              int i = this.m_find_y;
+              int cur_x = this.m_find_x;
+              int cur_y = this.m_find_y;
               int j = 16;
               while (j > 0)
               {
-                EeL_btl_taiman_start_01p4.Block block = this.m_blocks[i];
-                while (num4 < 16)
+                EeL_btl_taiman_start_01p4.Block block = this.m_blocks[cur_y];
+                while (cur_x < 16)
                 {
-                  bool flag3 = block.ptcls[num4].frame == 3.402823E+38f;
-                  if (flag3)
+                  if (block.ptcls[cur_x].frame == 3.402823E+38f)
                   {
-                    ptcl = block.ptcls[num4];
+                    ptcl = block.ptcls[cur_x];
                     block.use_count++;
                     this.m_active_num++;
-                    this.m_find_x = num4 + 1;
-                    this.m_find_y = i;
+                    this.m_find_x = cur_x + 1;
+                    this.m_find_y = cur_y;
                     j = 0;
                     break;
                   }
-                  num4++;
+                  cur_x++;
                   j--;
                 }
-                num4 = 0;
-                i++;
-                bool flag4 = i >= 1;
-                if (flag4)
+                cur_x = 0;
+                cur_y++;
+                if (cur_y >= 1)
                 {
-                  i = 0;
+                  cur_y = 0;
                 }
               }
-              this.m_find_x = num4;
-              this.m_find_y = i;
-              bool flag5 = ptcl == null;
-              if (!flag5)
+              this.m_find_x = cur_x;
+              this.m_find_y = cur_y;
+              if (ptcl != null)
               {
-                ptcl.frame = -num3;
-                ptcl.init_pos = position;
+                ptcl.frame = -frame_span;
+                ptcl.init_pos = emit_pos;
                 float radian = this.m_rand.GetFloat(6.283185f);
-                double num5 = (double)rhyme.rymUtil.FastSqrt(this.m_rand.GetFloat());
+                float radius = rhyme.rymUtil.FastSqrt(this.m_rand.GetFloat());
                 // The start point is spread evenly over a disc of radius 12.5.
-                ptcl.pos.x = (float)num5 * rhyme.rymSinCos.Sin(radian) * 12.5f;
-                ptcl.pos.y = (float)num5 * rhyme.rymSinCos.Cos(radian) * 12.5f;
+                ptcl.pos.x = radius * rhyme.rymSinCos.Sin(radian) * 12.5f;
+                ptcl.pos.y = radius * rhyme.rymSinCos.Cos(radian) * 12.5f;
                 ptcl.pos.z = 0f;
-                float symmetry_value = this.m_rand.GetFloatSymmetry(6.283185f);
-                rhyme.rymUtil.QuaternionZXY(out ptcl.rot, symmetry_value, 0f, 0f);
+                float rot_z = this.m_rand.GetFloatSymmetry(6.283185f);
+                rhyme.rymUtil.QuaternionZXY(out ptcl.rot, rot_z, 0f, 0f);
                 // The size is 75 to 125 and the same on both axes.
-                float num6 = this.m_rand.GetFloatSymmetry(25f);
-                float num7 = 100f + num6;
-                float scale_y = 100f + num6;
-                ptcl.scale_x = num7;
-                ptcl.scale_y = scale_y;
+                float size_ofs = this.m_rand.GetFloatSymmetry(25f);
+                ptcl.scale_x = 100f + size_ofs;
+                ptcl.scale_y = 100f + size_ofs;
                 ptcl.unique = this.m_rand.GetUIntMax();
               }
             }
@@ -162,67 +157,61 @@ namespace eel
       UnityEngine.Vector3 vscale;
       rhyme.rymMatrix3x3 mtx;
       UnityEngine.Vector3 p;
-      UnityEngine.Vector3 v;
-      UnityEngine.Vector3 v2;
-      bool has_scale = base.GetTRS(out pos_offset, out rotation, out vscale, out mtx, out p, out v, out v2);
+      UnityEngine.Vector3 right;
+      UnityEngine.Vector3 up;
+      bool has_scale = base.GetTRS(out pos_offset, out rotation, out vscale, out mtx, out p, out right, out up);
       bool has_dt = elapsed_frame > 0f;
-      UnityEngine.Vector2 lb = new UnityEngine.Vector2(0f, 0f);
-      UnityEngine.Vector2 vector = new UnityEngine.Vector2(1f, 1f);
+      UnityEngine.Vector2 uv_lb = new UnityEngine.Vector2(0f, 0f);
+      UnityEngine.Vector2 uv_rt = new UnityEngine.Vector2(1f, 1f);
       UnityEngine.Vector2 rt = new UnityEngine.Vector2();
-      UnityEngine.Vector2 lb2 = new UnityEngine.Vector2();
+      UnityEngine.Vector2 lb = new UnityEngine.Vector2();
       UnityEngine.Color real_color = this.m_plug.real_color;
       UnityEngine.Color color = new UnityEngine.Color();
       this.m_update_color = true;
       color.r = real_color.r;
-      UnityEngine.Quaternion quaternion;
-      UnityEngine.Vector3 vscale2 = new UnityEngine.Vector3(1f, 1f, 1f);
+      UnityEngine.Quaternion ptcl_rot;
+      UnityEngine.Vector3 size = new UnityEngine.Vector3(1f, 1f, 1f);
       UnityEngine.Vector2[] uvs = this.m_uvs;
       UnityEngine.Color[] colors = this.m_colors;
       int k = 0;
-      int num = this.m_blocks.Length;
-      while (k < num)
+      int block_num = this.m_blocks.Length;
+      while (k < block_num)
       {
         EeL_btl_taiman_start_01p4.Block block = this.m_blocks[k];
-        bool flag = block == null;
-        if (flag)
+        if (block == null)
         {
           break;
         }
-        bool flag2 = block.use_count > 0;
-        if (flag2)
+        if (block.use_count > 0)
         {
           int use_count = block.use_count;
           for (int i = 15; i >= 0; i--)
           {
             EeL_btl_taiman_start_01p4.Ptcl ptcl = block.ptcls[i];
-            bool flag3 = ptcl.frame == 3.402823E+38f;
-            if (!flag3)
+            if (ptcl.frame != 3.402823E+38f)
             {
-              int num2 = block.idx_top + (i << 2);
+              int idx_vtx = block.idx_top + (i << 2);
               float t;
               if (has_dt)
               {
-                bool flag4 = ptcl.frame >= 0f;
-                float num3;
-                if (flag4)
+                float add_frame;
+                if (ptcl.frame >= 0f)
                 {
-                  num3 = elapsed_frame;
-                  ptcl.frame += num3;
+                  add_frame = elapsed_frame;
+                  ptcl.frame += add_frame;
                 }
                 else
                 {
-                  num3 = (ptcl.frame = -ptcl.frame);
+                  add_frame = (ptcl.frame = -ptcl.frame);
                 }
-                bool flag5 = ptcl.frame > 10f;
-                if (flag5)
+                if (ptcl.frame > 10f)
                 {
-                  base.ClearVtx(num2);
+                  base.ClearVtx(idx_vtx);
                   ptcl.frame = 3.402823E+38f;
                   block.use_count--;
                   this.m_active_num--;
                   use_count--;
-                  bool flag6 = use_count == 0;
-                  if (flag6)
+                  if (use_count == 0)
                   {
                     break;
                   }
@@ -235,98 +224,92 @@ namespace eel
               {
                 t = ptcl.frame * 0.1f;
               }
-              quaternion = ptcl.rot;
-              float num4;
-              float num5;
-              float t2 = t;
+              ptcl_rot = ptcl.rot;
+              float scale_x;
+              float scale_y;
+              float scale_u = t;
               // Ease-out growth from half size to full size.
-              t2 = -t2 * (t2 - 2f);
-              num4 = 0.5f + 0.5f * t2;
-              num5 = 0.5f + 0.5f * t2;
-              vscale2.x = ptcl.scale_x * num4;
-              vscale2.y = ptcl.scale_y * num5;
-              float num6;
-              float num7;
-              float t3 = t;
-              t3 = -t3 * (t3 - 2f);
+              scale_u = -scale_u * (scale_u - 2f);
+              scale_x = 0.5f + 0.5f * scale_u;
+              scale_y = 0.5f + 0.5f * scale_u;
+              size.x = ptcl.scale_x * scale_x;
+              size.y = ptcl.scale_y * scale_y;
+              float green;
+              float blue;
+              float color_u = t;
+              color_u = -color_u * (color_u - 2f);
               // Green goes from 0.879 to 0.503 and blue from 1 to 0.252 of the plug colour.
-              num6 = 0.878669f + -0.375734f * t3;
-              num7 = 1f + -0.747554f * t3;
-              color.g = real_color.g * num6;
-              color.b = real_color.b * num7;
-              float num8;
-              float t4 = t;
+              green = 0.878669f + -0.375734f * color_u;
+              blue = 1f + -0.747554f * color_u;
+              color.g = real_color.g * green;
+              color.b = real_color.b * blue;
+              float alpha;
+              float alpha_u = t;
               // Alpha rises from 0 to 1 over t 0 to 0.2, holds at 1 until 0.5, then falls to 0 at
               // 1.
-              bool flag7 = t4 < 0.2f;
-              if (flag7)
+              if (alpha_u < 0.2f)
               {
-                t4 *= 5f;
-                num8 = t4;
+                alpha_u *= 5f;
+                alpha = alpha_u;
               }
               else
               {
-                bool flag8 = t4 < 0.5f;
-                if (flag8)
+                if (alpha_u < 0.5f)
                 {
-                  t4 = (t4 - 0.2f) * 3.333333f;
-                  num8 = 1f;
+                  alpha_u = (alpha_u - 0.2f) * 3.333333f;
+                  alpha = 1f;
                 }
                 else
                 {
-                  t4 = (t4 - 0.5f) * 2f;
-                  num8 = 1f - t4;
+                  alpha_u = (alpha_u - 0.5f) * 2f;
+                  alpha = 1f - alpha_u;
                 }
               }
-              color.a = real_color.a * num8;
+              color.a = real_color.a * alpha;
               // UV mirroring is taken from bits 16 and 17 of the random value, as in the burst
               // layer.
-              bool flag9 = (ptcl.unique & 65536u) == 0u;
-              if (flag9)
+              if ((ptcl.unique & 65536u) == 0u)
               {
-                rt.x = vector.x;
-                lb2.x = lb.x;
+                rt.x = uv_rt.x;
+                lb.x = uv_lb.x;
               }
               else
               {
-                rt.x = lb.x;
-                lb2.x = vector.x;
+                rt.x = uv_lb.x;
+                lb.x = uv_rt.x;
               }
-              bool flag10 = (ptcl.unique & 131072u) == 0u;
-              if (flag10)
+              if ((ptcl.unique & 131072u) == 0u)
               {
-                rt.y = vector.y;
-                lb2.y = lb.y;
+                rt.y = uv_rt.y;
+                lb.y = uv_lb.y;
               }
               else
               {
-                rt.y = lb.y;
-                lb2.y = vector.y;
+                rt.y = uv_lb.y;
+                lb.y = uv_rt.y;
               }
-              bool flag11 = has_scale;
-              UnityEngine.Vector3 pos = (!flag11) ? ptcl.pos : new UnityEngine.Vector3(ptcl.pos.x * vscale.x, ptcl.pos.y * vscale.y, ptcl.pos.z * vscale.z);
+              UnityEngine.Vector3 pos = (!has_scale) ? ptcl.pos : new UnityEngine.Vector3(ptcl.pos.x * vscale.x, ptcl.pos.y * vscale.y, ptcl.pos.z * vscale.z);
               mtx.GetRotate(out p, ref pos);
               p.x += pos_offset.x;
               p.y += pos_offset.y;
               p.z += pos_offset.z;
-              base.Rot2VecBB(out v, out v2, ref quaternion);
+              base.Rot2VecBB(out right, out up, ref ptcl_rot);
               p.x -= pos_offset.x;
               p.y -= pos_offset.y;
               p.z -= pos_offset.z;
-              float d = vscale2.x * vscale.x;
-              float d2 = vscale2.y * vscale.y;
-              v.x *= d;
-              v.y *= d;
-              v.z *= d;
-              v2.x *= d2;
-              v2.y *= d2;
-              v2.z *= d2;
-              base.SetVtxPos(num2, ref p, ref v, ref v2);
-              rhyme.rymFXParticle2Base.SetVtxUV(uvs, num2, ref rt, ref lb2);
-              rhyme.rymFXParticle2Base.SetVtxColor(colors, num2, ref color);
+              float width = size.x * vscale.x;
+              float height = size.y * vscale.y;
+              right.x *= width;
+              right.y *= width;
+              right.z *= width;
+              up.x *= height;
+              up.y *= height;
+              up.z *= height;
+              base.SetVtxPos(idx_vtx, ref p, ref right, ref up);
+              rhyme.rymFXParticle2Base.SetVtxUV(uvs, idx_vtx, ref rt, ref lb);
+              rhyme.rymFXParticle2Base.SetVtxColor(colors, idx_vtx, ref color);
               use_count--;
-              bool flag12 = use_count == 0;
-              if (flag12)
+              if (use_count == 0)
               {
                 break;
               }

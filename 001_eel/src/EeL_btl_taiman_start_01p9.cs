@@ -20,7 +20,7 @@ namespace eel
 			// Only one particle is expected at a time, because each one lives 150 frames and a new
 			// one is emitted every 200 frames.
 			this.m_max_ptcl_num = 1U;
-			Vector2[] array = new Vector2[]
+			Vector2[] uvs = new Vector2[]
 			{
 				new Vector2(0.75f, 0f),
 				new Vector2(1f, 0f),
@@ -29,7 +29,7 @@ namespace eel
 			};
 			// The quad covers 16 slots, with four vertices per slot, all using this one atlas
 			// tile.
-			base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * this.m_plug.real_color, array);
+			base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * this.m_plug.real_color, uvs);
 			this.m_blocks[0] = new Block(0);
 			return;
 		}
@@ -45,24 +45,23 @@ namespace eel
 
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag && base.CanEmit())
+			float frame = cur_frame - this.m_plug.start;
+			bool is_enable = this.m_plug.IsEnable(cur_frame);
+			if (is_enable && base.CanEmit())
 			{
 				// The countdown can go past zero by several intervals on a long frame. The loop
 				// below then emits once per missed interval.
 				this.m_emit_frame -= elapsed_frame;
 				if (this.m_emit_frame <= 0f)
 				{
-					Vector3 position = this.m_plug.transform.position;
+					Vector3 emit_pos = this.m_plug.transform.position;
 					for (; this.m_emit_frame <= 0f; this.m_emit_frame += 200f)
 					{
-						float num2 = num;
-						float num3 = num2 / this.m_plug.frame_num;
-						float num4 = -this.m_emit_frame;
+						float t = frame / this.m_plug.frame_num;
+						float frame_span = -this.m_emit_frame;
 						// A particle that is overdue by more than its 150-frame life would already
 						// be dead, so no slot is taken for it.
-						if (num4 <= 150f)
+						if (frame_span <= 150f)
 						{
 							Ptcl ptcl = null;
 							int i = this.m_find_x;
@@ -75,7 +74,7 @@ namespace eel
 								Block block = this.m_blocks[j];
 								while (i < 16)
 								{
-									if (block.ptcls[i].frame == 3.40282347E+38f)
+									if (block.ptcls[i].frame == float.MaxValue)
 									{
 										ptcl = block.ptcls[i];
 										block.use_count++;
@@ -104,8 +103,8 @@ namespace eel
 							// The frame is stored negated to mark it as new. On its first update,
 							// P sets the age to the overdue amount instead of adding
 							// elapsed_frame.
-							ptcl.frame = -num4;
-							ptcl.init_pos = position;
+							ptcl.frame = -frame_span;
+							ptcl.init_pos = emit_pos;
 							ptcl.pos.x = ptcl.pos.y = ptcl.pos.z = 0f;
 						}
 					}
@@ -117,15 +116,15 @@ namespace eel
 
 		private void P(float elapsed_frame)
 		{
-			Vector3 vector;
-			Vector3 vector2;
-			Vector3 vector3;
-			Quaternion quaternion;
-			rymMatrix3x3 rymMatrix3x;
-			Vector3 vector4;
-			Vector3 vector5;
-			bool trs = base.GetTRS(out vector, out quaternion, out vector2, out rymMatrix3x, out vector3, out vector4, out vector5);
-			bool flag = elapsed_frame > 0f;
+			Vector3 emit_pos;
+			Vector3 scale;
+			Vector3 pos;
+			Quaternion rot;
+			rymMatrix3x3 rot_mtx;
+			Vector3 w1;
+			Vector3 w2;
+			bool trs = base.GetTRS(out emit_pos, out rot, out scale, out rot_mtx, out pos, out w1, out w2);
+			bool frame_progress = elapsed_frame > 0f;
 			Color real_color = this.m_plug.real_color;
 			var base_color = default(Color);
 			this.m_update_color = true;
@@ -133,10 +132,10 @@ namespace eel
 			base_color.g = real_color.g;
 			base_color.b = real_color.b;
 			Color show_color = base_color;
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
-			Vector3 vector7 = new Vector3(1f, 0f, 0f);
-			Vector3 vector8 = new Vector3(0f, 1f, 0f);
-			Vector3 vector9 = new Vector3(1f, 1f, 1f);
+			bool update_color = this.m_plug.update_color || this.m_update_color;
+			Vector3 axis_x = new Vector3(1f, 0f, 0f);
+			Vector3 axis_y = new Vector3(0f, 1f, 0f);
+			Vector3 size = new Vector3(1f, 1f, 1f);
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
 			for (int i = 0; i < this.m_blocks.Length; i++)
@@ -154,31 +153,31 @@ namespace eel
 					for (int j = 15; j >= 0; j--)
 					{
 						Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
 							// Each slot owns four consecutive vertices, so slot 3 starts at vertex
 							// 12.
 							int index_top = block.index_top + (j << 2);
-							float num;
+							float t;
 							// With zero elapsed time the particles neither age nor expire, and are
 							// only redrawn.
-							if (flag)
+							if (frame_progress)
 							{
-								float num2;
+								float add_frame;
 								if (ptcl.frame >= 0f)
 								{
-									num2 = elapsed_frame;
-									ptcl.frame += num2;
+									add_frame = elapsed_frame;
+									ptcl.frame += add_frame;
 								}
 								else
 								{
-									num2 = -ptcl.frame;
-									ptcl.frame = num2;
+									add_frame = -ptcl.frame;
+									ptcl.frame = add_frame;
 								}
 								if (ptcl.frame > 150f)
 								{
 									base.ClearVtx(index_top);
-									ptcl.frame = 3.40282347E+38f;
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
 									if (--use_count == 0)
@@ -189,86 +188,84 @@ namespace eel
 								}
 								else
 								{
-									float frame = ptcl.frame;
 									// This maps an age of 0 to 150 frames onto about 0 to 1.
-									num = frame * 0.006667f;
+									t = ptcl.frame * 0.006667f;
 								}
 							}
 							else
 							{
-								float frame = ptcl.frame;
-								num = frame * 0.006667f;
+								t = ptcl.frame * 0.006667f;
 							}
-							Vector3 vector10 = vector7;
-							Vector3 vector11 = vector8;
-							float num3;
-							float num4;
-							float num5;
-							float num6 = num;
+							Vector3 right = axis_x;
+							Vector3 up = axis_y;
+							float scale_x;
+							float scale_y;
+							float scale_z;
+							float scale_u = t;
 							// Over the first tenth of its life (15 frames) the quad shrinks from
-							// 20x to 1x. At frame 7.5 the progress is 0.05, so u is 0.5, the scale
-							// is 10.5 and the size is 756 units.
-							if (num6 < 0.1f)
+							// 20x to 1x. At frame 7.5 the progress is 0.05, so scale_u is 0.5, the
+							// scale is 10.5 and the size is 756 units.
+							if (scale_u < 0.1f)
 							{
-								num6 *= 10f;
-								num3 = 20f + -19f * num6;
-								num4 = 20f + -19f * num6;
-								num5 = 1f - num6;
+								scale_u *= 10f;
+								scale_x = 20f + -19f * scale_u;
+								scale_y = 20f + -19f * scale_u;
+								scale_z = 1f - scale_u;
 							}
 							else
 							{
-								num6 = (num6 - 0.1f) * 1.1111112f;
-								num3 = 1f;
-								num4 = 1f;
-								num5 = 0f;
+								scale_u = (scale_u - 0.1f) * 1.1111112f;
+								scale_x = 1f;
+								scale_y = 1f;
+								scale_z = 0f;
 							}
-							vector9.x = 72f * num3;
-							vector9.y = 72f * num4;
-							float num7;
-							float num8 = num;
+							size.x = 72f * scale_x;
+							size.y = 72f * scale_y;
+							float alpha;
+							float alpha_u = t;
 							// Alpha rises linearly over the same 15 frames, then stays at the plug
 							// color's alpha.
-							if (num8 < 0.1f)
+							if (alpha_u < 0.1f)
 							{
-								num8 *= 10f;
-								num7 = num8;
+								alpha_u *= 10f;
+								alpha = alpha_u;
 							}
 							else
 							{
-								num8 = (num8 - 0.1f) * 1.1111112f;
-								num7 = 1f;
+								alpha_u = (alpha_u - 0.1f) * 1.1111112f;
+								alpha = 1f;
 							}
-							show_color.a = real_color.a * num7;
+							show_color.a = real_color.a * alpha;
 							if (trs)
 							{
-								vector3.x = ptcl.pos.x * vector2.x;
-								vector3.y = ptcl.pos.y * vector2.y;
-								vector3.z = ptcl.pos.z * vector2.z;
+								pos.x = ptcl.pos.x * scale.x;
+								pos.y = ptcl.pos.y * scale.y;
+								pos.z = ptcl.pos.z * scale.z;
 							}
 							else
 							{
-								vector3 = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out vector3, ref vector3);
-							base.Rot2Vec(ref vector10, ref vector11, ref rymMatrix3x);
-							vector3.x += vector.x;
-							vector3.y += vector.y;
-							vector3.z += vector.z;
-							vector3.x -= vector.x;
-							vector3.y -= vector.y;
-							vector3.z -= vector.z;
+							rot_mtx.GetRotate(out pos, ref pos);
+							base.Rot2Vec(ref right, ref up, ref rot_mtx);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
 							// The base size of 72 is multiplied by the transform's scale on each
 							// axis.
-							float num9 = vector9.x * vector2.x;
-							float num10 = vector9.y * vector2.y;
-							vector10.x *= num9;
-							vector10.y *= num9;
-							vector10.z *= num9;
-							vector11.x *= num10;
-							vector11.y *= num10;
-							vector11.z *= num10;
-							base.SetVtxPos(index_top, ref vector3, ref vector10, ref vector11);
-							if (flag2)
+							float width = size.x * scale.x;
+							float height = size.y * scale.y;
+							right.x *= width;
+							right.y *= width;
+							right.z *= width;
+							up.x *= height;
+							up.y *= height;
+							up.z *= height;
+							base.SetVtxPos(index_top, ref pos, ref right, ref up);
+							if (update_color)
 							{
 								rymFXParticle2Base.SetVtxColor(colors, index_top, ref show_color);
 							}
@@ -291,7 +288,7 @@ namespace eel
 		{
 			public Vector3 pos;
 			public Vector3 init_pos;
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 		}
 
 		private class Block

@@ -15,7 +15,7 @@ namespace eel
 		public override void Init()
 		{
 			this.m_max_ptcl_num = 1U;
-			Vector2[] r2 = new Vector2[]
+			Vector2[] uvs = new Vector2[]
 			{
 				new Vector2(0f, 0f),
 				new Vector2(0.625f, 0f),
@@ -24,7 +24,7 @@ namespace eel
 			};
 			// All four corners start at white scaled by the plug's tint. The UV rectangle spans 0
 			// to 0.625 in U and 0 to 0.125 in V.
-			base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * this.m_plug.real_color, r2);
+			base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * this.m_plug.real_color, uvs);
 			for (int i = 0; i < 1; i++)
 			{
 				// Each block owns 16 quads of 4 vertices, so block i starts at vertex i * 64.
@@ -41,69 +41,68 @@ namespace eel
 
 		private void Main(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - (float)this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag)
+			float frame = cur_frame - this.m_plug.start;
+			bool is_enable = this.m_plug.IsEnable(cur_frame);
+			if (is_enable)
 			{
 				if (base.CanEmit())
 				{
 					this.m_emit_frame -= elapsed_frame;
 					if (this.m_emit_frame <= 0f)
 					{
-						Vector3 position = this.m_plug.transform.position;
+						Vector3 emit_pos = this.m_plug.transform.position;
 						// One emission every 200 frames. A long frame step can owe several
 						// emissions, and each one is carried forward by its overshoot.
 						for (; this.m_emit_frame <= 0f; this.m_emit_frame += 200f)
 						{
-							float num2 = num;
-							float num3 = num2 / (float)this.m_plug.frame_num;
-							float num4 = -this.m_emit_frame;
+							float t = frame / this.m_plug.frame_num;
+							float frame_span = -this.m_emit_frame;
 							// A particle whose overshoot already exceeds its 120-frame lifetime
 							// would be born dead, so it is skipped.
-							if (num4 <= 120f)
+							if (frame_span <= 120f)
 							{
 								EeL_btl_team_draw_01p3.Ptcl ptcl = null;
-								int num5 = this.m_find_x;
-								int num6 = this.m_find_y;
-								int num7 = 16;
+								int cur_x = this.m_find_x;
+								int cur_y = this.m_find_y;
+								int loop_num = 16;
 								// Circular scan of at most 16 slots, starting after the last slot
 								// taken. If every slot is busy, ptcl stays null and the emission
 								// is dropped.
-								while (num7 > 0)
+								while (loop_num > 0)
 								{
-									EeL_btl_team_draw_01p3.Block block = this.m_blocks[num6];
-									while (num5 < 16)
+									EeL_btl_team_draw_01p3.Block block = this.m_blocks[cur_y];
+									while (cur_x < 16)
 									{
-										EeL_btl_team_draw_01p3.Ptcl ptcl2 = block.ptcls[num5];
-										if (ptcl2.frame == 3.40282347E+38f)
+										EeL_btl_team_draw_01p3.Ptcl slot = block.ptcls[cur_x];
+										if (slot.frame == float.MaxValue)
 										{
-											ptcl = ptcl2;
+											ptcl = slot;
 											block.use_count++;
 											this.m_active_num++;
-											num5++;
-											this.m_find_x = num5;
-											this.m_find_y = num6;
-											num7 = 0;
+											cur_x++;
+											this.m_find_x = cur_x;
+											this.m_find_y = cur_y;
+											loop_num = 0;
 											break;
 										}
-										num5++;
-										num7--;
+										cur_x++;
+										loop_num--;
 									}
-									num5 = 0;
-									if (++num6 >= 1)
+									cur_x = 0;
+									if (++cur_y >= 1)
 									{
-										num6 = 0;
+										cur_y = 0;
 									}
 								}
-								this.m_find_x = num5;
-								this.m_find_y = num6;
+								this.m_find_x = cur_x;
+								this.m_find_y = cur_y;
 								if (ptcl != null)
 								{
 									// A negative frame marks a new particle. On its first draw it
 									// becomes the overshoot, so it starts already aged by that
 									// amount.
-									ptcl.frame = -num4;
-									ptcl.init_pos = position;
+									ptcl.frame = -frame_span;
+									ptcl.init_pos = emit_pos;
 									ptcl.pos.x = (ptcl.pos.y = (ptcl.pos.z = 0f));
 								}
 							}
@@ -116,12 +115,12 @@ namespace eel
 
 		private void Drw(float elapsed_frame)
 		{
-			Vector3 hlocal_pos;
+			Vector3 emit_pos;
 			Vector3 local_scale;
-			Quaternion quaternion;
+			Quaternion rot;
 			rhyme.rymMatrix3x3 rotate_mtx;
-			bool trs = base.GetTRS(out hlocal_pos, out quaternion, out local_scale, out rotate_mtx, out Vector3 vector, out Vector3 x, out Vector3 y);
-			bool flag = elapsed_frame > 0f;
+			bool trs = base.GetTRS(out emit_pos, out rot, out local_scale, out rotate_mtx, out Vector3 pos, out Vector3 right, out Vector3 up);
+			bool frame_progress = elapsed_frame > 0f;
 			Color real_color = this.m_plug.real_color;
 			Color color;
 			color = new Color();
@@ -129,14 +128,14 @@ namespace eel
 			color.a = real_color.a;
 			// The quad is 300 by 60 units before scale and rotation, and every particle uses the
 			// same size.
-			Vector3 vector2 = new Vector3(300f, 0f, 0f);
-			Vector3 vector3 = new Vector3(0f, 60f, 0f);
-			vector2 *= local_scale.x;
-			vector3 *= local_scale.y;
-			rotate_mtx.GetRotate(out vector2, ref vector2);
-			rotate_mtx.GetRotate(out vector3, ref vector3);
-			x = vector2;
-			y = vector3;
+			Vector3 axis_x = new Vector3(300f, 0f, 0f);
+			Vector3 axis_y = new Vector3(0f, 60f, 0f);
+			axis_x *= local_scale.x;
+			axis_y *= local_scale.y;
+			rotate_mtx.GetRotate(out axis_x, ref axis_x);
+			rotate_mtx.GetRotate(out axis_y, ref axis_y);
+			right = axis_x;
+			up = axis_y;
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
 			foreach (EeL_btl_team_draw_01p3.Block block in this.m_blocks)
@@ -147,39 +146,39 @@ namespace eel
 				}
 				if (block.use_count > 0)
 				{
-					int num = block.use_count;
+					int use_count = block.use_count;
 					// The scan walks backwards and stops once use_count live slots are seen, so
 					// empty tail slots are skipped.
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_team_draw_01p3.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num2 = block.idx_top + (j << 2);
-							float num3;
-							float num4;
-							if (flag)
+							int idx_vtx = block.idx_top + (j << 2);
+							float t;
+							float tmp;
+							if (frame_progress)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num4 = elapsed_frame;
-									ptcl.frame += num4;
+									tmp = elapsed_frame;
+									ptcl.frame += tmp;
 								}
 								else
 								{
-									num4 = -ptcl.frame;
-									ptcl.frame = num4;
+									tmp = -ptcl.frame;
+									ptcl.frame = tmp;
 								}
 								// After 120 frames the quad is collapsed and the slot is freed.
 								// The frame must return to float.MaxValue for the emitter to reuse
 								// it.
 								if (ptcl.frame > 120f)
 								{
-									base.ClearVtx(num2);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(idx_vtx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									if (--num == 0)
+									if (--use_count == 0)
 									{
 										break;
 									}
@@ -187,13 +186,13 @@ namespace eel
 								}
 								else
 								{
-									num3 = ptcl.frame * 0.008333f;
+									t = ptcl.frame * 0.008333f;
 								}
 							}
 							else
 							{
-								num4 = ptcl.frame;
-								num3 = num4 * 0.008333f;
+								tmp = ptcl.frame;
+								t = tmp * 0.008333f;
 							}
 							// The colour cycles once per 60 frames. For example, frame 75 gives
 							// 1.25 and wraps to 0.25.
@@ -202,9 +201,9 @@ namespace eel
 							{
 								r -= (int)r;
 							}
-							float num5;
-							float num6;
-							float num7;
+							float red;
+							float green;
+							float blue;
 							// For the first quarter of the cycle the colour rises quadratically to
 							// its peak. At r = 0.25 it reaches (0.252, 0.378, 0.753) times the
 							// tint.
@@ -212,9 +211,9 @@ namespace eel
 							{
 								r *= 4f;
 								r *= r;
-								num5 = 0.252446f * r;
-								num6 = 0.377691f * r;
-								num7 = 0.753425f * r;
+								red = 0.252446f * r;
+								green = 0.377691f * r;
+								blue = 0.753425f * r;
 							}
 							else
 							{
@@ -222,35 +221,35 @@ namespace eel
 								// Over the rest of the cycle the colour eases out, from r = 0 to 1
 								// as -r(r-2), and falls back to black.
 								r = -r * (r - 2f);
-								num5 = 0.252446f + -0.252446f * r;
-								num6 = 0.377691f + -0.377691f * r;
-								num7 = 0.753425f + -0.753425f * r;
+								red = 0.252446f + -0.252446f * r;
+								green = 0.377691f + -0.377691f * r;
+								blue = 0.753425f + -0.753425f * r;
 							}
-							color.r = real_color.r * num5;
-							color.g = real_color.g * num6;
-							color.b = real_color.b * num7;
+							color.r = real_color.r * red;
+							color.g = real_color.g * green;
+							color.b = real_color.b * blue;
 							if (trs)
 							{
-								vector.x = ptcl.pos.x * local_scale.x;
-								vector.y = ptcl.pos.y * local_scale.y;
-								vector.z = ptcl.pos.z * local_scale.z;
+								pos.x = ptcl.pos.x * local_scale.x;
+								pos.y = ptcl.pos.y * local_scale.y;
+								pos.z = ptcl.pos.z * local_scale.z;
 							}
 							else
 							{
-								vector = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rotate_mtx.GetRotate(out vector, ref vector);
-							vector.x += hlocal_pos.x;
-							vector.y += hlocal_pos.y;
-							vector.z += hlocal_pos.z;
+							rotate_mtx.GetRotate(out pos, ref pos);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
 							// Adding and then subtracting the anchor position cancels out, so the
 							// position stays relative to the anchor.
-							vector.x -= hlocal_pos.x;
-							vector.y -= hlocal_pos.y;
-							vector.z -= hlocal_pos.z;
-							base.SetVtxPos(num2, ref vector, ref x, ref y);
-							rhyme.rymFXParticle2Base.SetVtxColor(colors, num2, ref color);
-							if (--num == 0)
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							base.SetVtxPos(idx_vtx, ref pos, ref right, ref up);
+							rhyme.rymFXParticle2Base.SetVtxColor(colors, idx_vtx, ref color);
+							if (--use_count == 0)
 							{
 								break;
 							}
@@ -268,7 +267,7 @@ namespace eel
 
 			public Vector3 init_pos;
 
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 		}
 
 		private class Block

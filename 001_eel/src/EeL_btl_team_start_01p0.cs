@@ -35,14 +35,14 @@ namespace eel
 		{
 			this.m_is_skip_calc_now = true;
 			this.m_max_ptcl_num = 5u;
-			UnityEngine.Vector2[] array = new UnityEngine.Vector2[]
+			UnityEngine.Vector2[] uvs = new UnityEngine.Vector2[]
 			{
 				new UnityEngine.Vector2(-0f, 1f),
 				new UnityEngine.Vector2(0f, -0f),
 				new UnityEngine.Vector2(1f, 1f),
 				new UnityEngine.Vector2(1f, 0f)
 			};
-			base.InitMesh(16, new UnityEngine.Color(1f, 1f, 1f, 1f) * this.m_plug.real_color, array);
+			base.InitMesh(16, new UnityEngine.Color(1f, 1f, 1f, 1f) * this.m_plug.real_color, uvs);
 			for (int i = 0; i < 1; i++)
 			{
 				this.m_blocks[i] = new Block(i * 64);
@@ -56,112 +56,112 @@ namespace eel
 		}
 		private void CalcEmit(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			// num is the time since the plug's start, in frames. It is the base of the catch-up
+			// frame is the time since the plug's start, in frames. It is the base of the catch-up
 			// mapping below.
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
+			float frame = cur_frame - this.m_plug.start;
+			bool is_enable = this.m_plug.IsEnable(cur_frame);
 			if (enable_skip)
 			{
-				if (!this.m_looped && flag)
+				if (!this.m_looped && is_enable)
 				{
 					if (elapsed_frame > 0f)
 					{
-						// num2 is where the previous update was on the same stretched timeline. It
-						// stays unmapped when it is still negative, so the replayed span also
-						// covers the time before the start.
-						float num2 = num - elapsed_frame;
-						if (num2 >= 0f)
+						// span_start is where the previous update was on the same stretched
+						// timeline. It stays unmapped when it is still negative, so the replayed span
+						// also covers the time before the start.
+						float span_start = frame - elapsed_frame;
+						if (span_start >= 0f)
 						{
-							if (num2 < 1f)
+							if (span_start < 1f)
 							{
 								// The first frame of plug time is stretched to the full 40-frame
 								// particle life. A value of 0.5 maps to 20, and 2.5 maps to 41.5.
-								num2 = 40f * (num2 / 1f);
+								span_start = 40f * (span_start / 1f);
 							}
 							else
 							{
-								num2 = (num2 - 1f) + 40f;
+								span_start = (span_start - 1f) + 40f;
 							}
 						}
-						float num3;
-						if (num < 1f)
+						float span_end;
+						if (frame < 1f)
 						{
-							num3 = 40f * (num / 1f);
+							span_end = 40f * (frame / 1f);
 						}
 						else
 						{
 							// Once a full plug frame has passed, the catch-up is over and Draw
 							// starts showing the layer.
 							this.m_is_skip_calc_now = false;
-							num3 = (num - 1f) + 40f;
+							span_end = (frame - 1f) + 40f;
 						}
 						// Replays the whole stretched span in one non-skipping pass. Particles
 						// that would have been emitted and aged during it therefore appear at
 						// their caught-up state.
-						this.CalcEmit(num3 - num2, this.m_plug.start + num3, false);
+						this.CalcEmit(span_end - span_start, this.m_plug.start + span_end, false);
 						return;
 					}
 				}
 			}
-			if (flag)
+			if (is_enable)
 			{
 				if (base.CanEmit())
 				{
 					this.m_emit_frame -= elapsed_frame;
 					if (this.m_emit_frame <= 0f)
 					{
-						UnityEngine.Vector3 position = this.m_plug.transform.position;
+						UnityEngine.Vector3 emit_pos = this.m_plug.transform.position;
 						while (this.m_emit_frame <= 0f)
 						{
-							// num4 and num5 are computed but never read in this layer.
-							float num4 = num % this.m_plug.frame_num;
-							float num5 = num4 / this.m_plug.frame_num;
-							float num6 = -this.m_emit_frame;
+							// true_frame and t are computed but never read in this layer.
+							float true_frame = frame % this.m_plug.frame_num;
+							float t = true_frame / this.m_plug.frame_num;
+							float frame_span = -this.m_emit_frame;
 							// A particle whose emission time lies more than a lifetime in the past
 							// would already be dead, so no slot is taken. The timer still
 							// advances.
-							if (num6 <= 40f)
+							if (frame_span <= 40f)
 							{
 								Ptcl ptcl = null;
-								int num7 = this.m_find_x;
-								int num8 = this.m_find_y;
+								int cur_x = this.m_find_x;
+								int cur_y = this.m_find_y;
 								// Scans at most 16 slots, starting just after the last slot handed
 								// out. When all 16 are busy, no particle is emitted.
 								int i = 16;
 								while (i > 0)
 								{
-									Block block = this.m_blocks[num8];
-									while (num7 < 16)
+									Block block = this.m_blocks[cur_y];
+									while (cur_x < 16)
 									{
-										if (block.ptcls[num7].frame == float.MaxValue)
+										if (block.ptcls[cur_x].frame == float.MaxValue)
 										{
-											Ptcl ptcl2 = block.ptcls[num7];
+											Ptcl slot = block.ptcls[cur_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = num7 + 1;
-											this.m_find_y = num8;
-											ptcl = ptcl2;
+											this.m_find_x = cur_x + 1;
+											this.m_find_y = cur_y;
+											ptcl = slot;
 											i = 0;
 											break;
 										}
-										num7++;
+										cur_x++;
 										i--;
 									}
-									num7 = 0;
-									if (++num8 >= 1)
+									cur_x = 0;
+									if (++cur_y >= 1)
 									{
-										num8 = 0;
+										cur_y = 0;
 									}
 								}
-								this.m_find_x = num7;
-								this.m_find_y = num8;
+								this.m_find_x = cur_x;
+								this.m_find_y = cur_y;
 								if (ptcl != null)
 								{
 									// A negative frame marks how late the particle was born within
 									// this step. CalcPtcl turns it positive on its first update
 									// instead of adding elapsed_frame.
-									ptcl.frame = -num6;
-									ptcl.init_pos = position;
+									ptcl.frame = -frame_span;
+									ptcl.init_pos = emit_pos;
 									ptcl.pos.x = (ptcl.pos.y = (ptcl.pos.z = 0f));
 									ptcl.speed.x = 1f;
 									ptcl.speed.y = 0f;
@@ -178,25 +178,25 @@ namespace eel
 		private void CalcPtcl(float elapsed_frame)
 		{
 			UnityEngine.Vector3 emit_pos = default(UnityEngine.Vector3);
-			UnityEngine.Vector3 cam_pos = default(UnityEngine.Vector3);
+			UnityEngine.Vector3 pos = default(UnityEngine.Vector3);
 			UnityEngine.Vector3 emit_scale = default(UnityEngine.Vector3);
-			UnityEngine.Vector3 axis_x = default(UnityEngine.Vector3);
-			UnityEngine.Vector3 axis_y = default(UnityEngine.Vector3);
-			UnityEngine.Quaternion quaternion = default(UnityEngine.Quaternion);
-			rhyme.rymMatrix3x3 rymMatrix3x;
-			bool tRS = this.GetTRS(out emit_pos, out quaternion, out emit_scale, out rymMatrix3x, out cam_pos, out axis_x, out axis_y);
-			bool flag = elapsed_frame > 0f;
+			UnityEngine.Vector3 w1 = default(UnityEngine.Vector3);
+			UnityEngine.Vector3 w2 = default(UnityEngine.Vector3);
+			UnityEngine.Quaternion rot = default(UnityEngine.Quaternion);
+			rhyme.rymMatrix3x3 rot_mtx;
+			bool trs = this.GetTRS(out emit_pos, out rot, out emit_scale, out rot_mtx, out pos, out w1, out w2);
+			bool frame_progress = elapsed_frame > 0f;
 			UnityEngine.Color real_color = this.m_plug.real_color;
 			UnityEngine.Color color = default(UnityEngine.Color);
 			this.m_update_color = true;
 			color.r = real_color.r;
 			color.g = real_color.g;
 			color.b = real_color.b;
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
-			UnityEngine.Vector3 a = new UnityEngine.Vector3(1f, 0f, 0f);
-			UnityEngine.Vector3 a2 = new UnityEngine.Vector3(0f, 1f, 0f);
-			UnityEngine.Vector3 scale = new UnityEngine.Vector3(1f, 1f, 1f);
-			UnityEngine.Vector2[] array = this.m_uvs;
+			bool update_color = this.m_plug.update_color || this.m_update_color;
+			UnityEngine.Vector3 axis_x = new UnityEngine.Vector3(1f, 0f, 0f);
+			UnityEngine.Vector3 axis_y = new UnityEngine.Vector3(0f, 1f, 0f);
+			UnityEngine.Vector3 size = new UnityEngine.Vector3(1f, 1f, 1f);
+			UnityEngine.Vector2[] uvs = this.m_uvs;
 			UnityEngine.Color[] colors = this.m_colors;
 			Block[] blocks = this.m_blocks;
 			foreach (Block block in blocks)
@@ -207,7 +207,7 @@ namespace eel
 				}
 				if (block.use_count > 0)
 				{
-					int num = block.use_count;
+					int use_count = block.use_count;
 					for (int j = 15; j >= 0; j--)
 					{
 						Ptcl ptcl = block.ptcls[j];
@@ -216,20 +216,20 @@ namespace eel
 							// Each particle owns four consecutive vertices, so slot j starts at
 							// idx_top + 4*j.
 							int offset = block.idx_top + (j << 2);
-							float num4;
-							float num3;
-							float num9;
-							if (flag)
+							float step;
+							float t;
+							float true_frame;
+							if (frame_progress)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									num4 = elapsed_frame;
-									ptcl.frame += num4;
+									step = elapsed_frame;
+									ptcl.frame += step;
 								}
 								else
 								{
-									num4 = -ptcl.frame;
-									ptcl.frame = num4;
+									step = -ptcl.frame;
+									ptcl.frame = step;
 								}
 								if (ptcl.frame > 40f)
 								{
@@ -237,9 +237,9 @@ namespace eel
 									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									// num counts the live particles left in this block, so the
-									// scan stops once all of them are handled.
-									if (--num == 0)
+									// use_count counts the live particles left in this block, so
+									// the scan stops once all of them are handled.
+									if (--use_count == 0)
 									{
 										break;
 									}
@@ -247,100 +247,100 @@ namespace eel
 								}
 								else
 								{
-									num9 = ptcl.frame;
-									num3 = num9 * 0.025f;
-									float num5 = 0f;
-									float num6 = num3;
-									if (num6 < 0.6f)
+									true_frame = ptcl.frame;
+									t = true_frame * 0.025f;
+									float speed = 0f;
+									float speed_u = t;
+									if (speed_u < 0.6f)
 									{
 										// Speed is 15 units per frame for the first 60% of life,
 										// then eases quadratically down to 1 at the end.
-										num6 *= 1.666667f;
-										num5 = 15f;
+										speed_u *= 1.666667f;
+										speed = 15f;
 									}
 									else
 									{
-										num6 = (num6 - 0.6f) * 2.5f;
-										num6 *= num6;
-										num5 = 15f + -14f * num6;
+										speed_u = (speed_u - 0.6f) * 2.5f;
+										speed_u *= speed_u;
+										speed = 15f + -14f * speed_u;
 									}
-									num4 = num5 * num4;
-									ptcl.pos.x += ptcl.speed.x * num4;
-									ptcl.pos.y += ptcl.speed.y * num4;
-									ptcl.pos.z += ptcl.speed.z * num4;
+									step = speed * step;
+									ptcl.pos.x += ptcl.speed.x * step;
+									ptcl.pos.y += ptcl.speed.y * step;
+									ptcl.pos.z += ptcl.speed.z * step;
 								}
 							}
 							else
 							{
-								num9 = ptcl.frame;
-								num3 = num9 * 0.025f;
+								true_frame = ptcl.frame;
+								t = true_frame * 0.025f;
 							}
-							UnityEngine.Vector3 vec = a;
-							UnityEngine.Vector3 vec2 = a2;
-							float num10 = 0f;
-							float num7 = num3;
-							if (num7 < 0.6f)
+							UnityEngine.Vector3 right = axis_x;
+							UnityEngine.Vector3 up = axis_y;
+							float scale_x = 0f;
+							float scale_u = t;
+							if (scale_u < 0.6f)
 							{
-								num7 *= 1.666667f;
-								num10 = 1f + 0f * num7;
+								scale_u *= 1.666667f;
+								scale_x = 1f + 0f * scale_u;
 							}
 							else
 							{
-								num7 = (num7 - 0.6f) * 2.5f;
-								num7 *= num7;
+								scale_u = (scale_u - 0.6f) * 2.5f;
+								scale_u *= scale_u;
 								// Width holds at 60 and then shrinks quadratically to 5% by the
 								// end of life. Height stays at 45.
-								num10 = 1f + -0.95f * num7;
+								scale_x = 1f + -0.95f * scale_u;
 							}
-							scale.x = 60f * num10;
-							scale.y = 45f;
-							float a3 = 0f;
-							float num8 = num3;
-							if (num8 < 0.7f)
+							size.x = 60f * scale_x;
+							size.y = 45f;
+							float alpha = 0f;
+							float alpha_u = t;
+							if (alpha_u < 0.7f)
 							{
-								num8 *= 1.428571f;
-								num8 *= num8;
-								a3 = 0.753425f + 0f * num8;
+								alpha_u *= 1.428571f;
+								alpha_u *= alpha_u;
+								alpha = 0.753425f + 0f * alpha_u;
 							}
 							else
 							{
-								num8 = (num8 - 0.7f) * 3.333333f;
+								alpha_u = (alpha_u - 0.7f) * 3.333333f;
 								// Alpha holds at 0.753425 until 70% of life, then fades out along
 								// an ease-out curve, reaching 0 at frame 40.
-								num8 = -num8 * (num8 - 2f);
-								a3 = 0.753425f + -0.753425f * num8;
+								alpha_u = -alpha_u * (alpha_u - 2f);
+								alpha = 0.753425f + -0.753425f * alpha_u;
 							}
-							color.a = real_color.a * a3;
-							if (tRS)
+							color.a = real_color.a * alpha;
+							if (trs)
 							{
-								cam_pos.x = ptcl.pos.x * emit_scale.x;
-								cam_pos.y = ptcl.pos.y * emit_scale.y;
-								cam_pos.z = ptcl.pos.z * emit_scale.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
-								cam_pos = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out cam_pos, ref cam_pos);
-							base.Rot2Vec(ref vec, ref vec2, ref rymMatrix3x);
-							cam_pos.x += emit_pos.x;
-							cam_pos.y += emit_pos.y;
-							cam_pos.z += emit_pos.z;
+							rot_mtx.GetRotate(out pos, ref pos);
+							base.Rot2Vec(ref right, ref up, ref rot_mtx);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
 							// This undoes the add just above, so the position stays relative to
 							// the emitter.
-							cam_pos.x -= emit_pos.x;
-							cam_pos.y -= emit_pos.y;
-							cam_pos.z -= emit_pos.z;
-							float num11 = scale.x * emit_scale.x;
-							float num12 = scale.y * emit_scale.y;
-							vec.x *= num11;
-							vec.y *= num11;
-							vec.z *= num11;
-							vec2.x *= num12;
-							vec2.y *= num12;
-							vec2.z *= num12;
-							base.SetVtxPos(offset, ref cam_pos, ref vec, ref vec2);
-							if (flag2)
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = size.x * emit_scale.x;
+							float height = size.y * emit_scale.y;
+							right.x *= width;
+							right.y *= width;
+							right.z *= width;
+							up.x *= height;
+							up.y *= height;
+							up.z *= height;
+							base.SetVtxPos(offset, ref pos, ref right, ref up);
+							if (update_color)
 							{
 								rhyme.rymFXParticle2Base.SetVtxColor(colors, offset, ref color);
 							}
@@ -348,7 +348,7 @@ namespace eel
 							{
 								rhyme.rymFXParticle2Base.SetVtxAlpha(colors, offset, ref color);
 							}
-							if (--num == 0)
+							if (--use_count == 0)
 							{
 								break;
 							}

@@ -60,69 +60,68 @@ namespace eel {
 		}
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag && base.CanEmit())
+			float frame = cur_frame - this.m_plug.start;
+			bool is_enable = this.m_plug.IsEnable(cur_frame);
+			if (is_enable && base.CanEmit())
 			{
 				this.m_emit_frame -= elapsed_frame;
 				if (this.m_emit_frame <= 0f)
 				{
-					Vector3 position = this.m_plug.transform.position;
+					Vector3 emit_pos = this.m_plug.transform.position;
 					// Catches up on every emit interval missed in a long frame, but m_emit_count
 					// caps the total at one particle.
 					for (; this.m_emit_frame <= 0f; this.m_emit_frame += 120f)
 					{
-						float num2 = num;
-						float num3 = num2 / this.m_plug.frame_num;
+						float t = frame / this.m_plug.frame_num;
 							// How many frames ago this emission was due; it is stored negated so
 							// the first update starts the particle that far into its life.
-							float num4 = -this.m_emit_frame;
-							if (num4 <= 120)
+							float frame_span = -this.m_emit_frame;
+							if (frame_span <= 120)
 							{
 								if ( m_emit_count < 1 )
 								{ 
 								this.m_emit_count++;
 								EeL_btl_warning_01p6.Ptcl ptcl = null;
-								int x = this.m_find_x;
-								int num5 = this.m_find_y;
+								int cur_x = this.m_find_x;
+								int cur_y = this.m_find_y;
 								int j = 16;
 								// Scans at most sixteen slots starting after the last one taken;
 								// if all are busy the emission is skipped.
 								while (j > 0)
 								{
-									EeL_btl_warning_01p6.Block block = this.m_blocks[num5];
-									while (x < 16)
+									EeL_btl_warning_01p6.Block block = this.m_blocks[cur_y];
+									while (cur_x < 16)
 									{
-										if (block.ptcls[x].frame == 3.402823E+38f)
+										if (block.ptcls[cur_x].frame == 3.402823E+38f)
 										{
-											ptcl = block.ptcls[x];
+											ptcl = block.ptcls[cur_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = x + 1;
-											this.m_find_y = num5;
+											this.m_find_x = cur_x + 1;
+											this.m_find_y = cur_y;
 											j = 0;
 											break;
 										}
-										x++;
+										cur_x++;
 										j--;
 									}
-									x = 0;
-									if(++num5>= 1)
+									cur_x = 0;
+									if(++cur_y>= 1)
 									{
-										num5 = 0;
+										cur_y = 0;
 									}
 									
 								}
-								this.m_find_x = x;
-								this.m_find_y = num5;
+								this.m_find_x = cur_x;
+								this.m_find_y = cur_y;
 								if (ptcl == null)
 								{
 									continue;
 								}
 								// A negative frame flags a newly emitted particle; the updater
 								// flips it positive instead of adding elapsed time.
-								ptcl.frame = -num4;
-								ptcl.init_pos = position;
+								ptcl.frame = -frame_span;
+								ptcl.init_pos = emit_pos;
 								ptcl.pos.x = (ptcl.pos.y = ptcl.pos.z = 0f);
 							
 							}
@@ -135,28 +134,28 @@ namespace eel {
 		
 		private void P(float elapsed_frame)
 		{
-			Vector3 t;
-			Vector3 s;
-			Quaternion rs;
-			rymMatrix3x3 m;
-			Vector3 v;
-			Vector3 top;
+			Vector3 emit_pos;
+			Vector3 scale;
+			Quaternion emit_rot;
+			rymMatrix3x3 rot_mtx;
+			Vector3 pos;
+			Vector3 right;
 			Vector3 up;
-			bool trs = base.GetTRS(out t, out rs, out s, out m, out v, out top, out up);
-			bool flag = elapsed_frame > 0f;
+			bool trs = base.GetTRS(out emit_pos, out emit_rot, out scale, out rot_mtx, out pos, out right, out up);
+			bool frame_progress = elapsed_frame > 0f;
 			Color emit_color = new Color(this.m_plug.real_color.r, this.m_plug.real_color.g, this.m_plug.real_color.b, this.m_plug.real_color.a);
-			bool flag2 = this.m_plug.update_color || this.m_update_color;
-			Quaternion rot2;
-			rot2 = new Quaternion();
-			Vector3 scale = new Vector3(32f, 32f, 1f);
-			scale.x *= s.x;
-			scale.y *= s.y;
-			scale.z *= s.z;
+			bool update_color = this.m_plug.update_color || this.m_update_color;
+			Quaternion spin_rot;
+			spin_rot = new Quaternion();
+			Vector3 size = new Vector3(32f, 32f, 1f);
+			size.x *= scale.x;
+			size.y *= scale.y;
+			size.z *= scale.z;
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
 			int j = 0;
-			int num = this.m_blocks.Length;
-			while(j < num)
+			int block_num = this.m_blocks.Length;
+			while(j < block_num)
 			{
 				EeL_btl_warning_01p6.Block block = this.m_blocks[j];
 				if (block == null)
@@ -165,7 +164,7 @@ namespace eel {
 				}
 				if (block.use_count > 0)
 				{
-					int num2 = block.use_count;
+					int use_count = block.use_count;
 					// Walks slots from the top and stops once use_count live ones are handled, so
 					// empty upper slots cost little.
 					for (int i = 15; i >= 0; i--)
@@ -175,18 +174,18 @@ namespace eel {
 						{
 							int vertex_no = block.idx_top + (i << 2);
 							float elapsed_r;
-							if (flag)
+							if (frame_progress)
 							{
-								float num3;
+								float add_frame;
 								if (ptcl.frame >= 0f)
 								{
-									num3 = elapsed_frame;
-									ptcl.frame += num3;
+									add_frame = elapsed_frame;
+									ptcl.frame += add_frame;
 								}
 								else
 								{
-									num3 = -ptcl.frame;
-									ptcl.frame = num3;
+									add_frame = -ptcl.frame;
+									ptcl.frame = add_frame;
 								}
 								// Past 120 frames the quad is collapsed and the slot freed for
 								// reuse.
@@ -196,60 +195,57 @@ namespace eel {
 									ptcl.frame = 3.402823E+38f;
 									block.use_count--;
 									this.m_active_num--;
-									if ((num2-=1) == 0)
+									if ((use_count-=1) == 0)
 									{
 										break;
 									}
 									continue;
 								}
-								float frame = ptcl.frame;
 								// 0.008333 is about 1/120, so elapsed_r runs from 0 to 1 over the
 								// lifetime.
-								elapsed_r = frame * 0.008333f;
+								elapsed_r = ptcl.frame * 0.008333f;
 							}
 							else
 							{
-								float frame2 = ptcl.frame;
-								elapsed_r = frame2 * 0.008333f;
+								elapsed_r = ptcl.frame * 0.008333f;
 							}
-							float num4;
-							float num5 = elapsed_r;
+							float angle;
 							// 4*pi times the normalised age gives two full turns, e.g. 2*pi at
 							// frame 60.
-							num4 = 12.566371f * num5;
-							rymUtil.QuaternionZXY(out rot2, 0f, 0f, num4);
+							angle = 12.566371f * elapsed_r;
+							rymUtil.QuaternionZXY(out spin_rot, 0f, 0f, angle);
 							if (trs)
 							{
-								v.x = ptcl.pos.x * s.x;
-								v.y = ptcl.pos.y * s.y;
-								v.z = ptcl.pos.z * s.z;
+								pos.x = ptcl.pos.x * scale.x;
+								pos.y = ptcl.pos.y * scale.y;
+								pos.z = ptcl.pos.z * scale.z;
 							}
 							else
 							{
-								v = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							// The translation is added and then taken away around Rot2VecBB, so v
-							// stays relative to t.
-							m.GetRotate(out v, ref v);
-							v.x += t.x;
-							v.y += t.y;
-							v.z += t.z;
-							base.Rot2VecBB(out top, out up, ref rot2);
-							v.x -= t.x;
-							v.y -= t.y;
-							v.z -= t.z;
-							top.x *= scale.x;
-							top.y *= scale.x;
-							top.z *= scale.x;
-							up.x *= scale.y;
-							up.y *= scale.y;
-							up.z *= scale.y;
-							base.SetVtxPos(vertex_no, ref v, ref top, ref up);
-							if (flag2)
+							// The translation is added and then taken away around Rot2VecBB, so pos
+							// stays relative to emit_pos.
+							rot_mtx.GetRotate(out pos, ref pos);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							base.Rot2VecBB(out right, out up, ref spin_rot);
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							right.x *= size.x;
+							right.y *= size.x;
+							right.z *= size.x;
+							up.x *= size.y;
+							up.y *= size.y;
+							up.z *= size.y;
+							base.SetVtxPos(vertex_no, ref pos, ref right, ref up);
+							if (update_color)
 							{
 								EeL_btl_warning_01p6.SetVtxColor(colors, vertex_no, ref emit_color);
 							}
-							if ((num2-=1) == 0)
+							if ((use_count-=1) == 0)
 							{
 								break;
 							}
