@@ -135,7 +135,7 @@ namespace eel {
       Set(elapsed_frame);
     }
     private void Set(float elapsed_frame) {
-      Vector3 wk_base_scl, init_scl; bool flg_scl = GetTRS(out wk_base_scl, out _, out init_scl, out _, out _, out _, out _);
+      Vector3 emit_pos, emit_scl; bool flg_scl = GetTRS(out emit_pos, out _, out emit_scl, out _, out _, out _, out _);
       bool flg_plus = elapsed_frame > 0.0f;
 
       var uv_u_min = new Vector2(0.0f, 0.0f);
@@ -261,22 +261,22 @@ namespace eel {
 
           Vector3 pos;
           if(flg_scl) {
-            pos.x = ptcl.pos.x * init_scl.x;
-            pos.y = ptcl.pos.y * init_scl.y;
-            pos.z = ptcl.pos.z * init_scl.z;
+            pos.x = ptcl.pos.x * emit_scl.x;
+            pos.y = ptcl.pos.y * emit_scl.y;
+            pos.z = ptcl.pos.z * emit_scl.z;
           } else
             pos = ptcl.pos;
           ptcl.init_rot.GetRotate(out pos, ref pos);
           pos.x += ptcl.init_pos.x;
           pos.y += ptcl.init_pos.y;
           pos.z += ptcl.init_pos.z;
-          pos.x -= wk_base_scl.x;
-          pos.y -= wk_base_scl.y;
-          pos.z -= wk_base_scl.z;
+          pos.x -= emit_pos.x;
+          pos.y -= emit_pos.y;
+          pos.z -= emit_pos.z;
 
           {
-            float wkx = wk_scl.x * init_scl.x;
-            float wky = wk_scl.y * init_scl.y;
+            float wkx = wk_scl.x * emit_scl.x;
+            float wky = wk_scl.y * emit_scl.y;
             wk_dir0.x *= wkx;
             wk_dir0.y *= wkx;
             wk_dir0.z *= wkx;

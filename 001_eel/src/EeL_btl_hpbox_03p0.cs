@@ -135,7 +135,7 @@ internal class EeL_btl_hpbox_03p0 : rhyme.rymFXParticle2Base {
 
 		UnityEngine.Quaternion	rot;
 		rhyme.rymMatrix3x3	mtx;
-		bool	is_irot = GetTRS( out offset, out rot, out scale, out mtx, out wpos, out vx, out vy );
+		bool	is_scaled = GetTRS( out offset, out rot, out scale, out mtx, out wpos, out vx, out vy );
 
 		bool	is_update = (elapsed_frame > 0);
 
@@ -229,7 +229,7 @@ internal class EeL_btl_hpbox_03p0 : rhyme.rymFXParticle2Base {
 						uvb.x = uvb.x + x;
 					}
 
-					if ( is_irot ) {
+					if ( is_scaled ) {
 						wpos.x = ptcl.pos.x * scale.x;
 						wpos.y = ptcl.pos.y * scale.y;
 						wpos.z = ptcl.pos.z * scale.z;

@@ -245,33 +245,33 @@ namespace eel
 
             UnityEngine.Vector3 mesh_pos;
 
-            UnityEngine.Vector3 origin;
+            UnityEngine.Vector3 pos;
             UnityEngine.Vector3 scale;
             UnityEngine.Quaternion mesh_rot;
             rhyme.rymMatrix3x3 m3;
 
-            UnityEngine.Vector3 pos;
+            UnityEngine.Vector3 parent_pos;
             UnityEngine.Vector3 v_bb_x;
             UnityEngine.Vector3 v_bb_y;
 
-            bool is_psm;
-            // is_psm chooses whether particle offsets are scaled by the plug scale before
+            bool is_scaled;
+            // is_scaled chooses whether particle offsets are scaled by the plug scale before
             // rotation.
-            is_psm = GetTRS_C(out pos, out mesh_pos, out mesh_rot, out scale, out m3, out origin, out v_bb_x, out v_bb_y);
+            is_scaled = GetTRS_C(out parent_pos, out mesh_pos, out mesh_rot, out scale, out m3, out pos, out v_bb_x, out v_bb_y);
 
             // update_frameのときだけ処理する???
             bool target_update_frame = (elapsed_frame > 0);
 
             UnityEngine.Color color = m_p2child_plug.color;
-            UnityEngine.Color color2 = new UnityEngine.Color();
+            UnityEngine.Color vtx_color = new UnityEngine.Color();
             m_update_color = true;
 
-            color2.r = color.r;
-            color2.a = color.a;
+            vtx_color.r = color.r;
+            vtx_color.a = color.a;
 
-            UnityEngine.Quaternion rot2 = new UnityEngine.Quaternion();
+            UnityEngine.Quaternion ptcl_rot = new UnityEngine.Quaternion();
 
-            UnityEngine.Vector3 scale2 = new UnityEngine.Vector3(1.0f, 1.0f, 1.0f);
+            UnityEngine.Vector3 size = new UnityEngine.Vector3(1.0f, 1.0f, 1.0f);
 
             rhyme.rymFXObject sample = m_p2child_work.sample;
             int vtx_pi = sample.m_child_pi;
@@ -343,7 +343,7 @@ namespace eel
                                 frame_ratio = total_cur_frame / p.life;
                             }
 
-                            rot2 = p.rot;
+                            ptcl_rot = p.rot;
 
                             float s0, s1;
                             float t2 = frame_ratio;
@@ -353,51 +353,51 @@ namespace eel
                             s0 = 1.0f + ((0.2f - 1.0f) / 1.0f) * t2;
                             s1 = 1.0f + ((0.2f - 1.0f) / 1.0f) * t2;
 
-                            scale2.x = 0.25f * s0;
-                            scale2.y = 0.25f * s1;
+                            size.x = 0.25f * s0;
+                            size.y = 0.25f * s1;
 
                             float t3 = frame_ratio;
                             // Green runs 0.879 to 0.753 and blue 0.503 to 0.252 of the plug colour
                             // over the life, while red and alpha stay fixed.
                             float factor_g = 0.878669f + -0.125244f * t3;
                             float factor_b = 0.502935f + -0.250489f * t3;
-                            color2.g = color.g * factor_g;
-                            color2.b = color.b * factor_b;
+                            vtx_color.g = color.g * factor_g;
+                            vtx_color.b = color.b * factor_b;
 
-                            if (is_psm)
+                            if (is_scaled)
                             {
-                                origin.x = p.pos.x * scale.x;
-                                origin.y = p.pos.y * scale.y;
-                                origin.z = p.pos.z * scale.z;
+                                pos.x = p.pos.x * scale.x;
+                                pos.y = p.pos.y * scale.y;
+                                pos.z = p.pos.z * scale.z;
                             }
                             else
                             {
-                                origin = p.pos;
+                                pos = p.pos;
                             }
 
-                            m3.GetRotate(out origin, ref origin);
+                            m3.GetRotate(out pos, ref pos);
 
-                            origin.x += p.init_pos.x;
-                            origin.y += p.init_pos.y;
-                            origin.z += p.init_pos.z;
+                            pos.x += p.init_pos.x;
+                            pos.y += p.init_pos.y;
+                            pos.z += p.init_pos.z;
 
                             // 放物線的な動き
                             float ptcl_cur_frame0 = p.frame;
                             // Sum of 1..f of frame counts, so the gravity offset grows like a
                             // dropped object per frame.
                             float f0 = 0.5f * ptcl_cur_frame0 * (ptcl_cur_frame0 + 1);
-                            origin.x += f0 * p.fv0.x * scale.x;
-                            origin.y += f0 * p.fv0.y * scale.y;
-                            origin.z += f0 * p.fv0.z * scale.z;
+                            pos.x += f0 * p.fv0.x * scale.x;
+                            pos.y += f0 * p.fv0.y * scale.y;
+                            pos.z += f0 * p.fv0.z * scale.z;
 
-                            Rot2VecBB(out v_bb_x, out v_bb_y, ref rot2);
+                            Rot2VecBB(out v_bb_x, out v_bb_y, ref ptcl_rot);
                             //. mesh partを原点にするには、view_mtx適用分(カメラの移動分)
-                            origin.x -= mesh_pos.x;
-                            origin.y -= mesh_pos.y;
-                            origin.z -= mesh_pos.z;
+                            pos.x -= mesh_pos.x;
+                            pos.y -= mesh_pos.y;
+                            pos.z -= mesh_pos.z;
 
-                            float sx = scale2.x * scale.x;
-                            float sy = scale2.y * scale.y;
+                            float sx = size.x * scale.x;
+                            float sy = size.y * scale.y;
                             v_bb_x.x *= sx;
                             v_bb_x.y *= sx;
                             v_bb_x.z *= sx;
@@ -405,8 +405,8 @@ namespace eel
                             v_bb_y.y *= sy;
                             v_bb_y.z *= sy;
 
-                            SetVtxPos_C(vtx_pi, ref origin, ref v_bb_x, ref v_bb_y, ref uvs, ref colors);
-                            rhyme.rymFXParticle2Base.SetVtxColor(colors, vtx_pi, ref color2);
+                            SetVtxPos_C(vtx_pi, ref pos, ref v_bb_x, ref v_bb_y, ref uvs, ref colors);
+                            rhyme.rymFXParticle2Base.SetVtxColor(colors, vtx_pi, ref vtx_color);
 
                             // Four vertices per particle, packed one after another rather than
                             // tied to the slot index.

@@ -170,7 +170,7 @@ namespace eel
         {
             UnityEngine.Vector3 mesh_pos;
 
-            UnityEngine.Vector3 origin;
+            UnityEngine.Vector3 pos;
             UnityEngine.Vector3 scale;
             UnityEngine.Quaternion rot;
             rhyme.rymMatrix3x3 m3;
@@ -178,21 +178,21 @@ namespace eel
             UnityEngine.Vector3 v_bb_x;
             UnityEngine.Vector3 v_bb_y;
 
-            bool is_psm;
-            is_psm = GetTRS(out mesh_pos, out rot, out scale, out m3, out origin, out v_bb_x, out v_bb_y);
+            bool is_scaled;
+            is_scaled = GetTRS(out mesh_pos, out rot, out scale, out m3, out pos, out v_bb_x, out v_bb_y);
 
             // update_frameのときだけ処理する???
             bool target_update_frame = (elapsed_frame > 0);
 
             UnityEngine.Color color = m_plug.real_color;
-            UnityEngine.Color color2 = new UnityEngine.Color();
+            UnityEngine.Color vtx_color = new UnityEngine.Color();
             m_update_color = true;
 
-            color2.r = color.r;
-            color2.a = color.a;
+            vtx_color.r = color.r;
+            vtx_color.a = color.a;
 
-            UnityEngine.Quaternion rot2 = new UnityEngine.Quaternion();
-            UnityEngine.Vector3 scale2 = new UnityEngine.Vector3(1.0f, 1.0f, 1.0f);
+            UnityEngine.Quaternion ptcl_rot = new UnityEngine.Quaternion();
+            UnityEngine.Vector3 size = new UnityEngine.Vector3(1.0f, 1.0f, 1.0f);
 
             UnityEngine.Vector2[] uvs = m_uvs;
             UnityEngine.Color[] colors = m_colors;
@@ -250,49 +250,49 @@ namespace eel
                                 frame_ratio = total_cur_frame * 0.166667f;  // 6分の1で0.0f~1.0fになる
                             }
 
-                            rot2 = p.rot;
+                            ptcl_rot = p.rot;
 
                             // Size grows linearly to 1.5 times at end of life; at frame 3 it is
                             // 1.25.
                             float s0 = 1.0f + 0.5f * frame_ratio;
                             float s1 = 1.0f + 0.5f * frame_ratio;
-                            scale2.x = p.scale_x * s0;
-                            scale2.y = p.scale_y * s1;
+                            size.x = p.scale_x * s0;
+                            size.y = p.scale_y * s1;
 
                             float fg, fb;
                             float f = frame_ratio;
                             fg = 0.878669f + -0.125244f * f;
                             fb = 0.502935f + -0.250489f * f;
-                            color2.g = color.g * fg;
-                            color2.b = color.b * fb;
+                            vtx_color.g = color.g * fg;
+                            vtx_color.b = color.b * fb;
 
-                            if (is_psm)
+                            if (is_scaled)
                             {
-                                origin.x = p.pos.x * scale.x;
-                                origin.y = p.pos.y * scale.y;
-                                origin.z = p.pos.z * scale.z;
+                                pos.x = p.pos.x * scale.x;
+                                pos.y = p.pos.y * scale.y;
+                                pos.z = p.pos.z * scale.z;
                             }
                             else
                             {
-                                origin = p.pos;
+                                pos = p.pos;
                             }
 
-                            m3.GetRotate(out origin, ref origin);
+                            m3.GetRotate(out pos, ref pos);
 
-                            // Adding mesh_pos and then subtracting it again below leaves the
-                            // origin as the rotated offset around the mesh position.
-                            origin.x += mesh_pos.x;
-                            origin.y += mesh_pos.y;
-                            origin.z += mesh_pos.z;
+                            // Adding mesh_pos and then subtracting it again below leaves pos as
+                            // the rotated offset around the mesh position.
+                            pos.x += mesh_pos.x;
+                            pos.y += mesh_pos.y;
+                            pos.z += mesh_pos.z;
 
-                            Rot2VecBB(out v_bb_x, out v_bb_y, ref rot2);
+                            Rot2VecBB(out v_bb_x, out v_bb_y, ref ptcl_rot);
                             //. mesh partを原点にするには、view_mtx適用分(カメラの移動分)
-                            origin.x -= mesh_pos.x;
-                            origin.y -= mesh_pos.y;
-                            origin.z -= mesh_pos.z;
+                            pos.x -= mesh_pos.x;
+                            pos.y -= mesh_pos.y;
+                            pos.z -= mesh_pos.z;
 
-                            float sx = scale2.x * scale.x;
-                            float sy = scale2.y * scale.y;
+                            float sx = size.x * scale.x;
+                            float sy = size.y * scale.y;
                             v_bb_x.x *= sx;
                             v_bb_x.y *= sx;
                             v_bb_x.z *= sx;
@@ -300,9 +300,9 @@ namespace eel
                             v_bb_y.y *= sy;
                             v_bb_y.z *= sy;
 
-                            SetVtxPos(vtx_i, ref origin, ref v_bb_x, ref v_bb_y);
+                            SetVtxPos(vtx_i, ref pos, ref v_bb_x, ref v_bb_y);
 
-                            SetVtxColor(colors, vtx_i, ref color2);
+                            SetVtxColor(colors, vtx_i, ref vtx_color);
 
                             if (--schedule == 0) break;
                         }

@@ -195,7 +195,7 @@ namespace eel
         {
             UnityEngine.Vector3 mesh_pos;
 
-            UnityEngine.Vector3 origin;
+            UnityEngine.Vector3 pos;
             UnityEngine.Vector3 scale;
             UnityEngine.Quaternion rot;
             rhyme.rymMatrix3x3 m3;
@@ -203,22 +203,22 @@ namespace eel
             UnityEngine.Vector3 v_bb_x;
             UnityEngine.Vector3 v_bb_y;
 
-            bool is_psm;
-            is_psm = GetTRS(out mesh_pos, out rot, out scale, out m3, out origin, out v_bb_x, out v_bb_y);
+            bool is_scaled;
+            is_scaled = GetTRS(out mesh_pos, out rot, out scale, out m3, out pos, out v_bb_x, out v_bb_y);
 
             // update_frameのときだけ処理する???
             bool target_update_frame = (elapsed_frame > 0);
 
             UnityEngine.Color color = m_plug.real_color;
-            UnityEngine.Color color2 = new UnityEngine.Color();
+            UnityEngine.Color vtx_color = new UnityEngine.Color();
             m_update_color = true;
 
-            color2.r = color.r;
-            color2.a = color.a;
+            vtx_color.r = color.r;
+            vtx_color.a = color.a;
 
-            UnityEngine.Quaternion rot2 = new UnityEngine.Quaternion();
+            UnityEngine.Quaternion ptcl_rot = new UnityEngine.Quaternion();
 
-            UnityEngine.Vector3 scale2 = new UnityEngine.Vector3(1.0f, 1.0f, 1.0f);
+            UnityEngine.Vector3 size = new UnityEngine.Vector3(1.0f, 1.0f, 1.0f);
 
             UnityEngine.Vector2[] uvs = m_uvs;
             UnityEngine.Color[] colors = m_colors;
@@ -288,7 +288,7 @@ namespace eel
                                 frame_ratio = total_cur_frame / p.life;
                             }
 
-                            rot2 = p.rot;
+                            ptcl_rot = p.rot;
 
                             float s0, s1;
                             float t2 = frame_ratio;
@@ -298,42 +298,42 @@ namespace eel
                             s0 = 1.0f + -0.8f * t2;
                             s1 = 1.0f + -0.8f * t2;
 
-                            scale2.x = .5f * s0;
-                            scale2.y = .5f * s1;
+                            size.x = .5f * s0;
+                            size.y = .5f * s1;
 
                             float t3 = frame_ratio;
-                            float t3_x = 0.878669f + -0.125244f * t3;
-                            float t3_y = 0.502935f + -0.250489f * t3;
-                            color2.g = color.g * t3_x;
-                            color2.b = color.b * t3_y;
+                            float factor_g = 0.878669f + -0.125244f * t3;
+                            float factor_b = 0.502935f + -0.250489f * t3;
+                            vtx_color.g = color.g * factor_g;
+                            vtx_color.b = color.b * factor_b;
 
-                            if (is_psm)
+                            if (is_scaled)
                             {
-                                origin.x = p.pos.x * scale.x;
-                                origin.y = p.pos.y * scale.y;
-                                origin.z = p.pos.z * scale.z;
+                                pos.x = p.pos.x * scale.x;
+                                pos.y = p.pos.y * scale.y;
+                                pos.z = p.pos.z * scale.z;
                             }
                             else
                             {
-                                origin = p.pos;
+                                pos = p.pos;
                             }
 
-                            m3.GetRotate(out origin, ref origin);
+                            m3.GetRotate(out pos, ref pos);
 
                             // Particles stay anchored at the world position captured at emission,
                             // not at the plug's current position.
-                            origin.x += p.init_pos.x;
-                            origin.y += p.init_pos.y;
-                            origin.z += p.init_pos.z;
+                            pos.x += p.init_pos.x;
+                            pos.y += p.init_pos.y;
+                            pos.z += p.init_pos.z;
 
-                            Rot2VecBB(out v_bb_x, out v_bb_y, ref rot2);
+                            Rot2VecBB(out v_bb_x, out v_bb_y, ref ptcl_rot);
                             //. mesh partを原点にするには、view_mtx適用分(カメラの移動分)
-                            origin.x -= mesh_pos.x;
-                            origin.y -= mesh_pos.y;
-                            origin.z -= mesh_pos.z;
+                            pos.x -= mesh_pos.x;
+                            pos.y -= mesh_pos.y;
+                            pos.z -= mesh_pos.z;
 
-                            float sx = scale2.x * scale.x;
-                            float sy = scale2.y * scale.y;
+                            float sx = size.x * scale.x;
+                            float sy = size.y * scale.y;
                             v_bb_x.x *= sx;
                             v_bb_x.y *= sx;
                             v_bb_x.z *= sx;
@@ -341,9 +341,9 @@ namespace eel
                             v_bb_y.y *= sy;
                             v_bb_y.z *= sy;
 
-                            SetVtxPos(vtx_i, ref origin, ref v_bb_x, ref v_bb_y);
+                            SetVtxPos(vtx_i, ref pos, ref v_bb_x, ref v_bb_y);
 
-                            SetVtxColor(colors, vtx_i, ref color2);
+                            SetVtxColor(colors, vtx_i, ref vtx_color);
 
                             if (--schedule == 0) break;
                         }

@@ -1,8 +1,5 @@
 using UnityEngine;
 using rhyme;
-using UnityPos = UnityEngine.Vector3;
-using UnityRot = UnityEngine.Quaternion;
-using UnityVal = System.Single;
 
 namespace eel {
 /// <summary>
@@ -68,8 +65,8 @@ internal class EeL_gacha_omen_01p1 : rymFXParticle2Base {
 		// m_max_ptcl_num is set to 24, although the blocks hold 32 slots.
 		this.m_max_ptcl_num = 24;
 
-		Vector2[] kVecs = { new Vector2(), new Vector2(), new Vector2(), new Vector2() };
-		this.InitMesh( 16*2,  new Color(1,1,1,1) * this.m_plug.real_color,  kVecs );
+		Vector2[] uvs = { new Vector2(), new Vector2(), new Vector2(), new Vector2() };
+		this.InitMesh( 16*2,  new Color(1,1,1,1) * this.m_plug.real_color,  uvs );
 
 		for(int i=0; i < 2; i++) {
 			// Block i starts at vertex i*64, so blocks never share vertices.
@@ -102,30 +99,30 @@ internal class EeL_gacha_omen_01p1 : rymFXParticle2Base {
 			// when elapsed_frame is large.
 			this.m_emit_frame -= elapsed_frame;
 			if( this.m_emit_frame <= 0 ) {
-				UnityPos emit_pos = this.m_plug.transform.position;
-				UnityRot emit_rot = this.m_plug.transform.rotation;  rymMatrix3x3 emit_mtx3 = new rymMatrix3x3();  emit_mtx3.FromQuaternion(ref emit_rot);
+				Vector3 emit_pos = this.m_plug.transform.position;
+				Quaternion emit_rot = this.m_plug.transform.rotation;  rymMatrix3x3 emit_mtx3 = new rymMatrix3x3();  emit_mtx3.FromQuaternion(ref emit_rot);
 
 				while(this.m_emit_frame <= 0) {
 					float cur_time  = frame;
-					float cur_alpha = cur_time/this.m_plug.frame_num;
+					float frame_ratio = cur_time/this.m_plug.frame_num;
 
 					//--------
-					float target = -this.m_emit_frame;
+					float ptcl_frame = -this.m_emit_frame;
 
 					//--------
 					float life = 32 + this.m_rand.GetFloatSymmetry(8);
 					//--------
-					if(target <= life) { // 発射時間外では省略
+					if(ptcl_frame <= life) { // 発射時間外では省略
 						//--------
 						Ptcl ptcl = null;
 						// The slot search resumes where the last one stopped and wraps across both
 						// blocks, checking 32 slots at most. If every slot is busy, ptcl stays
 						// null.
-						int block_x = base.m_find_x; int block_y = base.m_find_y;
+						int find_x = base.m_find_x; int find_y = base.m_find_y;
 						for(int i=32; i > 0; ) {
-							Block block = this.m_blocks[block_y];
+							Block block = this.m_blocks[find_y];
 
-							for(int j=block_x; j < 16; j++, i--) {
+							for(int j=find_x; j < 16; j++, i--) {
 								if(block.ptcls[j].frame == float.MaxValue) {
 									//--------
 									ptcl = block.ptcls[j];
@@ -133,28 +130,28 @@ internal class EeL_gacha_omen_01p1 : rymFXParticle2Base {
 									this.m_active_num++;
 									
 									base.m_find_x = j+1;
-									base.m_find_y = block_y;
+									base.m_find_y = find_y;
 
 									i = 0;
 									break;
 								}
 							}
 
-							block_x = 0;
-							if(++block_y >= 2) {
-								block_y = 0;
+							find_x = 0;
+							if(++find_y >= 2) {
+								find_y = 0;
 							}
 						}
 
-						base.m_find_x = block_x;
-						base.m_find_y = block_y;
+						base.m_find_x = find_x;
+						base.m_find_y = find_y;
 						
 						if(ptcl != null) {
 							//--------
 							ptcl.life = life;
 							// A negative frame means the sprite is not yet aged. The next update
 							// replaces it with the positive catch-up time.
-							ptcl.frame = -target;
+							ptcl.frame = -ptcl_frame;
 
 							ptcl.init_pos = emit_pos;
 							ptcl.init_rot = emit_mtx3;
@@ -205,22 +202,22 @@ internal class EeL_gacha_omen_01p1 : rymFXParticle2Base {
 					}
 					
 					//--------
-					float emit_num;
+					float emit_interval;
 					{
 						// Spawn interval grows from 1 frame at the start to 2 frames at mid-run,
 						// so spawning slows down. For example, at life fraction 0.25, (0.5)^2
 						// gives an interval of 1.25. An interval below 1 is clamped to 1, so this
 						// loop always ends.
-						float t = cur_alpha;
+						float t = frame_ratio;
 						if(t < 0.5f) {
 							t *= 2;
 							t = t*t;
-							emit_num = 1+t;
+							emit_interval = 1+t;
 						} else {
 							t = (t-0.5f)*2;
-							emit_num = 2;
+							emit_interval = 2;
 						}
-					}  this.m_emit_frame += (emit_num<1.0f) ? 1 : emit_num;
+					}  this.m_emit_frame += (emit_interval<1.0f) ? 1 : emit_interval;
 					//-------
 				}
 			}
@@ -230,29 +227,29 @@ internal class EeL_gacha_omen_01p1 : rymFXParticle2Base {
 		//▼update
 		{
 			//----
-			UnityPos obj_scale, obj_scale_abs;
-			rymMatrix3x3 obj_scale_mtx3; UnityPos frust_scale; UnityPos frust_init;   UnityRot num_rot;  
-			bool has_scale = this.GetTRS( out obj_scale, out num_rot, out obj_scale_abs,out obj_scale_mtx3, out frust_scale, out frust_init, out frust_scale );
+			Vector3 emit_pos, emit_scale;
+			rymMatrix3x3 emit_mtx3;   Quaternion emit_rot;  
+			bool has_scale = this.GetTRS( out emit_pos, out emit_rot, out emit_scale,out emit_mtx3, out _, out _, out _ );
 			//---
 			bool need_update = elapsed_frame > 0;
 			
 			//--------
-			Vector2 max_uv = new Vector2( 0.0f,0.0f );
-			Vector2 min_uv = new Vector2( 1.0f,1.0f );
+			Vector2 uv_min = new Vector2( 0.0f,0.0f );
+			Vector2 uv_max = new Vector2( 1.0f,1.0f );
 			Vector2 uv0 = new Vector2();
 			Vector2 uv1 = new Vector2();
 			//--------
 			Color real_color = this.m_plug.real_color;
-			Color kVertColor = new Color();
+			Color color = new Color();
 			// Colours are rewritten for every live sprite each update, so the colour buffer has to
 			// be flagged for upload.
 			this.m_update_color = true;
 			{
-				kVertColor.r = real_color.r;
-				kVertColor.a = real_color.a;
+				color.r = real_color.r;
+				color.a = real_color.a;
 			}
 
-			Quaternion kNumRot = new Quaternion();  Vector3 kNumScl = new Vector3(1,1,1);
+			Quaternion rot = new Quaternion();  Vector3 size = new Vector3(1,1,1);
 			Vector2[] uvs = this.m_uvs;
 			Color[]  colors = this.m_colors;
 			{
@@ -273,7 +270,7 @@ internal class EeL_gacha_omen_01p1 : rymFXParticle2Base {
 								int v_idx = block.idx_top + (i<<2); // i*4
 	
 								//--------
-								float cur_time;  float cur_alpha;
+								float cur_time;  float frame_ratio;
 								if(need_update) {
 									float subFrame;
 									// A sprite spawned this step advances only by its catch-up
@@ -298,12 +295,10 @@ internal class EeL_gacha_omen_01p1 : rymFXParticle2Base {
 									}
 
 									cur_time = ptcl.frame;
-									cur_alpha = cur_time/ptcl.life;
+									frame_ratio = cur_time/ptcl.life;
 
 									{
-										UnityVal w;
-										w = ptcl.w0;
-										subFrame = w * subFrame;
+										subFrame = ptcl.w0 * subFrame;
 										ptcl.pos.x+= ptcl.speed.x * subFrame;
 										ptcl.pos.y+= ptcl.speed.y * subFrame; 
 										ptcl.pos.z+= ptcl.speed.z * subFrame; 
@@ -311,51 +306,51 @@ internal class EeL_gacha_omen_01p1 : rymFXParticle2Base {
 
 								} else {
 									cur_time = ptcl.frame;
-									cur_alpha = cur_time/ptcl.life;
+									frame_ratio = cur_time/ptcl.life;
 								}
 
 								//--------
-								kNumRot = ptcl.rot;
+								rot = ptcl.rot;
 								{
-									UnityVal t = cur_alpha;
+									float t = frame_ratio;
 									// Ease-out curve -t(t-2), which runs from 0 to 1. Size shrinks
 									// from 1.2x to 1.0x base. At half life t is 0.75, so the
 									// factor is 1.05.
 									t = -t*(t-2);
-									kNumScl.x = ptcl.scale_x * (1.2f + -0.2f*t);
-									kNumScl.y = ptcl.scale_y * (1.2f + -0.2f*t);
+									size.x = ptcl.scale_x * (1.2f + -0.2f*t);
+									size.y = ptcl.scale_y * (1.2f + -0.2f*t);
 								}
 								
 								{
-									UnityVal t = cur_alpha;
+									float t = frame_ratio;
 									t = -t*(t-2);
 									
 									// Green fades to about 0.25 and blue fades to 0 as the eased
 									// time reaches 1.
-									UnityVal g = 1 + -0.747554f * t;
-									UnityVal b = 1 - t;
+									float g = 1 + -0.747554f * t;
+									float b = 1 - t;
 
-									kVertColor.g = real_color.g * g;  kVertColor.b = real_color.b * b;
+									color.g = real_color.g * g;  color.b = real_color.b * b;
 								}
 								
 								// Bits 16 and 17 mirror the quad in U and V independently, so
 								// sprites do not all look the same.
 								if( (ptcl.unique & 65536) == 0 ) {
-									uv0.x = max_uv.x;  uv1.x = min_uv.x;
+									uv0.x = uv_min.x;  uv1.x = uv_max.x;
 								} else {
-									uv0.x = min_uv.x;  uv1.x = max_uv.x;
+									uv0.x = uv_max.x;  uv1.x = uv_min.x;
 								}
 								
 								if( (ptcl.unique & 131072) == 0 ) {
-									uv0.y = max_uv.y;  uv1.y = min_uv.y;
+									uv0.y = uv_min.y;  uv1.y = uv_max.y;
 								} else {
-									uv0.y = min_uv.y;  uv1.y = max_uv.y;
+									uv0.y = uv_max.y;  uv1.y = uv_min.y;
 								}
 								
 								{
 									// Multiplying by 15.999 keeps the index within 0..15 even when
 									// the life fraction is exactly 1.
-									uint uv_idx = (uint)(15.999f * cur_alpha);
+									uint uv_idx = (uint)(15.999f * frame_ratio);
 									
 									if( (ptcl.unique & 65536) == 0 ) {
 										// The quarter-width cell is shifted into the corner
@@ -374,47 +369,47 @@ internal class EeL_gacha_omen_01p1 : rymFXParticle2Base {
 								}
 
 								//--------
-								UnityPos t_pos;  UnityPos t_rot0,t_rot1;
+								Vector3 pos;  Vector3 vx,vy;
 
 								if(has_scale) {
-									t_pos.x = ptcl.pos.x*obj_scale_abs.x;
-									t_pos.y = ptcl.pos.y*obj_scale_abs.y;
-									t_pos.z = ptcl.pos.z*obj_scale_abs.z;
+									pos.x = ptcl.pos.x*emit_scale.x;
+									pos.y = ptcl.pos.y*emit_scale.y;
+									pos.z = ptcl.pos.z*emit_scale.z;
 								} else {
-									t_pos = ptcl.pos;
+									pos = ptcl.pos;
 								}  
 								// The sprite's local offset is rotated by the emitter orientation
 								// captured at spawn, so a sprite keeps its path if the emitter
 								// turns later.
-								ptcl.init_rot.GetRotate( out t_pos, ref t_pos );
-								t_pos.x = t_pos.x + ptcl.init_pos.x;
-								t_pos.y = t_pos.y + ptcl.init_pos.y;
-								t_pos.z = t_pos.z + ptcl.init_pos.z;
+								ptcl.init_rot.GetRotate( out pos, ref pos );
+								pos.x = pos.x + ptcl.init_pos.x;
+								pos.y = pos.y + ptcl.init_pos.y;
+								pos.z = pos.z + ptcl.init_pos.z;
 
-								base.Rot2VecBB(  out t_rot0,out t_rot1,  ref kNumRot  );
-								t_pos.x = t_pos.x - obj_scale.x;
-								t_pos.y = t_pos.y - obj_scale.y;
-								t_pos.z = t_pos.z - obj_scale.z;
+								base.Rot2VecBB(  out vx,out vy,  ref rot  );
+								pos.x = pos.x - emit_pos.x;
+								pos.y = pos.y - emit_pos.y;
+								pos.z = pos.z - emit_pos.z;
 								
 								{
-									UnityVal v0_x = kNumScl.x * obj_scale_abs.x;
-									UnityVal v1_y = kNumScl.y * obj_scale_abs.y;
+									float width = size.x * emit_scale.x;
+									float height = size.y * emit_scale.y;
 									
-									t_rot0.x*=  v0_x;  
-									t_rot0.y*=  v0_x;  
-									t_rot0.z*=  v0_x;  
-									t_rot1.x*=  v1_y;  
-									t_rot1.y*=  v1_y;  
-									t_rot1.z*=  v1_y;  
+									vx.x*=  width;  
+									vx.y*=  width;  
+									vx.z*=  width;  
+									vy.x*=  height;  
+									vy.y*=  height;  
+									vy.z*=  height;  
 								}
 					
-								base.SetVtxPos(  v_idx,  ref t_pos,ref t_rot0,ref t_rot1  );
+								base.SetVtxPos(  v_idx,  ref pos,ref vx,ref vy  );
 
 								//--------
 								rymFXParticle2Base.SetVtxUV(  uvs, v_idx,  ref uv0,ref uv1  );
 
 								//--------
-								rymFXParticle2Base.SetVtxColor(  colors, v_idx,  ref kVertColor  );
+								rymFXParticle2Base.SetVtxColor(  colors, v_idx,  ref color  );
 								
 								//--------
 								if(--rest == 0) {

@@ -1,8 +1,5 @@
 using UnityEngine;
 using rhyme;
-using UnityPos = UnityEngine.Vector3;
-using UnityRot = UnityEngine.Quaternion;
-using UnityVal = System.Single;
 
 namespace eel {
 	/// <summary>
@@ -53,8 +50,8 @@ namespace eel {
 			// m_max_ptcl_num is set to 10, although one block of 16 slots is allocated.
 			this.m_max_ptcl_num = 10;
 	
-			Vector2[] kVecs = { new Vector2(), new Vector2(), new Vector2(), new Vector2() };
-			this.InitMesh( 16*1,  new Color(1,1,1,1) * this.m_plug.real_color,  kVecs );
+			Vector2[] uvs = { new Vector2(), new Vector2(), new Vector2(), new Vector2() };
+			this.InitMesh( 16*1,  new Color(1,1,1,1) * this.m_plug.real_color,  uvs );
 	
 			for(int i=0; i < 1; i++) {
 				this.m_blocks[i] = new Block( i*16*4 );
@@ -82,33 +79,33 @@ namespace eel {
 			if( need_active  &&  base.CanEmit() ) {
 				this.m_emit_frame -= elapsed_frame;
 				if( this.m_emit_frame <= 0 ) {
-					UnityPos emit_pos = this.m_plug.transform.position;
-					UnityRot emit_rot = this.m_plug.transform.rotation;  rymMatrix3x3 emit_mtx3 = new rymMatrix3x3();  emit_mtx3.FromQuaternion(ref emit_rot);
+					Vector3 emit_pos = this.m_plug.transform.position;
+					Quaternion emit_rot = this.m_plug.transform.rotation;  rymMatrix3x3 emit_mtx3 = new rymMatrix3x3();  emit_mtx3.FromQuaternion(ref emit_rot);
 					// A lossy scale within 1e-6 of 1 on every axis is marked by setting x to
 					// float.MaxValue, which skips the per-axis multiply later.
-					UnityPos emit_scale = this.m_plug.transform.lossyScale;  if( Mathf.Abs(1.0f-emit_scale.x) < 1E-6  &&  Mathf.Abs(1.0f-emit_scale.y) < 1E-6  &&  Mathf.Abs(1.0f-emit_scale.z) < 1E-6 ) emit_scale.x = float.MaxValue;
+					Vector3 emit_scale = this.m_plug.transform.lossyScale;  if( Mathf.Abs(1.0f-emit_scale.x) < 1E-6  &&  Mathf.Abs(1.0f-emit_scale.y) < 1E-6  &&  Mathf.Abs(1.0f-emit_scale.z) < 1E-6 ) emit_scale.x = float.MaxValue;
 				
 					// One spawn per frame of backlog: each pass adds one frame to the countdown.
 					for( ; this.m_emit_frame <= 0; this.m_emit_frame++) {
 						float cur_time  = frame;
-						float cur_alpha = cur_time/this.m_plug.frame_num;
+						float frame_ratio = cur_time/this.m_plug.frame_num;
 	
 						//--------
-						float target = -this.m_emit_frame;
+						float ptcl_frame = -this.m_emit_frame;
 					
 						//--------
 						float life = 30 + this.m_rand.GetFloatSymmetry(20);
 						//--------
-						if(target <= life) { // 発射時間外では省略
+						if(ptcl_frame <= life) { // 発射時間外では省略
 							//--------
 							Ptcl ptcl = null;
-							int block_x = base.m_find_x; int block_y = base.m_find_y;
+							int find_x = base.m_find_x; int find_y = base.m_find_y;
 							// Only one block exists here, so the search wraps around the same 16
 							// slots.
 							for(int i=16; i > 0; ) {
-								Block block = this.m_blocks[block_y];
+								Block block = this.m_blocks[find_y];
 	
-								for(int j=block_x; j < 16; j++, i--) {
+								for(int j=find_x; j < 16; j++, i--) {
 									if(block.ptcls[j].frame == float.MaxValue) {
 										//--------
 										ptcl = block.ptcls[j];
@@ -116,21 +113,21 @@ namespace eel {
 										this.m_active_num++;
 										
 										base.m_find_x = j+1;
-										base.m_find_y = block_y;
+										base.m_find_y = find_y;
 	
 										i = 0;
 										break;
 									}
 								}
 	
-								block_x = 0;
-								if(++block_y >= 1) {
-									block_y = 0;
+								find_x = 0;
+								if(++find_y >= 1) {
+									find_y = 0;
 								}
 							}
 	
-							base.m_find_x = block_x;
-							base.m_find_y = block_y;
+							base.m_find_x = find_x;
+							base.m_find_y = find_y;
 							
 							// When every slot is busy, this spawn is dropped and the loop moves on
 							// to the next one.
@@ -140,7 +137,7 @@ namespace eel {
 	
 							//--------
 							ptcl.life = life;
-							ptcl.frame = -target;
+							ptcl.frame = -ptcl_frame;
 	
 							ptcl.init_pos = emit_pos;
 							// Drift step of 0.001 along the emitter's local Y axis, captured at
@@ -196,23 +193,23 @@ namespace eel {
 			//▼update
 			{
 				//----
-				UnityPos obj_scale, obj_scale_abs;
-				rymMatrix3x3 obj_scale_mtx3; UnityPos frust_scale; UnityPos frust_init;   UnityRot num_rot;  
-				bool has_scale = this.GetTRS( out obj_scale, out num_rot, out obj_scale_abs,out obj_scale_mtx3, out frust_scale, out frust_init, out frust_scale );
+				Vector3 emit_pos, emit_scale;
+				rymMatrix3x3 emit_mtx3;   Quaternion emit_rot;  
+				bool has_scale = this.GetTRS( out emit_pos, out emit_rot, out emit_scale,out emit_mtx3, out _, out _, out _ );
 				//---
 				bool need_update = elapsed_frame > 0;
 					
 					//--------
-					Vector2 max_uv = new Vector2( 0.0f,0.0f );
-					Vector2 min_uv = new Vector2( 1.0f,1.0f );
+					Vector2 uv_min = new Vector2( 0.0f,0.0f );
+					Vector2 uv_max = new Vector2( 1.0f,1.0f );
 					Vector2 uv0 = new Vector2();
 					Vector2 uv1 = new Vector2();
 					//--------
 					Color real_color = this.m_plug.real_color;
-					Color kVertColor = new Color();
+					Color color = new Color();
 					this.m_update_color = true;
 
-					Quaternion kNumRot = new Quaternion();  Vector3 kNumScl = new Vector3(1,1,1);
+					Quaternion rot = new Quaternion();  Vector3 size = new Vector3(1,1,1);
 					Vector2[] uvs = this.m_uvs;
 					Color[]  colors = this.m_colors;
 					{
@@ -231,7 +228,7 @@ namespace eel {
 										int v_idx = block.idx_top + (i<<2); // i*4
 			
 										//--------
-										float cur_time;  float cur_alpha;
+										float cur_time;  float frame_ratio;
 										if(need_update) {
 											float subFrame;
 											if(ptcl.frame >= 0) {
@@ -252,12 +249,12 @@ namespace eel {
 											}
 
 											cur_time = ptcl.frame;
-											cur_alpha = cur_time/ptcl.life;
+											frame_ratio = cur_time/ptcl.life;
 
 											{
-												UnityVal w;
+												float w;
 												{
-													UnityVal t = cur_alpha;
+													float t = frame_ratio;
 													t = t*t;
 													// The multiplier is w0 at spawn and reaches w1 at
 													// death. Because it follows t squared, most of the
@@ -273,23 +270,23 @@ namespace eel {
 
 										} else {
 											cur_time = ptcl.frame;
-											cur_alpha = cur_time/ptcl.life;
+											frame_ratio = cur_time/ptcl.life;
 										}
 
 										//--------
-										kNumRot = ptcl.rot;
+										rot = ptcl.rot;
 										{
-											UnityVal t = cur_alpha;
+											float t = frame_ratio;
 											t = -t*(t-2);
 											// The eased scale grows to 1.5x base by the end of
 											// life.
-											kNumScl.x = ptcl.scale_x * (1 + 0.5f*t);
-											kNumScl.y = ptcl.scale_y * (1 + 0.5f*t);
+											size.x = ptcl.scale_x * (1 + 0.5f*t);
+											size.y = ptcl.scale_y * (1 + 0.5f*t);
 										}
 										
 										{
-											UnityVal t = cur_alpha;
-											UnityVal r,g,b;
+											float t = frame_ratio;
+											float r,g,b;
 											// Colour keys by life fraction: at 0 the colour starts
 											// at (1, 0.75, 0.50). At 0.2 it is about (1, 0.38,
 											// 0.25). At 0.4 it reaches 0.25 on every channel, then
@@ -311,14 +308,14 @@ namespace eel {
 												b  = 0.252446f + -0.252446f*t;
 											}
 											
-											kVertColor.r = real_color.r * r;
-											kVertColor.g = real_color.g * g;
-											kVertColor.b = real_color.b * b;
+											color.r = real_color.r * r;
+											color.g = real_color.g * g;
+											color.b = real_color.b * b;
 										}
 										
 										{
-											UnityVal t = cur_alpha;
-											UnityVal a;
+											float t = frame_ratio;
+											float a;
 											// Alpha holds at 1 until a quarter of life, then falls
 											// linearly to 0 at the end. The first two branches
 											// only rescale t and do not change alpha.
@@ -332,76 +329,76 @@ namespace eel {
 												t = (t - 0.25f)*1.333333f;
 												a = 1 + -1*t;
 											}
-											kVertColor.a = real_color.a * a;
+											color.a = real_color.a * a;
 
 										}
 
 										
 										if( (ptcl.unique & 65536) == 0 ) {
-											uv0.x = max_uv.x;  uv1.x = min_uv.x;
+											uv0.x = uv_min.x;  uv1.x = uv_max.x;
 										} else {
-											uv0.x = min_uv.x;  uv1.x = max_uv.x;
+											uv0.x = uv_max.x;  uv1.x = uv_min.x;
 										}
 										
 										if( (ptcl.unique & 131072) == 0 ) {
-											uv0.y = max_uv.y;  uv1.y = min_uv.y;
+											uv0.y = uv_min.y;  uv1.y = uv_max.y;
 										} else {
-											uv0.y = min_uv.y;  uv1.y = max_uv.y;
+											uv0.y = uv_max.y;  uv1.y = uv_min.y;
 										}
 										
 										//--------
-										UnityPos t_pos;  UnityPos t_rot0,t_rot1;
+										Vector3 pos;  Vector3 vx,vy;
 
 										if(has_scale) {
-											t_pos.x = ptcl.pos.x*obj_scale_abs.x;
-											t_pos.y = ptcl.pos.y*obj_scale_abs.y;
-											t_pos.z = ptcl.pos.z*obj_scale_abs.z;
+											pos.x = ptcl.pos.x*emit_scale.x;
+											pos.y = ptcl.pos.y*emit_scale.y;
+											pos.z = ptcl.pos.z*emit_scale.z;
 										} else {
-											t_pos = ptcl.pos;
+											pos = ptcl.pos;
 										}  
 										// Here the sprite is placed through the object transform
 										// from GetTRS, not through the orientation captured at
 										// spawn.
-										obj_scale_mtx3.GetRotate( out t_pos, ref t_pos );
-										t_pos.x = t_pos.x + obj_scale.x;
-										t_pos.y = t_pos.y + obj_scale.y;
-										t_pos.z = t_pos.z + obj_scale.z;
+										emit_mtx3.GetRotate( out pos, ref pos );
+										pos.x = pos.x + emit_pos.x;
+										pos.y = pos.y + emit_pos.y;
+										pos.z = pos.z + emit_pos.z;
 
 										{
-											UnityVal t = ptcl.frame;
+											float t = ptcl.frame;
 											// Triangular-number drift t(t+1)/2 makes the drift
 											// accelerate. For example, at frame 10 it gives 55 ×
 											// fv0, a 0.055 offset before scaling.
-											UnityVal adv = t*0.5f*(t+1);
-											t_pos.x += adv * ptcl.fv0.x;
-											t_pos.y += adv * ptcl.fv0.y;
-											t_pos.z += adv * ptcl.fv0.z;
+											float adv = t*0.5f*(t+1);
+											pos.x += adv * ptcl.fv0.x;
+											pos.y += adv * ptcl.fv0.y;
+											pos.z += adv * ptcl.fv0.z;
 										}
 										
-										base.Rot2VecBB(  out t_rot0,out t_rot1,  ref kNumRot  );
-										t_pos.x = t_pos.x - obj_scale.x;
-										t_pos.y = t_pos.y - obj_scale.y;
-										t_pos.z = t_pos.z - obj_scale.z;
+										base.Rot2VecBB(  out vx,out vy,  ref rot  );
+										pos.x = pos.x - emit_pos.x;
+										pos.y = pos.y - emit_pos.y;
+										pos.z = pos.z - emit_pos.z;
 										
 										{
-											UnityVal v0_x = kNumScl.x * obj_scale_abs.x;
-											UnityVal v1_y = kNumScl.y * obj_scale_abs.y;
+											float width = size.x * emit_scale.x;
+											float height = size.y * emit_scale.y;
 											
-											t_rot0.x*=  v0_x;  
-											t_rot0.y*=  v0_x;  
-											t_rot0.z*=  v0_x;  
-											t_rot1.x*=  v1_y;  
-											t_rot1.y*=  v1_y;  
-											t_rot1.z*=  v1_y;  
+											vx.x*=  width;  
+											vx.y*=  width;  
+											vx.z*=  width;  
+											vy.x*=  height;  
+											vy.y*=  height;  
+											vy.z*=  height;  
 										}
 							
-										base.SetVtxPos(  v_idx,  ref t_pos,ref t_rot0,ref t_rot1  );
+										base.SetVtxPos(  v_idx,  ref pos,ref vx,ref vy  );
 
 										//--------
 										rymFXParticle2Base.SetVtxUV(  uvs, v_idx,  ref uv0,ref uv1  );
 
 										//--------
-										rymFXParticle2Base.SetVtxColor(  colors, v_idx,  ref kVertColor  );
+										rymFXParticle2Base.SetVtxColor(  colors, v_idx,  ref color  );
 										
 										//--------
 										if(--rest == 0) {

@@ -1,8 +1,5 @@
 using UnityEngine;
 using rhyme;
-using UnityPos = UnityEngine.Vector3;
-using UnityRot = UnityEngine.Quaternion;
-using UnityVal = System.Single;
 
 namespace eel {
 	//------------------------------------------------
@@ -44,8 +41,8 @@ namespace eel {
 			//--------
 			this.m_max_ptcl_num = 1;
 	
-			Vector2[] kVecs = { new Vector2(), new Vector2(), new Vector2(), new Vector2() };
-			this.InitMesh( 16*1,  new Color(1,1,1,1) * this.m_plug.real_color,  kVecs );
+			Vector2[] uvs = { new Vector2(), new Vector2(), new Vector2(), new Vector2() };
+			this.InitMesh( 16*1,  new Color(1,1,1,1) * this.m_plug.real_color,  uvs );
 	
 			for(int i=0; i < 1; i++) {
 				this.m_blocks[i] = new Block( i*16*4 );
@@ -73,8 +70,8 @@ namespace eel {
 			if( need_active  &&  base.CanEmit() ) {
 				this.m_emit_frame -= elapsed_frame;
 				if( this.m_emit_frame <= 0 ) {
-					UnityPos emit_pos = this.m_plug.transform.position;
-					UnityRot emit_rot = this.m_plug.transform.rotation;  rymMatrix3x3 emit_mtx3 = new rymMatrix3x3();  emit_mtx3.FromQuaternion(ref emit_rot);
+					Vector3 emit_pos = this.m_plug.transform.position;
+					Quaternion emit_rot = this.m_plug.transform.rotation;  rymMatrix3x3 emit_mtx3 = new rymMatrix3x3();  emit_mtx3.FromQuaternion(ref emit_rot);
 				
 					// One sprite spawns every 8 frames while the emitter is active. Because each
 					// life is 15 frames, at most two are alive at once.
@@ -84,24 +81,24 @@ namespace eel {
 							// This life fraction is computed but never used, because spawns here
 							// do not vary over the emitter's run.
 							float cur_time  = frame;
-							float cur_alpha = cur_time/this.m_plug.frame_num;
+							float frame_ratio = cur_time/this.m_plug.frame_num;
 						}
 						
 						//--------
-						float target = -this.m_emit_frame;
+						float ptcl_frame = -this.m_emit_frame;
 					
 						//--------
 						float life = 15;
 						// Life is a fixed 15 frames. The update loop hard-codes the same 15, so
 						// both places must change together.
-						if(target <= life) { // 発射時間外では省略
+						if(ptcl_frame <= life) { // 発射時間外では省略
 							//--------
 							Ptcl ptcl = null;
-							int block_x = base.m_find_x; int block_y = base.m_find_y;
+							int find_x = base.m_find_x; int find_y = base.m_find_y;
 							for(int i=16; i > 0; ) {
-								Block block = this.m_blocks[block_y];
+								Block block = this.m_blocks[find_y];
 	
-								for(int j=block_x; j < 16; j++, i--) {
+								for(int j=find_x; j < 16; j++, i--) {
 									if(block.ptcls[j].frame == float.MaxValue) {
 										//--------
 										ptcl = block.ptcls[j];
@@ -109,28 +106,28 @@ namespace eel {
 										this.m_active_num++;
 										
 										base.m_find_x = j+1;
-										base.m_find_y = block_y;
+										base.m_find_y = find_y;
 	
 										i = 0;
 										break;
 									}
 								}
 	
-								block_x = 0;
-								if(++block_y >= 1) {
-									block_y = 0;
+								find_x = 0;
+								if(++find_y >= 1) {
+									find_y = 0;
 								}
 							}
 	
-							base.m_find_x = block_x;
-							base.m_find_y = block_y;
+							base.m_find_x = find_x;
+							base.m_find_y = find_y;
 							
 							if(ptcl == null) {
 								continue;
 							}
 	
 							//--------
-							ptcl.frame = -target;
+							ptcl.frame = -ptcl_frame;
 	
 							ptcl.init_pos = emit_pos;
 							ptcl.init_rot = emit_mtx3;
@@ -162,27 +159,26 @@ namespace eel {
 			//▼update
 			{
 				//----
-				UnityPos obj_scale, obj_scale_abs; rymMatrix3x3 obj_scale_mtx3;
-				UnityPos frust_scale;  UnityPos frust_init;   
-				UnityRot num_rot;  
-				bool has_scale = this.GetTRS( out obj_scale, out num_rot, out obj_scale_abs,out obj_scale_mtx3, out frust_scale, out frust_init, out frust_scale );
+				Vector3 emit_pos, emit_scale; rymMatrix3x3 emit_mtx3;
+				Quaternion emit_rot;  
+				bool has_scale = this.GetTRS( out emit_pos, out emit_rot, out emit_scale,out emit_mtx3, out _, out _, out _ );
 				//---
 				bool need_update = elapsed_frame > 0;
 	
 				//--------
-				Vector2 max_uv = new Vector2( 0.0f,0.0f );
-				Vector2 min_uv = new Vector2( 1.0f,1.0f );
+				Vector2 uv_min = new Vector2( 0.0f,0.0f );
+				Vector2 uv_max = new Vector2( 1.0f,1.0f );
 				Vector2 uv0 = new Vector2();
 				Vector2 uv1 = new Vector2();
 				//--------
 				Color real_color = this.m_plug.real_color;
-				Color kVertColor = new Color();
+				Color color = new Color();
 				this.m_update_color = true;
 				{
-					kVertColor.a = real_color.a;
+					color.a = real_color.a;
 				}
 
-				Quaternion kNumRot = new Quaternion();  Vector3 kNumScl = new Vector3(1,1,1);
+				Quaternion rot = new Quaternion();  Vector3 size = new Vector3(1,1,1);
 				Vector2[] uvs = this.m_uvs;
 				Color[]  colors = this.m_colors;
 				{
@@ -201,7 +197,7 @@ namespace eel {
 									int v_idx = block.idx_top + (i<<2); // i*4
 		
 									//--------
-									float cur_time;  float cur_alpha;
+									float cur_time;  float frame_ratio;
 									if(need_update) {
 										//--------
 										if(ptcl.frame >= 0) {
@@ -224,28 +220,28 @@ namespace eel {
 										cur_time = ptcl.frame;
 										// The fixed 15-frame life turns the age into a fraction
 										// from 0 to 1.
-										cur_alpha = cur_time * (1.0f/15.0f);
+										frame_ratio = cur_time * (1.0f/15.0f);
 										//--------
 									} else {
 										cur_time = ptcl.frame;
-										cur_alpha = cur_time * (1.0f/15.0f);
+										frame_ratio = cur_time * (1.0f/15.0f);
 									}
 
 									//--------
-									kNumRot = ptcl.rot;
+									rot = ptcl.rot;
 									{
-										UnityVal t = cur_alpha;
-										UnityVal x = (0.1f + 0.9f*t);
-										UnityVal y = (0.1f + 0.9f*t);
+										float t = frame_ratio;
+										float x = (0.1f + 0.9f*t);
+										float y = (0.1f + 0.9f*t);
 										// Size grows linearly from 0.6 to 6 over the life (6 ×
 										// (0.1 + 0.9t)).
-										kNumScl.x = 3 * 2*x;
-										kNumScl.y = 3 * 2*y;
+										size.x = 3 * 2*x;
+										size.y = 3 * 2*y;
 									}
 									
 									{
-										UnityVal t = cur_alpha;
-										UnityVal r,g,b;
+										float t = frame_ratio;
+										float r,g,b;
 										// Colour runs from white to (1, 0.75, 0) at 0.2, then to
 										// (0.5, 0, 0) at 0.5, then fades to black at the end.
 										if(t < 0.2f) {
@@ -265,64 +261,64 @@ namespace eel {
 											b  = 0;
 										}
 										
-										kVertColor.r = real_color.r * r;
-										kVertColor.g = real_color.g * g;
-										kVertColor.b = real_color.b * b;
+										color.r = real_color.r * r;
+										color.g = real_color.g * g;
+										color.b = real_color.b * b;
 									}
 									
 									// No flipbook is used here. The two bits of unique only mirror
 									// the full texture.
 									if( (ptcl.unique & 65536) == 0 ) {
-										uv0.x = max_uv.x;  uv1.x = min_uv.x;
+										uv0.x = uv_min.x;  uv1.x = uv_max.x;
 									} else {
-										uv0.x = min_uv.x;  uv1.x = max_uv.x;
+										uv0.x = uv_max.x;  uv1.x = uv_min.x;
 									}
 									
 									if( (ptcl.unique & 131072) == 0 ) {
-										uv0.y = max_uv.y;  uv1.y = min_uv.y;
+										uv0.y = uv_min.y;  uv1.y = uv_max.y;
 									} else {
-										uv0.y = min_uv.y;  uv1.y = max_uv.y;
+										uv0.y = uv_max.y;  uv1.y = uv_min.y;
 									}
 
 									//--------
-									UnityPos t_pos; UnityPos t_rot0,t_rot1;
+									Vector3 pos; Vector3 vx,vy;
 
 									if(has_scale) {
-										t_pos.x = ptcl.pos.x*obj_scale_abs.x;
-										t_pos.y = ptcl.pos.y*obj_scale_abs.y;
-										t_pos.z = ptcl.pos.z*obj_scale_abs.z;
+										pos.x = ptcl.pos.x*emit_scale.x;
+										pos.y = ptcl.pos.y*emit_scale.y;
+										pos.z = ptcl.pos.z*emit_scale.z;
 									} else {
-										t_pos = ptcl.pos;
+										pos = ptcl.pos;
 									}  
-									ptcl.init_rot.GetRotate( out t_pos, ref t_pos );
-									t_pos.x = t_pos.x + ptcl.init_pos.x;
-									t_pos.y = t_pos.y + ptcl.init_pos.y;
-									t_pos.z = t_pos.z + ptcl.init_pos.z;
+									ptcl.init_rot.GetRotate( out pos, ref pos );
+									pos.x = pos.x + ptcl.init_pos.x;
+									pos.y = pos.y + ptcl.init_pos.y;
+									pos.z = pos.z + ptcl.init_pos.z;
 
-									base.Rot2VecBB(  out t_rot0,out t_rot1,  ref kNumRot  );
-									t_pos.x = t_pos.x - obj_scale.x;
-									t_pos.y = t_pos.y - obj_scale.y;
-									t_pos.z = t_pos.z - obj_scale.z;
+									base.Rot2VecBB(  out vx,out vy,  ref rot  );
+									pos.x = pos.x - emit_pos.x;
+									pos.y = pos.y - emit_pos.y;
+									pos.z = pos.z - emit_pos.z;
 									
 									{
-										UnityVal v0_x = kNumScl.x * obj_scale_abs.x;
-										UnityVal v1_y = kNumScl.y * obj_scale_abs.y;
+										float width = size.x * emit_scale.x;
+										float height = size.y * emit_scale.y;
 										
-										t_rot0.x*=  v0_x;  
-										t_rot0.y*=  v0_x;  
-										t_rot0.z*=  v0_x;  
-										t_rot1.x*=  v1_y;  
-										t_rot1.y*=  v1_y;  
-										t_rot1.z*=  v1_y;  
+										vx.x*=  width;  
+										vx.y*=  width;  
+										vx.z*=  width;  
+										vy.x*=  height;  
+										vy.y*=  height;  
+										vy.z*=  height;  
 									}
 						
-									base.SetVtxPos(  v_idx,  ref t_pos,ref t_rot0,ref t_rot1  );
+									base.SetVtxPos(  v_idx,  ref pos,ref vx,ref vy  );
 
 									//--------
 									rymFXParticle2Base.SetVtxUV(  uvs, v_idx,  ref uv0,ref uv1  );
 
 									//--------
-									rymFXParticle2Base.SetVtxColor(  colors, v_idx,  ref kVertColor  );
+									rymFXParticle2Base.SetVtxColor(  colors, v_idx,  ref color  );
 
 									//--------
 									if(--rest == 0) {

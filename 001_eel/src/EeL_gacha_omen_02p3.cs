@@ -21,14 +21,14 @@ internal class EeL_gacha_omen_02p3 : rhyme.rymFXParticle2Base
 	 public override void Init()
 	 {
 			m_max_ptcl_num = 10;
-			Vector2[] m_tex_uvs = new Vector2[]
+			Vector2[] uvs = new Vector2[]
 			{
 				default(Vector2),
 				default(Vector2),
 				default(Vector2),
 				default(Vector2)
 			};
-			base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * m_plug.real_color, m_tex_uvs);
+			base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * m_plug.real_color, uvs);
 			for (int i = 0; i < 1; i++)
 			{
 				// Each block owns 64 vertices, 4 per slot, starting at idx_top.
@@ -46,9 +46,9 @@ internal class EeL_gacha_omen_02p3 : rhyme.rymFXParticle2Base
 
 	 private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 	 {
-			float p = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag)
+			float time = cur_frame - this.m_plug.start;
+			bool is_enable = this.m_plug.IsEnable(cur_frame);
+			if (is_enable)
 			{
 				if (this.CanEmit())
 				{
@@ -58,8 +58,8 @@ internal class EeL_gacha_omen_02p3 : rhyme.rymFXParticle2Base
 						Vector3 position = this.m_plug.transform.position;
 						while (this.m_emit_frame <= 0f)
 						{
-							float num = p;
-							float num2 = num / this.m_plug.frame_num;
+							float abs_frame = time;
+							float t = abs_frame / this.m_plug.frame_num;
 							// How far this emission lags behind the current frame; it is stored
 							// negated so the first update of the particle can pick it up as its
 							// starting age.
@@ -69,51 +69,51 @@ internal class EeL_gacha_omen_02p3 : rhyme.rymFXParticle2Base
 							if (frame <= 10f)
 							{
 								EeL_gacha_omen_02p3.Ptcl ptcl = null;
-								int num3 = 16;
-								int i = this.m_find_x;
-								int j = this.m_find_y;
+								int find_max = 16;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
 								// Scans at most 16 slots, starting just after the last one taken;
 								// float.MaxValue marks a free slot. When every slot is busy
 								// nothing is spawned and the emission is dropped.
-								while (num3 > 0)
+								while (find_max > 0)
 								{
-									EeL_gacha_omen_02p3.Block block = this.m_blocks[j];
-									while (i < 16)
+									EeL_gacha_omen_02p3.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
-										if (block.ptcls[i].frame == 3.40282347E+38f)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											ptcl = block.ptcls[i];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = i + 1;
-											this.m_find_y = j;
-											num3 = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											find_max = 0;
 											break;
 										}
-										i++;
-										num3--;
+										find_x++;
+										find_max--;
 									}
-									i = 0;
-									if (++j >= 1)
+									find_x = 0;
+									if (++find_y >= 1)
 									{
-										j = 0;
+										find_y = 0;
 									}
 								}
-								this.m_find_x = i;
-								this.m_find_y = j;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (ptcl != null)
 								{
 									ptcl.frame = -frame;
 									ptcl.init_pos = position;
 									ptcl.pos.x = (ptcl.pos.y = (ptcl.pos.z = 0f));
-									float floatSymmetry = this.m_rand.GetFloatSymmetry(6.28318548f);
+									float angle = this.m_rand.GetFloatSymmetry(rhyme.rymUtil.PI2);
 									// Random spin about Z within ±2π, so each quad faces a
 									// different way.
-									rhyme.rymUtil.QuaternionZXY(out ptcl.rot, floatSymmetry, 0f, 0f);
-									float num4 = 0.75f + this.m_rand.GetFloatSymmetry(0.25f);
-									float num5 = 2.5f + this.m_rand.GetFloatSymmetry(0.5f);
-									ptcl.scale_x = num4;
-									ptcl.scale_y = num5;
+									rhyme.rymUtil.QuaternionZXY(out ptcl.rot, angle, 0f, 0f);
+									float scale_x = 0.75f + this.m_rand.GetFloatSymmetry(0.25f);
+									float scale_y = 2.5f + this.m_rand.GetFloatSymmetry(0.5f);
+									ptcl.scale_x = scale_x;
+									ptcl.scale_y = scale_y;
 									ptcl.unique = this.m_rand.GetUIntMax();
 								}
 							}
@@ -130,20 +130,20 @@ internal class EeL_gacha_omen_02p3 : rhyme.rymFXParticle2Base
 
 	 private void P(float elapsed_frame)
 	 {
-			Vector3 init_pos, init_scale, pos, v, v2;
-			Quaternion q;
-			rhyme.rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out init_pos, out q, out init_scale, out rymMatrix3x, out pos, out v, out v2);
-			bool flag = elapsed_frame > 0f;
-			Vector2 vector = new Vector2(0f, 0f);
-			Vector2 vector2 = new Vector2(1f, 1f);
-			Vector2 v3 = new Vector2();
-			Vector2 v4 = new Vector2();
+			Vector3 emit_pos, emit_scale, pos, vx, vy;
+			Quaternion emit_rot;
+			rhyme.rymMatrix3x3 emit_mtx;
+			bool is_scaled = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out emit_mtx, out pos, out vx, out vy);
+			bool is_update = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv0 = new Vector2();
+			Vector2 uv1 = new Vector2();
 			Color real_color = this.m_plug.real_color;
 			Color color = new Color();
 			color.a = real_color.a;
-			Quaternion quaternion;
-			Vector3 vector3 = new Vector3(1f, 1f, 1f);
+			Quaternion rot;
+			Vector3 size = new Vector3(1f, 1f, 1f);
 			this.m_update_color = true;
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
@@ -157,24 +157,22 @@ internal class EeL_gacha_omen_02p3 : rhyme.rymFXParticle2Base
 				}
 				if (block.use_count > 0)
 				{
-					int j = block.use_count;
+					int count = block.use_count;
 					for (int k = 15; k >= 0; k--)
 					{
 						EeL_gacha_omen_02p3.Ptcl ptcl = block.ptcls[k];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
 							// Four vertices per quad, so slot k starts at idx_top + 4k.
-							int num = block.idx_top + (k << 2);
+							int vtx = block.idx_top + (k << 2);
 							float frame;
-							float num2;
+							float t;
 							float time;
-							if (flag)
+							if (is_update)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									float frame2 = ptcl.frame;
-									float num3 = elapsed_frame;
-									frame = frame2 + num3;
+									frame = ptcl.frame + elapsed_frame;
 									ptcl.frame = frame;
 								}
 								else
@@ -185,17 +183,17 @@ internal class EeL_gacha_omen_02p3 : rhyme.rymFXParticle2Base
 									frame = -ptcl.frame;
 									ptcl.frame = frame;
 								}
-								// Past the 10-frame life the quad is cleared and the slot freed. j
-								// counts the live particles left to visit, so the loop stops early
+								// Past the 10-frame life the quad is cleared and the slot freed. count
+								// holds the live particles left to visit, so the loop stops early
 								// once none remain.
 								if (ptcl.frame > 10f)
 								{
-									base.ClearVtx(num);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(vtx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									j--;
-									if (j == 0)
+									count--;
+									if (count == 0)
 									{
 										break;
 									}
@@ -205,108 +203,104 @@ internal class EeL_gacha_omen_02p3 : rhyme.rymFXParticle2Base
 								{
 									time = ptcl.frame;
 									// Normalised life t = frame/10 in the range 0..1.
-									float num5 = time * 0.1f;
-									num2 = num5;
+									t = time * 0.1f;
 								}
 							}
 							else
 							{
 								time = ptcl.frame;
-								float num5 = time * 0.1f;
-								num2 = num5;
+								t = time * 0.1f;
 							}
-							quaternion = ptcl.rot;
-							float num6 = num2;
-							float num7 = num6 * num6;
+							rot = ptcl.rot;
+							float t_sq = t * t;
 							// Width goes 0.2→1.0 and height 1→2 times the base scale, both with
 							// t²; at t=0.5 that is 0.4 and 1.25.
-							float num8 = 0.2f + 0.8f * num7;
-							float num9 = 1f + num7;
-							vector3.x = ptcl.scale_x * num8;
-							vector3.y = ptcl.scale_y * num9;
-							float num10 = num2;
-							float num11;
-							float num12;
-							float num13;
+							float width_rate = 0.2f + 0.8f * t_sq;
+							float height_rate = 1f + t_sq;
+							size.x = ptcl.scale_x * width_rate;
+							size.y = ptcl.scale_y * height_rate;
+							float u = t;
+							float r;
+							float g;
+							float b;
 							// Three colour keys: red holds at 1 and then fades to 0 by t=0.75;
 							// green rises to about 0.75 at t=0.25 and falls to 0 at t=1; blue dips
 							// to about 0.88 and ends at 0.
-							if (num10 < 0.25f)
+							if (u < 0.25f)
 							{
-								num10 *= 4f;
-								num11 = 1f;
-								num12 = 0.753425f * num10;
-								num13 = 1f + -0.121331f * num10;
+								u *= 4f;
+								r = 1f;
+								g = 0.753425f * u;
+								b = 1f + -0.121331f * u;
 							}
-							else if (num10 < 0.75f)
+							else if (u < 0.75f)
 							{
-								num10 = (num10 - 0.25f) * 2f;
-								num11 = 1f - num10;
-								num12 = 0.753425f + -0.500979f * num10;
-								num13 = 0.878669f + 0.121331f * num10;
+								u = (u - 0.25f) * 2f;
+								r = 1f - u;
+								g = 0.753425f + -0.500979f * u;
+								b = 0.878669f + 0.121331f * u;
 							}
 							else
 							{
-								num10 = (num10 - 0.75f) * 4f;
-								num11 = 0f;
-								num12 = 0.252446f + -0.252446f * num10;
-								num13 = 1f - num10;
+								u = (u - 0.75f) * 4f;
+								r = 0f;
+								g = 0.252446f + -0.252446f * u;
+								b = 1f - u;
 							}
-							color.r = real_color.r * num11;
-							color.g = real_color.g * num12;
-							color.b = real_color.b * num13;
+							color.r = real_color.r * r;
+							color.g = real_color.g * g;
+							color.b = real_color.b * b;
 							// Bit 16 of the per-particle random value mirrors the texture
 							// horizontally.
 							if ((ptcl.unique & 65536u) == 0u)
 							{
-								v3.x = vector2.x;
-								v4.x = vector.x;
+								uv0.x = uv_max.x;
+								uv1.x = uv_min.x;
 							}
 							else
 							{
-								v3.x = vector.x;
-								v4.x = vector2.x;
+								uv0.x = uv_min.x;
+								uv1.x = uv_max.x;
 							}
-							v3.y = vector.y;
-							v4.y = vector2.y;
-							if (trs)
+							uv0.y = uv_min.y;
+							uv1.y = uv_max.y;
+							if (is_scaled)
 							{
-								pos.x = ptcl.pos.x * init_scale.x;
-								pos.y = ptcl.pos.y * init_scale.y;
-								pos.z = ptcl.pos.z * init_scale.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
 								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out pos, ref pos);
-							rhyme.rymUtil.QuaternionMul(ref quaternion, ref q);
-							pos.x += init_pos.x;
-							pos.y += init_pos.y;
-							pos.z += init_pos.z;
-							base.Rot2Vec(out v, out v2, ref quaternion);
-							pos.x -= init_pos.x;
-							pos.y -= init_pos.y;
-							pos.z -= init_pos.z;
-							float d = vector3.x * init_scale.x;
-							float num14 = vector3.y * init_scale.y;
-							float d2 = num14;
+							emit_mtx.GetRotate(out pos, ref pos);
+							rhyme.rymUtil.QuaternionMul(ref rot, ref emit_rot);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							base.Rot2Vec(out vx, out vy, ref rot);
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = size.x * emit_scale.x;
+							float height = size.y * emit_scale.y;
 							// Moves the quad by its scaled up vector, so it grows out from the
 							// emitter along its own axis rather than from its centre.
-							pos.x += v2.x * d2;
-							pos.y += v2.y * d2;
-							pos.z += v2.z * d2;
-							v.x *= d;
-							v.y *= d;
-							v.z *= d;
-							v2.x *= num14;
-							v2.y *= num14;
-							v2.z *= num14;
-							base.SetVtxPos(num, ref pos, ref v, ref v2);
-							rhyme.rymFXParticle2Base.SetVtxUV(uvs, num, ref v3, ref v4);
-							rhyme.rymFXParticle2Base.SetVtxColor(colors, num, ref color);
-							j--;
-							if (j == 0)
+							pos.x += vy.x * height;
+							pos.y += vy.y * height;
+							pos.z += vy.z * height;
+							vx.x *= width;
+							vx.y *= width;
+							vx.z *= width;
+							vy.x *= height;
+							vy.y *= height;
+							vy.z *= height;
+							base.SetVtxPos(vtx, ref pos, ref vx, ref vy);
+							rhyme.rymFXParticle2Base.SetVtxUV(uvs, vtx, ref uv0, ref uv1);
+							rhyme.rymFXParticle2Base.SetVtxColor(colors, vtx, ref color);
+							count--;
+							if (count == 0)
 							{
 								break;
 							}
@@ -319,7 +313,7 @@ internal class EeL_gacha_omen_02p3 : rhyme.rymFXParticle2Base
 
 	 private class Ptcl
 	 {
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 
 			public Vector3 pos;
 

@@ -17,14 +17,14 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 	 public override void Init()
 	 {
 			m_max_ptcl_num = 7;
-			Vector2[] m_tex_uvs = new Vector2[]
+			Vector2[] uvs = new Vector2[]
 			{
 				default(Vector2),
 				default(Vector2),
 				default(Vector2),
 				default(Vector2)
 			};
-			base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * m_plug.real_color, m_tex_uvs);
+			base.InitMesh(16, new Color(1f, 1f, 1f, 1f) * m_plug.real_color, uvs);
 			for (int i = 0; i < 1; i++)
 			{
 				m_blocks[i] = new EeL_gacha_omen_02p4.Block(i * 64);
@@ -41,9 +41,9 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 
 	 private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 	 {
-			float p = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag)
+			float time = cur_frame - this.m_plug.start;
+			bool is_enable = this.m_plug.IsEnable(cur_frame);
+			if (is_enable)
 			{
 				if (this.CanEmit())
 				{
@@ -54,12 +54,12 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 						// The emitter's rotation is captured at spawn and kept per particle, so
 						// later turns of the emitter do not move particles already alive.
 						Quaternion rotation = this.m_plug.transform.rotation;
-						rhyme.rymMatrix3x3 rymMatrix3x = new rhyme.rymMatrix3x3();
-						rymMatrix3x.FromQuaternion(ref rotation);
+						rhyme.rymMatrix3x3 rot_mtx = new rhyme.rymMatrix3x3();
+						rot_mtx.FromQuaternion(ref rotation);
 						while (this.m_emit_frame <= 0f)
 						{
-							float num = p;
-							float num2 = num / this.m_plug.frame_num;
+							float abs_frame = time;
+							float t = abs_frame / this.m_plug.frame_num;
 							float frame = -this.m_emit_frame;
 							// Lag beyond the 30-frame lifetime means the particle would already be
 							// dead, so it is not spawned.
@@ -68,40 +68,40 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 								EeL_gacha_omen_02p4.Ptcl ptcl = null;
 								// Same bounded 16-slot search as the other layers; when every slot
 								// is taken the emission is dropped.
-								int num3 = 16;
-								int i = this.m_find_x;
-								int j = this.m_find_y;
-								while (num3 > 0)
+								int find_max = 16;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
+								while (find_max > 0)
 								{
-									EeL_gacha_omen_02p4.Block block = this.m_blocks[j];
-									while (i < 16)
+									EeL_gacha_omen_02p4.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
-										if (block.ptcls[i].frame == 3.40282347E+38f)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											ptcl = block.ptcls[i];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = i + 1;
-											this.m_find_y = j;
-											num3 = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											find_max = 0;
 											break;
 										}
-										i++;
-										num3--;
+										find_x++;
+										find_max--;
 									}
-									i = 0;
-									if (++j >= 1)
+									find_x = 0;
+									if (++find_y >= 1)
 									{
-										j = 0;
+										find_y = 0;
 									}
 								}
-								this.m_find_x = i;
-								this.m_find_y = j;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (ptcl != null)
 								{
 									ptcl.frame = -frame;
 									ptcl.init_pos = position;
-									ptcl.init_rot = rymMatrix3x;
+									ptcl.init_rot = rot_mtx;
 									ptcl.pos.x = (ptcl.pos.y = (ptcl.pos.z = 0f));
 									ptcl.unique = this.m_rand.GetUIntMax();
 								}
@@ -119,24 +119,24 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 
 	 private void P(float elapsed_frame)
 	 {
-			Vector3 init_pos, init_scale, pos, v, v2;
-			Quaternion q;
-			rhyme.rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out init_pos, out q, out init_scale, out rymMatrix3x, out pos, out v, out v2);
-			bool flag = elapsed_frame > 0f;
-			Vector2 vector = new Vector2(0f, 0f);
-			Vector2 vector2 = new Vector2(1f, 1f);
-			Vector2 v3 = new Vector2();
-			Vector2 v4 = new Vector2();
+			Vector3 emit_pos, emit_scale, pos, vx, vy;
+			Quaternion emit_rot;
+			rhyme.rymMatrix3x3 emit_mtx;
+			bool is_scaled = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out emit_mtx, out pos, out vx, out vy);
+			bool is_update = elapsed_frame > 0f;
+			Vector2 uv_min = new Vector2(0f, 0f);
+			Vector2 uv_max = new Vector2(1f, 1f);
+			Vector2 uv0 = new Vector2();
+			Vector2 uv1 = new Vector2();
 			Color real_color = this.m_plug.real_color;
 			Color color = new Color();
 			color.a = real_color.a;
 			// Camera-facing basis, computed once per update and shared by every particle.
-			Quaternion quaternion = rhyme.rymFXObject._cam_rot * new Quaternion(0f, 0f, 0f, 1f);
+			Quaternion cam_rot = rhyme.rymFXObject._cam_rot * new Quaternion(0f, 0f, 0f, 1f);
 			Vector3 right;
 			Vector3 up;
-			base.Rot2Vec(out right, out up, ref quaternion);
-			Vector3 vector3 = new Vector3(1f, 1f, 1f);
+			base.Rot2Vec(out right, out up, ref cam_rot);
+			Vector3 size = new Vector3(1f, 1f, 1f);
 			this.m_update_color = true;
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
@@ -150,23 +150,21 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 				}
 				if (block.use_count > 0)
 				{
-					int j = block.use_count;
+					int count = block.use_count;
 					for (int k = 15; k >= 0; k--)
 					{
 						EeL_gacha_omen_02p4.Ptcl ptcl = block.ptcls[k];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num = block.idx_top + (k << 2);
+							int vtx = block.idx_top + (k << 2);
 							float frame;
-							float num2;
+							float t;
 							float time;
-							if (flag)
+							if (is_update)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									float frame2 = ptcl.frame;
-									float num3 = elapsed_frame;
-									frame = frame2 + num3;
+									frame = ptcl.frame + elapsed_frame;
 									ptcl.frame = frame;
 								}
 								else
@@ -178,12 +176,12 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 								// to t in 0..1.
 								if (ptcl.frame > 30f)
 								{
-									base.ClearVtx(num);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(vtx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									j--;
-									if (j == 0)
+									count--;
+									if (count == 0)
 									{
 										break;
 									}
@@ -192,83 +190,81 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 								else
 								{
 									time = ptcl.frame;
-									float num5 = time * 0.0333333351f;
-									num2 = num5;
+									t = time * 0.0333333351f;
 								}
 							}
 							else
 							{
 								time = ptcl.frame;
-								float num5 = time * 0.0333333351f;
-								num2 = num5;
+								t = time * 0.0333333351f;
 							}
-							v = right;
-							v2 = up;
-							float num6 = num2;
+							vx = right;
+							vy = up;
+							float ease = t;
 							// Ease-out: 2t−t² reaches 1 at t=1, so the size drops quickly from 2.5
 							// to 0.25; at t=0.5 the ease is 0.75 and the size about 0.81.
-							num6 = -num6 * (num6 - 2f);
-							float num7 = 1f + -0.9f * num6;
-							float num8 = 1f + -0.9f * num6;
-							vector3.x = 2.5f * num7;
-							vector3.y = 2.5f * num8;
-							float num9 = num2;
-							float num10;
-							float num11;
-							float num12;
+							ease = -ease * (ease - 2f);
+							float scale_x = 1f + -0.9f * ease;
+							float scale_y = 1f + -0.9f * ease;
+							size.x = 2.5f * scale_x;
+							size.y = 2.5f * scale_y;
+							float u = t;
+							float r;
+							float g;
+							float b;
 							// Fades in to white over the first 20% of life, turns magenta with
 							// green dropping by t=0.5, then red and blue fall to 0 by t=1.
-							if (num9 < 0.200000018f)
+							if (u < 0.200000018f)
 							{
-								num9 *= 5f;
-								num10 = num9;
-								num11 = num9;
-								num12 = num9;
+								u *= 5f;
+								r = u;
+								g = u;
+								b = u;
 							}
-							else if (num9 < 0.5f)
+							else if (u < 0.5f)
 							{
-								num9 = (num9 - 0.200000018f) * 3.333333f;
-								num10 = 1f + -0.497065f * num9;
-								num11 = 1f - num9;
-								num12 = 1f;
+								u = (u - 0.200000018f) * 3.333333f;
+								r = 1f + -0.497065f * u;
+								g = 1f - u;
+								b = 1f;
 							}
 							else
 							{
-								num9 = (num9 - 0.5f) * 2f;
-								num10 = 0.502935f + -0.502935f * num9;
-								num11 = 0f;
-								num12 = 1f - num9;
+								u = (u - 0.5f) * 2f;
+								r = 0.502935f + -0.502935f * u;
+								g = 0f;
+								b = 1f - u;
 							}
-							color.r = real_color.r * num10;
-							color.g = real_color.g * num11;
-							color.b = real_color.b * num12;
+							color.r = real_color.r * r;
+							color.g = real_color.g * g;
+							color.b = real_color.b * b;
 							// Bits 16 and 17 of the random value flip U and V independently,
 							// giving four mirrored variants.
 							if ((ptcl.unique & 65536u) == 0u)
 							{
-								v3.x = vector2.x;
-								v4.x = vector.x;
+								uv0.x = uv_max.x;
+								uv1.x = uv_min.x;
 							}
 							else
 							{
-								v3.x = vector.x;
-								v4.x = vector2.x;
+								uv0.x = uv_min.x;
+								uv1.x = uv_max.x;
 							}
 							if ((ptcl.unique & 131072u) == 0u)
 							{
-								v3.y = vector2.y;
-								v4.y = vector.y;
+								uv0.y = uv_max.y;
+								uv1.y = uv_min.y;
 							}
 							else
 							{
-								v3.y = vector.y;
-								v4.y = vector2.y;
+								uv0.y = uv_min.y;
+								uv1.y = uv_max.y;
 							}
-							if (trs)
+							if (is_scaled)
 							{
-								pos.x = ptcl.pos.x * init_scale.x;
-								pos.y = ptcl.pos.y * init_scale.y;
-								pos.z = ptcl.pos.z * init_scale.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
@@ -277,25 +273,25 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 							// Uses the rotation captured at spawn, not the current emitter
 							// transform.
 							ptcl.init_rot.GetRotate(out pos, ref pos);
-							pos.x += init_pos.x;
-							pos.y += init_pos.y;
-							pos.z += init_pos.z;
-							pos.x -= init_pos.x;
-							pos.y -= init_pos.y;
-							pos.z -= init_pos.z;
-							float d = vector3.x * init_scale.x;
-							float num13 = vector3.y * init_scale.y;
-							v.x *= d;
-							v.y *= d;
-							v.z *= d;
-							v2.x *= num13;
-							v2.y *= num13;
-							v2.z *= num13;
-							base.SetVtxPos(num, ref pos, ref v, ref v2);
-							rhyme.rymFXParticle2Base.SetVtxUV(uvs, num, ref v3, ref v4);
-							rhyme.rymFXParticle2Base.SetVtxColor(colors, num, ref color);
-							j--;
-							if (j == 0)
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = size.x * emit_scale.x;
+							float height = size.y * emit_scale.y;
+							vx.x *= width;
+							vx.y *= width;
+							vx.z *= width;
+							vy.x *= height;
+							vy.y *= height;
+							vy.z *= height;
+							base.SetVtxPos(vtx, ref pos, ref vx, ref vy);
+							rhyme.rymFXParticle2Base.SetVtxUV(uvs, vtx, ref uv0, ref uv1);
+							rhyme.rymFXParticle2Base.SetVtxColor(colors, vtx, ref color);
+							count--;
+							if (count == 0)
 							{
 								break;
 							}
@@ -308,7 +304,7 @@ internal class EeL_gacha_omen_02p4 : rhyme.rymFXParticle2Base
 
 	 private class Ptcl
 	 {
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 
 			public Vector3 pos;
 

@@ -17,7 +17,7 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 	 public override void Init()
 	 {
 			m_max_ptcl_num = 1;
-			Vector2[] array = new Vector2[]
+			Vector2[] uvs = new Vector2[]
 			{
 				new Vector2(0f, 0f),
 				new Vector2(1f, 0f),
@@ -30,7 +30,7 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 			// Second colour for the mesh, applied from frame 1 over 2 frames according to its
 			// arguments; it is separate from the per-vertex colour set each update.
 			base.SetTwoColors(color, start, frame_num);
-			base.InitMesh(16, new Color(1f, 0f, 0.502935f, 1f) * m_plug.real_color, array);
+			base.InitMesh(16, new Color(1f, 0f, 0.502935f, 1f) * m_plug.real_color, uvs);
 			for (int i = 0; i < 1; i++)
 			{
 				m_blocks[i] = new EeL_gacha_omen_02p5.Block(i * 64);
@@ -48,9 +48,9 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 
 	 private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 	 {
-			float p = cur_frame - this.m_plug.start;
-			bool flag = this.m_plug.IsEnable(cur_frame);
-			if (flag)
+			float time = cur_frame - this.m_plug.start;
+			bool is_enable = this.m_plug.IsEnable(cur_frame);
+			if (is_enable)
 			{
 				if (this.CanEmit())
 				{
@@ -60,41 +60,41 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 						Vector3 position = this.m_plug.transform.position;
 						while (this.m_emit_frame <= 0f)
 						{
-							float num = p;
-							float num2 = num / this.m_plug.frame_num;
+							float abs_frame = time;
+							float t = abs_frame / this.m_plug.frame_num;
 							float frame = -this.m_emit_frame;
 							if (frame <= 12f)
 							{
 								EeL_gacha_omen_02p5.Ptcl ptcl = null;
-								int num3 = 16;
-								int i = this.m_find_x;
-								int j = this.m_find_y;
-								while (num3 > 0)
+								int find_max = 16;
+								int find_x = this.m_find_x;
+								int find_y = this.m_find_y;
+								while (find_max > 0)
 								{
-									EeL_gacha_omen_02p5.Block block = this.m_blocks[j];
-									while (i < 16)
+									EeL_gacha_omen_02p5.Block block = this.m_blocks[find_y];
+									while (find_x < 16)
 									{
-										if (block.ptcls[i].frame == 3.40282347E+38f)
+										if (block.ptcls[find_x].frame == float.MaxValue)
 										{
-											ptcl = block.ptcls[i];
+											ptcl = block.ptcls[find_x];
 											block.use_count++;
 											this.m_active_num++;
-											this.m_find_x = i + 1;
-											this.m_find_y = j;
-											num3 = 0;
+											this.m_find_x = find_x + 1;
+											this.m_find_y = find_y;
+											find_max = 0;
 											break;
 										}
-										i++;
-										num3--;
+										find_x++;
+										find_max--;
 									}
-									i = 0;
-									if (++j >= 1)
+									find_x = 0;
+									if (++find_y >= 1)
 									{
-										j = 0;
+										find_y = 0;
 									}
 								}
-								this.m_find_x = i;
-								this.m_find_y = j;
+								this.m_find_x = find_x;
+								this.m_find_y = find_y;
 								if (ptcl != null)
 								{
 									ptcl.frame = -frame;
@@ -102,11 +102,11 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 									ptcl.pos.x = (ptcl.pos.y = (ptcl.pos.z = 0f));
 									// One random offset drives both axes, so the quad stays square
 									// with a side between 4 and 8.
-									float floatSymmetry = this.m_rand.GetFloatSymmetry(2f);
-									float num4 = 6f + floatSymmetry;
-									float num5 = 6f + floatSymmetry;
-									ptcl.scale_x = num4;
-									ptcl.scale_y = num5;
+									float size_offset = this.m_rand.GetFloatSymmetry(2f);
+									float scale_x = 6f + size_offset;
+									float scale_y = 6f + size_offset;
+									ptcl.scale_x = scale_x;
+									ptcl.scale_y = scale_y;
 								}
 							}
 							// The emit interval equals the 12-frame lifetime, so each new glow
@@ -122,22 +122,22 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 
 	 private void P(float elapsed_frame)
 	 {
-			Vector3 init_pos, init_scale, pos, v, v2;
-			Quaternion q;
-			rhyme.rymMatrix3x3 rymMatrix3x;
-			bool trs = base.GetTRS(out init_pos, out q, out init_scale, out rymMatrix3x, out pos, out v, out v2);
-			bool flag = elapsed_frame > 0f;
+			Vector3 emit_pos, emit_scale, pos, vx, vy;
+			Quaternion emit_rot;
+			rhyme.rymMatrix3x3 emit_mtx;
+			bool is_scaled = base.GetTRS(out emit_pos, out emit_rot, out emit_scale, out emit_mtx, out pos, out vx, out vy);
+			bool is_update = elapsed_frame > 0f;
 			Color real_color = this.m_plug.real_color;
 			Color color = new Color();
 			// Green is always 0 and blue a fixed 0.50 share of the plug colour; only red and alpha
 			// animate.
 			color.g = 0f;
 			color.b = real_color.b * 0.502935f;
-			Quaternion quaternion = rhyme.rymFXObject._cam_rot * new Quaternion(0f, 0f, 0f, 1f);
-			Vector3 vector;
-			Vector3 vector2;
-			base.Rot2Vec(out vector, out vector2, ref quaternion);
-			Vector3 vector3 = new Vector3(1f, 1f, 1f);
+			Quaternion cam_rot = rhyme.rymFXObject._cam_rot * new Quaternion(0f, 0f, 0f, 1f);
+			Vector3 right;
+			Vector3 up;
+			base.Rot2Vec(out right, out up, ref cam_rot);
+			Vector3 size = new Vector3(1f, 1f, 1f);
 			this.m_update_color = true;
 			Vector2[] uvs = this.m_uvs;
 			Color[] colors = this.m_colors;
@@ -151,23 +151,21 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 				}
 				if (block.use_count > 0)
 				{
-					int j = block.use_count;
+					int count = block.use_count;
 					for (int k = 15; k >= 0; k--)
 					{
 						EeL_gacha_omen_02p5.Ptcl ptcl = block.ptcls[k];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num = block.idx_top + (k << 2);
+							int vtx = block.idx_top + (k << 2);
 							float frame;
-							float num2;
+							float t;
 							float time;
-							if (flag)
+							if (is_update)
 							{
 								if (ptcl.frame >= 0f)
 								{
-									float frame2 = ptcl.frame;
-									float num3 = elapsed_frame;
-									frame = frame2 + num3;
+									frame = ptcl.frame + elapsed_frame;
 									ptcl.frame = frame;
 								}
 								else
@@ -177,12 +175,12 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 								}
 								if (ptcl.frame > 12f)
 								{
-									base.ClearVtx(num);
-									ptcl.frame = 3.40282347E+38f;
+									base.ClearVtx(vtx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
-									j--;
-									if (j == 0)
+									count--;
+									if (count == 0)
 									{
 										break;
 									}
@@ -192,69 +190,67 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 								{
 									time = ptcl.frame;
 									// 1/12 maps age to t in 0..1.
-									float num5 = time * 0.0833333358f;
-									num2 = num5;
+									t = time * 0.0833333358f;
 								}
 							}
 							else
 							{
 								time = ptcl.frame;
-								float num5 = time * 0.0833333358f;
-								num2 = num5;
+								t = time * 0.0833333358f;
 							}
-							v = vector;
-							v2 = vector2;
-							vector3.x = ptcl.scale_x;
-							vector3.y = ptcl.scale_y;
-							float num6 = num2;
-							num6 *= num6;
+							vx = right;
+							vy = up;
+							size.x = ptcl.scale_x;
+							size.y = ptcl.scale_y;
+							float t_sq = t;
+							t_sq *= t_sq;
 							// Red fades as 1−t², staying bright early; at t=0.5 it is 0.75.
-							float num7 = 1f - num6;
-							color.r = real_color.r * num7;
-							float num8 = num2;
-							float num9;
+							float r = 1f - t_sq;
+							color.r = real_color.r * r;
+							float u = t;
+							float a;
 							// Alpha is a triangle: it rises to about 0.5 at t=0.5 and returns to 0
 							// at t=1.
-							if (num8 < 0.5f)
+							if (u < 0.5f)
 							{
-								num8 *= 2f;
-								num9 = 0.502935f * num8;
+								u *= 2f;
+								a = 0.502935f * u;
 							}
 							else
 							{
-								num8 = (num8 - 0.5f) * 2f;
-								num9 = 0.502935f + -0.502935f * num8;
+								u = (u - 0.5f) * 2f;
+								a = 0.502935f + -0.502935f * u;
 							}
-							color.a = real_color.a * num9;
-							if (trs)
+							color.a = real_color.a * a;
+							if (is_scaled)
 							{
-								pos.x = ptcl.pos.x * init_scale.x;
-								pos.y = ptcl.pos.y * init_scale.y;
-								pos.z = ptcl.pos.z * init_scale.z;
+								pos.x = ptcl.pos.x * emit_scale.x;
+								pos.y = ptcl.pos.y * emit_scale.y;
+								pos.z = ptcl.pos.z * emit_scale.z;
 							}
 							else
 							{
 								pos = ptcl.pos;
 							}
-							rymMatrix3x.GetRotate(out pos, ref pos);
-							pos.x += init_pos.x;
-							pos.y += init_pos.y;
-							pos.z += init_pos.z;
-							pos.x -= init_pos.x;
-							pos.y -= init_pos.y;
-							pos.z -= init_pos.z;
-							float d = vector3.x * init_scale.x;
-							float d2 = vector3.y * init_scale.y;
-							v.x *= d;
-							v.y *= d;
-							v.z *= d;
-							v2.x *= d2;
-							v2.y *= d2;
-							v2.z *= d2;
-							base.SetVtxPos(num, ref pos, ref v, ref v2);
-							rhyme.rymFXParticle2Base.SetVtxColor(colors, num, ref color);
-							j--;
-							if (j == 0)
+							emit_mtx.GetRotate(out pos, ref pos);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = size.x * emit_scale.x;
+							float height = size.y * emit_scale.y;
+							vx.x *= width;
+							vx.y *= width;
+							vx.z *= width;
+							vy.x *= height;
+							vy.y *= height;
+							vy.z *= height;
+							base.SetVtxPos(vtx, ref pos, ref vx, ref vy);
+							rhyme.rymFXParticle2Base.SetVtxColor(colors, vtx, ref color);
+							count--;
+							if (count == 0)
 							{
 								break;
 							}
@@ -267,7 +263,7 @@ internal class EeL_gacha_omen_02p5 : rhyme.rymFXParticle2Base
 
 	 private class Ptcl
 	 {
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 
 			public Vector3 pos;
 

@@ -2,8 +2,6 @@ namespace eel
 {
 	using rhyme;
 	using UnityEngine;
-	using Quat = UnityEngine.Quaternion;
-	using Vec = UnityEngine.Vector3;
 
 	class EeL_gacha_rare_01p1 : rymFXParticle2Base
 	{
@@ -20,9 +18,9 @@ namespace eel
 			{
 			}
 
-			public Vec pos;
-			public Vec init_pos;
-			public Quat rot;
+			public Vector3 pos;
+			public Vector3 init_pos;
+			public Quaternion rot;
 			public float scale_x;
 			public float scale_y;
 			public float w0;
@@ -111,7 +109,7 @@ namespace eel
 		 */
 		void Simulate(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float start = cur_frame - m_plug.start;
+			float frame = cur_frame - m_plug.start;
 			bool enable = m_plug.IsEnable(cur_frame);
 	
 			// 生成
@@ -123,24 +121,24 @@ namespace eel
 
 				if (m_emit_frame <= 0.0f)
 				{
-					Vec pos = m_plug.transform.position;
+					Vector3 pos = m_plug.transform.position;
 
 					while (m_emit_frame <= 0.0f)
 					{
-						float rest = start;
+						float abs_frame = frame;
 
-						float rate = rest / m_plug.frame_num;
+						float rate = abs_frame / m_plug.frame_num;
 
 						// 1度に生成できる数
 						int num = 4;
 
 						// Frames by which this batch is late; with m_emit_frame at -3 the batch is
 						// 3 frames old.
-						float prev_ctr = -m_emit_frame;
+						float ptcl_frame = -m_emit_frame;
 
 						// A batch older than the 15 frame lifetime would already be dead, so it is
 						// skipped but the timer still advances.
-						if (prev_ctr <= 15.0f)
+						if (ptcl_frame <= 15.0f)
 						{
 							for (; num > 0; --num)
 							{
@@ -195,15 +193,15 @@ namespace eel
 								}
 
 								/* パーティクル生成 */
-								ptcl.frame = -prev_ctr;
+								ptcl.frame = -ptcl_frame;
 								ptcl.init_pos = pos;
 								ptcl.pos.x = ptcl.pos.y = ptcl.pos.z = 0.0f;
 
 								{
 									// A random spin in plus or minus 2 pi radians around Z.
-									float lifex = m_rand.GetFloatSymmetry(6.283185f);
+									float angle = m_rand.GetFloatSymmetry(6.283185f);
 
-									rymUtil.QuaternionZXY(out ptcl.rot, lifex, 0.0f, 0.0f);
+									rymUtil.QuaternionZXY(out ptcl.rot, angle, 0.0f, 0.0f);
 								}
 
 								{
@@ -234,15 +232,15 @@ namespace eel
 
 		void Process(float elapsed_frame)
 		{
-			Vec parent_pos;
-			Vec scale;
-			Vec update_pos;
-			Vec local_axis_x;
-			Vec local_axis_y;
-			Quat parent_rot;
-			rymMatrix3x3 skew;
+			Vector3 parent_pos;
+			Vector3 scale;
+			Vector3 update_pos;
+			Vector3 local_axis_x;
+			Vector3 local_axis_y;
+			Quaternion parent_rot;
+			rymMatrix3x3 rot_mtx;
 
-			bool is_scale = this.GetTRS(out parent_pos, out parent_rot, out scale, out skew, out update_pos, out local_axis_x, out local_axis_y);
+			bool is_scale = this.GetTRS(out parent_pos, out parent_rot, out scale, out rot_mtx, out update_pos, out local_axis_x, out local_axis_y);
 
 			bool is_update = elapsed_frame > 0.0f;
 			Color color0 = m_plug.real_color;
@@ -254,11 +252,11 @@ namespace eel
 			color.r = color0.r * 0.502935f;
 			color.b = color0.b;
 
-			Quat next_rot;
+			Quaternion next_rot;
 
-			next_rot = new Quat();
+			next_rot = new Quaternion();
 
-			Vec rot_scale = new Vec(1.0f, 1.0f, 1.0f);
+			Vector3 size = new Vector3(1.0f, 1.0f, 1.0f);
 
 			Vector2[] uvs = m_uvs;
 			Color[] colors = m_colors;
@@ -290,9 +288,9 @@ namespace eel
 
 					int v_idx = block.idx_top + (i << 2);
 
-					float fctr;
+					float time;
 
-					float ctr, ctx;
+					float frame_ratio, frame;
 
 					/* 寿命 */
 					if (is_update)
@@ -301,13 +299,13 @@ namespace eel
 						// lateness becomes its age.
 						if (ptcl.frame >= 0.0f)
 						{
-							ctx = elapsed_frame;
-							ptcl.frame += ctx;
+							frame = elapsed_frame;
+							ptcl.frame += frame;
 						}
 						else
 						{
-							ctx = -ptcl.frame;
-							ptcl.frame = ctx;
+							frame = -ptcl.frame;
+							ptcl.frame = frame;
 						}
 
 						// Lifetime is 15 frames; the slot is freed and its quad cleared so it
@@ -326,50 +324,50 @@ namespace eel
 							continue;
 						}
 
-						fctr = ptcl.frame;
-						// 0.066667 is 1/15, so ctr runs 0 to 1 over the lifetime.
-						ctr = fctr * 0.066667f;
+						time = ptcl.frame;
+						// 0.066667 is 1/15, so frame_ratio runs 0 to 1 over the lifetime.
+						frame_ratio = time * 0.066667f;
 					}
 					else
 					{
-						fctr = ptcl.frame;
-						ctr = fctr * 0.066667f;
+						time = ptcl.frame;
+						frame_ratio = time * 0.066667f;
 					}
 
 					/* 回転更新 */
 					next_rot = ptcl.rot;
 					/* 拡大率更新 */
-					rot_scale.x = ptcl.scale_x * (1.0f + (-0.8f * ctr));
+					size.x = ptcl.scale_x * (1.0f + (-0.8f * frame_ratio));
 
-					rot_scale.y = ptcl.scale_y;
+					size.y = ptcl.scale_y;
 
 					/* カラー更新 */
 					{
-						float x, t;
+						float g, t;
 
-						t = ctr;
+						t = frame_ratio;
 						// Green blends linearly from w0 toward w1 over the lifetime.
-						x = ptcl.w0 + (ptcl.w1 - ptcl.w0) * t;
+						g = ptcl.w0 + (ptcl.w1 - ptcl.w0) * t;
 
-						color.g = color0.g * x;
+						color.g = color0.g * g;
 					}
 
 					{
-						float t, y;
-						t = ctr;
+						float t, a;
+						t = frame_ratio;
 						// Alpha goes w2 to w3 over the first half, then w3 to w4 (0) over the
 						// second, fading out.
 						if (t < 0.500000f)
 						{
 							t *= 2.0f;
-							y = ptcl.w2 + (ptcl.w3 - ptcl.w2) * t;
+							a = ptcl.w2 + (ptcl.w3 - ptcl.w2) * t;
 						}
 						else
 						{
 							t = (t - 0.5f) * 2.0f;
-							y = ptcl.w3 + (ptcl.w4 - ptcl.w3) * t;
+							a = ptcl.w3 + (ptcl.w4 - ptcl.w3) * t;
 						}
-						color.a = color0.a * y;
+						color.a = color0.a * a;
 					}
 
 					if (is_scale)
@@ -383,7 +381,7 @@ namespace eel
 						update_pos = ptcl.pos;
 					}
 
-					skew.GetRotate(out update_pos, ref update_pos);
+					rot_mtx.GetRotate(out update_pos, ref update_pos);
 
 					// 親の回転を合成
 					rymUtil.QuaternionMul(ref next_rot, ref parent_rot);
@@ -399,23 +397,23 @@ namespace eel
 					update_pos.z -= parent_pos.z;
 
 					{
-						float cr;
-						float cr0 = rot_scale.x * scale.x;
-						float cr1 = rot_scale.y * scale.y;
+						float shift;
+						float width = size.x * scale.x;
+						float height = size.y * scale.y;
 						// Shifts the center 0.9 of the scaled height along local Y so the streak
 						// extends out from its origin.
-						cr = 0.900000f * (cr1 * 1.000000f);
+						shift = 0.900000f * (height * 1.000000f);
 
-						update_pos.x += local_axis_y.x * cr;
-						update_pos.y += local_axis_y.y * cr;
-						update_pos.z += local_axis_y.z * cr;
+						update_pos.x += local_axis_y.x * shift;
+						update_pos.y += local_axis_y.y * shift;
+						update_pos.z += local_axis_y.z * shift;
 
-						local_axis_x.x *= cr0;
-						local_axis_x.y *= cr0;
-						local_axis_x.z *= cr0;
-						local_axis_y.x *= cr1;
-						local_axis_y.y *= cr1;
-						local_axis_y.z *= cr1;
+						local_axis_x.x *= width;
+						local_axis_x.y *= width;
+						local_axis_x.z *= width;
+						local_axis_y.x *= height;
+						local_axis_y.y *= height;
+						local_axis_y.z *= height;
 					}
 
 					this.SetVtxPos(v_idx, ref update_pos, ref local_axis_x, ref local_axis_y);

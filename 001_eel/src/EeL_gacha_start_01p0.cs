@@ -102,7 +102,7 @@ namespace eel
 		/// <param name="enable_skip"></param>
 		void Simulate(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float start = cur_frame - m_plug.start;
+			float frame = cur_frame - m_plug.start;
 			bool enable = m_plug.IsEnable(cur_frame);
 
 			// 生成
@@ -118,18 +118,18 @@ namespace eel
 
 					while (m_emit_frame <= 0.0f)
 					{
-						float rest = start;
+						float abs_frame = frame;
 
-						float rate = rest / m_plug.frame_num;
+						float rate = abs_frame / m_plug.frame_num;
 
 						// 1度に生成できる数
 						int num = 4;
 
 						// How late this batch is; a batch later than the 15 frame lifetime is
 						// skipped.
-						float prev_ctr = -m_emit_frame;
+						float ptcl_frame = -m_emit_frame;
 
-						if (prev_ctr <= 15.0f)
+						if (ptcl_frame <= 15.0f)
 						{
 							for (; num > 0; --num)
 							{
@@ -181,7 +181,7 @@ namespace eel
 								}
 
 								/* パーティクル生成 */
-								ptcl.frame = -prev_ctr;
+								ptcl.frame = -ptcl_frame;
 								ptcl.init_pos = pos;
 								ptcl.pos.x = ptcl.pos.y = ptcl.pos.z = 0.0f;
 
@@ -193,9 +193,9 @@ namespace eel
 								ptcl.speed.Normalize();
 
 								{
-									float lifex = m_rand.GetFloatSymmetry(6.283185f);
+									float angle = m_rand.GetFloatSymmetry(6.283185f);
 
-									rymUtil.QuaternionZXY(out ptcl.rot, lifex, 0.0f, 0.0f);
+									rymUtil.QuaternionZXY(out ptcl.rot, angle, 0.0f, 0.0f);
 								}
 
 								// Width 30 to 70 before scale.
@@ -219,9 +219,9 @@ namespace eel
 			Vector3 local_axis_x;
 			Vector3 local_axis_y;
 			Quaternion parent_rot;
-			rymMatrix3x3 skew;
+			rymMatrix3x3 rot_mtx;
 
-			bool is_scale = this.GetTRS(out parent_pos, out parent_rot, out scale, out skew, out update_pos, out local_axis_x, out local_axis_y);
+			bool is_scale = this.GetTRS(out parent_pos, out parent_rot, out scale, out rot_mtx, out update_pos, out local_axis_x, out local_axis_y);
 
 			bool is_update = elapsed_frame > 0.0f;
 			Color color0 = m_plug.real_color;
@@ -237,7 +237,7 @@ namespace eel
 
 			next_rot = new Quaternion();
 
-			Vector3 rot_scale = new Vector3(1.0f, 1.0f, 1.0f);
+			Vector3 size = new Vector3(1.0f, 1.0f, 1.0f);
 
 			Vector2[] uvs = m_uvs;
 			Color[] colors = m_colors;
@@ -269,24 +269,24 @@ namespace eel
 
 					int v_idx = block.idx_top + (i << 2);
 
-					float fctr;
+					float time;
 
-					float ctr, ctx;
+					float frame_ratio, frame;
 
 					/* 寿命 */
 					if (is_update)
 					{
 						if (ptcl.frame >= 0.0f)
 						{
-							ctx = elapsed_frame;
-							ptcl.frame += ctx;
+							frame = elapsed_frame;
+							ptcl.frame += frame;
 						}
 						else
 						{
 							// For a new spawn the catch-up time also drives its first movement
 							// step.
-							ctx = -ptcl.frame;
-							ptcl.frame = ctx;
+							frame = -ptcl.frame;
+							ptcl.frame = frame;
 						}
 
 						// Lifetime ends after 15 frames; the quad is cleared and the slot freed.
@@ -304,54 +304,54 @@ namespace eel
 							continue;
 						}
 
-						fctr = ptcl.frame;
-						ctr = fctr * 0.066667f;
+						time = ptcl.frame;
+						frame_ratio = time * 0.066667f;
 
 						// Moves 0.01 units per frame along the direction.
-						ctx = 0.01f * ctx;
-						ptcl.pos.x += ptcl.speed.x * ctx;
-						ptcl.pos.y += ptcl.speed.y * ctx;
-						ptcl.pos.z += ptcl.speed.z * ctx;
+						frame = 0.01f * frame;
+						ptcl.pos.x += ptcl.speed.x * frame;
+						ptcl.pos.y += ptcl.speed.y * frame;
+						ptcl.pos.z += ptcl.speed.z * frame;
 					}
 					else
 					{
-						fctr = ptcl.frame;
-						ctr = fctr * 0.066667f;
+						time = ptcl.frame;
+						frame_ratio = time * 0.066667f;
 					}
 
 					/* 回転更新 */
 					next_rot = ptcl.rot;
 
 					/* 拡大率更新 */
-					rot_scale.x = ptcl.scale_x * (1.0f + (-0.8f * ctr));
-					// Length falls from 1000 to 100 over life: at ctr 0.5 it is 550.
-					rot_scale.y = 1000.0f * (1.0f + (-0.9f * ctr));
+					size.x = ptcl.scale_x * (1.0f + (-0.8f * frame_ratio));
+					// Length falls from 1000 to 100 over life: at frame_ratio 0.5 it is 550.
+					size.y = 1000.0f * (1.0f + (-0.9f * frame_ratio));
 
 					/* カラー更新 */
 					{
-						float ca;
+						float g;
 						// Green fades linearly to zero; red and blue stay fixed.
-						ca = 1.0f - ctr;
-						color.g = color0.g * ca;
+						g = 1.0f - frame_ratio;
+						color.g = color0.g * g;
 					}
 
 					{
-						float t, x;
-						t = ctr;
-						// Alpha rises with a square curve to 1 at ctr 0.4, then falls linearly to
-						// 0 at ctr 1; at ctr 0.2 it is 0.25.
+						float t, a;
+						t = frame_ratio;
+						// Alpha rises with a square curve to 1 at frame_ratio 0.4, then falls
+						// linearly to 0 at frame_ratio 1; at frame_ratio 0.2 it is 0.25.
 						if (t < 0.4f)
 						{
 							t *= 2.5f;
 							t = t * t;
-							x = t;
+							a = t;
 						}
 						else
 						{
 							t = (t - 0.4f) * (1.0f / 0.6f);
-							x = 1.0f - t;
+							a = 1.0f - t;
 						}
-						color.a = color0.a * x;
+						color.a = color0.a * a;
 					}
 
 					if (is_scale)
@@ -365,7 +365,7 @@ namespace eel
 						update_pos = ptcl.pos;
 					}
 
-					skew.GetRotate(out update_pos, ref update_pos);
+					rot_mtx.GetRotate(out update_pos, ref update_pos);
 
 					// 親の回転を合成
 					rymUtil.QuaternionMul(ref next_rot, ref parent_rot);
@@ -381,23 +381,23 @@ namespace eel
 					update_pos.z -= parent_pos.z;
 
 					{
-						float cr;
-						float cr0 = rot_scale.x * scale.x;
-						float cr1 = rot_scale.y * scale.y;
+						float shift;
+						float width = size.x * scale.x;
+						float height = size.y * scale.y;
 						// Center moves 1.2 of the scaled length along local Y, so the streak
 						// extends out from its origin.
-						cr = 1.200000f * (cr1 * 1.000000f);
+						shift = 1.200000f * (height * 1.000000f);
 
-						update_pos.x += local_axis_y.x * cr;
-						update_pos.y += local_axis_y.y * cr;
-						update_pos.z += local_axis_y.z * cr;
+						update_pos.x += local_axis_y.x * shift;
+						update_pos.y += local_axis_y.y * shift;
+						update_pos.z += local_axis_y.z * shift;
 
-						local_axis_x.x *= cr0;
-						local_axis_x.y *= cr0;
-						local_axis_x.z *= cr0;
-						local_axis_y.x *= cr1;
-						local_axis_y.y *= cr1;
-						local_axis_y.z *= cr1;
+						local_axis_x.x *= width;
+						local_axis_x.y *= width;
+						local_axis_x.z *= width;
+						local_axis_y.x *= height;
+						local_axis_y.y *= height;
+						local_axis_y.z *= height;
 					}
 
 					this.SetVtxPos(v_idx, ref update_pos, ref local_axis_x, ref local_axis_y);

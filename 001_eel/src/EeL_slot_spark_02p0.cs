@@ -12,7 +12,7 @@ namespace eel
 			/// float.MaxValue marks a free slot; the emitter and animator both test for this exact
 			/// value, so any other sentinel must be changed everywhere together.
 			/// </summary>
-			public float frame = 3.40282346638528E+38f;
+			public float frame = float.MaxValue;
 			public UnityEngine.Vector3 pos;
 			public UnityEngine.Vector3 init_pos;
 			public float life;
@@ -80,86 +80,86 @@ namespace eel
 
 		private void ProcEmit(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - m_plug.start;
-			bool flag = m_plug.IsEnable(cur_frame);
-			if (flag && CanEmit())
+			float time = cur_frame - m_plug.start;
+			bool is_enable = m_plug.IsEnable(cur_frame);
+			if (is_enable && CanEmit())
 			{
 				m_emit_frame -= elapsed_frame;
 				if (m_emit_frame <= 0f)
 				{
-					UnityEngine.Vector3 vector = m_plug.transform.position;
+					UnityEngine.Vector3 emit_pos = m_plug.transform.position;
 					// Emits one particle per elapsed frame; a 3-frame step leaves m_emit_frame
 					// near -2 and runs the loop three times, once for each frame that was missed.
 					for (; m_emit_frame <= 0f; m_emit_frame += 1f)
 					{
-						float frame = num;
-						float num2 = frame / m_plug.frame_num;
+						float frame = time;
+						float t = frame / m_plug.frame_num;
 						// How far in the past this emission falls, so a particle spawned late in a
 						// long step starts already aged.
-						float num3 = -m_emit_frame;
-						float num4 = 30f + m_rand.GetFloatSymmetry(15f);
+						float ptcl_frame = -m_emit_frame;
+						float life = 30f + m_rand.GetFloatSymmetry(15f);
 						// A particle that would already be past its life at spawn is skipped
 						// instead of being allocated.
-						if (num3 <= num4)
+						if (ptcl_frame <= life)
 						{
 							EeL_slot_spark_02p0.Ptcl ptcl = null;
-							int num5 = m_find_x;
-							int num6 = m_find_y;
-							int num7 = 16;
+							int find_x = m_find_x;
+							int find_y = m_find_y;
+							int find_max = 16;
 							// Scans at most 16 slots, wrapping from the last free-slot hint, so a
 							// full pool leaves ptcl null and nothing is emitted.
-							while (num7 > 0)
+							while (find_max > 0)
 							{
-								EeL_slot_spark_02p0.Block block = m_blocks[num6];
-								while (num5 < 16)
+								EeL_slot_spark_02p0.Block block = m_blocks[find_y];
+								while (find_x < 16)
 								{
-									if (block.ptcls[num5].frame == 3.40282346638528E+38f)
+									if (block.ptcls[find_x].frame == float.MaxValue)
 									{
-										ptcl = block.ptcls[num5];
+										ptcl = block.ptcls[find_x];
 										block.use_count++;
 										m_active_num += 1;
-										m_find_x = num5 + 1;
-										m_find_y = num6;
-										num7 = 0;
+										m_find_x = find_x + 1;
+										m_find_y = find_y;
+										find_max = 0;
 										break;
 									}
-									num5++;
-									num7--;
+									find_x++;
+									find_max--;
 								}
-								num5 = 0;
-								num6++;
-								if (num6 >= 1)
+								find_x = 0;
+								find_y++;
+								if (find_y >= 1)
 								{
-									num6 = 0;
+									find_y = 0;
 								}
 							}
-							m_find_x = num5;
-							m_find_y = num6;
+							m_find_x = find_x;
+							m_find_y = find_y;
 							if (ptcl != null)
 							{
-								ptcl.life = num4;
+								ptcl.life = life;
 								// A negative frame means a pending catch-up age; ProcAnim advances
 								// such a particle by exactly that amount on its first frame.
-								ptcl.frame = -num3;
-								ptcl.init_pos = vector;
-								float angle = m_rand.GetFloat(6.28318548f);
+								ptcl.frame = -ptcl_frame;
+								ptcl.init_pos = emit_pos;
+								float angle = m_rand.GetFloat(rhyme.rymUtil.PI2);
 								ptcl.pos.x = rhyme.rymSinCos.Sin(angle) * 20f;
 								ptcl.pos.y = rhyme.rymSinCos.Cos(angle) * 5f;
 								ptcl.pos.z = 0f;
-								rhyme.rymUtil.QuaternionZXY(out ptcl.rot, m_rand.GetFloatSymmetry(6.28318548f), 0f, 0f);
+								rhyme.rymUtil.QuaternionZXY(out ptcl.rot, m_rand.GetFloatSymmetry(rhyme.rymUtil.PI2), 0f, 0f);
 								ptcl.speed.x = 0f;
 								ptcl.speed.y = 1f;
 								ptcl.speed.z = 0f;
-								rhyme.rymUtil.RotateZXY(ref ptcl.speed, m_rand.GetFloatSymmetry(1.57079637f), m_rand.GetFloatSymmetry(1.57079637f), m_rand.GetFloatSymmetry(1.57079637f));
-								float num8 = 1f + m_rand.GetFloatSymmetry(1f);
-								ptcl.speed.x *= num8;
-								ptcl.speed.y *= num8;
-								ptcl.speed.z *= num8;
-								float num9 = m_rand.GetFloatSymmetry(12.5f);
+								rhyme.rymUtil.RotateZXY(ref ptcl.speed, m_rand.GetFloatSymmetry(rhyme.rymUtil.PI_2), m_rand.GetFloatSymmetry(rhyme.rymUtil.PI_2), m_rand.GetFloatSymmetry(rhyme.rymUtil.PI_2));
+								float speed_scale = 1f + m_rand.GetFloatSymmetry(1f);
+								ptcl.speed.x *= speed_scale;
+								ptcl.speed.y *= speed_scale;
+								ptcl.speed.z *= speed_scale;
+								float size_offset = m_rand.GetFloatSymmetry(12.5f);
 								// Base size 50 plus or minus 12.5, so the side length lies between
 								// 37.5 and 62.5.
-								float scale_x = 25f * 2f + num9;
-								float scale_y = 25f * 2f + num9;
+								float scale_x = 25f * 2f + size_offset;
+								float scale_y = 25f * 2f + size_offset;
 								ptcl.scale_x = scale_x;
 								ptcl.scale_y = scale_y;
 								ptcl.w0 = 0f;
@@ -174,24 +174,24 @@ namespace eel
 
 		private void ProcAnim(float elapsed_frame)
 		{
-			UnityEngine.Vector3 target;
+			UnityEngine.Vector3 emit_pos;
 			UnityEngine.Vector3 scale;
-			UnityEngine.Quaternion rot_ptcl;
-			rhyme.rymMatrix3x3 rm;
-			UnityEngine.Vector3 vector;
-			UnityEngine.Vector3 vector2;
-			UnityEngine.Vector3 vector3;
-			bool tRS = GetTRS(out target, out rot_ptcl, out scale, out rm, out vector, out vector2, out vector3);
-			bool flag = elapsed_frame > 0f;
+			UnityEngine.Quaternion emit_rot;
+			rhyme.rymMatrix3x3 emit_mtx;
+			UnityEngine.Vector3 pos;
+			UnityEngine.Vector3 vx;
+			UnityEngine.Vector3 vy;
+			bool is_scaled = GetTRS(out emit_pos, out emit_rot, out scale, out emit_mtx, out pos, out vx, out vy);
+			bool is_update = elapsed_frame > 0f;
 			UnityEngine.Color real_color = m_plug.real_color;
-			UnityEngine.Color colora = new UnityEngine.Color();
+			UnityEngine.Color color = new UnityEngine.Color();
 			m_update_color = true;
-			colora.r = real_color.r;
-			colora.g = real_color.g;
-			colora.b = real_color.b;
-			bool flag2 = m_plug.update_color || m_update_color;
-			UnityEngine.Quaternion quaternion = new UnityEngine.Quaternion();
-			UnityEngine.Vector3 scale2 = new UnityEngine.Vector3(1f, 1f, 1f);
+			color.r = real_color.r;
+			color.g = real_color.g;
+			color.b = real_color.b;
+			bool is_update_color = m_plug.update_color || m_update_color;
+			UnityEngine.Quaternion rot = new UnityEngine.Quaternion();
+			UnityEngine.Vector3 size = new UnityEngine.Vector3(1f, 1f, 1f);
 			UnityEngine.Vector2[] uvs = m_uvs;
 			UnityEngine.Color[] colors = m_colors;
 			foreach (EeL_slot_spark_02p0.Block block in m_blocks)
@@ -202,19 +202,19 @@ namespace eel
 				}
 				if (block.use_count > 0)
 				{
-					int num = block.use_count;
+					int count = block.use_count;
 					// Walks slots downwards and stops once use_count live slots have been visited,
 					// so trailing free slots are not touched.
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_slot_spark_02p0.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282346638528E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num2 = block.idx_top + (j << 2);
+							int vtx = block.idx_top + (j << 2);
 							float frame;
-							float num3;
-							float num4;
-							if (flag)
+							float t;
+							float time;
+							if (is_update)
 							{
 								if (ptcl.frame >= 0f)
 								{
@@ -228,12 +228,12 @@ namespace eel
 								}
 								if (ptcl.frame > ptcl.life)
 								{
-									ClearVtx(num2);
-									ptcl.frame = 3.40282346638528E+38f;
+									ClearVtx(vtx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									m_active_num--;
-									num--;
-									if (num == 0)
+									count--;
+									if (count == 0)
 									{
 										break;
 									}
@@ -241,16 +241,16 @@ namespace eel
 								}
 								else
 								{
-									num4 = ptcl.frame;
-									num3 = num4 / ptcl.life;
-									float num5 = num3;
-									float num6 = num5;
+									time = ptcl.frame;
+									t = time / ptcl.life;
+									float ease = t;
+									float step_rate = ease;
 									// Ease-out curve t(2-t); the step multiplier 2 - ease falls
 									// from 2 at birth to 1 at end of life, so sparks slow down as
 									// they age.
-									num5 = -num5 * (num5 - 2f);
-									num6 = 2f - num5;
-									frame *= num6;
+									ease = -ease * (ease - 2f);
+									step_rate = 2f - ease;
+									frame *= step_rate;
 									ptcl.pos.x += ptcl.speed.x * frame;
 									ptcl.pos.y += ptcl.speed.y * frame;
 									ptcl.pos.z += ptcl.speed.z * frame;
@@ -258,73 +258,72 @@ namespace eel
 							}
 							else
 							{
-								num4 = ptcl.frame;
-								num3 = num4 / ptcl.life;
+								time = ptcl.frame;
+								t = time / ptcl.life;
 							}
-							float num7 = num3;
 							// Spin angle is interpolated from w0 to w1 over the life and applied
 							// on top of the random initial rotation.
-							float z = ptcl.w0 + (ptcl.w1 - ptcl.w0) * num7;
-							rhyme.rymUtil.QuaternionZXY(out quaternion, z, 0f, 0f);
-							rhyme.rymUtil.QuaternionMul(ref quaternion, ref ptcl.rot);
-							float num8 = num3;
-							num8 = -num8 * (num8 - 2f);
+							float spin = ptcl.w0 + (ptcl.w1 - ptcl.w0) * t;
+							rhyme.rymUtil.QuaternionZXY(out rot, spin, 0f, 0f);
+							rhyme.rymUtil.QuaternionMul(ref rot, ref ptcl.rot);
+							float u = t;
+							u = -u * (u - 2f);
 							// Size grows up to 2.5 times along the same ease-out curve, reaching
 							// it at t = 1.
-							float num9 = 1f + 1.5f * num8;
-							float num10 = 1f + 1.5f * num8;
-							float num11 = 1f + 1.5f * num8;
-							scale2.x = ptcl.scale_x * num9;
-							scale2.y = ptcl.scale_y * num10;
-							float num12;
-							float num13 = num3;
-							num13 *= num13;
+							float grow_x = 1f + 1.5f * u;
+							float grow_y = 1f + 1.5f * u;
+							float grow_z = 1f + 1.5f * u;
+							size.x = ptcl.scale_x * grow_x;
+							size.y = ptcl.scale_y * grow_y;
+							float alpha;
+							float t_sq = t;
+							t_sq *= t_sq;
 							// Alpha fades as 1 - t squared, so it is 0.75 at half life and 0 at
 							// death.
-							num12 = 1f - num13;
-							colora.a = real_color.a * num12;
-							if (tRS)
+							alpha = 1f - t_sq;
+							color.a = real_color.a * alpha;
+							if (is_scaled)
 							{
-								vector.x = ptcl.pos.x * scale.x;
-								vector.y = ptcl.pos.y * scale.y;
-								vector.z = ptcl.pos.z * scale.z;
+								pos.x = ptcl.pos.x * scale.x;
+								pos.y = ptcl.pos.y * scale.y;
+								pos.z = ptcl.pos.z * scale.z;
 							}
 							else
 							{
-								vector = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							// Offsets the position by target, builds the axes and then removes
-							// target again, so only the rotation is taken about the effect origin.
-							rm.GetRotate(out vector, ref vector);
-							rhyme.rymUtil.QuaternionMul(ref quaternion, ref rot_ptcl);
-							vector.x += target.x;
-							vector.y += target.y;
-							vector.z += target.z;
-							Rot2Vec(out vector2, out vector3, ref quaternion);
-							vector.x -= target.x;
-							vector.y -= target.y;
-							vector.z -= target.z;
-							float num14 = scale2.x * scale.x;
-							float num15 = scale2.y * scale.y;
-							vector2.x *= num14;
-							vector2.y *= num14;
-							vector2.z *= num14;
-							vector3.x *= num15;
-							vector3.y *= num15;
-							vector3.z *= num15;
-							SetVtxPos(num2, ref vector, ref vector2, ref vector3);
+							// Offsets the position by emit_pos, builds the axes and then removes
+							// emit_pos again, so only the rotation is taken about the effect origin.
+							emit_mtx.GetRotate(out pos, ref pos);
+							rhyme.rymUtil.QuaternionMul(ref rot, ref emit_rot);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							Rot2Vec(out vx, out vy, ref rot);
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = size.x * scale.x;
+							float height = size.y * scale.y;
+							vx.x *= width;
+							vx.y *= width;
+							vx.z *= width;
+							vy.x *= height;
+							vy.y *= height;
+							vy.z *= height;
+							SetVtxPos(vtx, ref pos, ref vx, ref vy);
 							// When the colour needs refreshing the full RGBA is written; otherwise
 							// only alpha is updated.
-							if (flag2)
+							if (is_update_color)
 							{
-								rhyme.rymFXParticle2Base.SetVtxColor(colors, num2, ref colora);
+								rhyme.rymFXParticle2Base.SetVtxColor(colors, vtx, ref color);
 							}
 							else
 							{
-								rhyme.rymFXParticle2Base.SetVtxAlpha(colors, num2, ref colora);
+								rhyme.rymFXParticle2Base.SetVtxAlpha(colors, vtx, ref color);
 							}
-							num--;
-							if (num == 0)
+							count--;
+							if (count == 0)
 							{
 								break;
 							}

@@ -48,7 +48,7 @@ namespace eel
 	{
 		private class Ptcl
 		{
-			public float frame = 3.40282346638528E+38f;
+			public float frame = float.MaxValue;
 			public UnityEngine.Vector3 pos;
 			public UnityEngine.Vector3 init_pos;
 		}
@@ -104,58 +104,58 @@ namespace eel
 
 		private void ProcEmit(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - m_plug.start;
-			bool flag = m_plug.IsEnable(cur_frame);
-			if (flag && CanEmit())
+			float time = cur_frame - m_plug.start;
+			bool is_enable = m_plug.IsEnable(cur_frame);
+			if (is_enable && CanEmit())
 			{
 				m_emit_frame -= elapsed_frame;
 				if (m_emit_frame <= 0f)
 				{
-					UnityEngine.Vector3 vector = m_plug.transform.position;
+					UnityEngine.Vector3 emit_pos = m_plug.transform.position;
 					// Emission period and lifetime are both 30 frames, so the spinning quad loops
 					// seamlessly.
 					for (; m_emit_frame <= 0f; m_emit_frame += 30f)
 					{
-						float frame = num;
-						float num2 = frame / m_plug.frame_num;
-						float num3 = -m_emit_frame;
-						if (num3 <= 30f)
+						float frame = time;
+						float t = frame / m_plug.frame_num;
+						float ptcl_frame = -m_emit_frame;
+						if (ptcl_frame <= 30f)
 						{
 							EeL_slot_tamashi_fire_01p0.Ptcl ptcl = null;
-							int num4 = m_find_x;
-							int num5 = m_find_y;
-							int num6 = 16;
-							while (num6 > 0)
+							int find_x = m_find_x;
+							int find_y = m_find_y;
+							int find_max = 16;
+							while (find_max > 0)
 							{
-								EeL_slot_tamashi_fire_01p0.Block block = m_blocks[num5];
-								while (num4 < 16)
+								EeL_slot_tamashi_fire_01p0.Block block = m_blocks[find_y];
+								while (find_x < 16)
 								{
-									if (block.ptcls[num4].frame == 3.40282346638528E+38f)
+									if (block.ptcls[find_x].frame == float.MaxValue)
 									{
-										ptcl = block.ptcls[num4];
+										ptcl = block.ptcls[find_x];
 										block.use_count++;
 										m_active_num += 1;
-										m_find_x = num4 + 1;
-										m_find_y = num5;
-										num6 = 0;
+										m_find_x = find_x + 1;
+										m_find_y = find_y;
+										find_max = 0;
 										break;
 									}
-									num4++;
-									num6--;
+									find_x++;
+									find_max--;
 								}
-								num4 = 0;
-								num5++;
-								if (num5 >= 1)
+								find_x = 0;
+								find_y++;
+								if (find_y >= 1)
 								{
-									num5 = 0;
+									find_y = 0;
 								}
 							}
-							m_find_x = num4;
-							m_find_y = num5;
+							m_find_x = find_x;
+							m_find_y = find_y;
 							if (ptcl != null)
 							{
-								ptcl.frame = -num3;
-								ptcl.init_pos = vector;
+								ptcl.frame = -ptcl_frame;
+								ptcl.init_pos = emit_pos;
 								ptcl.pos.x = (ptcl.pos.y = (ptcl.pos.z = 0f));
 							}
 						}
@@ -167,23 +167,23 @@ namespace eel
 
 		private void ProcAnim(float elapsed_frame)
 		{
-			UnityEngine.Vector3 target;
+			UnityEngine.Vector3 emit_pos;
 			UnityEngine.Vector3 scale;
-			UnityEngine.Quaternion rot_ptcl;
-			rhyme.rymMatrix3x3 rm;
-			UnityEngine.Vector3 vector;
-			UnityEngine.Vector3 vector2;
-			UnityEngine.Vector3 vector3;
-			bool tRS = GetTRS(out target, out rot_ptcl, out scale, out rm, out vector, out vector2, out vector3);
-			bool flag = elapsed_frame > 0f;
-			UnityEngine.Vector2 left = new UnityEngine.Vector2(0f, 0f);
-			UnityEngine.Vector2 right = new UnityEngine.Vector2(1f, 1f);
-			UnityEngine.Vector2 left2 = new UnityEngine.Vector2();
-			UnityEngine.Vector2 right2 = new UnityEngine.Vector2();
-			UnityEngine.Color colora = new UnityEngine.Color(m_plug.real_color.r, m_plug.real_color.g, m_plug.real_color.b, m_plug.real_color.a);
-			bool flag2 = m_plug.update_color || m_update_color;
-			UnityEngine.Quaternion quaternion = new UnityEngine.Quaternion();
-			UnityEngine.Vector3 scale2 = new UnityEngine.Vector3(1f, 1f, 1f);
+			UnityEngine.Quaternion emit_rot;
+			rhyme.rymMatrix3x3 emit_mtx;
+			UnityEngine.Vector3 pos;
+			UnityEngine.Vector3 vx;
+			UnityEngine.Vector3 vy;
+			bool is_scaled = GetTRS(out emit_pos, out emit_rot, out scale, out emit_mtx, out pos, out vx, out vy);
+			bool is_update = elapsed_frame > 0f;
+			UnityEngine.Vector2 uv_min = new UnityEngine.Vector2(0f, 0f);
+			UnityEngine.Vector2 uv_max = new UnityEngine.Vector2(1f, 1f);
+			UnityEngine.Vector2 uv0 = new UnityEngine.Vector2();
+			UnityEngine.Vector2 uv1 = new UnityEngine.Vector2();
+			UnityEngine.Color color = new UnityEngine.Color(m_plug.real_color.r, m_plug.real_color.g, m_plug.real_color.b, m_plug.real_color.a);
+			bool is_update_color = m_plug.update_color || m_update_color;
+			UnityEngine.Quaternion rot = new UnityEngine.Quaternion();
+			UnityEngine.Vector3 size = new UnityEngine.Vector3(1f, 1f, 1f);
 			UnityEngine.Vector2[] uvs = m_uvs;
 			UnityEngine.Color[] colors = m_colors;
 			foreach (EeL_slot_tamashi_fire_01p0.Block block in m_blocks)
@@ -194,16 +194,16 @@ namespace eel
 				}
 				if (block.use_count > 0)
 				{
-					int num = block.use_count;
+					int count = block.use_count;
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_slot_tamashi_fire_01p0.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282346638528E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num2 = block.idx_top + (j << 2);
+							int vtx = block.idx_top + (j << 2);
 							float frame;
-							float num3;
-							if (flag)
+							float t;
+							if (is_update)
 							{
 								if (ptcl.frame >= 0f)
 								{
@@ -217,12 +217,12 @@ namespace eel
 								}
 								if (ptcl.frame > 30f)
 								{
-									ClearVtx(num2);
-									ptcl.frame = 3.40282346638528E+38f;
+									ClearVtx(vtx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									m_active_num--;
-									num--;
-									if (num == 0)
+									count--;
+									if (count == 0)
 									{
 										break;
 									}
@@ -230,89 +230,85 @@ namespace eel
 								}
 								else
 								{
-									float frame2 = ptcl.frame;
 									// 0.033333 is 1/30, turning age in frames into a 0 to 1 life
 									// fraction.
-									num3 = frame2 * 0.033333f;
+									t = ptcl.frame * 0.033333f;
 								}
 							}
 							else
 							{
-								float frame2 = ptcl.frame;
-								num3 = frame2 * 0.033333f;
+								t = ptcl.frame * 0.033333f;
 							}
-							float num4 = num3;
-							float z = 6.28318548f * num4;
-							rhyme.rymUtil.QuaternionZXY(out quaternion, z, 0f, 0f);
-							float num5;
-							float num6 = num3;
+							float angle = rhyme.rymUtil.PI2 * t;
+							rhyme.rymUtil.QuaternionZXY(out rot, angle, 0f, 0f);
+							float height_rate;
+							float u = t;
 							// Height keyframes: rises from 1 to 1.5 over the first fifth, falls to
 							// 0.8 by t = 0.8, then returns to 1 at the end.
-							if (num6 < 0.2f)
+							if (u < 0.2f)
 							{
-								num6 *= 5f;
-								num5 = 1f + 0.5f * num6;
+								u *= 5f;
+								height_rate = 1f + 0.5f * u;
 							}
-							else if (num6 < 0.8f)
+							else if (u < 0.8f)
 							{
-								num6 = (num6 - 0.2f) * 1.66666675f;
-								num5 = 1.5f + -0.7f * num6;
-							}
-							else
-							{
-								num6 = (num6 - 0.8f) * 5f;
-								num5 = 0.8f + 0.2f * num6;
-							}
-							scale2.x = 128f;
-							scale2.y = 128f * num5;
-							left2.x = left.x;
-							right2.x = right.x;
-							left2.y = left.y;
-							right2.y = right.y;
-							if (tRS)
-							{
-								vector.x = ptcl.pos.x * scale.x;
-								vector.y = ptcl.pos.y * scale.y;
-								vector.z = ptcl.pos.z * scale.z;
+								u = (u - 0.2f) * 1.66666675f;
+								height_rate = 1.5f + -0.7f * u;
 							}
 							else
 							{
-								vector = ptcl.pos;
+								u = (u - 0.8f) * 5f;
+								height_rate = 0.8f + 0.2f * u;
 							}
-							rm.GetRotate(out vector, ref vector);
-							vector.x += target.x;
-							vector.y += target.y;
-							vector.z += target.z;
-							Rot2VecBB(out vector2, out vector3, ref quaternion);
-							vector.x -= target.x;
-							vector.y -= target.y;
-							vector.z -= target.z;
-							float num7 = scale2.x * scale.x;
-							float num8 = scale2.y * scale.y;
+							size.x = 128f;
+							size.y = 128f * height_rate;
+							uv0.x = uv_min.x;
+							uv1.x = uv_max.x;
+							uv0.y = uv_min.y;
+							uv1.y = uv_max.y;
+							if (is_scaled)
+							{
+								pos.x = ptcl.pos.x * scale.x;
+								pos.y = ptcl.pos.y * scale.y;
+								pos.z = ptcl.pos.z * scale.z;
+							}
+							else
+							{
+								pos = ptcl.pos;
+							}
+							emit_mtx.GetRotate(out pos, ref pos);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							Rot2VecBB(out vx, out vy, ref rot);
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = size.x * scale.x;
+							float height = size.y * scale.y;
 							// Shifts the quad down along its up axis by 4% of its scaled height.
-							float num9 = -0.04f * num8;
-							vector.x += vector3.x * num9;
-							vector.y += vector3.y * num9;
-							vector.z += vector3.z * num9;
-							vector2.x *= num7;
-							vector2.y *= num7;
-							vector2.z *= num7;
-							vector3.x *= num8;
-							vector3.y *= num8;
-							vector3.z *= num8;
-							SetVtxPos(num2, ref vector, ref vector2, ref vector3);
-							float num10;
-							float num11 = num3;
+							float shift = -0.04f * height;
+							pos.x += vy.x * shift;
+							pos.y += vy.y * shift;
+							pos.z += vy.z * shift;
+							vx.x *= width;
+							vx.y *= width;
+							vx.z *= width;
+							vy.x *= height;
+							vy.y *= height;
+							vy.z *= height;
+							SetVtxPos(vtx, ref pos, ref vx, ref vy);
+							float uv_angle;
 							// UVs turn through one full revolution, matching the quad spin, so the
 							// texture turns at twice that rate on screen.
-							num10 = -6.28318548f * num11;
-							rhyme.rymFXParticle2Base.SetVtxUVRot(uvs, num2, -num10, ref left2, ref right2);
-							if (flag2)
+							uv_angle = -rhyme.rymUtil.PI2 * t;
+							rhyme.rymFXParticle2Base.SetVtxUVRot(uvs, vtx, -uv_angle, ref uv0, ref uv1);
+							if (is_update_color)
 							{
-								rhyme.rymFXParticle2Base.SetVtxColor(colors, num2, ref colora);
+								rhyme.rymFXParticle2Base.SetVtxColor(colors, vtx, ref color);
 							}
-							num--;
-							if (num == 0)
+							count--;
+							if (count == 0)
 							{
 								break;
 							}
@@ -331,7 +327,7 @@ namespace eel
 	{
 		private class Ptcl
 		{
-			public float frame = 3.40282346638528E+38f;
+			public float frame = float.MaxValue;
 			public UnityEngine.Vector3 pos;
 			public UnityEngine.Vector3 init_pos;
 			public UnityEngine.Vector3 speed;
@@ -395,70 +391,70 @@ namespace eel
 
 		private void ProcEmit(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
-			float num = cur_frame - m_plug.start;
-			bool flag = m_plug.IsEnable(cur_frame);
-			if (flag && CanEmit())
+			float time = cur_frame - m_plug.start;
+			bool is_enable = m_plug.IsEnable(cur_frame);
+			if (is_enable && CanEmit())
 			{
 				m_emit_frame -= elapsed_frame;
 				if (m_emit_frame <= 0f)
 				{
-					UnityEngine.Vector3 vector = m_plug.transform.position;
+					UnityEngine.Vector3 emit_pos = m_plug.transform.position;
 					for (; m_emit_frame <= 0f; m_emit_frame += 15f)
 					{
-						float frame = num;
-						float num2 = frame / m_plug.frame_num;
-						float num3 = -m_emit_frame;
-						if (num3 <= 30f)
+						float frame = time;
+						float t = frame / m_plug.frame_num;
+						float ptcl_frame = -m_emit_frame;
+						if (ptcl_frame <= 30f)
 						{
 							EeL_slot_tamashi_fire_01p1.Ptcl ptcl = null;
-							int num4 = m_find_x;
-							int num5 = m_find_y;
-							int num6 = 16;
-							while (num6 > 0)
+							int find_x = m_find_x;
+							int find_y = m_find_y;
+							int find_max = 16;
+							while (find_max > 0)
 							{
-								EeL_slot_tamashi_fire_01p1.Block block = m_blocks[num5];
-								while (num4 < 16)
+								EeL_slot_tamashi_fire_01p1.Block block = m_blocks[find_y];
+								while (find_x < 16)
 								{
-									if (block.ptcls[num4].frame == 3.40282346638528E+38f)
+									if (block.ptcls[find_x].frame == float.MaxValue)
 									{
-										ptcl = block.ptcls[num4];
+										ptcl = block.ptcls[find_x];
 										block.use_count++;
 										m_active_num += 1;
-										m_find_x = num4 + 1;
-										m_find_y = num5;
-										num6 = 0;
+										m_find_x = find_x + 1;
+										m_find_y = find_y;
+										find_max = 0;
 										break;
 									}
-									num4++;
-									num6--;
+									find_x++;
+									find_max--;
 								}
-								num4 = 0;
-								num5++;
-								if (num5 >= 1)
+								find_x = 0;
+								find_y++;
+								if (find_y >= 1)
 								{
-									num5 = 0;
+									find_y = 0;
 								}
 							}
-							m_find_x = num4;
-							m_find_y = num5;
+							m_find_x = find_x;
+							m_find_y = find_y;
 							if (ptcl != null)
 							{
-								ptcl.frame = -num3;
-								ptcl.init_pos = vector;
+								ptcl.frame = -ptcl_frame;
+								ptcl.init_pos = emit_pos;
 								ptcl.pos.x = (ptcl.pos.y = (ptcl.pos.z = 0f));
-								float floatSymmetry = m_rand.GetFloatSymmetry(0.174533f);
+								float tilt = m_rand.GetFloatSymmetry(0.174533f);
 								// Tilt centred at -0.087 rad (about -5 degrees) with a spread of
 								// plus or minus 10 degrees.
-								rhyme.rymUtil.QuaternionZXY(out ptcl.rot, -0.087266f + floatSymmetry, 0f, 0f);
+								rhyme.rymUtil.QuaternionZXY(out ptcl.rot, -0.087266f + tilt, 0f, 0f);
 								// Unit vector about 15 degrees from vertical (sin and cos of 15
 								// degrees), then jittered by up to 15 degrees on each axis.
 								ptcl.speed.x = 0.258819f;
 								ptcl.speed.y = 0.965926f;
 								ptcl.speed.z = 0f;
 								rhyme.rymUtil.RotateZXY(ref ptcl.speed, m_rand.GetFloatSymmetry(0.261799f), m_rand.GetFloatSymmetry(0.261799f), m_rand.GetFloatSymmetry(0.261799f));
-								float floatSymmetry2 = m_rand.GetFloatSymmetry(32f);
-								float scale_x = 128f + floatSymmetry2;
-								float scale_y = 128f + floatSymmetry2;
+								float size_offset = m_rand.GetFloatSymmetry(32f);
+								float scale_x = 128f + size_offset;
+								float scale_y = 128f + size_offset;
 								ptcl.scale_x = scale_x;
 								ptcl.scale_y = scale_y;
 								// Green keys w0, w1, w2 and blue keys w3, w4, w5; each nonzero key
@@ -480,23 +476,23 @@ namespace eel
 
 		private void ProcAnim(float elapsed_frame)
 		{
-			UnityEngine.Vector3 target;
+			UnityEngine.Vector3 emit_pos;
 			UnityEngine.Vector3 scale;
-			UnityEngine.Quaternion rot_ptcl;
-			rhyme.rymMatrix3x3 rm;
-			UnityEngine.Vector3 vector;
-			UnityEngine.Vector3 vector2;
-			UnityEngine.Vector3 vector3;
-			bool tRS = GetTRS(out target, out rot_ptcl, out scale, out rm, out vector, out vector2, out vector3);
-			bool flag = elapsed_frame > 0f;
+			UnityEngine.Quaternion emit_rot;
+			rhyme.rymMatrix3x3 emit_mtx;
+			UnityEngine.Vector3 pos;
+			UnityEngine.Vector3 vx;
+			UnityEngine.Vector3 vy;
+			bool is_scaled = GetTRS(out emit_pos, out emit_rot, out scale, out emit_mtx, out pos, out vx, out vy);
+			bool is_update = elapsed_frame > 0f;
 			UnityEngine.Color real_color = m_plug.real_color;
-			UnityEngine.Color colora = new UnityEngine.Color();
+			UnityEngine.Color color = new UnityEngine.Color();
 			// Red is copied once outside the loop; green, blue and alpha are rewritten for every
 			// particle before use.
 			m_update_color = true;
-			colora.r = real_color.r;
-			UnityEngine.Quaternion quaternion = new UnityEngine.Quaternion();
-			UnityEngine.Vector3 scale2 = new UnityEngine.Vector3(1f, 1f, 1f);
+			color.r = real_color.r;
+			UnityEngine.Quaternion rot = new UnityEngine.Quaternion();
+			UnityEngine.Vector3 size = new UnityEngine.Vector3(1f, 1f, 1f);
 			UnityEngine.Vector2[] uvs = m_uvs;
 			UnityEngine.Color[] colors = m_colors;
 			foreach (EeL_slot_tamashi_fire_01p1.Block block in m_blocks)
@@ -507,16 +503,16 @@ namespace eel
 				}
 				if (block.use_count > 0)
 				{
-					int num = block.use_count;
+					int count = block.use_count;
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_slot_tamashi_fire_01p1.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282346638528E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
-							int num2 = block.idx_top + (j << 2);
+							int vtx = block.idx_top + (j << 2);
 							float frame;
-							float num3;
-							if (flag)
+							float t;
+							if (is_update)
 							{
 								if (ptcl.frame >= 0f)
 								{
@@ -530,12 +526,12 @@ namespace eel
 								}
 								if (ptcl.frame > 30f)
 								{
-									ClearVtx(num2);
-									ptcl.frame = 3.40282346638528E+38f;
+									ClearVtx(vtx);
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									m_active_num--;
-									num--;
-									if (num == 0)
+									count--;
+									if (count == 0)
 									{
 										break;
 									}
@@ -543,8 +539,7 @@ namespace eel
 								}
 								else
 								{
-									float frame2 = ptcl.frame;
-									num3 = frame2 * 0.033333f;
+									t = ptcl.frame * 0.033333f;
 									// Moves 4 units per elapsed frame along the speed direction.
 									frame *= 4f;
 									ptcl.pos.x += ptcl.speed.x * frame;
@@ -554,86 +549,84 @@ namespace eel
 							}
 							else
 							{
-								float frame2 = ptcl.frame;
-								num3 = frame2 * 0.033333f;
+								t = ptcl.frame * 0.033333f;
 							}
-							quaternion = ptcl.rot;
-							float num6;
-							float num7 = num3;
-							num6 = 1f + 0.5f * num7;
-							float num8 = 1f + num7;
-							scale2.x = ptcl.scale_x * num6;
-							scale2.y = ptcl.scale_y * num8;
-							float num9;
-							float num10;
-							float num11 = num3;
+							rot = ptcl.rot;
+							float width_rate;
+							width_rate = 1f + 0.5f * t;
+							float height_rate = 1f + t;
+							size.x = ptcl.scale_x * width_rate;
+							size.y = ptcl.scale_y * height_rate;
+							float g;
+							float b;
+							float color_u = t;
 							// Two colour segments: key 0 to 1 over the first 20% of life, then key
 							// 1 to 2 over the remaining 80% (1.25 = 1 / 0.8).
-							if (num11 < 0.2f)
+							if (color_u < 0.2f)
 							{
-								num11 *= 5f;
-								num9 = ptcl.w0 + (ptcl.w1 - ptcl.w0) * num11;
-								num10 = ptcl.w3 + (ptcl.w4 - ptcl.w3) * num11;
+								color_u *= 5f;
+								g = ptcl.w0 + (ptcl.w1 - ptcl.w0) * color_u;
+								b = ptcl.w3 + (ptcl.w4 - ptcl.w3) * color_u;
 							}
 							else
 							{
-								num11 = (num11 - 0.2f) * 1.25f;
-								num9 = ptcl.w1 + (ptcl.w2 - ptcl.w1) * num11;
-								num10 = ptcl.w4 + (ptcl.w5 - ptcl.w4) * num11;
+								color_u = (color_u - 0.2f) * 1.25f;
+								g = ptcl.w1 + (ptcl.w2 - ptcl.w1) * color_u;
+								b = ptcl.w4 + (ptcl.w5 - ptcl.w4) * color_u;
 							}
-							colora.g = real_color.g * num9;
-							colora.b = real_color.b * num10;
-							float num12;
-							float num13 = num3;
+							color.g = real_color.g * g;
+							color.b = real_color.b * b;
+							float alpha;
+							float alpha_u = t;
 							// Alpha rises to full at t = 0.2 and falls linearly to zero at death.
-							if (num13 < 0.2f)
+							if (alpha_u < 0.2f)
 							{
-								num13 *= 5f;
-								num12 = num13;
+								alpha_u *= 5f;
+								alpha = alpha_u;
 							}
 							else
 							{
-								num13 = (num13 - 0.2f) * 1.25f;
-								num12 = 1f - num13;
+								alpha_u = (alpha_u - 0.2f) * 1.25f;
+								alpha = 1f - alpha_u;
 							}
-							colora.a = real_color.a * num12;
-							if (tRS)
+							color.a = real_color.a * alpha;
+							if (is_scaled)
 							{
-								vector.x = ptcl.pos.x * scale.x;
-								vector.y = ptcl.pos.y * scale.y;
-								vector.z = ptcl.pos.z * scale.z;
+								pos.x = ptcl.pos.x * scale.x;
+								pos.y = ptcl.pos.y * scale.y;
+								pos.z = ptcl.pos.z * scale.z;
 							}
 							else
 							{
-								vector = ptcl.pos;
+								pos = ptcl.pos;
 							}
-							rm.GetRotate(out vector, ref vector);
-							rhyme.rymUtil.QuaternionMul(ref quaternion, ref rot_ptcl);
-							vector.x += target.x;
-							vector.y += target.y;
-							vector.z += target.z;
-							Rot2Vec(out vector2, out vector3, ref quaternion);
-							vector.x -= target.x;
-							vector.y -= target.y;
-							vector.z -= target.z;
-							float num14 = scale2.x * scale.x;
-							float num15 = scale2.y * scale.y;
+							emit_mtx.GetRotate(out pos, ref pos);
+							rhyme.rymUtil.QuaternionMul(ref rot, ref emit_rot);
+							pos.x += emit_pos.x;
+							pos.y += emit_pos.y;
+							pos.z += emit_pos.z;
+							Rot2Vec(out vx, out vy, ref rot);
+							pos.x -= emit_pos.x;
+							pos.y -= emit_pos.y;
+							pos.z -= emit_pos.z;
+							float width = size.x * scale.x;
+							float height = size.y * scale.y;
 							// Shifts the quad up by a fifth of its scaled height, so it grows
 							// upward from its origin.
-							float num16 = 0.2f * num15;
-							vector.x += vector3.x * num16;
-							vector.y += vector3.y * num16;
-							vector.z += vector3.z * num16;
-							vector2.x *= num14;
-							vector2.y *= num14;
-							vector2.z *= num14;
-							vector3.x *= num15;
-							vector3.y *= num15;
-							vector3.z *= num15;
-							SetVtxPos(num2, ref vector, ref vector2, ref vector3);
-							rhyme.rymFXParticle2Base.SetVtxColor(colors, num2, ref colora);
-							num--;
-							if (num == 0)
+							float shift = 0.2f * height;
+							pos.x += vy.x * shift;
+							pos.y += vy.y * shift;
+							pos.z += vy.z * shift;
+							vx.x *= width;
+							vx.y *= width;
+							vx.z *= width;
+							vy.x *= height;
+							vy.y *= height;
+							vy.z *= height;
+							SetVtxPos(vtx, ref pos, ref vx, ref vy);
+							rhyme.rymFXParticle2Base.SetVtxColor(colors, vtx, ref color);
+							count--;
+							if (count == 0)
 							{
 								break;
 							}
