@@ -4,7 +4,6 @@ using UnityEngine;
 
 namespace eel
 {
-	// Token: 0x02000074 RID: 116
 	internal class EeL_btl_crumble01_km05_a02p0 : rymFXParticle2Base
 	{
 		/// <summary>
@@ -13,12 +12,10 @@ namespace eel
 		/// </summary>
 		private EeL_btl_crumble01_km05_a02p0.Block[] m_blocks = new EeL_btl_crumble01_km05_a02p0.Block[4];
 
-		// Token: 0x06000237 RID: 567 RVA: 0x00004944 File Offset: 0x00002B44
 		public EeL_btl_crumble01_km05_a02p0() : base(0)
 		{
 		}
 
-		// Token: 0x06000238 RID: 568 RVA: 0x000074D8 File Offset: 0x000056D8
 		public override void Init()
 		{
 			this.m_max_ptcl_num = 60U;
@@ -38,7 +35,6 @@ namespace eel
 			}
 		}
 
-		// Token: 0x06000239 RID: 569 RVA: 0x0000758B File Offset: 0x0000578B
 		public override void Update(Camera camera, float elapsed_frame)
 		{
 			this.E(elapsed_frame, this.m_fx.GetCurFrame(), true);
@@ -46,7 +42,6 @@ namespace eel
 			this.m_mesh.uv = this.m_uvs;
 		}
 
-		// Token: 0x0600023A RID: 570 RVA: 0x000075C0 File Offset: 0x000057C0
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
 			float frame = cur_frame - this.m_plug.start;
@@ -175,7 +170,6 @@ namespace eel
 			this.P(elapsed_frame);
 		}
 
-		// Token: 0x0600023B RID: 571 RVA: 0x0000797C File Offset: 0x00005B7C
 		private void P(float elapsed_frame)
 		{
 			Vector3 emit_pos;
@@ -364,47 +358,33 @@ namespace eel
 			}
 		}
 
-		// Token: 0x02000075 RID: 117
 		private class Ptcl
 		{
-			// Token: 0x04000230 RID: 560
 			public float frame = float.MaxValue;
 
-			// Token: 0x04000239 RID: 569
 			public Vector3 pos;
 
-			// Token: 0x0400023A RID: 570
 			public Vector3 init_pos;
 
-			// Token: 0x0400023B RID: 571
 			public float life;
 
-			// Token: 0x0400023C RID: 572
 			public Vector3 speed;
 
-			// Token: 0x0400023D RID: 573
 			public Quaternion rot;
 
-			// Token: 0x0400023E RID: 574
 			public float scale_x;
 
-			// Token: 0x0400023F RID: 575
 			public float scale_y;
 
-			// Token: 0x04000240 RID: 576
 			public uint unique;
 
-			// Token: 0x04000241 RID: 577
 			public Vector3 fv0;
 
-			// Token: 0x04000242 RID: 578
 			public Vector3 fv1;
 		}
 
-		// Token: 0x02000076 RID: 118
 		private class Block
 		{
-			// Token: 0x0600023C RID: 572 RVA: 0x00007DCC File Offset: 0x00005FCC
 			public Block(int idx)
 			{
 				this.idx_top = idx;
@@ -414,13 +394,10 @@ namespace eel
 				}
 			}
 
-			// Token: 0x04000243 RID: 579
 			public int use_count;
 
-			// Token: 0x04000244 RID: 580
 			public int idx_top;
 
-			// Token: 0x04000245 RID: 581
 			public EeL_btl_crumble01_km05_a02p0.Ptcl[] ptcls = new EeL_btl_crumble01_km05_a02p0.Ptcl[16];
 		}
 	}

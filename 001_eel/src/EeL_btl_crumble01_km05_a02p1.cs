@@ -4,7 +4,6 @@ using UnityEngine;
 
 namespace eel
 {
-	// Token: 0x02000077 RID: 119
 	internal class EeL_btl_crumble01_km05_a02p1 : rymFXParticle2Base
 	{
 		/// <summary>
@@ -12,12 +11,10 @@ namespace eel
 		/// </summary>
 		private EeL_btl_crumble01_km05_a02p1.Block[] m_blocks = new EeL_btl_crumble01_km05_a02p1.Block[2];
 
-		// Token: 0x0600023F RID: 575 RVA: 0x00004AF3 File Offset: 0x00002CF3
 		public EeL_btl_crumble01_km05_a02p1() : base(1)
 		{
 		}
 
-		// Token: 0x06000240 RID: 576 RVA: 0x00007E44 File Offset: 0x00006044
 		public override void Init()
 		{
 			this.m_max_ptcl_num = 30U;
@@ -37,7 +34,6 @@ namespace eel
 			}
 		}
 
-		// Token: 0x06000241 RID: 577 RVA: 0x0000758B File Offset: 0x0000578B
 		public override void Update(Camera camera, float elapsed_frame)
 		{
 			this.E(elapsed_frame, this.m_fx.GetCurFrame(), true);
@@ -45,7 +41,6 @@ namespace eel
 			this.m_mesh.uv = this.m_uvs;
 		}
 
-		// Token: 0x06000242 RID: 578 RVA: 0x00007F00 File Offset: 0x00006100
 		private void E(float elapsed_frame, float cur_frame, bool enable_skip)
 		{
 			float frame = cur_frame - this.m_plug.start;
@@ -151,7 +146,6 @@ namespace eel
 			this.P(elapsed_frame);
 		}
 
-		// Token: 0x06000243 RID: 579 RVA: 0x000082E4 File Offset: 0x000064E4
 		private void P(float elapsed_frame)
 		{
 			Vector3 emit_pos;
@@ -362,41 +356,29 @@ namespace eel
 			}
 		}
 
-		// Token: 0x02000078 RID: 120
 		private class Ptcl
 		{
-			// Token: 0x04000253 RID: 595
 			public float frame = float.MaxValue;
 
-			// Token: 0x0400025C RID: 604
 			public Vector3 pos;
 
-			// Token: 0x0400025D RID: 605
 			public Vector3 init_pos;
 
-			// Token: 0x0400025E RID: 606
 			public float life;
 
-			// Token: 0x0400025F RID: 607
 			public Vector3 speed;
 
-			// Token: 0x04000260 RID: 608
 			public Quaternion rot;
 
-			// Token: 0x04000261 RID: 609
 			public float scale_x;
 
-			// Token: 0x04000262 RID: 610
 			public float scale_y;
 
-			// Token: 0x04000263 RID: 611
 			public uint unique;
 		}
 
-		// Token: 0x02000079 RID: 121
 		private class Block
 		{
-			// Token: 0x06000244 RID: 580 RVA: 0x00008A20 File Offset: 0x00006C20
 			public Block(int idx)
 			{
 				this.idx_top = idx;
@@ -406,13 +388,10 @@ namespace eel
 				}
 			}
 
-			// Token: 0x04000264 RID: 612
 			public int use_count;
 
-			// Token: 0x04000265 RID: 613
 			public int idx_top;
 
-			// Token: 0x04000266 RID: 614
 			public EeL_btl_crumble01_km05_a02p1.Ptcl[] ptcls = new EeL_btl_crumble01_km05_a02p1.Ptcl[16];
 		}
 	}
