@@ -14,7 +14,7 @@ namespace eel
 			/// float.MaxValue marks a free slot; emission and update both test for exactly this
 			/// value.
 			/// </summary>
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 
 			public Vector3 pos;
 
@@ -122,7 +122,7 @@ namespace eel
 								EeL_btl_crumble02_km01_a05p3.Block block = this.m_blocks[find_y];
 								while (find_x < 16)
 								{
-									if (block.ptcls[find_x].frame == 3.40282347E+38f)
+									if (block.ptcls[find_x].frame == float.MaxValue)
 									{
 										ptcl = block.ptcls[find_x];
 										block.use_count++;
@@ -214,7 +214,7 @@ namespace eel
 					for (int k = 15; k >= 0; k--)
 					{
 						EeL_btl_crumble02_km01_a05p3.Ptcl ptcl = block.ptcls[k];
-						if (ptcl.frame == 3.40282347E+38f)
+						if (ptcl.frame == float.MaxValue)
 						{
 							continue;
 						}
@@ -237,7 +237,7 @@ namespace eel
 							if (ptcl.frame > ptcl.life)
 							{
 								base.ClearVtx(idx);
-								ptcl.frame = 3.40282347E+38f;
+								ptcl.frame = float.MaxValue;
 								block.use_count--;
 								this.m_active_num--;
 								if (--remain == 0)

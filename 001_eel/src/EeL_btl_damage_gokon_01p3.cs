@@ -15,7 +15,7 @@ namespace eel
 			public Vector3 prev_pos;
 			public Vector3 move_dir;
 			public Vector3 fv0;
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 			public Ptcl()
 			{
 			}
@@ -79,7 +79,7 @@ namespace eel
 					// the per-particle gravity scaling below is skipped.
 					if (Mathf.Abs(1f - scale.x) < 1E-06f && Mathf.Abs(1f - scale.y) < 1E-06f && Mathf.Abs(1f - scale.z) < 1E-06f)
 					{
-						scale.x = 3.40282347E+38f;
+						scale.x = float.MaxValue;
 					}
 					while (this.m_emit_frame <= 0f)
 					{
@@ -112,7 +112,7 @@ namespace eel
 										EeL_btl_damage_gokon_01p3.Block block = this.m_blocks[find_y];
 										while (find_x < 16)
 										{
-											if (block.ptcls[find_x].frame == 3.40282347E+38f)
+											if (block.ptcls[find_x].frame == float.MaxValue)
 											{
 												ptcl = block.ptcls[find_x];
 												block.use_count++;
@@ -141,7 +141,7 @@ namespace eel
 										ptcl.frame = -over_frame;
 										ptcl.init_pos = pos;
 										rot_mtx.GetRotate(out ptcl.fv0, 0f, -0.0001f, 0f);
-										if (scale.x != 3.40282347E+38f)
+										if (scale.x != float.MaxValue)
 										{
 											ptcl.fv0.x *= scale.x;
 											ptcl.fv0.y *= scale.y;
@@ -210,8 +210,8 @@ namespace eel
 										// float.MaxValue marks prev_pos and move_dir as unset, so
 										// the first drawn frame records a position without drawing
 										// anything.
-										ptcl.prev_pos.x = 3.40282347E+38f;
-										ptcl.move_dir.x = 3.40282347E+38f;
+										ptcl.prev_pos.x = float.MaxValue;
+										ptcl.move_dir.x = float.MaxValue;
 									}
 								}
 							}
@@ -269,7 +269,7 @@ namespace eel
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_damage_gokon_01p3.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
 							float t;
 							float step;
@@ -289,7 +289,7 @@ namespace eel
 								// from 0 to 1 and alpha fades as 1 - t squared.
 								if (ptcl.frame > 45f)
 								{
-									ptcl.frame = 3.40282347E+38f;
+									ptcl.frame = float.MaxValue;
 									block.use_count--;
 									this.m_active_num--;
 									if (--remaining == 0)
@@ -341,7 +341,7 @@ namespace eel
 							vtx_pos.x = vtx_pos.x + fall * ptcl.fv0.x * scale.x;
 							vtx_pos.y = vtx_pos.y + fall * ptcl.fv0.y * scale.y;
 							vtx_pos.z = vtx_pos.z + fall * ptcl.fv0.z * scale.z;
-							if (ptcl.prev_pos.x == 3.40282347E+38f)
+							if (ptcl.prev_pos.x == float.MaxValue)
 							{
 								ptcl.prev_pos = vtx_pos - trans;
 								if (--remaining == 0)
@@ -369,7 +369,7 @@ namespace eel
 								}
 								else
 								{
-									if (ptcl.move_dir.x != 3.40282347E+38f)
+									if (ptcl.move_dir.x != float.MaxValue)
 									{
 										dir = ptcl.move_dir;
 									}

@@ -10,7 +10,7 @@ namespace eel
 			public Vector3 pos;
 			public Vector3 init_pos;
 			public Vector3 speed;
-			public float frame = 3.40282347E+38f;
+			public float frame = float.MaxValue;
 			public rymFXObjectBase[] child_objects = new rymFXObjectBase[2];
 			public Ptcl()
 			{
@@ -91,7 +91,7 @@ namespace eel
 								EeL_btl_damage_hana_01p0.Block block = this.m_blocks[find_y];
 								while (find_x < 16)
 								{
-									if (block.ptcls[find_x].frame == 3.40282347E+38f)
+									if (block.ptcls[find_x].frame == float.MaxValue)
 									{
 										ptcl = block.ptcls[find_x];
 										block.use_count++;
@@ -195,7 +195,7 @@ namespace eel
 					for (int j = 15; j >= 0; j--)
 					{
 						EeL_btl_damage_hana_01p0.Ptcl ptcl = block.ptcls[j];
-						if (ptcl.frame != 3.40282347E+38f)
+						if (ptcl.frame != float.MaxValue)
 						{
 							int vtx_idx = block.idx_top + (j << 2);
 							float t;
@@ -308,7 +308,7 @@ namespace eel
 								// children.
 								base.ClearVtx(vtx_idx);
 								base.FreeChild(ptcl.child_objects);
-								ptcl.frame = 3.40282347E+38f;
+								ptcl.frame = float.MaxValue;
 								block.use_count--;
 								this.m_active_num--;
 							}
