@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using rhyme;
 using UnityEngine;
 using Xunit;
@@ -60,17 +62,10 @@ namespace Tests
 		{
 			int calls = 0;
 			Run("EeL_btl_bakuso_start_01", fx => {
-				foreach (var plug in Player.EffectPlayer.Plugs(fx)) {
-					foreach (var o in plug.objects) {
-						if (o.GetType().Name != layer) {
-							continue;
-						}
-						foreach (var call in Graphics.drawn) {
-							if (call.mesh == o.m_mesh) {
-								Assert.Equal(texture, call.material.mainTexture.name);
-								calls++;
-							}
-						}
+				foreach (var (plug, o) in Layers(fx, layer)) {
+					foreach (var call in Calls(o)) {
+						Assert.Equal(texture, call.material.mainTexture.name);
+						calls++;
 					}
 				}
 			});
@@ -91,30 +86,25 @@ namespace Tests
 			Vector3 at = Vector3.zero;
 			bool moved = false;
 			Run("EeL_btl_bakuso_start_01", fx => {
-				foreach (var plug in Player.EffectPlayer.Plugs(fx)) {
-					foreach (var o in plug.objects) {
-						if (o.GetType().Name != layer || ((rymFXParticle2Base)o).m_active_num == 0) {
-							continue;
-						}
-						if (plug.IsEnable(fx.GetCurFrame())) {
-							at = plug.transform.position;
-						} else if (!moved) {
-							fx.transform.position += new Vector3(1.0f, 0.0f, 0.0f);
-							moved = true;
-						} else {
-							foreach (var call in Graphics.drawn) {
-								if (call.mesh != o.m_mesh) {
+				foreach (var (plug, o) in Layers(fx, layer)) {
+					if (((rymFXParticle2Base)o).m_active_num == 0) {
+						continue;
+					}
+					if (plug.IsEnable(fx.GetCurFrame())) {
+						at = plug.transform.position;
+					} else if (!moved) {
+						fx.transform.position += new Vector3(1.0f, 0.0f, 0.0f);
+						moved = true;
+					} else {
+						foreach (var call in Calls(o)) {
+							for (int q = 0; q < call.vertices.Length; q += 4) {
+								var v = call.vertices;
+								if (v[q] == v[q + 3]) {
 									continue;
 								}
-								for (int q = 0; q < call.vertices.Length; q += 4) {
-									var v = call.vertices;
-									if (v[q] == v[q + 3]) {
-										continue;
-									}
-									var c = call.matrix.MultiplyPoint3x4((v[q] + v[q + 1] + v[q + 2] + v[q + 3]) * 0.25f);
-									Assert.True((c - at).magnitude < 0.01f, "flare at " + c + ", emitted at " + at);
-									quads++;
-								}
+								var c = call.matrix.MultiplyPoint3x4((v[q] + v[q + 1] + v[q + 2] + v[q + 3]) * 0.25f);
+								Assert.True((c - at).magnitude < 0.01f, "flare at " + c + ", emitted at " + at);
+								quads++;
 							}
 						}
 					}
@@ -130,21 +120,13 @@ namespace Tests
 		{
 			int quads = 0;
 			Run("EeL_btl_bakuso_start_01", fx => {
-				foreach (var plug in Player.EffectPlayer.Plugs(fx)) {
-					foreach (var o in plug.objects) {
-						if (o.GetType().Name != "EeL_btl_bakuso_start_01p15") {
-							continue;
-						}
-						foreach (var call in Graphics.drawn) {
-							if (call.mesh != o.m_mesh) {
-								continue;
-							}
-							for (int q = 0; q < call.vertices.Length; q += 4) {
-								var v = call.vertices;
-								var c = (v[q] + v[q + 1] + v[q + 2] + v[q + 3]) * 0.25f;
-								Assert.True(c.magnitude <= 240.0f * plug.transform.lossyScale.x, "spark at " + c);
-								quads++;
-							}
+				foreach (var (plug, o) in Layers(fx, "EeL_btl_bakuso_start_01p15")) {
+					foreach (var call in Calls(o)) {
+						for (int q = 0; q < call.vertices.Length; q += 4) {
+							var v = call.vertices;
+							var c = (v[q] + v[q + 1] + v[q + 2] + v[q + 3]) * 0.25f;
+							Assert.True(c.magnitude <= 240.0f * plug.transform.lossyScale.x, "spark at " + c);
+							quads++;
 						}
 					}
 				}
@@ -167,6 +149,18 @@ namespace Tests
 				}
 			});
 			Assert.True(vertices > 0);
+		}
+
+		// The objects of the effect that are of the layer class, each with its plug.
+		static IEnumerable<(zenderiaFXPlug plug, rymFXObject o)> Layers(rymFXScript fx, string layer)
+		{
+			return Player.EffectPlayer.Plugs(fx).SelectMany(p => p.objects.Where(o => o.GetType().Name == layer).Select(o => (p, o)));
+		}
+
+		// This step's draw calls of the object's mesh.
+		static IEnumerable<Graphics.DrawCall> Calls(rymFXObject o)
+		{
+			return Graphics.drawn.Where(c => c.mesh == o.m_mesh);
 		}
 
 		// Plays the effect as the Player does, calling check after each step.
